@@ -1,0 +1,27 @@
+using CoreLib.DataAccess;
+using CoreLib.DataStorage;
+using CoreLib.DependencyInjection.GlobalAttribute.LifeTimeAttributes;
+using ValmeTor.IoC;
+using ValmeTor.Models;
+using LiteDB;
+using PeanutButter.INI;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+
+namespace ValmeTor.Internals
+{
+    static class LiteDbExtensions
+    {
+        public static BsonValue ToBsonValue(this object value)
+        {
+            return value switch
+            {
+                ValueWithTranslation val => JsonSerializer.Serialize(val, new JsonSerializerOptions
+                {
+                    Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+                }).ToBsonValue(),
+                _ => CoreLib.DataStorage.LiteDbExtensions.ToBsonValue(value)
+            };
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using FluentModbus;
+using PelbeRen.Transceiver;
+
+namespace ValmeTor.Internals;
+
+/// <summary>
+/// RTU的数据收发模块
+/// </summary>
+internal partial class ModbusRtuSerialClientTransceiver : DataTransceiver
+{
+    private async Task<bool> PauseTaskAsync()
+    {
+        // Whichever of the one-second delay or this five-second timeout completes the waiter first
+        // sets the result; TrySetResult ignores the later one.
+        using var cts = new CancellationTokenSource(5_000);
+        var waiter = new TaskCompletionSource<bool>();
+        using var register = cts.Token.Register(() => waiter.TrySetResult(false));
+
+        if (this.pollPauseSubmitState != 0) // submit
+        {
+            var pauseTask = Task.Run(async () =>
+            {
+                await Task.Delay(1_000);
+                waiter.TrySetResult(true);
+            });
+
+            var submitted = await waiter.Task;
+            await pauseTask;
+            return submitted;
+        }
+
+        // With no submission pending, this returns false at once without waiting.
+        waiter.TrySetResult(false);
+        var isSuccess = await waiter.Task;
+        return isSuccess;
+    }
+}

@@ -1,0 +1,13 @@
+namespace ValmeTor.Models;
+
+/// <summary>
+/// Normal is the default value, zero.
+/// </summary>
+public enum ArgsType
+{
+    Normal,
+
+    Input,
+
+    Calculate
+}

@@ -1,0 +1,12 @@
+using ValmeTor.Abstractions;
+using ValmeTor.Protocols.HyAioEnergyProtocol;
+
+namespace ValmeTor.ViewModels
+{
+    /// <summary>
+    /// 电量管理
+    /// </summary>
+    internal partial class BatterySettingContent5ViewModel : BaseContentViewModel, ISettingContentViewModel, IExportSettingContentViewModel, IImportSettingContentViewModel
+    {
+    }
+}

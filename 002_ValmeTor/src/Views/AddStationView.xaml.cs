@@ -1,0 +1,28 @@
+using CoreLib;
+using CoreLib.Abstractions;
+using CoreLib.Managements;
+using CoreLib.ViewModels;
+using CoreLib.Wpf.Controls;
+
+using ValmeTor.Resources.Language;
+using ValmeTor.ViewModels;
+using CoreLibConfigHelper = CoreLib.Configurations.ConfigHelper;
+using ValmeTor.Configurations;
+using System.Text.Json;
+using ValmeTor.Models;
+using CoreLib.Wpf.Controls.Messager;
+using CoreLib.Converters;
+using ValmeTor.Entities;
+
+namespace ValmeTor.Views;
+
+public partial class AddStationView
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behavior lives in its view model.
+    /// </summary>
+    public AddStationView()
+    {
+        InitializeComponent();
+    }
+}

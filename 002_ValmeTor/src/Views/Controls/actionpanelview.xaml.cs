@@ -1,0 +1,20 @@
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+
+namespace ValmeTor.Views.Controls
+{
+    /// <summary>
+    /// ActionPanelView.xaml 的交互逻辑
+    /// </summary>
+    public partial class ActionPanelView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML layout, an empty horizontal panel with no bindings.
+        /// </summary>
+        public ActionPanelView()
+        {
+            InitializeComponent();
+        }
+    }
+}
