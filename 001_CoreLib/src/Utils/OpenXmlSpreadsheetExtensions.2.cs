@@ -4,14 +4,14 @@ using DocumentFormat.OpenXml.Spreadsheet;
 
 namespace CoreLib.Utils;
 
-public static class OpenXmlSpreadsheetExtensions
+public static partial class OpenXmlSpreadsheetExtensions
 {
     public static OpenXmlElement AddSheetData(this OpenXmlElement element, SheetData data)
     {
         var e = element.ChildElements.Where(i => i is not Columns and not SheetData).ToList();
         element.RemoveAllChildren();
-        element.AddChild(data);
-        element.AddChildren(e);
+        element.AppendChild(data);
+        element.Append(e);
         return element;
     }
 
@@ -19,8 +19,8 @@ public static class OpenXmlSpreadsheetExtensions
     {
         var e = element.ChildElements.Where(i => i is not Columns and not SheetData).ToList();
         element.RemoveAllChildren();
-        element.AddChild(cols);
-        element.AddChildren(e);
+        element.AppendChild(cols);
+        element.Append(e);
         return element;
     }
 }

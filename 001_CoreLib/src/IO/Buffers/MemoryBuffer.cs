@@ -16,6 +16,8 @@ namespace CoreLib.IO.Buffers
 
         public Memory<byte> Memory => this.Buffers.Memory.Slice(0, LeftLength + RigthLength);
 
+        public Span<byte> Span => Memory.Span;
+
         public void Dispose()
         {
             this.Buffers.Dispose();
