@@ -61,7 +61,7 @@ public static class ThrowHelper
     /// <param name="errorMessage">錯誤訊息。</param>
     /// <returns>數字。</returns>
     /// <exception cref="VerifyException">驗證失敗拋出例外。</exception>
-    public static double CheckNumber(string value, string errorMessage)
+    public static double CheckNumber(this string value, string errorMessage)
     {
         // double.TryParse would accept surrounding whitespace on its own, so it is rejected here
         // first to keep " 3.5" out.
@@ -124,7 +124,7 @@ public static class ThrowHelper
     /// <param name="value">驗證的值。</param>
     /// <param name="errorMessage">錯誤訊息。</param>
     /// <exception cref="VerifyException">驗證失敗拋出例外。</exception>
-    public static void CheckNull<T>(T value, string errorMessage)
+    public static void CheckNull<T>(this T value, string errorMessage)
     {
         // For a non-nullable value type T this comparison is never true, so the check only has
         // effect for reference and nullable types.
@@ -140,7 +140,7 @@ public static class ThrowHelper
     /// <param name="value">驗證的值。</param>
     /// <param name="errorMessage">錯誤訊息。</param>
     /// <exception cref="VerifyException">驗證失敗拋出例外。</exception>
-    public static void CheckNull([NotNull] string value, string errorMessage)
+    public static void CheckNull([NotNull] this string value, string errorMessage)
     {
         if (value == null)
         {
@@ -157,7 +157,7 @@ public static class ThrowHelper
     public static void CheckNullOrEmpty
     (
         [NotNull]
-        string value, string errorMessage
+        this string value, string errorMessage
     )
     {
         if (string.IsNullOrEmpty(value))
@@ -400,7 +400,7 @@ public static class ThrowHelper
     /// <param name="errorMessage">錯誤訊息。</param>
     /// <returns>數字。</returns>
     /// <exception cref="VerifyException">驗證失敗拋出例外。</exception>
-    public static int CheckInt32(string value, string errorMessage)
+    public static int CheckInt32(this string value, string errorMessage)
     {
         // Rejects surrounding whitespace that int.TryParse would otherwise accept; values outside
         // the int range fail the parse.

@@ -288,7 +288,7 @@ public static partial class OpenXmlSpreadsheetExtensions
     /// </summary>
     /// <param name="txt"></param>
     /// <returns></returns>
-    public static string ReplaceHexadecimalSymbolsinString(string txt)
+    public static string ReplaceHexadecimalSymbolsinString(this string txt)
     {
         var r = "[\x00-\x08\x0B\x0C\x0E-\x1F\x26]";
         return Regex.Replace(txt, r, "", RegexOptions.Compiled);

@@ -12,7 +12,7 @@ public static class SecurityExtension
         0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
     };
 
-    public static byte[] AESEncrypt(byte[] plain, ReadOnlySpan<byte> key)
+    public static byte[] AESEncrypt(this byte[] plain, ReadOnlySpan<byte> key)
     {
         var localKey = key.ToArray();
         var localIv = Keys;
