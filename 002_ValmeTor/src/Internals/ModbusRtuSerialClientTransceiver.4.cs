@@ -1,14 +1,10 @@
 using Autofac;
 using CoreLib;
 using CoreLib.Exceptions;
-using CoreLib.Extensions;
-using CoreLib.Helpers;
-using CoreLib.Models;
 using CoreLib.Utils;
 using FluentModbus;
 using ValmeTor.Models;
 using ValmeTor.Resources.Language;
-using ValmeTor.Resources.ValueConverter;
 using ValmeTor.ViewModels;
 using MessagePipe;
 using Microsoft.Extensions.Logging;
@@ -35,7 +31,7 @@ namespace ValmeTor.Internals
         /// 准备采集普通型数据点
         /// </summary>
         /// <returns></returns>
-        private async Task ReadyPollGeneralData()
+        private async Task PollingCore()
         {
             // Only one poll pass may run at a time: the exchange sets pollState to 1 and returns
             // the old value, so a call arriving while a pass is running sees 1, logs and returns
@@ -59,7 +55,7 @@ namespace ValmeTor.Internals
                 // stationsGeneral is a deferred LINQ query and is enumerated four times below:
                 // input values, status poll, the join and ExceptBy. Each pass re-runs the filter
                 // over the same stations list.
-                var stationsGeneral = stations.Where(i => i.showGeneral);
+                var stationsGeneral = stations.Where(i => i.isOwner);
 
                 /**
                  * 处理不读状态
@@ -72,7 +68,7 @@ namespace ValmeTor.Internals
                 // paused.
                 foreach (var station in stationsGeneral)
                 {
-                    var stId = station.Id;
+                    var stId = station.id;
 
                     // Stations with no point set are skipped with a warning and get no input pack.
                     if (pointManager.TryGetPoints2(stId, out var pts, out _, out _, out _, out _))
@@ -111,8 +107,8 @@ namespace ValmeTor.Internals
                 #region Poll status
                 foreach (var station in stationsGeneral)
                 {
-                    var commId = station.commId;
-                    var stId = station.Id;
+                    var commId = station.stationId;
+                    var stId = station.id;
 
                     // If WaitPollPauseSubmitState returns true, the whole status phase stops.
                     // Stations not yet visited add nothing to statusStations, so they count as
@@ -152,7 +148,7 @@ namespace ValmeTor.Internals
 
                                 logger.LogDebug("{port}: {unitid} Not found status points.", port, commId);
                                 var statusPointData = new RawDataPack(stId);
-                                var _rawData = RawPointData.From(DataType.DT_NONE);
+                                var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                 statusPointData.AddOrUpdate("equipmentStatus", _rawData, (k, v) => _rawData);
                             }
                             else
@@ -172,7 +168,7 @@ namespace ValmeTor.Internals
 
                                     // Each register type branch ends in continue, so any other
                                     // RegisterType key is skipped without a read.
-                                    if (pm.Key == RegisterType.Discrete)
+                                    if (pm.Key == RegisterType.Coil)
                                     {
                                         // The Discrete pack is created once for all batches, and
                                         // the finally posts it after each batch. Each post
@@ -185,7 +181,7 @@ namespace ValmeTor.Internals
                                             if (await WaitPollPauseSubmitState())
                                                 break;
 
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 // CheckAvailable also supplies the client. A
@@ -201,7 +197,7 @@ namespace ValmeTor.Internals
                                                 // passes stId as {cmd} and the retry index as {i}.
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadCoils(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll status Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -226,7 +222,7 @@ namespace ValmeTor.Internals
                                                 // reading instead of the previous one.
                                                 foreach (var _point in _pm.SelectMany(i => i.Item2))
                                                 {
-                                                    var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                    var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                     pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     _pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                 }
@@ -262,7 +258,7 @@ namespace ValmeTor.Internals
                                             // real-time post carries only that batch. pData
                                             // accumulates across all of them for storage.
                                             var pData2 = new RawDataPack(stId);
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 if (!CheckAvailable(out client))
@@ -270,7 +266,7 @@ namespace ValmeTor.Internals
 
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadDiscreteInputs(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -288,7 +284,7 @@ namespace ValmeTor.Internals
 
                                                 foreach (var _point in _pm.SelectMany(i => i.Item2))
                                                 {
-                                                    var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                    var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                     pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     pData2.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                 }
@@ -312,7 +308,7 @@ namespace ValmeTor.Internals
                                                 break;
 
                                             var _pData = new RawDataPack(stId);
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 if (!CheckAvailable(out client))
@@ -320,7 +316,7 @@ namespace ValmeTor.Internals
 
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadHoldingRegister(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll status Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -351,7 +347,7 @@ namespace ValmeTor.Internals
                                                     }
                                                     else
                                                     {
-                                                        var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                        var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                         pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                         _pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     }
@@ -376,7 +372,7 @@ namespace ValmeTor.Internals
                                                 break;
 
                                             var _pData = new RawDataPack(stId);
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 if (!CheckAvailable(out client))
@@ -384,7 +380,7 @@ namespace ValmeTor.Internals
 
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadInputRegisters(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll status Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -411,7 +407,7 @@ namespace ValmeTor.Internals
                                                     }
                                                     else
                                                     {
-                                                        var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                        var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                         pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                         _pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     }
@@ -474,11 +470,11 @@ namespace ValmeTor.Internals
                 // The join keeps stationsGeneral order and matches on commId, so every station
                 // that shares an online commId is polled, including one whose own status read was
                 // not the one that set it.
-                var stationsOnline = stationsGeneral.Join(statusStations.Distinct(), outer => outer.commId, inner => inner, (outer, inner) => outer);
+                var stationsOnline = stationsGeneral.Join(statusStations.Distinct(), outer => outer.stationId, inner => inner, (outer, inner) => outer);
                 foreach (var station in stationsOnline)
                 {
-                    var commId = station.commId;
-                    var stId = station.Id;
+                    var commId = station.stationId;
+                    var stId = station.id;
 
                     // A pause here stops the regular poll, but stations already recorded as online
                     // are still kept out of the cleanup below.
@@ -521,7 +517,7 @@ namespace ValmeTor.Internals
                                     if (await WaitPollPauseSubmitState())
                                         break;
 
-                                    if (pm.Key == RegisterType.Discrete)
+                                    if (pm.Key == RegisterType.Coil)
                                     {
                                         var _pData = new RawDataPack(stId);
                                         foreach (var _pm in pm.Value)
@@ -529,7 +525,7 @@ namespace ValmeTor.Internals
                                             if (await WaitPollPauseSubmitState())
                                                 break;
 
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 if (!CheckAvailable(out client))
@@ -537,7 +533,7 @@ namespace ValmeTor.Internals
 
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadCoils(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -552,7 +548,7 @@ namespace ValmeTor.Internals
 
                                                 foreach (var _point in _pm.SelectMany(i => i.Item2))
                                                 {
-                                                    var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                    var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                     pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     _pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                 }
@@ -576,7 +572,7 @@ namespace ValmeTor.Internals
                                                 break;
 
                                             var pData2 = new RawDataPack(stId);
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 if (!CheckAvailable(out client))
@@ -584,7 +580,7 @@ namespace ValmeTor.Internals
 
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadDiscreteInputs(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -599,7 +595,7 @@ namespace ValmeTor.Internals
 
                                                 foreach (var _point in _pm.SelectMany(i => i.Item2))
                                                 {
-                                                    var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                    var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                     pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     pData2.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                 }
@@ -623,7 +619,7 @@ namespace ValmeTor.Internals
                                                 break;
 
                                             var _pData = new RawDataPack(stId);
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 if (!CheckAvailable(out client))
@@ -631,7 +627,7 @@ namespace ValmeTor.Internals
 
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadHoldingRegister(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -655,7 +651,7 @@ namespace ValmeTor.Internals
                                                     }
                                                     else
                                                     {
-                                                        var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                        var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                         pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                         _pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     }
@@ -680,7 +676,7 @@ namespace ValmeTor.Internals
                                                 break;
 
                                             var _pData = new RawDataPack(stId);
-                                            var client = default(ModbusRtuOverTcpClient);
+                                            var client = default(ModbusRtuClient);
                                             try
                                             {
                                                 if (!CheckAvailable(out client))
@@ -688,7 +684,7 @@ namespace ValmeTor.Internals
 
                                                 var rds = await
                                                     ((Func<Task<(string, RawPointData)[]>>)(async () =>
-                                                        await (client!.ReadPoints(_pm, stId, commId))))
+                                                        await (PollHelper.ReadInputRegisters(commId, _pm, client!, Token))))
                                                     .DoTimes(3, (ex, i) => logger.LogWarning(ex, "{port}: Poll Cmd={cmd}, retry = {i}...", port, stId, i), () => pollPauseSubmitState != PollPauseSubmitState.None);
 
                                                 foreach (var rd in rds)
@@ -712,7 +708,7 @@ namespace ValmeTor.Internals
                                                     }
                                                     else
                                                     {
-                                                        var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                        var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                         pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                         _pData.AddOrUpdate(_point.PointId, _rawData, (k, v) => _rawData);
                                                     }
@@ -768,10 +764,10 @@ namespace ValmeTor.Internals
                 // Cleanup phase: every general station whose commId never reached statusStations
                 // has its monitors and real-time data removed, so the live view shows no stale
                 // values for devices that are offline or were skipped by a pause.
-                var stationsNotOnline = stationsGeneral.ExceptBy(statusStations.Distinct(), i => i.commId);
+                var stationsNotOnline = stationsGeneral.ExceptBy(statusStations.Distinct(), i => i.stationId);
                 foreach (var stationNotOnline in stationsNotOnline)
                 {
-                    var stationId = stationNotOnline.Id;
+                    var stationId = stationNotOnline.id;
                     // The two deletions are awaited in order, station by station. An exception
                     // here propagates out of the method after the finally resets pollState.
                     await realTimeDataCenter.DeleteMonitors(stationId);

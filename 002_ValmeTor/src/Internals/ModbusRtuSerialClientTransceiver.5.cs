@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using FluentModbus;
-using PelbeRen.Transceiver;
 
 namespace ValmeTor.Internals;
 
@@ -11,7 +10,7 @@ namespace ValmeTor.Internals;
 /// </summary>
 internal partial class ModbusRtuSerialClientTransceiver : DataTransceiver
 {
-    private async Task<bool> PauseTaskAsync()
+    private async Task<bool> WaitPollPauseSubmitState()
     {
         // Whichever of the one-second delay or this five-second timeout completes the waiter first
         // sets the result; TrySetResult ignores the later one.
@@ -21,6 +20,9 @@ internal partial class ModbusRtuSerialClientTransceiver : DataTransceiver
 
         if (this.pollPauseSubmitState != 0) // submit
         {
+            // The poll pass gives up the link while a pause is submitted, so SuspendPool and the
+            // control reads and writes after it can claim pollState.
+            this.pollState = 0;
             var pauseTask = Task.Run(async () =>
             {
                 await Task.Delay(1_000);

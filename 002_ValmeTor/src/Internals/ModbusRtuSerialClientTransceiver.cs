@@ -325,7 +325,7 @@ namespace ValmeTor.Internals
         public override void ChangedParams(DTParamsChangedEventArgs dtParams)
         {
             // 串口参数更改，清空当前客户端，重建
-            if (dtParams.Type == DTSettingType.Com)
+            if (dtParams.Type == DTAccessorTypes.SerialServer)
             {
                 // The null-forgiving casts assume that a Com change always carries all four serial
                 // values; a missing one throws here.
@@ -530,7 +530,7 @@ namespace ValmeTor.Internals
                 {
                     if (point.RegisterType == RegisterType.Coil)
                     {
-                        return await DoTimes(async () =>
+                        return await MethodExtensions.DoTimes(async () =>
                         {
                             // Each attempt gets its own 1000 ms timeout linked to the transceiver
                             // Token. With 3 attempts, one call can take about 3 s plus any delay
@@ -546,7 +546,7 @@ namespace ValmeTor.Internals
                     }
                     else if (point.RegisterType == RegisterType.Input)
                     {
-                        return await DoTimes(async () =>
+                        return await MethodExtensions.DoTimes(async () =>
                         {
                             using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                             using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
@@ -559,7 +559,7 @@ namespace ValmeTor.Internals
                     }
                     else if (point.RegisterType == RegisterType.HoldingRegister)
                     {
-                        return await DoTimes(async () =>
+                        return await MethodExtensions.DoTimes(async () =>
                         {
                             using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                             using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
@@ -572,7 +572,7 @@ namespace ValmeTor.Internals
                     }
                     else if (point.RegisterType == RegisterType.InputRegister)
                     {
-                        return await DoTimes(async () =>
+                        return await MethodExtensions.DoTimes(async () =>
                         {
                             using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                             using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
@@ -616,7 +616,7 @@ namespace ValmeTor.Internals
                     var _points = points.ToArray();
                     if (registerType == RegisterType.Coil)
                     {
-                        return (await DoTimes(async () =>
+                        return (await MethodExtensions.DoTimes(async () =>
                         {
                             using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                             using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
@@ -629,7 +629,7 @@ namespace ValmeTor.Internals
                     }
                     else if (registerType == RegisterType.Input)
                     {
-                        return (await DoTimes(async () =>
+                        return (await MethodExtensions.DoTimes(async () =>
                         {
                             using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                             using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
@@ -642,7 +642,7 @@ namespace ValmeTor.Internals
                     }
                     else if (registerType == RegisterType.HoldingRegister)
                     {
-                        return (await DoTimes(async () =>
+                        return (await MethodExtensions.DoTimes(async () =>
                         {
                             using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                             using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
@@ -655,7 +655,7 @@ namespace ValmeTor.Internals
                     }
                     else if (registerType == RegisterType.InputRegister)
                     {
-                        return (await DoTimes(async () =>
+                        return (await MethodExtensions.DoTimes(async () =>
                         {
                             using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                             using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
@@ -695,7 +695,7 @@ namespace ValmeTor.Internals
                     var _client = client;
                     if (point.RegisterType == RegisterType.Coil)
                     {
-                        await DoTimes(async () =>
+                        await MethodExtensions.DoTimes(async () =>
                         {
                             using var _writeTimeoutCts = new CancellationTokenSource(WRITE_TIMEOUT);
                             using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, Token);
@@ -703,7 +703,7 @@ namespace ValmeTor.Internals
                             await PollHelper.WriteCoil(
                                 commId,
                                 point,
-                                new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0, boolV: false),
+                                new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0, null, null, false),
                                 _client!,
                                 _writeCts.Token);
                         }, 3, (ex, times) =>
@@ -715,7 +715,7 @@ namespace ValmeTor.Internals
                     }
                     else if (point.RegisterType == RegisterType.HoldingRegister)
                     {
-                        await DoTimes(async () =>
+                        await MethodExtensions.DoTimes(async () =>
                         {
                             using var _writeTimeoutCts = new CancellationTokenSource(WRITE_TIMEOUT);
                             using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, Token);
@@ -726,7 +726,7 @@ namespace ValmeTor.Internals
                             await PollHelper.WriteHoldingRegisters(
                                 commId,
                                 point.Address,
-                                new[] { (point, new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0, boolV: false)) },
+                                new[] { (point, new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0, null, null, false)) },
                                 _client!,
                                 _writeCts.Token);
                         }, 3, (ex, times) =>

@@ -8,8 +8,6 @@ namespace ValmeTor.Internals;
 
 using System.Runtime.CompilerServices;
 using CoreLib;
-using CoreLib.CSharp;
-using CoreLib.IO.Transceivers;
 using CoreLib.Utils;
 using FluentModbus;
 
@@ -34,7 +32,7 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
 
                 switch (registerType)
                 {
-                    case RegisterType.Coils:
+                    case RegisterType.Coil:
                         await MethodExtensions.DoTimes(async () =>
                             {
                                 // Each attempt has its own 1 s budget, linked to the transceiver

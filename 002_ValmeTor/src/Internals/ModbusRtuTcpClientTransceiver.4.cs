@@ -1,40 +1,51 @@
 using Autofac;
 using FluentModbus;
-using ValmeTor.Enums;
-using ValmeTor.Global;
 using ValmeTor.Models;
 using Microsoft.Extensions.Logging;
 using System.IO.Ports;
 using System.Net.Sockets;
-using static ValmeTor.Global.CommonHelper;
 
 namespace ValmeTor.Internals
 {
     partial class ModbusRtuTcpClientTransceiver : DataTransceiver
     {
-        async Task<(string, RawPointData)[]> ReadCoils(List<(ushort, List<CollectionPoint>)> _pm, ModbusRtuOverTcpClient _client)
+        async Task<(string, RawPointData)[]> ReadCoils(int commId, List<(ushort, List<CollectionPoint>)> _pm, ModbusRtuOverTcpClient _client)
         {
             // The read ends after one second or when Token is cancelled, whichever comes first;
             // disposing both sources releases the timer and the link.
             using var cts1s = new CancellationTokenSource(1000);
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cts1s.Token, Token);
 
-            return await PollHelper.ReadCoils(configItem.commId, _pm, _client, cts.Token);
+            return await PollHelper.ReadCoils(commId, _pm, _client, cts.Token);
         }
 
-        async Task<(string, RawPointData)[]> ReadDiscreteInputs(List<(ushort, List<CollectionPoint>)> _pm, ModbusRtuOverTcpClient _client)
+        async Task<(string, RawPointData)[]> ReadDiscreteInputs(int commId, List<(ushort, List<CollectionPoint>)> _pm, ModbusRtuOverTcpClient _client)
         {
             using var cts1s = new CancellationTokenSource(1000);
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cts1s.Token, Token);
 
-            return await PollHelper.ReadDiscreteInputs(configItem.commId, _pm, _client, cts.Token);
+            return await PollHelper.ReadDiscreteInputs(commId, _pm, _client, cts.Token);
         }
 
-        void LogPollingFailed(Exception ex, int times, RegisterType reg, List<(ushort, List<CollectionPoint>)> _pm)
+        /// <summary>
+        /// One merged batch read of the poll, by register type, with the same one-second budget.
+        /// </summary>
+        async Task<(string, RawPointData)[]> ReadPointsAsync(ModbusRtuOverTcpClient _client, int commId, RegisterType reg, List<(ushort, List<CollectionPoint>)> _pm)
+        {
+            if (reg == RegisterType.Coil) return await ReadCoils(commId, _pm, _client);
+            if (reg == RegisterType.Input) return await ReadDiscreteInputs(commId, _pm, _client);
+            using var cts1s = new CancellationTokenSource(1000);
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(cts1s.Token, Token);
+            return reg == RegisterType.HoldingRegister
+                ? await PollHelper.ReadHoldingRegister(commId, _pm, _client, cts.Token)
+                : await PollHelper.ReadInputRegisters(commId, _pm, _client, cts.Token);
+        }
+
+        void LogPollingFailed(int commId, Exception ex, int times, RegisterType reg, List<(ushort, List<CollectionPoint>)> _pm)
         {
             // Only the first start address in _pm is logged, so a failure names the group by its
             // first block.
-            logger.LogWarning(ex, "{host}: ModbusRtuTcpClientTransceiver polling status Id:{commId} {reg}:{addr} failed by times {times}! {detials}", host, configItem.commId, reg, _pm.First().Item1, times, ex.Message);
+            logger.LogWarning(ex, "{host}: ModbusRtuTcpClientTransceiver polling status Id:{commId} {reg}:{addr} failed by times {times}! {detials}", host, commId, reg, _pm.First().Item1, times, ex.Message);
         }
 
         void ReleasePollWaiter(TaskCompletionSource<bool> waiter)
@@ -44,7 +55,7 @@ namespace ValmeTor.Internals
             waiter.TrySetResult(true);
         }
 
-        async Task WaitWhilePollPaused(TaskCompletionSource<bool> waiter, CancellationTokenSource cts)
+        async Task WaitForPollPausedAsync(TaskCompletionSource<bool> waiter, CancellationTokenSource cts)
         {
             // Polls the pause flag every 100 ms; pollState is 0 while paused and becomes 1 once
             // polling resumes.

@@ -15,7 +15,7 @@ namespace ValmeTor.Internals
 {
     internal partial class ModbusRtuTcpClientTransceiver : DataTransceiver
     {
-        private async void RealtimModbusRtuTcpPoolAsync()
+        private async Task PollingCore()
         {
             // Only one poll pass runs at a time: the exchange sets the flag to 1 and returns the
             // old value, so a pass that starts while another is running sees 1, logs busy and
@@ -131,7 +131,7 @@ namespace ValmeTor.Internals
                                         if (await WaitPollPauseSubmitState())
                                             break;
 
-                                        if (p.Key == RegisterType.DiscreteInput)
+                                        if (p.Key == RegisterType.Coil)
                                         {
                                             // In the DiscreteInput branch one pack is shared by
                                             // every merged read of that type and posted after each
@@ -496,7 +496,7 @@ namespace ValmeTor.Internals
                                         if (await WaitPollPauseSubmitState())
                                             break;
 
-                                        if (p.Key == RegisterType.DiscreteInput)
+                                        if (p.Key == RegisterType.Coil)
                                         {
                                             var packData = new RawDataPack(id);
 

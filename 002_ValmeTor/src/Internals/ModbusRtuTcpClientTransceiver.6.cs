@@ -18,7 +18,7 @@ namespace ValmeTor.Internals
         /// Gates a write on polling: the link must be up, this call must win the pause flag, then
         /// it waits until polling has no cycle in flight.
         /// </summary>
-        public override async Task WriteAPI(CancellationToken cancellationToken, bool isPollCancelled)
+        internal override async Task SuspendPool(bool io, CancellationToken cancellationToken)
         {
             // Either the client's own flag or a live socket counts as connected; only both failing
             // throws.
@@ -45,7 +45,7 @@ namespace ValmeTor.Internals
                 }
 
                 pollState = 0;
-                mbTcpClient.ModbusStatus = isPollCancelled ? ModbusStatus.Stopping : ModbusStatus.Stopped;
+                mbTcpClient.ModbusStatus = io ? ModbusStatus.Stopping : ModbusStatus.Stopped;
                 while (!(client?.IsConnected ?? false) && client?.Socket?.IsConnected() != true)
                 {
                     await Task.Delay(SUSPENDPOOL_CHECK_INTERVAL, cancellationToken);
@@ -58,7 +58,7 @@ namespace ValmeTor.Internals
             throw new InvalidOperationException("Data acquisition is busy.");
         }
 
-        public override async Task<bool> SuspendPolling(CancellationToken ct)
+        private async Task<bool> WaitPollPauseSubmitState()
         {
             using var cts = new CancellationTokenSource(5000);
             var waiter = new TaskCompletionSource<bool>();
@@ -67,7 +67,7 @@ namespace ValmeTor.Internals
 
             if (pollPauseSubmitState != 0)
             {
-                var waitTask = Task.Run(() => WaitForPollPausedAsync(waiter, cts.Token));
+                var waitTask = Task.Run(() => WaitForPollPausedAsync(waiter, cts));
                 var result = await waiter.Task;
                 await waitTask;
                 return result;

@@ -205,7 +205,7 @@ namespace ValmeTor.Internals
 
         public override void ChangedParams(DTParamsChangedEventArgs dtParams)
         {
-            if (dtParams.Type == DTParamsType.Host)
+            if (dtParams.Type == DTAccessorTypes.TcpClient)
             {
                 host = dtParams.Host;
                 // Dropping the client makes the next reconnect pass open a socket to the new host.
@@ -466,7 +466,7 @@ namespace ValmeTor.Internals
                             using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, Token);
                             // The bytes are wrapped with a fixed data type; how they map onto the
                             // coil value is decided by PollHelper.
-                            await PollHelper.WriteCoil(commId, point, new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0), client, _writeCts.Token);
+                            await PollHelper.WriteCoil(commId, point, new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0, null, null), client, _writeCts.Token);
                         }, 3, (ex, times) =>
                             logger.LogWarning(ex, "{host}: ModbusRtuTcpClientTransceiver write Id:{commId} {reg}:{addr} failed by times {times}! {detials}"
                                 , host, commId, point.RegisterType, point.Address, times, ex.Message));
@@ -480,7 +480,7 @@ namespace ValmeTor.Internals
                             using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, Token);
                             // A single point is sent through the multi-register write, starting at
                             // its own address.
-                            await PollHelper.WriteHoldingRegisters(commId, point.Address, new[] { (point, new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0)) }, client, _writeCts.Token);
+                            await PollHelper.WriteHoldingRegisters(commId, point.Address, new[] { (point, new RawPointData(bytes, DataType.DT_EXT_Byte_Bit_0, null, null)) }, client, _writeCts.Token);
 
                         }, 3, (ex, times) =>
                          logger.LogWarning(ex, "{host}: ModbusRtuTcpClientTransceiver write Id:{commId} {reg}:{addr} failed by times {times}! {detials}"
