@@ -63,14 +63,15 @@ public abstract class BaseLiteDbStorage : IDisposable
 
             // Upgrades only run forward; a configured version equal to or lower than the stored
             // one leaves the file as it is.
-            if (newVersion <= currentVersion) return;
+            if (newVersion > currentVersion)
+            {
+                // The marker is written only after UpdateDb returns, so a failed upgrade is retried on
+                // the next start.
+                UpdateDb(newVersion);
+                File.WriteAllText(path, newVersion.ToString());
 
-            // The marker is written only after UpdateDb returns, so a failed upgrade is retried on
-            // the next start.
-            UpdateDb(newVersion);
-            File.WriteAllText(path, newVersion.ToString());
-
-            currentVersion = newVersion;
+                currentVersion = newVersion;
+            }
         }
         catch (Exception ex)
         {
