@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using CoreLib.Exceptions;
 using CoreLib.IO.Checks;
+using CoreLib.NativeClasses;
 using CoreLib.Utils;
 using DocumentFormat.OpenXml.Spreadsheet;
 
@@ -131,5 +132,20 @@ public class UtilsTests
 
         Assert.IsType<IOException>(MethodExtensions.CatchError(() => throw new IOException()));
         Assert.Null(MethodExtensions.CatchError(() => { }));
+    }
+
+    [Fact]
+    public void DataFolderContentMovesWithItsSubfolders()
+    {
+        var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var from = Path.Combine(root, "old");
+        Directory.CreateDirectory(Path.Combine(from, "data"));
+        File.WriteAllText(Path.Combine(from, "data", "info.db"), "db");
+        File.WriteAllText(Path.Combine(from, "a.txt"), "a");
+
+        Assert.True(Shell32Helper.MoveDirectoryContent(from, Path.Combine(root, "new")));
+        Assert.Equal("db", File.ReadAllText(Path.Combine(root, "new", "data", "info.db")));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(from));
+        Assert.False(Shell32Helper.MoveDirectoryContent(Path.Combine(root, "missing"), Path.Combine(root, "new")));
     }
 }
