@@ -40,6 +40,18 @@ namespace ValmeTor.Resources.Language {
             }
         }
         
+        internal static string Dropdown_Disable {
+            get {
+                return ResourceManager.GetString("Dropdown_Disable", resourceCulture);
+            }
+        }
+        
+        internal static string Dropdown_Enable {
+            get {
+                return ResourceManager.GetString("Dropdown_Enable", resourceCulture);
+            }
+        }
+        
         internal static string Err_Already_Has_Station {
             get {
                 return ResourceManager.GetString("Err_Already_Has_Station", resourceCulture);
@@ -388,6 +400,18 @@ namespace ValmeTor.Resources.Language {
             }
         }
         
+        internal static string Label_Active {
+            get {
+                return ResourceManager.GetString("Label_Active", resourceCulture);
+            }
+        }
+        
+        internal static string Lalbel_Multiple {
+            get {
+                return ResourceManager.GetString("Lalbel_Multiple", resourceCulture);
+            }
+        }
+        
         internal static string Msg_Failed {
             get {
                 return ResourceManager.GetString("Msg_Failed", resourceCulture);
@@ -400,15 +424,57 @@ namespace ValmeTor.Resources.Language {
             }
         }
         
+        internal static string Num_Percent_100_Abb {
+            get {
+                return ResourceManager.GetString("Num_Percent_100_Abb", resourceCulture);
+            }
+        }
+        
         internal static string ProductImportFileFilter {
             get {
                 return ResourceManager.GetString("ProductImportFileFilter", resourceCulture);
             }
         }
         
+        internal static string SettingsViewModel_CheckBox_WorkMode_BatteryType {
+            get {
+                return ResourceManager.GetString("SettingsViewModel_CheckBox_WorkMode_BatteryType", resourceCulture);
+            }
+        }
+        
+        internal static string SettingsViewModel_WorkingMode_Parameter_BatteryRatedVoltage {
+            get {
+                return ResourceManager.GetString("SettingsViewModel_WorkingMode_Parameter_BatteryRatedVoltage", resourceCulture);
+            }
+        }
+        
+        internal static string SettingsViewModel_WorkingMode_Parameter_VoltageLevel {
+            get {
+                return ResourceManager.GetString("SettingsViewModel_WorkingMode_Parameter_VoltageLevel", resourceCulture);
+            }
+        }
+        
+        internal static string Text_Color_Desiginnaze {
+            get {
+                return ResourceManager.GetString("Text_Color_Desiginnaze", resourceCulture);
+            }
+        }
+        
         internal static string Text_Data_Trans_Note {
             get {
                 return ResourceManager.GetString("Text_Data_Trans_Note", resourceCulture);
+            }
+        }
+        
+        internal static string Text_Delete {
+            get {
+                return ResourceManager.GetString("Text_Delete", resourceCulture);
+            }
+        }
+        
+        internal static string Text_End_Time {
+            get {
+                return ResourceManager.GetString("Text_End_Time", resourceCulture);
             }
         }
         
@@ -463,6 +529,12 @@ namespace ValmeTor.Resources.Language {
         internal static string Text_HistoryHeaderType_YEARREPORT {
             get {
                 return ResourceManager.GetString("Text_HistoryHeaderType_YEARREPORT", resourceCulture);
+            }
+        }
+        
+        internal static string Text_Launcher_Stations_Group_Caption {
+            get {
+                return ResourceManager.GetString("Text_Launcher_Stations_Group_Caption", resourceCulture);
             }
         }
         
@@ -598,6 +670,12 @@ namespace ValmeTor.Resources.Language {
             }
         }
         
+        internal static string Text_Start_Time {
+            get {
+                return ResourceManager.GetString("Text_Start_Time", resourceCulture);
+            }
+        }
+        
         internal static string Text_Test_Not_Pass {
             get {
                 return ResourceManager.GetString("Text_Test_Not_Pass", resourceCulture);
@@ -613,6 +691,54 @@ namespace ValmeTor.Resources.Language {
         internal static string Text_Value {
             get {
                 return ResourceManager.GetString("Text_Value", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Argument_Select2 {
+            get {
+                return ResourceManager.GetString("Title_Argument_Select2", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Argument_Select3 {
+            get {
+                return ResourceManager.GetString("Title_Argument_Select3", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Home_教学模式操作组 {
+            get {
+                return ResourceManager.GetString("Title_Home_教学模式操作组", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Home_设备操作组 {
+            get {
+                return ResourceManager.GetString("Title_Home_设备操作组", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Home_设备运行状态 {
+            get {
+                return ResourceManager.GetString("Title_Home_设备运行状态", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Status_Chart {
+            get {
+                return ResourceManager.GetString("Title_Status_Chart", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Value_Argument_Select {
+            get {
+                return ResourceManager.GetString("Title_Value_Argument_Select", resourceCulture);
+            }
+        }
+        
+        internal static string Title_Value_Chart {
+            get {
+                return ResourceManager.GetString("Title_Value_Chart", resourceCulture);
             }
         }
     }
