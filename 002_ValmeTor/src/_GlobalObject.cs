@@ -1,7 +1,6 @@
 using CoreLib;
 using CoreLib.Abstractions;
 using CoreLib.Configurations;
-using CoreLib.ViewModels;
 
 using ValmeTor.Resources.Language;
 using ValmeTor.ViewModels;

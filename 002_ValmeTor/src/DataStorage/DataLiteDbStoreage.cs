@@ -14,7 +14,6 @@ using ValmeTor.Configurations;
 using ValmeTor.Events;
 using ValmeTor.Internals;
 using ValmeTor.Models;
-using ValmeTor.Signal;
 
 using LiteDB;
 

@@ -4,13 +4,13 @@ namespace ValmeTor.Events;
 
 public static class DTStatusExtension {
     /// <summary>
-    /// Any status other than Connected, including future values, maps to Disconnect.
+    /// Any status other than Connected, including future values, maps to Offline.
     /// </summary>
     public static DeviceStatus ToDeviceStatus(this DTStatus dTStatus) {
         return dTStatus switch {
-            DTStatus.Disconnect => DeviceStatus.Disconnect,
-            DTStatus.Connected => DeviceStatus.Connected,
-            _ => DeviceStatus.Disconnect
+            DTStatus.Disconnected => DeviceStatus.Offline,
+            DTStatus.Connected => DeviceStatus.Online,
+            _ => DeviceStatus.Offline
         };
     }
 }

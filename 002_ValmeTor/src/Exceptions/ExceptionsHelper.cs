@@ -8,7 +8,7 @@ namespace ValmeTor.Exceptions;
 /// match wins.
 /// </summary>
 internal static class ExceptionsHelper {
-    public static string GetFriendlyError(Exception exception, string? defaultMessage = null)
+    public static string GetFriendlyError(this Exception exception, string? defaultMessage = null)
     {
         switch (exception)
         {

@@ -25,7 +25,7 @@ internal class ArchiveDataPack : ConcurrentDictionary<string, BsonValue> {
           try {
             return i.Value is RawPointData rp ? rp.GetData(out _).ToBsonValue() : new BsonValue(i.Value);
           }catch (Exception ex) {
-            CoreLib.GlobalHelperCore.Default.ExtraObject.Logger.LogWarning(ex, "{caller} {key} failed.", "FromRawDataPack",
+            CoreLib.GlobalHelper.Default.ExtraObject.Logger.LogWarning(ex, "{caller} {key} failed.", "FromRawDataPack",
               i.Key);
 
             return null;

@@ -10,7 +10,7 @@ namespace ValmeTor.Internals
     internal abstract class DataTransceiver
     {
         private CancellationTokenSource cts;
-        public DTStatus status = null!;
+        public DTStatus status;
 
         protected readonly IAsyncPublisher<DTStatusChangedEventArgs> dtStatusPublisher;
 

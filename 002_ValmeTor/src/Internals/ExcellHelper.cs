@@ -162,7 +162,7 @@ namespace ValmeTor.Internals
                         }
                         catch (Exception ex)
                         {
-                            CoreLib.GlobalHelperCore.Default.ExtraObject.Logger.LogWarning(ex, "{caller} has some getdata format errors.", nameof(GenHistoryExcell));
+                            CoreLib.GlobalHelper.Default.ExtraObject.Logger.LogWarning(ex, "{caller} has some getdata format errors.", nameof(GenHistoryExcell));
                         }
                         finally
                         {

@@ -1,7 +1,4 @@
-using CoreLib.DataAccess;
 using CoreLib.DataStorage;
-using CoreLib.DependencyInjection.GlobalAttribute.LifeTimeAttributes;
-using ValmeTor.IoC;
 using ValmeTor.Models;
 using LiteDB;
 using PeanutButter.INI;

@@ -1,14 +1,8 @@
 using AutoMapper;
-using CoreLib.IOContent.Plc.Modbus.MultData;
-using CoreLib.Points;
-using CoreLib.Points.MultData;
-using CoreLib.Points.MultData.Access;
 using CoreLib.Utils;
 using Expressive;
-using ValmeTor.App_Start;
 using ValmeTor.Internals;
 using ValmeTor.Models;
-using ValmeTor.Utils;
 using ValmeTor.ViewModels;
 using LiteDB;
 using System;

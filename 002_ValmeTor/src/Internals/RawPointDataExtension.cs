@@ -5,7 +5,7 @@ using ValmeTor.ViewModels;
 namespace ValmeTor.Internals;
 
 internal static class RawPointDataExtension {
-  public static async Task<RawPointData> ConvertFromValue(IStationManager stationManager,
+  public static async Task<RawPointData> ConvertFromValue(this IStationManager stationManager,
     Guid id,
     CollectionPoint point,
     double value) {

@@ -254,7 +254,7 @@ internal class RealTimeDataCenter : IDisposable {
   }
 
   private async ValueTask OnProductChanged(ProductChangedEventArgs product, CancellationToken token) {
-    var stations = await GlobalHelperCore.Default.ExtraObject.ContainerHost
+    var stations = await GlobalHelper.Default.ExtraObject.ContainerHost
         .Resolve<IStationManager>()
       .GetStations();
 

@@ -12,7 +12,6 @@ using Expressive;
 using ValmeTor.Abstractions;
 using ValmeTor.DataStorage;
 using ValmeTor.Events;
-using ValmeTor.Extensions;
 using ValmeTor.Models;
 using LiteDB;
 using MessagePipe;
@@ -1161,9 +1160,9 @@ namespace ValmeTor.Internals
                     foreach (var station in stations
                         .Where(i => i.CommConfig != null).Where(i => i.AllowComm).Where(i => i.IsRunning))
                     {
-                        // Stations whose device status is Closed are skipped, so no calculation or
+                        // Stations whose device status is Offline are skipped, so no calculation or
                         // link suspension happens for them.
-                        if (realTimeDataCenter.GetDeviceStatus(station.Id) != DeviceStatus.Closed)
+                        if (realTimeDataCenter.GetDeviceStatus(station.Id) != DeviceStatus.Offline)
                         {
                             if (pointManager.TryGetPoints2(station.Id,
                                 out var generals, out var playloads, out var actions, out var grids, out var batteries))

@@ -47,7 +47,7 @@ internal static class StationManagerExtensions
     {
         var _readBackPoint = allPoints.FirstOrDefault(i =>
             i.RegisterType == readBackPoint.R && i.Address == readBackPoint.A &&
-            i.BitArray.LiteralEquals(readBackPoint.B));
+            BitArrayDTO.LiteralEquals(i.BitArray, readBackPoint.B));
         if (_readBackPoint != null)
         {
             var data = await stationManager.Read(id, _readBackPoint);
@@ -62,7 +62,7 @@ internal static class StationManagerExtensions
     /// Returns the value of the first point that matches the predicate, as a double. Null when the
     /// station has no points, nothing matches, or the data is not a numeric type.
     /// </summary>
-    public static async Task<double?> ReadOne(Guid stationId, Func<CollectionPoint, bool> pointPredicate,
+    public static async Task<double?> ReadOne(this Guid stationId, Func<CollectionPoint, bool> pointPredicate,
         RealTimeDataCenter realTimeDataCenter, PointManager pointManager, IStationManager stationManager)
     {
         double? result = default;
@@ -84,7 +84,7 @@ internal static class StationManagerExtensions
                     var val = (readbackPoint as RawPointData)!.GetData(out var dataType);
                     // Only data types from U8 to F64 are converted. Strings and other types leave
                     // the result null.
-                    if (val is not null && dataType is >= DataType.U8 and <= DataType.F64)
+                    if (val is not null && dataType is >= DataType.DT_16位_无符号 and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
                         result = (double?)Convert.ChangeType(val, typeof(double));
                 }
                 finally
@@ -121,7 +121,7 @@ internal static class StationManagerExtensions
                 try
                 {
                     var val = (readbackPoint as RawPointData)!.GetData(out var dataType);
-                    if (val is not null && dataType is >= DataType.U8 and <= DataType.F64)
+                    if (val is not null && dataType is >= DataType.DT_16位_无符号 and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
                         result = ((double value, CollectionPoint point)?)(
                         (double)Convert.ChangeType(val, typeof(double)), point);
                 }

@@ -9,7 +9,6 @@ using CoreLib.Utils;
 using ValmeTor.Abstractions;
 using ValmeTor.Models;
 using ValmeTor.Resources.Language;
-using ValmeTor.Services;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Ext;
 using Expressive.Exceptions;
@@ -35,8 +34,8 @@ namespace ValmeTor.Internals
 
             // A point with a description is treated as enumerated, so no numeric range applies to
             // it.
-            if (!point.HasDescription() && point.DataType is >= DataType.U8
-                                                         and <= DataType.F64)
+            if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
+                                                         and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
             {
                 if (point.LowerLimit is not null)
                 {
@@ -178,8 +177,8 @@ namespace ValmeTor.Internals
         {
             #region Verify Value
 
-            if (!point.HasDescription() && point.DataType is >= DataType.U8
-                                                         and <= DataType.F64)
+            if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
+                                                         and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
             {
                 VerifyDecimals(value, point);
                 var checkedValue =
@@ -263,8 +262,8 @@ namespace ValmeTor.Internals
         {
             #region Verify Hierachical levels up down
 
-            if (!point.HasDescription() && point.DataType is >= DataType.U8
-                                                          and <= DataType.F64)
+            if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
+                                                          and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
             {
                 var hasError = false;
                 string loErr = null;
@@ -410,7 +409,7 @@ namespace ValmeTor.Internals
                 var hasError = false;
                 string loErr = null;
                 string upErr = null;
-                if (point.DataType is >= DataType.U8 and <= DataType.F64)
+                if (point.DataType is >= DataType.DT_16位_无符号 and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
                 {
                     VerifyDecimals(value, point);
                     var checkedValue =

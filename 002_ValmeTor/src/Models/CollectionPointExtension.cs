@@ -580,7 +580,7 @@ internal static class CollectionPointExtension {
     }
   }
 
-  public static ComboxItemViewModel<String>[]? GetBitArrayDescriptionViewModel(Dictionary<String, ValueDescription>? bitArrayDescription2) {
+  public static ComboxItemViewModel<String>[]? GetBitArrayDescriptionViewModel(this Dictionary<String, ValueDescription>? bitArrayDescription2) {
     if (bitArrayDescription2 is null) {
       return null;
     }
@@ -697,7 +697,7 @@ internal static class CollectionPointExtension {
     return GetDescriptionViewModel(valueDescription);
   }
 
-  public static String DecimalsToFormatString(Decimals decimals) {
+  public static String DecimalsToFormatString(this Decimals decimals) {
     return decimals switch {
       Decimals.Zero => "0",
       Decimals.One => "0.0",
@@ -743,7 +743,7 @@ internal static class CollectionPointExtension {
     return ToHomeControalType(HasDescription(point), point.DataType);
   }
 
-  public static ImmutableList<CollectionPoint> ConcatAllPoints(IReadOnlyList<GeneralCollectionPoint> generals, IReadOnlyList<PlayloadCollectionPoint> payloads, IReadOnlyList<ActionCollectionPoint> actions, IReadOnlyList<GridCollectionPoint> grids, IReadOnlyList<BatteryCollectionPoint> batteries) {
+  public static ImmutableList<CollectionPoint> ConcatAllPoints(this IReadOnlyList<GeneralCollectionPoint> generals, IReadOnlyList<PlayloadCollectionPoint> payloads, IReadOnlyList<ActionCollectionPoint> actions, IReadOnlyList<GridCollectionPoint> grids, IReadOnlyList<BatteryCollectionPoint> batteries) {
     return generals
       .Cast<CollectionPoint>()
       .Concat(payloads.Cast<CollectionPoint>())

@@ -13,7 +13,6 @@ using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Mvvm.ViewModels;
 using ValmeTor.Abstractions;
-using ValmeTor.Accessors;
 using ValmeTor.Events;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;

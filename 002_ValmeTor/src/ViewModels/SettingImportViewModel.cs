@@ -126,7 +126,7 @@ namespace ValmeTor.ViewModels
                                 // Server endpoints are compared only with server endpoints, and
                                 // client endpoints only with client endpoints. A server and a
                                 // client may therefore share an IPEndPoint without being rejected.
-                                var exist1 = existsTS.Where(i => i.Type == _Enums.TcpSettingType.Server).Select(i => i.IPEndPoint).Intersect(setting.TcpSettings.Where(i => i.Type == _Enums.TcpSettingType.Server).Select(i => i.IPEndPoint));
+                                var exist1 = existsTS.Where(i => i.Type == TcpType.Server).Select(i => i.IPEndPoint).Intersect(setting.TcpSettings.Where(i => i.Type == TcpType.Server).Select(i => i.IPEndPoint));
                                 if (exist1.Any())
                                 {
                                     throw new ShowDetailsException(
@@ -134,7 +134,7 @@ namespace ValmeTor.ViewModels
                                         exist1.Select(i => string.Format(Resources.Language.Resources.Err_Setting_Import_Tcp_Exist_Url, i.ToString())).ToArray());
                                 }
 
-                                var exist2 = existsTS.Where(i => i.Type == _Enums.TcpSettingType.Client).Select(i => i.IPEndPoint).Intersect(setting.TcpSettings.Where(i => i.Type == _Enums.TcpSettingType.Client).Select(i => i.IPEndPoint));
+                                var exist2 = existsTS.Where(i => i.Type == TcpType.Client).Select(i => i.IPEndPoint).Intersect(setting.TcpSettings.Where(i => i.Type == TcpType.Client).Select(i => i.IPEndPoint));
                                 if (exist2.Any())
                                 {
                                     throw new ShowDetailsException(

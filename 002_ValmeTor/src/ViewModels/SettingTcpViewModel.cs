@@ -64,7 +64,7 @@ namespace ValmeTor.ViewModels
 				// the link starts as running.
 				bool isRunning = settings?.FirstOrDefault(i => i.Name.Equals(name))?.IsRunning ?? true;
 
-				await stationManager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://{host}:{port}"), isClient ? TcpRunType.Client : TcpRunType.Server, isRunning));
+				await stationManager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://{host}:{port}"), isClient ? TcpType.Client : TcpType.Server, isRunning));
 			},
 			owner,
 			() => {
