@@ -178,7 +178,7 @@ namespace ValmeTor.Internals
         }
 
         /// <inheritdoc />
-        public async Task<(Guid Id, int CommId, bool IsRunning)[]> GetStationByDT(Guid id)
+        public async Task<(Guid id, int stationId, bool isOwner)[]> GetStationByDT(Guid id)
         {
             // Reads every station and filters here; stations are matched by their CommConfig id
             // and returned in CommId order. An unknown id gives an empty array.

@@ -139,7 +139,7 @@ namespace ValmeTor.Internals
                                     // Entered values are stored as serialized ValueWithTranslation
                                     // JSON, so only its Value is exported.
                                     if (point.DataType == DataType.DT_录入型)
-                                        val = JsonSerializer.Deserialize<ValueWithTranslation>((string)val)!.Value;
+                                        val = System.Text.Json.JsonSerializer.Deserialize<ValueWithTranslation>((string)val)!.Value;
                                     // A non-empty display text or unit replaces the raw value; the
                                     // Chinese UI shows displayVale and any other language shows
                                     // unit.

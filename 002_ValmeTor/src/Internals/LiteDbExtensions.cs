@@ -13,7 +13,7 @@ namespace ValmeTor.Internals
         {
             return value switch
             {
-                ValueWithTranslation val => JsonSerializer.Serialize(val, new JsonSerializerOptions
+                ValueWithTranslation val => System.Text.Json.JsonSerializer.Serialize(val, new JsonSerializerOptions
                 {
                     Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 }).ToBsonValue(),

@@ -194,7 +194,7 @@ namespace ValmeTor.Internals
                 DataType.DT_16位时分 => 0,
                 DataType.DT_48位时分秒 => 0,
                 DataType.DT_48位年月日时分秒 => 0,
-                DataType.DT_录入型 => JsonSerializer.Serialize(value, new JsonSerializerOptions()
+                DataType.DT_录入型 => System.Text.Json.JsonSerializer.Serialize(value, new JsonSerializerOptions()
                 {
                     Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 }),
@@ -381,7 +381,7 @@ namespace ValmeTor.Internals
                 DataType.DT_16位时分 => 0,
                 DataType.DT_48位时分秒 => 0,
                 DataType.DT_48位年月日时分秒 => 0,
-                DataType.DT_录入型 => JsonSerializer.Serialize(value, new JsonSerializerOptions()
+                DataType.DT_录入型 => System.Text.Json.JsonSerializer.Serialize(value, new JsonSerializerOptions()
                 {
                     Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 }),
@@ -718,7 +718,7 @@ namespace ValmeTor.Internals
                     return bitArray != null ? ReadBitArray(Raw, bitArray)?.GetData(out actualDataType) : null;
                 case DataType.DT_录入型:
                     // The stored JSON text is read back as a ValueWithTranslation.
-                    return JsonSerializer.Deserialize<ValueWithTranslation>(Encoding.UTF8.GetString(Raw));
+                    return System.Text.Json.JsonSerializer.Deserialize<ValueWithTranslation>(Encoding.UTF8.GetString(Raw));
                 case DataType.DT_PT值及变比:
                 case DataType.DT_CT值及变比:
                 case DataType.DT_PT值及变比_只读:

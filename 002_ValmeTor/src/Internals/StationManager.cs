@@ -119,7 +119,7 @@ namespace ValmeTor.Internals
             return dTSettingManager.DeleteTcpServerSetting(id);
         }
 
-        public Task<(Guid id, int commId, bool isp)[]> GetStationByDT(Guid id)
+        public Task<(Guid id, int stationId, bool isOwner)[]> GetStationByDT(Guid id)
         {
             return dTSettingManager.GetStationByDT(id);
         }
@@ -1026,7 +1026,7 @@ namespace ValmeTor.Internals
         /// <param name="totalWaiter"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        public async Task<(List<Dictionary<int, object>> datas, Exception? error)> ReadDeviceHistoryRecord(Guid id,
+        public async Task<(List<Dictionary<int, object>> recodes, Exception? exception)> ReadDeviceHistoryRecord(Guid id,
             HistoryHeaderType historyHeaderType, IReadOnlyList<HistoryHeaderRecord> headers,
             TaskCompletionSource<int> totalWaiter, CancellationToken cancellationToken)
         {

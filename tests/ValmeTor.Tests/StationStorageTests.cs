@@ -1,0 +1,81 @@
+using System.IO.Ports;
+
+using CoreLib.Exceptions;
+
+using ValmeTor.Abstractions;
+using ValmeTor.DataStorage;
+using ValmeTor.Models;
+
+namespace ValmeTor.Tests;
+
+[Collection(ContainerFixture.Name)]
+public class StationStorageTests(ContainerFixture fixture)
+{
+    private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    [Fact]
+    public async Task Station_and_link_are_added_edited_and_deleted_in_LiteDB()
+    {
+        var manager = fixture.Resolve<IStationManager>();
+        var db = fixture.Resolve<InfoLiteDbStoreage>();
+        var port = Unique("COM");
+        var linkId = await manager.AddSerialSetting(new SerialSetting(Guid.Empty, port, 9600, Parity.None, StopBits.One, false));
+        var name = Unique("station");
+
+        var id = await manager.AddStation(new Station(Guid.Empty, Guid.NewGuid())
+        {
+            Name = name, CommId = 3, CommType = StationCommType.Serial, CommConfig = linkId, AllowComm = false
+        });
+        var stored = await db.GetStation(id);
+        Assert.Equal(name, stored!.Name);
+        Assert.Equal(linkId, stored.CommConfig);
+        Assert.Contains(await manager.GetStationByDT(linkId), i => i.id == id && i.stationId == 3);
+
+        var station = (await manager.GetStation(id))! with { };
+        station.Name = name + "-edited";
+        station.CommId = 4;
+        await manager.EditStation(station, false);
+        Assert.Equal(name + "-edited", (await db.GetStation(id))!.Name);
+        Assert.Equal(4, (await manager.GetStation(id))!.CommId);
+
+        await manager.DeleteStation(id);
+        Assert.Null(await db.GetStation(id));
+        Assert.DoesNotContain(await manager.GetStations(), i => i.Id == id);
+
+        await manager.DeleteSerialSetting(linkId);
+        Assert.DoesNotContain(await db.GetSerialSetting(), i => i.Id == linkId);
+    }
+
+    [Fact]
+    public async Task A_station_with_an_existing_name_is_refused()
+    {
+        var manager = fixture.Resolve<IStationManager>();
+        var name = Unique("dup");
+        var id = await manager.AddStation(new Station(Guid.Empty, Guid.NewGuid()) { Name = name, CommId = 1 });
+
+        await Assert.ThrowsAsync<RecordAlreadyExistException>(() =>
+            manager.AddStation(new Station(Guid.Empty, Guid.NewGuid()) { Name = name, CommId = 2 }));
+        Assert.Single(await manager.GetStations(), i => i.Name == name);
+
+        await manager.DeleteStation(id);
+    }
+
+    [Fact]
+    public async Task Link_settings_are_written_and_read_back()
+    {
+        var manager = fixture.Resolve<IStationManager>();
+        var port = Unique("ttyS");
+        var serialId = await manager.AddSerialSetting(new SerialSetting(Guid.Empty, port, 19200, Parity.Even, StopBits.Two, true));
+        var tcpName = Unique("tcp");
+        var tcpId = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, tcpName, new Uri("tcp://127.0.0.1:5020"), TcpType.Server, false));
+
+        var serial = Assert.Single(await fixture.Resolve<InfoLiteDbStoreage>().GetSerialSetting(), i => i.Id == serialId);
+        Assert.Equal((port, 19200, (int)Parity.Even, (int)StopBits.Two), (serial.Port, serial.BaudRate, serial.Parity, serial.StopBits));
+        var tcp = Assert.Single(await manager.GetTcpSettings(), i => i.Id == tcpId);
+        Assert.Equal((tcpName, "tcp://127.0.0.1:5020/", TcpType.Server), (tcp.Name, tcp.IPEndPoint.ToString(), tcp.Type));
+
+        await manager.DeleteSerialSetting(serialId);
+        await manager.DeleteTcpServerSetting(tcpId);
+        Assert.DoesNotContain(await manager.GetTcpSettings(), i => i.Id == tcpId);
+    }
+}
