@@ -126,7 +126,7 @@ namespace ValmeTor.Internals
                                     val = realVal;
                                     // Switch points export as "1" or "0" rather than True or
                                     // False.
-                                    if (point.DataType == DataType.DT_开关)
+                                    if (point.DataType == DataType.DT_位)
                                         val = (bool)val ? "1" : "0";
                                     // Time-of-day points hold DateTime ticks; they are formatted
                                     // with the current UI resource format.

@@ -35,7 +35,7 @@ namespace ValmeTor.Internals
         private bool disposedValue;
 
         [BsonCtor]
-        public RawPointData(byte[] raw, DataType dt, BitArrayDTO ba, string pf, bool? of = false)
+        public RawPointData(byte[] raw, DataType dt, BitArrayDTO ba = null, string pf = null, bool? of = false)
         {
             rawData = raw;
             dataType = dt;
@@ -588,6 +588,8 @@ namespace ValmeTor.Internals
         /// converted, so a raw 1234 under "[x]/10" yields 123.4, and with a null formula it yields
         /// 1234.
         /// </summary>
+        public static T? CalFormula<T>(T? value, string? expressive) => CalFormula<T, T>(value, expressive);
+
         public static TResult? CalFormula<T, TResult>(T? value, string? expressive)
         {
             var e = expressive != null ? new Expression(expressive, ExpressiveOptions.IgnoreCaseForParsing) : null;
@@ -719,10 +721,6 @@ namespace ValmeTor.Internals
                 case DataType.DT_录入型:
                     // The stored JSON text is read back as a ValueWithTranslation.
                     return System.Text.Json.JsonSerializer.Deserialize<ValueWithTranslation>(Encoding.UTF8.GetString(Raw));
-                case DataType.DT_PT值及变比:
-                case DataType.DT_CT值及变比:
-                case DataType.DT_PT值及变比_只读:
-                case DataType.DT_CT值及变比_只读:
                 default:
                     throw new NotImplementedException();
                 case DataType.DT_8位_无符号:

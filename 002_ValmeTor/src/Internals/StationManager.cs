@@ -689,7 +689,7 @@ namespace ValmeTor.Internals
                     {
                         // Polling is suspended while the running flag changes. A VerifyException
                         // from suspending is ignored, and the pool is always resumed in finally.
-                        await dt.SuspendPool(false);
+                        await dt.SuspendPool(false, CancellationToken.None);
                     }
                     catch (VerifyException)
                     {
@@ -1179,7 +1179,7 @@ namespace ValmeTor.Internals
                                 //不允许通信时直接计算
                                 var onlyReal = allCalPoints.NullOrEmpty() || allCalPoints.Select(calculationPoint =>
                                                 calculationPoint.CalculationArgs!.All(i =>
-                                                    allPoints.Single(j => j.PointId == i).RWRole == RWRole.Read)).And();
+                                                    allPoints.Single(j => j.PointId == i).RWRole == RWRole.Read)).And(i => i);
                                 try
                                 {
                                     // Points that may need a live device read wait 10 s first,

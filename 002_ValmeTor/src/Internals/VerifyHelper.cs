@@ -64,7 +64,7 @@ namespace ValmeTor.Internals
                                 loV = RawPointData.CalFormula(loV, point.LowerLimitFormula.Replace("%s", "[x]"));
 
                             ThrowHelper.CheckDoubleMin(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), loV);
                         }
                     }
@@ -75,7 +75,7 @@ namespace ValmeTor.Internals
                             loV = RawPointData.CalFormula(loV, point.LowerLimitFormula.Replace("%s", "[x]"));
                         
                         ThrowHelper.CheckDoubleMin(value, 
-                            string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                            string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                 point.Name), loV);
                     }
 
@@ -105,7 +105,7 @@ namespace ValmeTor.Internals
                             
 
                             ThrowHelper.CheckDoubleMax(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), upV);
                         }
 
@@ -117,7 +117,7 @@ namespace ValmeTor.Internals
                             upV = RawPointData.CalFormula(upV, point.UpperLimitFormula.Replace("%s", "[x]"));
                         
                         ThrowHelper.CheckDoubleMax(value, 
-                            string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                            string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                 point.Name), upV);
                     }
                    
@@ -142,7 +142,7 @@ namespace ValmeTor.Internals
                 {
                     throw new VerifyException(
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Out_Of_Decimals"), point.Name,
                             (int)point.Decimals));
                 }
@@ -184,7 +184,7 @@ namespace ValmeTor.Internals
                 var checkedValue =
                     ThrowHelper.CheckDouble(value,
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Must_Be_Number"),
                             point.Name));
                 var calValue = RawPointData.CalFormula(checkedValue, point.ControlFormula?.Replace("%s", "[x]"));
@@ -212,7 +212,7 @@ namespace ValmeTor.Internals
 
                     ThrowHelper.CheckDoubleMin(calValue,
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Out_Of_Range_Number2"),
                             point.Name), loStr);
                 }
@@ -237,7 +237,7 @@ namespace ValmeTor.Internals
 
                     ThrowHelper.CheckDoubleMax(calValue,
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Out_Of_Range_Number2"),
                             point.Name), upStr);
                 }
@@ -292,7 +292,7 @@ namespace ValmeTor.Internals
                             // so the upper bound is still evaluated after a lower-bound failure.
                             var err = MethodExtensions.CatchError(
                                 () => ThrowHelper.CheckDoubleMin(value, 
-                                    string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                    string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                         point.Name), loV));
                             hasError = hasError || err is not null;
                             // For a register-based limit, the message shows the referenced point's
@@ -309,7 +309,7 @@ namespace ValmeTor.Internals
                         
                         var err = MethodExtensions.CatchError(
                             () => ThrowHelper.CheckDoubleMin(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), loV));
                         hasError = hasError || err is not null;
                         // A fixed limit is displayed through PollFormula, so it appears in display
@@ -342,7 +342,7 @@ namespace ValmeTor.Internals
 
                             var err = MethodExtensions.CatchError(
                                 () => ThrowHelper.CheckDoubleMax(value, 
-                                    string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                    string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                         point.Name), upV));
                             hasError = hasError || err is not null;
                             upErr = "\"" + ((string.IsNullOrEmpty(point.UpperLimitFormula) ? readResult.Value.point?.Name : point.UpperLimitFormula.Replace("%s", readResult.Value.point?.Name))) + "\"";
@@ -357,7 +357,7 @@ namespace ValmeTor.Internals
                         
                         var err = MethodExtensions.CatchError(
                             () => ThrowHelper.CheckDoubleMax(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), upV));
                         hasError = hasError || err is not null;
                         upErr = RawPointData.CalFormula(upV, point.PollFormula?.Replace("%s", "[x]")).ToString(point.GetFormatString()) + point.Unit;
@@ -415,7 +415,7 @@ namespace ValmeTor.Internals
                     var checkedValue =
                         ThrowHelper.CheckDouble(value,
                             string.Format(
-                                App.Current.FindResourceSafe<string>(
+                                Application.Current.FindResourceSafe<string>(
                                     "Dict_String_Template_Must_Be_Number"),
                                 point.Name));
                     var calValue = RawPointData.CalFormula(checkedValue, point.ControlFormula?.Replace("%s", "[x]"));
@@ -442,7 +442,7 @@ namespace ValmeTor.Internals
                         var err = MethodExtensions.CatchError(() =>
                             ThrowHelper.CheckDoubleMin(calValue,
                                 string.Format(
-                                    App.Current.FindResourceSafe<string>(
+                                    Application.Current.FindResourceSafe<string>(
                                         "Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), loStr));
                         hasError = hasError || err is not null;
@@ -470,7 +470,7 @@ namespace ValmeTor.Internals
                         var err = MethodExtensions.CatchError(
                             () => ThrowHelper.CheckDoubleMax(calValue,
                                 string.Format(
-                                    App.Current.FindResourceSafe<string>(
+                                    Application.Current.FindResourceSafe<string>(
                                         "Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), upStr));
                         hasError = hasError || err is not null;
