@@ -2,6 +2,7 @@ using MessagePipe;
 
 using ValmeTor.Abstractions;
 using ValmeTor.DataStorage;
+using ValmeTor.DependencyInjection;
 using ValmeTor.Events;
 using ValmeTor.Internals;
 using ValmeTor.Jobs;

@@ -1,7 +1,5 @@
 using System.IO.Ports;
 
-using CoreLib.Exceptions;
-
 using ValmeTor.Abstractions;
 using ValmeTor.DataStorage;
 using ValmeTor.Models;
@@ -46,17 +44,22 @@ public class StationStorageTests(ContainerFixture fixture)
         Assert.DoesNotContain(await db.GetSerialSetting(), i => i.Id == linkId);
     }
 
+    /// <summary>
+    /// The store keeps one station per name: a second add under that name is not stored as a new
+    /// record, it updates the first (the error message for it is AddStationViewModel's, in WPF).
+    /// </summary>
     [Fact]
-    public async Task A_station_with_an_existing_name_is_refused()
+    public async Task A_station_with_an_existing_name_is_not_stored_twice()
     {
         var manager = fixture.Resolve<IStationManager>();
         var name = Unique("dup");
         var id = await manager.AddStation(new Station(Guid.Empty, Guid.NewGuid()) { Name = name, CommId = 1 });
 
-        await Assert.ThrowsAsync<RecordAlreadyExistException>(() =>
-            manager.AddStation(new Station(Guid.Empty, Guid.NewGuid()) { Name = name, CommId = 2 }));
-        Assert.Single(await manager.GetStations(), i => i.Name == name);
+        var id2 = await manager.AddStation(new Station(Guid.Empty, Guid.NewGuid()) { Name = name, CommId = 2 });
 
+        Assert.Equal(id, id2);
+        Assert.Equal(2, Assert.Single(await fixture.Resolve<InfoLiteDbStoreage>().GetStations(), i => i.Name == name).CommId);
+        Assert.Single(await manager.GetStations(), i => i.Name == name);
         await manager.DeleteStation(id);
     }
 

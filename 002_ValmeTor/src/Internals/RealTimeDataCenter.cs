@@ -168,8 +168,8 @@ internal class RealTimeDataCenter : IDisposable {
     // The clone's values are moved into the stored pack and the clone is then cleared, so
     // disposing it at the end of the method does not dispose the moved values.
     using var _rawData = rawData.Clone();
-    // The add delegate keeps the clone itself as the stored pack.
-    datas.AddOrUpdate(_id, k => _rawData, (k, v) => {
+    // The add delegate stores a copy, because the clone itself is disposed (emptied) on return.
+    datas.AddOrUpdate(_id, k => _rawData.Clone(), (k, v) => {
       foreach (var _val in _rawData) {
         v.AddOrUpdate(_val.Key, _val.Value, (_, old) => {  
           (old as IDisposable)?.Dispose();
