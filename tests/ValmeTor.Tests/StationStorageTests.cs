@@ -81,4 +81,17 @@ public class StationStorageTests(ContainerFixture fixture)
         await manager.DeleteTcpServerSetting(tcpId);
         Assert.DoesNotContain(await manager.GetTcpSettings(), i => i.Id == tcpId);
     }
+
+    [Fact]
+    public void Settings_map_to_their_export_DTOs_and_back()
+    {
+        var mapper = fixture.Resolve<AutoMapper.IMapper>();
+        var tcp = new TcpSetting(Guid.NewGuid(), "t1", new Uri("tcp://10.0.0.2:502"), TcpType.Client, true);
+        var back = mapper.Map<TcpSetting>(mapper.Map<TcpSettingSettingDTO>(tcp));
+        Assert.Equal((tcp.Id, tcp.Name, tcp.IPEndPoint, tcp.Type, tcp.IsRunning), (back.Id, back.Name, back.IPEndPoint, back.Type, back.IsRunning));
+        var serial = mapper.Map<SerialSettingSettingDTO>(new SerialSetting(Guid.NewGuid(), "COM9", 4800, Parity.Odd, StopBits.One, false));
+        Assert.Equal(("COM9", 4800, Parity.Odd), (serial.Port, serial.BaudRate, serial.Parity));
+        var station = mapper.Map<Station>(mapper.Map<StationSettingDTO>(new Station(Guid.NewGuid(), Guid.NewGuid()) { Name = "s", CommId = 7 }));
+        Assert.Equal(("s", 7), (station.Name, station.CommId));
+    }
 }
