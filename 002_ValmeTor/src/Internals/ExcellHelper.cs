@@ -126,7 +126,7 @@ namespace ValmeTor.Internals
                                     val = realVal;
                                     // Switch points export as "1" or "0" rather than True or
                                     // False.
-                                    if (point.DataType == DataType.DT_开关)
+                                    if (point.DataType == DataType.DT_位)
                                         val = (bool)val ? "1" : "0";
                                     // Time-of-day points hold DateTime ticks; they are formatted
                                     // with the current UI resource format.
@@ -139,7 +139,7 @@ namespace ValmeTor.Internals
                                     // Entered values are stored as serialized ValueWithTranslation
                                     // JSON, so only its Value is exported.
                                     if (point.DataType == DataType.DT_录入型)
-                                        val = JsonSerializer.Deserialize<ValueWithTranslation>((string)val)!.Value;
+                                        val = System.Text.Json.JsonSerializer.Deserialize<ValueWithTranslation>((string)val)!.Value;
                                     // A non-empty display text or unit replaces the raw value; the
                                     // Chinese UI shows displayVale and any other language shows
                                     // unit.
@@ -162,7 +162,7 @@ namespace ValmeTor.Internals
                         }
                         catch (Exception ex)
                         {
-                            CoreLib.GlobalHelperCore.Default.ExtraObject.Logger.LogWarning(ex, "{caller} has some getdata format errors.", nameof(GenHistoryExcell));
+                            CoreLib.GlobalHelper.Default.ExtraObject.Logger.LogWarning(ex, "{caller} has some getdata format errors.", nameof(GenHistoryExcell));
                         }
                         finally
                         {

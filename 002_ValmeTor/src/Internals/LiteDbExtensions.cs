@@ -1,7 +1,4 @@
-using CoreLib.DataAccess;
 using CoreLib.DataStorage;
-using CoreLib.DependencyInjection.GlobalAttribute.LifeTimeAttributes;
-using ValmeTor.IoC;
 using ValmeTor.Models;
 using LiteDB;
 using PeanutButter.INI;
@@ -16,7 +13,7 @@ namespace ValmeTor.Internals
         {
             return value switch
             {
-                ValueWithTranslation val => JsonSerializer.Serialize(val, new JsonSerializerOptions
+                ValueWithTranslation val => System.Text.Json.JsonSerializer.Serialize(val, new JsonSerializerOptions
                 {
                     Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 }).ToBsonValue(),
