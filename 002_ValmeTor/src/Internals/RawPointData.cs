@@ -1,14 +1,8 @@
 using AutoMapper;
-using CoreLib.IOContent.Plc.Modbus.MultData;
-using CoreLib.Points;
-using CoreLib.Points.MultData;
-using CoreLib.Points.MultData.Access;
 using CoreLib.Utils;
 using Expressive;
-using ValmeTor.App_Start;
 using ValmeTor.Internals;
 using ValmeTor.Models;
-using ValmeTor.Utils;
 using ValmeTor.ViewModels;
 using LiteDB;
 using System;
@@ -41,7 +35,7 @@ namespace ValmeTor.Internals
         private bool disposedValue;
 
         [BsonCtor]
-        public RawPointData(byte[] raw, DataType dt, BitArrayDTO ba, string pf, bool? of = false)
+        public RawPointData(byte[] raw, DataType dt, BitArrayDTO ba = null, string pf = null, bool? of = false)
         {
             rawData = raw;
             dataType = dt;
@@ -200,7 +194,7 @@ namespace ValmeTor.Internals
                 DataType.DT_16位时分 => 0,
                 DataType.DT_48位时分秒 => 0,
                 DataType.DT_48位年月日时分秒 => 0,
-                DataType.DT_录入型 => JsonSerializer.Serialize(value, new JsonSerializerOptions()
+                DataType.DT_录入型 => System.Text.Json.JsonSerializer.Serialize(value, new JsonSerializerOptions()
                 {
                     Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 }),
@@ -387,7 +381,7 @@ namespace ValmeTor.Internals
                 DataType.DT_16位时分 => 0,
                 DataType.DT_48位时分秒 => 0,
                 DataType.DT_48位年月日时分秒 => 0,
-                DataType.DT_录入型 => JsonSerializer.Serialize(value, new JsonSerializerOptions()
+                DataType.DT_录入型 => System.Text.Json.JsonSerializer.Serialize(value, new JsonSerializerOptions()
                 {
                     Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 }),
@@ -594,6 +588,8 @@ namespace ValmeTor.Internals
         /// converted, so a raw 1234 under "[x]/10" yields 123.4, and with a null formula it yields
         /// 1234.
         /// </summary>
+        public static T? CalFormula<T>(T? value, string? expressive) => CalFormula<T, T>(value, expressive);
+
         public static TResult? CalFormula<T, TResult>(T? value, string? expressive)
         {
             var e = expressive != null ? new Expression(expressive, ExpressiveOptions.IgnoreCaseForParsing) : null;
@@ -724,11 +720,7 @@ namespace ValmeTor.Internals
                     return bitArray != null ? ReadBitArray(Raw, bitArray)?.GetData(out actualDataType) : null;
                 case DataType.DT_录入型:
                     // The stored JSON text is read back as a ValueWithTranslation.
-                    return JsonSerializer.Deserialize<ValueWithTranslation>(Encoding.UTF8.GetString(Raw));
-                case DataType.DT_PT值及变比:
-                case DataType.DT_CT值及变比:
-                case DataType.DT_PT值及变比_只读:
-                case DataType.DT_CT值及变比_只读:
+                    return System.Text.Json.JsonSerializer.Deserialize<ValueWithTranslation>(Encoding.UTF8.GetString(Raw));
                 default:
                     throw new NotImplementedException();
                 case DataType.DT_8位_无符号:

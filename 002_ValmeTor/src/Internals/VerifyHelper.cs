@@ -9,7 +9,6 @@ using CoreLib.Utils;
 using ValmeTor.Abstractions;
 using ValmeTor.Models;
 using ValmeTor.Resources.Language;
-using ValmeTor.Services;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Ext;
 using Expressive.Exceptions;
@@ -35,8 +34,8 @@ namespace ValmeTor.Internals
 
             // A point with a description is treated as enumerated, so no numeric range applies to
             // it.
-            if (!point.HasDescription() && point.DataType is >= DataType.U8
-                                                         and <= DataType.F64)
+            if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
+                                                         and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
             {
                 if (point.LowerLimit is not null)
                 {
@@ -65,7 +64,7 @@ namespace ValmeTor.Internals
                                 loV = RawPointData.CalFormula(loV, point.LowerLimitFormula.Replace("%s", "[x]"));
 
                             ThrowHelper.CheckDoubleMin(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), loV);
                         }
                     }
@@ -76,7 +75,7 @@ namespace ValmeTor.Internals
                             loV = RawPointData.CalFormula(loV, point.LowerLimitFormula.Replace("%s", "[x]"));
                         
                         ThrowHelper.CheckDoubleMin(value, 
-                            string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                            string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                 point.Name), loV);
                     }
 
@@ -106,7 +105,7 @@ namespace ValmeTor.Internals
                             
 
                             ThrowHelper.CheckDoubleMax(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), upV);
                         }
 
@@ -118,7 +117,7 @@ namespace ValmeTor.Internals
                             upV = RawPointData.CalFormula(upV, point.UpperLimitFormula.Replace("%s", "[x]"));
                         
                         ThrowHelper.CheckDoubleMax(value, 
-                            string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                            string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                 point.Name), upV);
                     }
                    
@@ -143,7 +142,7 @@ namespace ValmeTor.Internals
                 {
                     throw new VerifyException(
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Out_Of_Decimals"), point.Name,
                             (int)point.Decimals));
                 }
@@ -178,14 +177,14 @@ namespace ValmeTor.Internals
         {
             #region Verify Value
 
-            if (!point.HasDescription() && point.DataType is >= DataType.U8
-                                                         and <= DataType.F64)
+            if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
+                                                         and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
             {
                 VerifyDecimals(value, point);
                 var checkedValue =
                     ThrowHelper.CheckDouble(value,
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Must_Be_Number"),
                             point.Name));
                 var calValue = RawPointData.CalFormula(checkedValue, point.ControlFormula?.Replace("%s", "[x]"));
@@ -213,7 +212,7 @@ namespace ValmeTor.Internals
 
                     ThrowHelper.CheckDoubleMin(calValue,
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Out_Of_Range_Number2"),
                             point.Name), loStr);
                 }
@@ -238,7 +237,7 @@ namespace ValmeTor.Internals
 
                     ThrowHelper.CheckDoubleMax(calValue,
                         string.Format(
-                            App.Current.FindResourceSafe<string>(
+                            Application.Current.FindResourceSafe<string>(
                                 "Dict_String_Template_Out_Of_Range_Number2"),
                             point.Name), upStr);
                 }
@@ -263,8 +262,8 @@ namespace ValmeTor.Internals
         {
             #region Verify Hierachical levels up down
 
-            if (!point.HasDescription() && point.DataType is >= DataType.U8
-                                                          and <= DataType.F64)
+            if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
+                                                          and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
             {
                 var hasError = false;
                 string loErr = null;
@@ -293,7 +292,7 @@ namespace ValmeTor.Internals
                             // so the upper bound is still evaluated after a lower-bound failure.
                             var err = MethodExtensions.CatchError(
                                 () => ThrowHelper.CheckDoubleMin(value, 
-                                    string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                    string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                         point.Name), loV));
                             hasError = hasError || err is not null;
                             // For a register-based limit, the message shows the referenced point's
@@ -310,7 +309,7 @@ namespace ValmeTor.Internals
                         
                         var err = MethodExtensions.CatchError(
                             () => ThrowHelper.CheckDoubleMin(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), loV));
                         hasError = hasError || err is not null;
                         // A fixed limit is displayed through PollFormula, so it appears in display
@@ -343,7 +342,7 @@ namespace ValmeTor.Internals
 
                             var err = MethodExtensions.CatchError(
                                 () => ThrowHelper.CheckDoubleMax(value, 
-                                    string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                    string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                         point.Name), upV));
                             hasError = hasError || err is not null;
                             upErr = "\"" + ((string.IsNullOrEmpty(point.UpperLimitFormula) ? readResult.Value.point?.Name : point.UpperLimitFormula.Replace("%s", readResult.Value.point?.Name))) + "\"";
@@ -358,7 +357,7 @@ namespace ValmeTor.Internals
                         
                         var err = MethodExtensions.CatchError(
                             () => ThrowHelper.CheckDoubleMax(value, 
-                                string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
+                                string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), upV));
                         hasError = hasError || err is not null;
                         upErr = RawPointData.CalFormula(upV, point.PollFormula?.Replace("%s", "[x]")).ToString(point.GetFormatString()) + point.Unit;
@@ -410,13 +409,13 @@ namespace ValmeTor.Internals
                 var hasError = false;
                 string loErr = null;
                 string upErr = null;
-                if (point.DataType is >= DataType.U8 and <= DataType.F64)
+                if (point.DataType is >= DataType.DT_16位_无符号 and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
                 {
                     VerifyDecimals(value, point);
                     var checkedValue =
                         ThrowHelper.CheckDouble(value,
                             string.Format(
-                                App.Current.FindResourceSafe<string>(
+                                Application.Current.FindResourceSafe<string>(
                                     "Dict_String_Template_Must_Be_Number"),
                                 point.Name));
                     var calValue = RawPointData.CalFormula(checkedValue, point.ControlFormula?.Replace("%s", "[x]"));
@@ -443,7 +442,7 @@ namespace ValmeTor.Internals
                         var err = MethodExtensions.CatchError(() =>
                             ThrowHelper.CheckDoubleMin(calValue,
                                 string.Format(
-                                    App.Current.FindResourceSafe<string>(
+                                    Application.Current.FindResourceSafe<string>(
                                         "Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), loStr));
                         hasError = hasError || err is not null;
@@ -471,7 +470,7 @@ namespace ValmeTor.Internals
                         var err = MethodExtensions.CatchError(
                             () => ThrowHelper.CheckDoubleMax(calValue,
                                 string.Format(
-                                    App.Current.FindResourceSafe<string>(
+                                    Application.Current.FindResourceSafe<string>(
                                         "Dict_String_Template_Out_Of_Range_Number2"),
                                     point.Name), upStr));
                         hasError = hasError || err is not null;
