@@ -81,7 +81,7 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
             throw new InvalidOperationException("Data acquisition cannot pause.");
     }
 
-    internal override async Task<(int rid, int error, int count)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
+    internal override async Task<(int rid, int size, int readstatus)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
     {
         CustomTcpClient _mbPort = this.mbTcpClient!;
 
