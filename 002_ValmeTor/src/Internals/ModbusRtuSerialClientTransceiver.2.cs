@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.IO;
 using System.IO.Ports;
 using CoreLib.Utils;
 using FluentModbus;
