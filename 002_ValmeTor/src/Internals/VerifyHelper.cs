@@ -11,7 +11,6 @@ using ValmeTor.Models;
 using ValmeTor.Resources.Language;
 using ValmeTor.Services;
 using CoreLib.Wpf;
-using CoreLib.Wpf.Ext;
 using Expressive.Exceptions;
 using LiteDB;
 

@@ -261,7 +261,7 @@ namespace ValmeTor.ViewModels
                 };
 
                 await this.stationManager.AddStation(station);
-            }, this.owner, verifyFunc: async () =>
+            }, this.owner, verify: async () =>
             {
                 // Checks run in order and the first failure aborts the save with its localized
                 // message.
@@ -318,7 +318,7 @@ namespace ValmeTor.ViewModels
             }, null, ex => ex.GetFriendlyError(), exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
-            }, closeAction: () =>
+            }, success: () =>
             {
                 // Runs only after a successful save: shows the success message, then closes the
                 // dialog with true on the UI thread.

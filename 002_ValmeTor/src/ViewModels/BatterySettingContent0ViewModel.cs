@@ -165,7 +165,7 @@ internal class BatterySettingContent0ViewModel(
       null,
       ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed),
       (ex, err) => logger.LogError(ex, err),
-      afterComplete: () =>
+      success: () =>
       {
         if (!onLoaded)
           Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Read_Success);
@@ -216,7 +216,7 @@ internal class BatterySettingContent0ViewModel(
       null,
       ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed),
       (ex, err) => logger.LogError(ex, err),
-      afterComplete: () => Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success))!;
+      success: () => Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success))!;
   }
 
   internal override Task Loaded()

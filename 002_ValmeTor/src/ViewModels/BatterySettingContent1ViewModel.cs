@@ -212,9 +212,9 @@ internal class BatterySettingContent1ViewModel : BaseContentViewModel, ISettingC
                 }
                 return Task.FromResult(true);
             },
-            error: ex => ex.GetFriendlyError(Language.Resources.Text_Read_Failed),
-            handleException: (ex, err) => logger.LogError(ex, err),
-            onSuccessed: () =>
+            exFormatter: ex => ex.GetFriendlyError(Language.Resources.Text_Read_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err),
+            success: () =>
             {
                 if (!onLoaded)
                 {
@@ -264,9 +264,9 @@ internal class BatterySettingContent1ViewModel : BaseContentViewModel, ISettingC
                 }
                 return Task.FromResult(true);
             },
-            error: ex => ex.GetFriendlyError(Language.Resources.Text_Send_Failed),
-            handleException: (ex, err) => logger.LogError(ex, err),
-            onSuccessed: () => Application.Current.ShowWindowsMessageBox(this.ownerWin, Language.Resources.Text_Send_Success, string.Empty)
+            exFormatter: ex => ex.GetFriendlyError(Language.Resources.Text_Send_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err),
+            success: () => Application.Current.ShowWindowsMessageBox(this.ownerWin, Language.Resources.Text_Send_Success, string.Empty)
         );
     }
 
@@ -315,9 +315,9 @@ internal class BatterySettingContent1ViewModel : BaseContentViewModel, ISettingC
                 // to choose the default table.
                 return Task.FromResult(VerifyCore2());
             },
-            error: ex => ex.GetFriendlyError(Language.Resources.Text_Send_Failed),
-            handleException: (ex, err) => logger.LogError(ex, err),
-            onSuccessed: () => Application.Current.ShowWindowsMessageBox(this.ownerWin, Language.Resources.Text_Send_Success, string.Empty)
+            exFormatter: ex => ex.GetFriendlyError(Language.Resources.Text_Send_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err),
+            success: () => Application.Current.ShowWindowsMessageBox(this.ownerWin, Language.Resources.Text_Send_Success, string.Empty)
         );
     }
 

@@ -737,8 +737,8 @@ namespace ValmeTor.ViewModels
                 }
                 return Task.FromResult(true);
             },
-            failedTextConverter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Read_Failed),
-            onException: (ex, err) => logger.LogError(ex, err),
+            exFormatter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Read_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err),
             success: () =>
             {
                 if (!onLoaded)
@@ -796,8 +796,8 @@ namespace ValmeTor.ViewModels
                 // the progress dialog starts.
                 return Task.FromResult(VerifyCore2());
             },
-            failedTextConverter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Send_Failed),
-            onException: (ex, err) => logger.LogError(ex, err),
+            exFormatter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Send_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err),
             success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(ownerWin, Language.Resources.Text_Send_Success);
@@ -840,8 +840,8 @@ namespace ValmeTor.ViewModels
                 }
                 return Task.FromResult(VerifyCore2());
             },
-            failedTextConverter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Send_Failed),
-            onException: (ex, err) => logger.LogError(ex, err),
+            exFormatter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Send_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err),
             success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(ownerWin, Language.Resources.Text_Send_Success);

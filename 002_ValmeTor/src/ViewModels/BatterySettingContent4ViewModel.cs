@@ -5,7 +5,6 @@ using CoreLib.Wpf.ComponentModel;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm.Models;
-using CoreLib.Wpf.UI;
 using ValmeTor.Abstractions;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;
@@ -169,9 +168,9 @@ namespace ValmeTor.ViewModels
 
                    return Task.FromResult(true);
                },
-               errorPrompt: ex => ex.GetFriendlyError(ValmeTor.Resources.Language.Resources.Text_Read_Failed),
-                onException: (ex, err) => logger.LogError(ex, err),
-                onCancel: () =>
+               exFormatter: ex => ex.GetFriendlyError(ValmeTor.Resources.Language.Resources.Text_Read_Failed),
+                exHandler: (ex, err) => logger.LogError(ex, err),
+                success: () =>
                 {
                     // The success box is shown only when the user reads manually; the automatic
                     // read on page load stays silent.
@@ -219,9 +218,9 @@ namespace ValmeTor.ViewModels
 
                     return Task.FromResult(true);
                 },
-                errorPrompt: ex => ex.GetFriendlyError(ValmeTor.Resources.Language.Resources.Text_Send_Failed),
-                onException: (ex, err) => logger.LogError(ex, err),
-                onCancel: () => Application.Current.ShowWindowsMessageBox(ownerWin, ValmeTor.Resources.Language.Resources.Text_Send_Success));
+                exFormatter: ex => ex.GetFriendlyError(ValmeTor.Resources.Language.Resources.Text_Send_Failed),
+                exHandler: (ex, err) => logger.LogError(ex, err),
+                success: () => Application.Current.ShowWindowsMessageBox(ownerWin, ValmeTor.Resources.Language.Resources.Text_Send_Success));
         }
 
         internal override Task Loaded()

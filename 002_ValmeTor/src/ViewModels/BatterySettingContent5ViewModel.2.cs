@@ -308,9 +308,9 @@ namespace ValmeTor.ViewModels
 
                 return Task.FromResult(true);
             },
-            error: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed),
-            log: (ex, err) => this.logger.LogError(ex, err),
-            onSuccess: () =>
+            exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed),
+            exHandler: (ex, err) => this.logger.LogError(ex, err),
+            success: () =>
             {
                 // The success message is skipped for the automatic read when the page loads, and
                 // shown only when the user asks for a read.
@@ -388,9 +388,9 @@ namespace ValmeTor.ViewModels
                 // paused for a check that fails there.
                 return Task.FromResult(this.VerifyCore2());
             },
-            error: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed),
-            log: (ex, err) => this.logger.LogError(ex, err),
-            onSuccess: () =>
+            exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed),
+            exHandler: (ex, err) => this.logger.LogError(ex, err),
+            success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success);
             });

@@ -68,20 +68,20 @@ internal partial class BatterySettingContent5ViewModel : BaseContentViewModel
                 throw new VerifyException(Language.Resources.Err_Read_First);
 
             return Task.FromResult(VerifyCore2());
-        }, failMessageSelector: ex =>
+        }, exFormatter: ex =>
         {
             // The exception is turned into a user-facing message, with the generic send-failed
             // text as the fallback.
             return ex.GetFriendlyError(Language.Resources.Text_Send_Failed);
-        }, actionOnError: (ex, err) =>
+        }, exHandler: (ex, err) =>
         {
             logger.LogError(ex, err);
-        }, showProgressPercentage: true,
-            showFailMessage: true,
-            showSuccessMessage: true,
-            maxProgress: 100,
-            showResultMessage: false,
-            actionOnSuccess: () =>
+        }, showProcessPercent: true,
+            startAfterTaskCompleted: true,
+            startAfterWindowLoaded: true,
+            fixedHeight: 100,
+            isDeterminate: false,
+            success: () =>
             {
                 // The success box is shown here rather than through the dialog's own result
                 // message, which is disabled above.

@@ -248,7 +248,7 @@ namespace ValmeTor.ViewModels
                 batteryType = (double)Convert.ChangeType(cpTypeRdata.GetData(out DataType _), typeof(double))!;
 
                 // 显示的类型
-                var displayBatteryType = PointMapper.BatteryTypeToDisplayOrDefault(batteryType, cpType, ApplicationExtensions.GetCurrentLang(Application.Current));
+                var displayBatteryType = PointMapper.BatteryTypeToDisplayOrDefault(batteryType, cpType, CoreLib.Wpf.ApplicationExtensions.GetCurrentLang(Application.Current));
                 // The default type column shows the display name in the current UI language,
                 // unlike the "zh-Hans" name used for the defaults lookup.
                 cellDict["default_" + PointIds.VTYPE].Value = displayBatteryType;
@@ -291,7 +291,7 @@ namespace ValmeTor.ViewModels
                 // The voltage level cell is filled only after the type options are set, and the
                 // default level text is built from the raw level read earlier.
                 cpLevelRdata.ReadCore2(cpLevel, cpLevelCell, productValue);
-                voltageLevelDisplay = PointMapper.LevelToDisplay(voltageLevel, actual_voltageLevel, cpLevel, ApplicationExtensions.GetCurrentLang(Application.Current), false);
+                voltageLevelDisplay = PointMapper.LevelToDisplay(voltageLevel, actual_voltageLevel, cpLevel, CoreLib.Wpf.ApplicationExtensions.GetCurrentLang(Application.Current), false);
                 var cpLevelDefaultCell = cellDict["default_" + PointIds.VLEVEL];
                 Application.Current.Invoke(() => cpLevelDefaultCell.Value = voltageLevelDisplay, DispatcherPriority.Normal);
 
@@ -303,7 +303,7 @@ namespace ValmeTor.ViewModels
 
                 // Passing true asks for the filter form of the level text. It overwrites the
                 // default level value set just above.
-                var voltageLevelFilter = PointMapper.LevelToDisplay(voltageLevel, actual_voltageLevel, cpLevel, ApplicationExtensions.GetCurrentLang(Application.Current), true);
+                var voltageLevelFilter = PointMapper.LevelToDisplay(voltageLevel, actual_voltageLevel, cpLevel, CoreLib.Wpf.ApplicationExtensions.GetCurrentLang(Application.Current), true);
                 // Auto level is shown with a percent unit and a fixed level in volts. The default
                 // value is the same in both branches and only the unit differs.
                 if (PointMapper.CheckIsAutoLevel(voltageLevel, cpLevel))

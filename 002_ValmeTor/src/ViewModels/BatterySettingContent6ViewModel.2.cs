@@ -273,8 +273,8 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
                 throw new Exception("Communication is not allowed at the station.");
             }
             return Task.FromResult(true);
-        }, err: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Text_Read_Failed),
-            logAction: (ex, err) => logger.LogError(ex, err), onCompleted: () =>
+        }, exFormatter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Text_Read_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err), success: () =>
             {
                 // The success box is shown only for a read the user asked for.
                 if (!onLoaded)
@@ -330,8 +330,8 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
             // VerifyCore2 acts as a precondition: its result is passed back as the go-ahead for
             // the write.
             return Task.FromResult(VerifyCore2());
-        }, err: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Text_Send_Failed),
-            logAction: (ex, err) => logger.LogError(ex, err), onCompleted: () =>
+        }, exFormatter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Text_Send_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err), success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(ownerWin, Language.Text_Send_Success);
             });

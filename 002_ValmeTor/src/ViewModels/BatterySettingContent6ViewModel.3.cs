@@ -28,7 +28,7 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
 
     private async Task Reset(object obj)
     {
-        await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async i =>
+        await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async i =>
         {
             try
             {
@@ -65,10 +65,10 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
             // Only the level/type combination is checked here; the full threshold verification
             // runs inside the task.
             return Task.FromResult(VerifyCore2());
-        }, cvt: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Send_Failed), expCallback: (ex, err) =>
+        }, exFormatter: ex => ExceptionsHelper.GetFriendlyError(ex, Language.Resources.Text_Send_Failed), exHandler: (ex, err) =>
         {
             LoggerExtensions.LogError(logger, ex, err);
-        }, successed: () => ApplicationExtensions.ShowWindowsMessageBox(Application.Current, ownerWin, Language.Resources.Text_Send_Success));
+        }, success: () => CoreLib.Wpf.ApplicationExtensions.ShowWindowsMessageBox(Application.Current, ownerWin, Language.Resources.Text_Send_Success));
     }
 
     internal override Task Loaded()

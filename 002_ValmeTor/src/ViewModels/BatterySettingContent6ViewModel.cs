@@ -1,12 +1,7 @@
 using AutoMapper;
 using CoreLib.Wpf;
-using CoreLib.Wpf.Builder;
-using CoreLib.Wpf.Controls.MessageBox;
 using CoreLib.Wpf.Domain;
-using CoreLib.Wpf.Helper;
-using CoreLib.Wpf.Mvvm.Constants;
 using CoreLib.Wpf.Mvvm.Models;
-using CoreLib.Wpf.Services;
 using ValmeTor.Abstractions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Xaml.Behaviors;

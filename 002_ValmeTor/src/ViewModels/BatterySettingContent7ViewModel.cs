@@ -8,7 +8,6 @@ using CoreLib;
 using CoreLib.Dialog.Dialog2;
 using CoreLib.Exceptions;
 using CoreLib.Wpf;
-using CoreLib.Wpf.Commands;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm.Models;
@@ -23,7 +22,6 @@ using ValmeTor.Resources.Language;
 using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;
 using CoreLib.Wpf.ComponentModel;
-using CoreLib.Wpf.Mvvm.Commands;
 using System.Windows.Threading;
 
 namespace ValmeTor.ViewModels
@@ -304,13 +302,13 @@ namespace ValmeTor.ViewModels
                         throw new Exception("Communication is not allowed at the station.");
                     return Task.FromResult(true);
                 },
-                errorHandle: ex => Exceptions.ExceptionsHelper.GetFriendlyError(ex, Resources.Language.Resources.Text_Read_Failed),
-                logAndShowHandle: (ex, err) => this.logger.LogError(ex, err),
-                lock98AndUnlock: true,
-                lockKey: true,
-                blurEffect: true,
-                minimumDisplay: 100,
-                postHandle: () =>
+                exFormatter: ex => Exceptions.ExceptionsHelper.GetFriendlyError(ex, Resources.Language.Resources.Text_Read_Failed),
+                exHandler: (ex, err) => this.logger.LogError(ex, err),
+                startAfterTaskCompleted: true,
+                startAfterWindowLoaded: true,
+                showProcessPercent: true,
+                fixedHeight: 100,
+                success: () =>
                 {
                     // The automatic read on page load stays silent. Only a read the user asked for
                     // shows the success box.
@@ -364,13 +362,13 @@ namespace ValmeTor.ViewModels
                         throw new Exception("Communication is not allowed at the station.");
                     return Task.FromResult(true);
                 },
-                errorHandle: ex => Exceptions.ExceptionsHelper.GetFriendlyError(ex, Resources.Language.Resources.Text_Send_Failed),
-                logAndShowHandle: (ex, err) => this.logger.LogError(ex, err),
-                lock98AndUnlock: true,
-                lockKey: true,
-                blurEffect: true,
-                minimumDisplay: 100,
-                postHandle: () =>
+                exFormatter: ex => Exceptions.ExceptionsHelper.GetFriendlyError(ex, Resources.Language.Resources.Text_Send_Failed),
+                exHandler: (ex, err) => this.logger.LogError(ex, err),
+                startAfterTaskCompleted: true,
+                startAfterWindowLoaded: true,
+                showProcessPercent: true,
+                fixedHeight: 100,
+                success: () =>
                 {
                     Application.Current.ShowWindowsMessageBox(this.ownerWin, Resources.Language.Resources.Text_Send_Success);
                 });

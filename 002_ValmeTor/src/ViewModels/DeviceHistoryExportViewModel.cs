@@ -7,7 +7,6 @@ using CoreLib.Events;
 using CoreLib.Exceptions;
 using CoreLib.Utils;
 using CoreLib.Wpf;
-using CoreLib.Wpf.Apis;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Controls.Pager;
 using CoreLib.Wpf.Domain;

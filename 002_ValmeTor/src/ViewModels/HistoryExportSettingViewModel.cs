@@ -186,7 +186,7 @@ namespace ValmeTor.ViewModels
                 {
                     logger.LogError(ex, err);
                 },
-                finishAction: () =>
+                success: () =>
                 {
                     Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success);
                     // Closing the window and setting DialogResult must run on the UI thread, while

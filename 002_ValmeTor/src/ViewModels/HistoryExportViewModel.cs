@@ -193,8 +193,8 @@ namespace ValmeTor.ViewModels
             {
                 logger.LogError(ex, err);
             },
-            fixedTime: _stations.Count == 1,
-            finishAction: () =>
+            startAfterTaskCompleted: _stations.Count == 1,
+            success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success);
                 Application.Current.Invoke(() =>

@@ -246,7 +246,7 @@ namespace ValmeTor.ViewModels
                 chartPanelViewModel.GenValueChart();
                 chartPanelViewModel.GenStatusChart();
                 return Task.CompletedTask;
-            }, ownerWin, errorHandle: ex => ex.GetFriendlyError(), logError: (ex, err) =>
+            }, ownerWin, exFormatter: ex => ex.GetFriendlyError(), exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             });
@@ -508,14 +508,14 @@ namespace ValmeTor.ViewModels
                     }
                 }
 
-            }, ownerWin, errorHandle: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed), logError: (ex, err) =>
+            }, ownerWin, exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed), exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
-            }, logExceptionWithAction: false, success: () =>
+            }, showProcessPercent: false, success: () =>
             {
                 // The success box is shown only when the whole delegate completed without
                 // throwing.
-                ApplicationExtensions.ShowWindowsMessageBox(Application.Current,
+                CoreLib.Wpf.ApplicationExtensions.ShowWindowsMessageBox(Application.Current,
                        ownerWin,
                        Resources.Language.Resources.Text_Send_Success,
                        string.Empty, MessageBoxButton.OK, MessageBoxImage.None);

@@ -554,7 +554,7 @@ namespace ValmeTor.ViewModels
             }, ownerHost: owner.DialogHostId, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, fixedHeight: 100, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, fixedHeight: 100, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -744,7 +744,7 @@ namespace ValmeTor.ViewModels
                         }
 
                         var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<HomeContentView, HomeContentViewModel>(
-                            parameters: [
+                            options: [
                                 new NamedParameter("ownerWin", owner),
                                 new NamedParameter("station", _station)
                             ]));
@@ -767,7 +767,7 @@ namespace ValmeTor.ViewModels
                                     throw new VerifyException(Application.Current.FindResourceSafe<string>("Text_No_Station_Selected"));
                                 }
                                 var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<StationOverviewContentView, StationOverviewContentViewModel>(
-                                  parameters: [
+                                  options: [
                                       new NamedParameter("ownerWin", owner),
                                       new NamedParameter("station", station)
                                   ]));
@@ -790,7 +790,7 @@ namespace ValmeTor.ViewModels
                                     throw new VerifyException(Application.Current.FindResourceSafe<string>("Text_No_Station_Selected"));
                                 }
                                 var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<SettingContentOneView, SettingContentOneViewModel>(
-                                  parameters: [
+                                  options: [
                                       new NamedParameter("ownerWin", owner),
                                       new NamedParameter("station", station)
                                   ]));
@@ -821,7 +821,7 @@ namespace ValmeTor.ViewModels
                                     throw new VerifyException(Application.Current.FindResourceSafe<string>("Text_No_Station_Selected"));
                                 }
                                 var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<DeviceHistoryExportView, DeviceHistoryExportViewModel>(
-                                  parameters: [
+                                  options: [
                                       new NamedParameter("ownerWin", owner),
                                       new NamedParameter("station", station)
                                   ]));
@@ -846,7 +846,7 @@ namespace ValmeTor.ViewModels
                     this.logger.LogWarning("unknow contentType {contentType}", contentType);
                     {
                         var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<ErrorView, ErrorViewModel>(
-                                  parameters: [new NamedParameter("errorInfo", "没有实现")]));
+                                  options: [new NamedParameter("errorInfo", "没有实现")]));
                         _vm = vm;
                         Content = c;
                     }
@@ -900,7 +900,7 @@ namespace ValmeTor.ViewModels
             }, owner, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -932,7 +932,7 @@ namespace ValmeTor.ViewModels
             }, owner, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -1031,7 +1031,7 @@ namespace ValmeTor.ViewModels
             }, owner, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -1234,7 +1234,7 @@ namespace ValmeTor.ViewModels
                 }, owner, exFormatter: ex =>
                 {
                     return ExceptionsHelper.GetFriendlyError(ex);
-                }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+                }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
                 {
                     Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
                 });

@@ -27,7 +27,6 @@ using System.Runtime.CompilerServices;
 using static ValmeTor.Internals.StationManagerExtensions;
 using static ValmeTor.Resources.Language.Resources;
 using CoreLib.Collections;
-using CoreLib.Wpf.Exceptions;
 using ValmeTor.ViewModels.Extension;
 using MethodExtensions = CoreLib.Utils.MethodExtensions;
 using Image = System.Windows.Controls.Image;
@@ -166,9 +165,9 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
                 throw new Exception("Communication is not allowed at the station.");
             return Task.FromResult(true);
         },
-        logError: (ex, err) => logger.LogError(ex, err),
-        handleError: ex => ex.GetFriendlyError(Text_Read_Failed),
-        complete: () =>
+        exHandler: (ex, err) => logger.LogError(ex, err),
+        exFormatter: ex => ex.GetFriendlyError(Text_Read_Failed),
+        success: () =>
         {
             if (!onLoaded)
                 System.Windows.Application.Current.ShowWindowsMessageBox(ownerWin, Text_Read_Success);
@@ -206,9 +205,9 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
                 throw new Exception("Communication is not allowed at the station.");
             return Task.FromResult(true);
         },
-        logError: (ex, err) => logger.LogError(ex, err),
-        handleError: ex => ex.GetFriendlyError(Text_Send_Failed),
-        complete: () =>
+        exHandler: (ex, err) => logger.LogError(ex, err),
+        exFormatter: ex => ex.GetFriendlyError(Text_Send_Failed),
+        success: () =>
         {
             System.Windows.Application.Current.ShowWindowsMessageBox(ownerWin, Text_Send_Success);
         });

@@ -169,9 +169,9 @@ internal class SettingActionGroupConetntViewModel : BaseContentViewModel, ISetti
 
             return Task.FromResult(true);
         },
-        onError: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed),
-        onErrorX: (ex, err) => logger.LogError(ex, err)
-        , onSuccess: () =>
+        exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed),
+        exHandler: (ex, err) => logger.LogError(ex, err)
+        , success: () =>
         {
             if (!onLoaded)
             {
@@ -363,9 +363,9 @@ internal class SettingActionGroupConetntViewModel : BaseContentViewModel, ISetti
                     }
                 }
             }, ownerWin,
-            onError: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed),
-            onErrorX: (ex, err) => logger.LogError(ex, err)
-            , onSuccess: () => Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success));
+            exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err)
+            , success: () => Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success));
     }
     #endregion
 

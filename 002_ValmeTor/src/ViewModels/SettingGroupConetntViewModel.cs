@@ -17,7 +17,6 @@ using ValmeTor.Resources.Language;
 using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;
 using CoreLib.Wpf.ComponentModel;
-using CoreLib.Wpf.Events;
 using CoreLib.Events;
 
 namespace ValmeTor.ViewModels
@@ -135,7 +134,7 @@ namespace ValmeTor.ViewModels
                 return;
             }
             List<LogItem> logs = new List<LogItem>();
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 try
                 {
@@ -164,11 +163,11 @@ namespace ValmeTor.ViewModels
                 { throw new Exception("Communication is not allowed at the station."); }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },
@@ -202,7 +201,7 @@ namespace ValmeTor.ViewModels
             }
 
             List<LogItem> logs = new List<LogItem>();
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 try
                 {
@@ -228,11 +227,11 @@ namespace ValmeTor.ViewModels
                 { throw new Exception("Communication is not allowed at the station."); }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },
@@ -268,7 +267,7 @@ namespace ValmeTor.ViewModels
                 .Where(i => i.PointId == pointKey)
                 .FirstOrDefault();
 
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 if (point is null)
                 {
@@ -313,11 +312,11 @@ namespace ValmeTor.ViewModels
                 }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },
@@ -360,7 +359,7 @@ namespace ValmeTor.ViewModels
             groupVm?.CellDict.TryGetValue(cellKey, out cell);
             groupVm?.CellDict.TryGetValue(cellInfoKey, out cellInfo);
 
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 try
                 {
@@ -465,11 +464,11 @@ namespace ValmeTor.ViewModels
                 }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },

@@ -5,7 +5,6 @@ using ValmeTor.Resources.Language;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Mvvm.Models;
-using CoreLib.Wpf.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Converters;
 using CoreLib.Wpf.Domain;
-using CoreLib.Wpf.Enums;
 using ValmeTor.Abstractions;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;
@@ -160,7 +159,7 @@ namespace ValmeTor.ViewModels
 					stationManager.ResumePool(station.CommConfig.Value);
 				}
 			},
-			checkAllowed: () =>
+			verify: () =>
 			{
 				if (!station.AllowComm)
 				{
@@ -169,16 +168,16 @@ namespace ValmeTor.ViewModels
 
 				return Task.FromResult(true);
 			},
-			executeException: ex =>
+			exFormatter: ex =>
 			{
 				return ex.GetFriendlyError(Language.Resources.Text_Read_Failed);
 			},
-			errorLog: (ex, err) =>
+			exHandler: (ex, err) =>
 			{
 				logger.LogError(ex, err);
 			},
-			showSuccesMessage: true,
-			finishedAction: () =>
+			showProcessPercent: true,
+			success: () =>
 			{
 				// Failed items are shown even on the load-time read. The plain success message
 				// appears only for a manual read.
@@ -239,7 +238,7 @@ namespace ValmeTor.ViewModels
 					stationManager.ResumePool(station.CommConfig.Value);
 				}
 			},
-			checkAllowed: () =>
+			verify: () =>
 			{
 				if (!station.AllowComm)
 				{
@@ -248,16 +247,16 @@ namespace ValmeTor.ViewModels
 
 				return Task.FromResult(true);
 			},
-			executeException: ex =>
+			exFormatter: ex =>
 			{
 				return ex.GetFriendlyError(Language.Resources.Text_Send_Failed);
 			},
-			errorLog: (ex, err) =>
+			exHandler: (ex, err) =>
 			{
 				logger.LogError(ex, err);
 			},
-			showSuccesMessage: true,
-			finishedAction: () =>
+			showProcessPercent: true,
+			success: () =>
 			{
 				if (logs.Where(i => !i.Result).Any())
 				{

@@ -126,7 +126,7 @@ namespace ValmeTor.ViewModels
 			ex => ExceptionsHelper.GetFriendlyError(ex),
 			(ex, err) => logger.LogError(ex, err),
 			startAfterTaskCompleted: true,
-			startAfterWindowLoaded: true, showProcessPercent: true, progressUpdateInterval: 100, isDeterminate: false, progressText: null,
+			startAfterWindowLoaded: true, showProcessPercent: true, fixedHeight: 100, isDeterminate: false, progressText: null,
 			success: () => Application.Current.Invoke(() =>
 			{
 				// Runs on the UI thread because the success callback may arrive from a worker

@@ -4,7 +4,6 @@ using CoreLib.LogRecords;
 using CoreLib.Models;
 using CoreLib.Utils;
 using CoreLib.Wpf.Mvvm;
-using CoreLib.Wpf.ViewModels;
 using ValmeTor.Resources.Language;
 using System.ComponentModel;
 

@@ -275,7 +275,7 @@ namespace ValmeTor.ViewModels
 
 
             // The dialog receives the current station object by the parameter name "station".
-            Application.Current.OpenNewWindowDialog<ProductionInformationView, ProductionInformationViewModel>(out var _, owner: ownerWin, extraParameters: [new NamedParameter("station", (object)station)]);
+            Application.Current.OpenNewWindowDialog<ProductionInformationView, ProductionInformationViewModel>(out var _, owner: ownerWin, parameters: [new NamedParameter("station", (object)station)]);
         }
 
         internal override Task Loaded()

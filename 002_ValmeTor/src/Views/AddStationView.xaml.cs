@@ -10,7 +10,6 @@ using CoreLibConfigHelper = CoreLib.Configurations.ConfigHelper;
 using ValmeTor.Configurations;
 using System.Text.Json;
 using ValmeTor.Models;
-using CoreLib.Wpf.Controls.Messager;
 using CoreLib.Converters;
 using ValmeTor.Entities;
 
