@@ -36,7 +36,6 @@ namespace CoreLib.Wpf
                 throw new ArgumentException($"No resource dictionary is registered for language '{lang}'.", nameof(lang));
             }
 
-            _ = LangState.Current;
             app.Invoke(() =>
             {
                 var dict = new ResourceDictionary { Source = new Uri(path, UriKind.RelativeOrAbsolute) };
