@@ -10,7 +10,6 @@ using ValmeTor.Abstractions;
 using ValmeTor.Models;
 using ValmeTor.Resources.Language;
 using CoreLib.Wpf;
-using CoreLib.Wpf.Ext;
 using Expressive.Exceptions;
 using LiteDB;
 
