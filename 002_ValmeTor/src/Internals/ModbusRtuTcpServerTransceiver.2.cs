@@ -3,10 +3,7 @@ using System.Net.Sockets;
 using Autofac.Core;
 using CoreLib.Utils;
 using FluentModbus;
-using ValmeTor.Collections;
 using ValmeTor.Models;
-using ValmeTor.Services;
-using ValmeTor.Utils;
 using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;
 
@@ -53,13 +50,13 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         internal Task Suspend(bool io, CancellationToken cancellationToken)
         {
             foreach (var c in clients.Values)
-                c.TcpClient.ModbusStatus = io ? ModbusStatusCode.ReadOnly : ModbusStatusCode.Idle;
+                c.TcpClient.ModbusStatus = io ? ModbusStatus.ReadOnly : ModbusStatus.Idle;
             return Task.CompletedTask;
         }
         internal void Resume()
         {
             foreach (var c in clients.Values)
-                c.TcpClient.ModbusStatus = ModbusStatusCode.Normal;
+                c.TcpClient.ModbusStatus = ModbusStatus.Normal;
         }
 
 

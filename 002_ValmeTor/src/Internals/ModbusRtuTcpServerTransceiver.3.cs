@@ -1,7 +1,5 @@
-using CoreLib.Services.DataDispatch.Pipes;
 using CoreLib.Utils;
 using FluentModbus;
-using ValmeTor.Debug;
 using ValmeTor.Models;
 using LiteDB;
 using Microsoft.Extensions.Logging;
@@ -46,7 +44,7 @@ partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         }
     }
 
-    private async Task PollStatusFromClientAsync(ModbusRtuOverTcpClient client, string sid, int commId, RegisterType reg,
+    private async Task PollStatusFromClientAsync(ModbusRtuOverTcpClient client, Guid sid, int commId, RegisterType reg,
         List<(ushort, List<CollectionPoint>)> pm, ConcurrentBag<int> onlineIds,
         CancellationTokenSource pollCts, TaskCompletionSource<RawDataPack> pollTCS)
     {
@@ -147,4 +145,77 @@ partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     private Task ReadDiscreteInputsFromClientAsync(ModbusRtuOverTcpClient client, int commId, RegisterType registerType, CollectionPoint[] points,
         CancellationTokenSource pollCts, TaskCompletionSource<Dictionary<string, RawPointData>> pollTCS)
         => ReadSomeFromClientAsync(client, commId, registerType, points, (id, p, c, t) => PollHelper.ReadDiscreteInputs(id, p, c, t), pollCts, pollTCS);
+
+    /// <summary>
+    /// Sends the request through every client of _server and returns the first frame that comes
+    /// back. If the timeout or the owner token fires first, awaiting the result throws
+    /// TaskCanceledException.
+    /// </summary>
+    private async Task<T> RecvAllClientAsync<T>(InternalServer _server,
+        Func<ModbusRtuOverTcpClient, CancellationToken, Task<T>> clientRecvFunc, int timeout)
+    {
+        var pollTCS = new TaskCompletionSource<T>();
+        using var timeoutCts = new CancellationTokenSource(timeout);
+        using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(timeoutCts.Token, this.Token);
+        using var ctsRegistry = pollCts.Token.Register(() =>
+        {
+            pollTCS.TrySetCanceled();
+        });
+        var tasks = _server.Clients.Values.Select(client => Task.Run(async () =>
+        {
+            var frame = await clientRecvFunc(client, pollCts.Token);
+            // Only the first client's frame is kept. Frames from slower clients are ignored.
+            pollTCS.TrySetResult(frame);
+        }, pollCts.Token)).ToList();
+        var finishTask = Task.WhenAll(tasks).ContinueWith(t => { });
+        var frame = await pollTCS.Task;
+        // Cancels the slower clients once a frame has been taken.
+        pollCts.Cancel();
+        // wait all task and end.
+        await Task.WhenAll(tasks.Concat<Task>(new[] { finishTask })).ContinueWith(t => { });
+        foreach (var taskItem in tasks) { taskItem.Dispose(); }
+        return frame;
+    }
+
+    /// <summary>
+    /// This is the shared fan-out pattern. It runs clientSendFunc against every connected client
+    /// within the same time limit and cancellation rules as the poll.
+    /// </summary>
+    private async Task WriteAllClientAsync(
+        InternalServer _server,
+        Func<ModbusRtuOverTcpClient, CancellationToken, Task> clientSendFunc
+    )
+    {
+        var pollTCS = new TaskCompletionSource();
+
+        using var pollHintTimeoutCts = new CancellationTokenSource(
+            SUSPENDPOOL_CHECK_INTERVAL
+        );
+
+        using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(
+            pollHintTimeoutCts.Token, Token
+        );
+
+        using var _ = pollCts.Token.Register(() =>
+        {
+            pollTCS.TrySetResult();
+        });
+
+        // With no connected clients, the task list is empty and the method returns immediately.
+        var tasks = _server.Clients.Values.Select(client => clientSendFunc(client, pollCts.Token)).ToList();
+
+        var finsishedTask = Task.WhenAll(tasks)
+                                .ContinueWith(_ => { pollTCS.TrySetResult(); });
+
+        await pollTCS.Task;
+        pollCts.Cancel();
+
+        // Client failures are absorbed, and the method returns only after every send task has
+        // ended.
+        await Task.WhenAll(tasks.Concat([finsishedTask]))
+                  .ContinueWith(_ => { });
+
+        foreach (var task in tasks)
+            task.Dispose();
+    }
 }

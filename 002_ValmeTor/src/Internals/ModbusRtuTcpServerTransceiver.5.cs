@@ -1,7 +1,6 @@
 using AutoMapper.Internal;
 using CoreLib;
 using CoreLib.Exceptions;
-using ValmeTor.Helpers;
 using ValmeTor.ViewModels;
 using FluentModbus;
 using System;
@@ -13,7 +12,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
-using ValmeTor.Services;
 using Microsoft.Extensions.Logging;
 using System.Text;
 using ValmeTor.Models;

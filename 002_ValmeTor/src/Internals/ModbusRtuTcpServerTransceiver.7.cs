@@ -255,37 +255,5 @@ namespace ValmeTor.Internals
             await runTask;
             return result;
         }
-
-        /// <summary>
-        /// Sends the request through every client of _server and returns the first frame that comes
-        /// back. If the timeout or the owner token fires first, awaiting the result throws
-        /// TaskCanceledException. _server defaults to null and must be passed in.
-        /// </summary>
-        private async Task<T> SendReceiveAsync<T>(
-            Func<ModbusRtuOverTcpClient, CancellationToken, Task<T>> clientRecvFunc, int timeout,
-            InternalServer _server = null)
-        {
-            var pollTCS = new TaskCompletionSource<T>();
-            using var timeoutCts = new CancellationTokenSource(timeout);
-            using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(timeoutCts.Token, this.Token);
-            using var ctsRegistry = pollCts.Token.Register(() =>
-            {
-                pollTCS.TrySetCanceled();
-            });
-            var tasks = _server.Clients.Values.Select(client => Task.Run(async () =>
-            {
-                var frame = await clientRecvFunc(client, pollCts.Token);
-                // Only the first client's frame is kept. Frames from slower clients are ignored.
-                pollTCS.TrySetResult(frame);
-            }, pollCts.Token)).ToList();
-            var finishTask = Task.WhenAll(tasks).ContinueWith(t => { });
-            var frame = await pollTCS.Task;
-            // Cancels the slower clients once a frame has been taken.
-            pollCts.Cancel();
-            // wait all task and end.
-            await Task.WhenAll(tasks.Concat<Task>(new[] { finishTask })).ContinueWith(t => { });
-            foreach (var taskItem in tasks) { taskItem.Dispose(); }
-            return frame;
-        }
     }
 }

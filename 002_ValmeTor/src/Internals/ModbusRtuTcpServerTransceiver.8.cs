@@ -247,48 +247,6 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         );
     }
 
-    /// <summary>
-    /// This is the shared fan-out pattern. It runs clientSendFunc against every connected client
-    /// within the same time limit and cancellation rules as the poll.
-    /// </summary>
-    private async Task PollSendAsync(
-        Func<ModbusRtuOverTcpClient, CancellationToken, Task> clientSendFunc,
-        InternalServer _server
-    )
-    {
-        var pollTCS = new TaskCompletionSource();
-
-        using var pollHintTimeoutCts = new CancellationTokenSource(
-            SUSPENDPOOL_CHECK_INTERVAL
-        );
-
-        using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(
-            pollHintTimeoutCts.Token, Token
-        );
-
-        using var _ = pollCts.Token.Register(() =>
-        {
-            pollTCS.TrySetResult();
-        });
-
-        // With no connected clients, the task list is empty and the method returns immediately.
-        var tasks = _server.Clients.Values.Select(client => clientSendFunc(client, pollCts.Token)).ToList();
-
-        var finsishedTask = Task.WhenAll(tasks)
-                                .ContinueWith(_ => { pollTCS.TrySetResult(); });
-
-        await pollTCS.Task;
-        pollCts.Cancel();
-
-        // Client failures are absorbed, and the method returns only after every send task has
-        // ended.
-        await Task.WhenAll(tasks.Concat([finsishedTask]))
-                  .ContinueWith(_ => { });
-
-        foreach (var task in tasks)
-            task.Dispose();
-    }
-
     public override async Task SendHoldingRegisterAsync(
         int commId, ushort address, RegisterType registerType,
         IEnumerable<(CollectionPoint, RawPointData)> datas

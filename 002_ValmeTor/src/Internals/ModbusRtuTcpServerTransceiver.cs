@@ -290,7 +290,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         server?.Resume();
     }
 
-    internal override async Task<(int rid, int count, int pageSize)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
+    internal override async Task<(int rid, int size, int readstatus)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
     {
         var _server = server;
         {
@@ -308,7 +308,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             // a stalled client cannot hold the call forever.
             using var pollTimeoutCts = new CancellationTokenSource(35000);
             using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(pollTimeoutCts.Token, Token, cancellationToken);
-            var pollTCS = new TaskCompletionSource<(int rid, int count, int pageSize)>();
+            var pollTCS = new TaskCompletionSource<(int rid, int size, int readstatus)>();
             using var r = pollCts.Token.Register(() => pollTCS.TrySetCanceled());
             // Every connected client is read in parallel; the first one that sends a valid reply
             // completes the result, and the rest are cancelled.
@@ -351,7 +351,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 if (!tasks.Any(i => i.IsCompletedSuccessfully))
                 {
-                    pollTCS.TrySetException(new("Poll all clients failed!"));
+                    pollTCS.TrySetException(new Exception("Poll all clients failed!"));
                 }
             });
 
@@ -426,7 +426,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 if (!tasks.Any(i => i.IsCompletedSuccessfully))
                 {
-                    pollTCS.TrySetException(new("Poll all clients failed!"));
+                    pollTCS.TrySetException(new Exception("Poll all clients failed!"));
                 }
             });
 
