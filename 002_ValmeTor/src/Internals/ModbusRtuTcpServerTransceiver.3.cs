@@ -94,6 +94,23 @@ partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         waiter.TrySetResult(false);
     }
 
+    private async Task<bool> WaitPollPauseSubmitState()
+    {
+        // With no pause submitted this returns false at once; otherwise the poll waits in
+        // WaitPollResumeAsync until ResumePool, and true means the transceiver stopped meanwhile.
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(Token);
+        var waiter = new TaskCompletionSource<bool>();
+        if (this.pollPauseSubmitState != 0)
+        {
+            var pauseTask = Task.Run(() => WaitPollResumeAsync(waiter, cts));
+            var stopped = await waiter.Task;
+            await pauseTask;
+            return stopped;
+        }
+        waiter.TrySetResult(false);
+        return await waiter.Task;
+    }
+
     private async Task ReadPointFromClientAsync(ModbusRtuOverTcpClient client, int commId, CollectionPoint point,
         Func<int, CollectionPoint, ModbusClient, CancellationToken, Task<RawPointData>> read,
         CancellationTokenSource pollCts, TaskCompletionSource<RawPointData> pollTCS)

@@ -6,15 +6,44 @@ using Microsoft.Extensions.Logging;
 namespace ValmeTor.Internals;
 internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 {
-    InternalServer _server;
-    public virtual async Task<Dictionary<string, RawPointData>> ReadSome(int commId, CollectionPoint[] _points)
+    private static CancellationTokenRegistration CancellationHandle(CancellationTokenSource cts, Action action) => cts.Token.Register(action);
+
+    internal override async Task<RawPointData> Read(int commId, CollectionPoint point)
     {
-        // The register type and the logged address come from the first point, so all points in one
-        // call must share a register type. An empty array throws here before any client is polled.
-        var registerType = _points.First().RegisterType;
-        // Only Input is read as input registers. Every other register type, coils included, goes
-        // to the holding-register read below.
-        if (registerType == RegisterType.Input)
+        // Every connected client reads in parallel and the first result wins, as in ReadSome.
+        var pollTCS = new TaskCompletionSource<RawPointData>();
+        using var pollCts = new CancellationTokenSource();
+        using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
+        var tasks = server.Clients.Values.Select(_client => point.RegisterType switch
+        {
+            RegisterType.Coil => ReadCoilFromClientAsync(_client, commId, point, pollCts, pollTCS),
+            RegisterType.Input => ReadDiscreteInputFromClientAsync(_client, commId, point, pollCts, pollTCS),
+            RegisterType.InputRegister => ReadInputRegisterFromClientAsync(_client, commId, point, pollCts, pollTCS),
+            _ => ReadHoldingRegisterFromClientAsync(_client, commId, point, pollCts, pollTCS),
+        }).ToList();
+        _ = Task.WhenAll(tasks).ContinueWith(t => CheckAnyClientSucceeded(tasks, pollTCS));
+        return await pollTCS.Task;
+    }
+
+    internal override async Task<Dictionary<string, RawPointData>> ReadSome(int commId, RegisterType registerType, ushort address, IEnumerable<CollectionPoint> points)
+    {
+        // The logged address comes from the first point. An empty set throws there, on a failed
+        // read, after the clients were polled.
+        var _points = points.ToArray();
+        if (registerType is RegisterType.Coil or RegisterType.Input)
+        {
+            var pollTCS = new TaskCompletionSource<Dictionary<string, RawPointData>>();
+            using var pollCts = new CancellationTokenSource();
+            using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
+            var tasks = server.Clients.Values.Select(_client => registerType == RegisterType.Coil
+                ? ReadCoilsFromClientAsync(_client, commId, registerType, _points, pollCts, pollTCS)
+                : ReadDiscreteInputsFromClientAsync(_client, commId, registerType, _points, pollCts, pollTCS)).ToList();
+            _ = Task.WhenAll(tasks).ContinueWith(t => CheckAnyClientSucceeded(tasks, pollTCS));
+            return await pollTCS.Task;
+        }
+        // Input registers are read as input registers; holding registers go to the
+        // holding-register read below.
+        if (registerType == RegisterType.InputRegister)
         {
             var pollTCS = new TaskCompletionSource<Dictionary<string, RawPointData>>();
             using var pollCts = new CancellationTokenSource();
@@ -22,7 +51,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
             // ToList starts every client task right here. A lazy Select would be enumerated again
             // by WhenAll and by Any, starting duplicate reads.
-            var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+            var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
             {
                 var raws = await MethodExtensions.DoTimes(async () =>
                 {
@@ -63,7 +92,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             using var pollCts = new CancellationTokenSource();
             using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
 
-            var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+            var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
             {
                 var raws = await MethodExtensions.DoTimes(async () =>
                 {
@@ -86,10 +115,10 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         }
     }
 
-    public virtual async Task Write(int commId, CollectionPoint point, byte[] bytes)
+    internal override async Task Write(int commId, CollectionPoint point, byte[] bytes)
     {
         // Holding goes to a register write and every other type is written as a coil.
-        if (point.RegisterType == RegisterType.Holding)
+        if (point.RegisterType == RegisterType.HoldingRegister)
         {
             var pollTCS = new TaskCompletionSource();
             using var pollCts = new CancellationTokenSource();
@@ -97,7 +126,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
             // The write is sent to every active client, not just one. The call returns once any
             // one of them succeeds, so several devices may have applied it.
-            var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+            var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
@@ -126,7 +155,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             using var pollCts = new CancellationTokenSource();
             using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
 
-            var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+            var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
@@ -154,15 +183,16 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     /// The address is the starting address for the whole batch, and every entry in the array goes
     /// out through the same client call.
     /// </summary>
-    public virtual async Task Write(int commId, ushort address, RegisterType registerType, (CollectionPoint, RawPointData)[] _datas)
+    internal override async Task WriteSome(int commId, RegisterType registerType, ushort address, IEnumerable<(CollectionPoint point, RawPointData data)> datas)
     {
-        if (registerType == RegisterType.Holding)
+        var _datas = datas.ToArray();
+        if (registerType == RegisterType.HoldingRegister)
         {
             var pollTCS = new TaskCompletionSource();
             using var pollCts = new CancellationTokenSource();
             using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
 
-            var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+            var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
@@ -191,7 +221,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             using var pollCts = new CancellationTokenSource();
             using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
 
-            var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+            var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
@@ -224,7 +254,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         using var pollCts = new CancellationTokenSource();
         using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
 
-        var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+        var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
         {
             await clientSendFunc(_client, pollCts.Token);
             // The first client whose send completes finishes the call.
@@ -251,7 +281,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         using var pollCts = new CancellationTokenSource();
         using var __ = CancellationHandle(pollCts, () => pollTCS.TrySetCanceled());
 
-        var tasks = _server._activeClients.Select(_client => Task.Run(async () =>
+        var tasks = server.Clients.Values.Select(_client => Task.Run(async () =>
         {
             var result = await clientRecvFunc(_client, pollCts.Token);
             // Later results from other clients are ignored, because the first TrySetResult wins.

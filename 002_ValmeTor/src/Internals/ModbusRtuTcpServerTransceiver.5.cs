@@ -20,7 +20,7 @@ namespace ValmeTor.Internals
 {
     internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     {
-        protected override async Task DoPollAsync()
+        private async Task PollingCore(InternalServer _server)
         {
             // Only one poll runs at a time. The exchange sets the flag and returns the old value,
             // so a call that starts while another poll is running sees 1, logs that acquisition is
@@ -32,7 +32,7 @@ namespace ValmeTor.Internals
                 {
                     // Only online stations take part. The same filtered sequence is enumerated by
                     // all three passes and by the final cleanup.
-                    var onlines = (await dTSettingManager.GetStationByDT(id)).Where(i => i.online);
+                    var onlines = (await dTSettingManager.GetStationByDT(id)).Where(i => i.isOwner);
                     var onlineIds = new ConcurrentBag<int>();
 
                     // The first pass sends manually entered values for every online station before
@@ -47,7 +47,7 @@ namespace ValmeTor.Internals
                             {
                                 // Manual points carry no register. Their value is the configured
                                 // bilingual text, wrapped as the manual input data type.
-                                var _rawData = RawPointData.From(DataType.DT_录入型, null, new ValueWithTranslation { ZH = item.ArgsValueZHCH, EN = item.ArgsValueEN });
+                                var _rawData = RawPointData.From(DataType.DT_录入型, null, new ValueWithTranslation { ZH = item.ArgsValueZHCH, EN = item.ArgsValueEN }, null);
                                 if (_rawData != null)
                                 {
                                     // If a point id appears twice among the input points, the
@@ -104,7 +104,7 @@ namespace ValmeTor.Internals
 
                                         switch (pm.Key)
                                         {
-                                            case RegisterType.Discrete://离散量
+                                            case RegisterType.Input://离散量
                                                 {
                                                     var batchItems = new RawDataPack(sid);
                                                     foreach (var _pm in pm.Value)
@@ -147,24 +147,23 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadDiscreteInputs(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadDiscreteInputs(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // The chunk is a list of groups, each a start
                                                                         // address with its points. Every point is paired
                                                                         // with its group's start address so the pack can be
                                                                         // decoded from a single buffer.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         // A read counts only if the pack holds exactly one
                                                                         // entry per point in the chunk. For example, groups
                                                                         // of 3 and 2 points need 5 keys, and 4 keys means
                                                                         // another attempt.
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // This exception ends only this client's worker task
                                                                                 // and is not passed to the completion source. The
                                                                                 // chunk still resolves through another client or
@@ -215,6 +214,7 @@ namespace ValmeTor.Internals
                                                             foreach (var data in batchItems)
                                                             {
                                                                 rawDataPack.AddOrUpdate(data.Key, data.Value, (k, v) => data.Value);
+                                                                if ((data.Value as RawPointData).CheckStatusPointIsOnline()) onlineIds.Add(commId);
                                                             }
                                                         }
                                                         catch (Exception ex)
@@ -228,7 +228,7 @@ namespace ValmeTor.Internals
                                                                 // Every point of the failed chunk is written as
                                                                 // DT_NONE, so consumers see it as missing instead of
                                                                 // keeping an old value.
-                                                                var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                             }
@@ -246,7 +246,7 @@ namespace ValmeTor.Internals
                                                     }
                                                 }
                                                 break;
-                                            case RegisterType.Input://输入寄存器（整数，科学计数）
+                                            case RegisterType.Coil://线圈
                                                 {
                                                     var batchItems = new RawDataPack(sid);
                                                     foreach (var _pm in pm.Value)
@@ -272,19 +272,18 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadInputRegisters(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadCoils(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // Each point is paired with its group's start
                                                                         // address. The pack must then contain exactly one
                                                                         // key per point.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // This ends only this worker. The chunk then
                                                                                 // resolves through another client or through the
                                                                                 // timeout.
@@ -321,6 +320,7 @@ namespace ValmeTor.Internals
                                                             foreach (var data in batchItems)
                                                             {
                                                                 rawDataPack.AddOrUpdate(data.Key, data.Value, (k, v) => data.Value);
+                                                                if ((data.Value as RawPointData).CheckStatusPointIsOnline()) onlineIds.Add(commId);
                                                             }
                                                         }
                                                         catch (Exception ex)
@@ -328,7 +328,7 @@ namespace ValmeTor.Internals
                                                             exceptions.Add(new Exception($"{host}: Poll status {pm.Key} start at address {_pm[0].Item1} with {_pm.Count} points failed!", ex));
                                                             foreach (var item in _pm.SelectMany(i => i.Item2))
                                                             {
-                                                                var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                             }
@@ -370,19 +370,18 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadHoldingRegisters(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadHoldingRegister(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // Points are paired with their group start address,
                                                                         // and the count check below requires one key per
                                                                         // point.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // This worker gives up after MAX_REOPEN_COUNT + 2
                                                                                 // incomplete reads. The chunk still waits for
                                                                                 // another client or the timeout.
@@ -419,6 +418,7 @@ namespace ValmeTor.Internals
                                                             foreach (var data in batchItems)
                                                             {
                                                                 rawDataPack.AddOrUpdate(data.Key, data.Value, (k, v) => data.Value);
+                                                                if ((data.Value as RawPointData).CheckStatusPointIsOnline()) onlineIds.Add(commId);
                                                             }
                                                         }
                                                         catch (Exception ex)
@@ -434,11 +434,11 @@ namespace ValmeTor.Internals
                                                                 // DT_NONE.
                                                                 if (item.DataType == DataType.DT_多位)
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_多位, bitArray: item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
+                                                                    _rawData = RawPointData.From(DataType.DT_多位, null, null, item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
                                                                 }
                                                                 else
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                    _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 }
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
@@ -482,19 +482,18 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadInputRegisters(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadInputRegisters(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // Points are paired with their group's start
                                                                         // address, and exactly one key per point is
                                                                         // required.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // The worker ends after MAX_REOPEN_COUNT + 2 failed
                                                                                 // attempts. The error does not reach the completion
                                                                                 // source.
@@ -529,6 +528,7 @@ namespace ValmeTor.Internals
                                                             foreach (var data in batchItems)
                                                             {
                                                                 rawDataPack.AddOrUpdate(data.Key, data.Value, (k, v) => data.Value);
+                                                                if ((data.Value as RawPointData).CheckStatusPointIsOnline()) onlineIds.Add(commId);
                                                             }
                                                         }
                                                         catch (Exception ex)
@@ -543,11 +543,11 @@ namespace ValmeTor.Internals
                                                                 // Everything else becomes DT_NONE.
                                                                 if (item.DataType == DataType.DT_多位)
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_多位, bitArray: item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
+                                                                    _rawData = RawPointData.From(DataType.DT_多位, null, null, item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
                                                                 }
                                                                 else
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                    _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 }
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
@@ -613,11 +613,11 @@ namespace ValmeTor.Internals
                     }
 
                     // The second pass polls only online stations whose comm id was added to
-                    // onlineIds, meaning stations with no equipmentStatus point. Distinct is
+                    // onlineIds: a status read that came back online, or no equipmentStatus point. Distinct is
                     // needed because several stations can share one comm id and add it more than
                     // once. Without it, the join would return a station once per duplicate entry
                     // and poll it several times.
-                    foreach (var (sid, commId, _) in onlines.Join(onlineIds.Distinct(), outer => outer.commId, inner => inner, (outer, inner) => outer))
+                    foreach (var (sid, commId, _) in onlines.Join(onlineIds.Distinct(), outer => outer.stationId, inner => inner, (outer, inner) => outer))
                     {
                         if (await WaitPollPauseSubmitState()) break;
 
@@ -656,7 +656,7 @@ namespace ValmeTor.Internals
 
                                         switch (pm.Key)
                                         {
-                                            case RegisterType.Discrete://离散量
+                                            case RegisterType.Input://离散量
                                                 {
                                                     var batchItems = new RawDataPack(sid);
                                                     foreach (var _pm in pm.Value)
@@ -682,19 +682,18 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadDiscreteInputs(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadDiscreteInputs(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // Points are paired with their group start address.
                                                                         // The pack must then hold one key per point of the
                                                                         // chunk.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // This ends only this worker. The chunk resolves
                                                                                 // through another client or the timeout.
                                                                                 throw new Exception("Poll data is empty!");
@@ -738,7 +737,7 @@ namespace ValmeTor.Internals
                                                             exceptions.Add(new Exception($"{host}: Poll {pm.Key} start at address {_pm[0].Item1} with {_pm.Count} points failed!", ex));
                                                             foreach (var item in _pm.SelectMany(i => i.Item2))
                                                             {
-                                                                var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                             }
@@ -755,7 +754,7 @@ namespace ValmeTor.Internals
                                                     }
                                                 }
                                                 break;
-                                            case RegisterType.Input://输入寄存器（整数，科学计数）
+                                            case RegisterType.Coil://线圈
                                                 {
                                                     var batchItems = new RawDataPack(sid);
                                                     foreach (var _pm in pm.Value)
@@ -780,18 +779,17 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadInputRegisters(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadCoils(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // Exactly one key per point is required for a read
                                                                         // to count.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // This worker stops after MAX_REOPEN_COUNT + 2
                                                                                 // incomplete reads.
                                                                                 throw new Exception("Poll data is empty!");
@@ -832,7 +830,7 @@ namespace ValmeTor.Internals
                                                             exceptions.Add(new Exception($"{host}: Poll {pm.Key} start at address {_pm[0].Item1} with {_pm.Count} points failed!", ex));
                                                             foreach (var item in _pm.SelectMany(i => i.Item2))
                                                             {
-                                                                var _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                var _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                             }
@@ -872,17 +870,16 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadHoldingRegisters(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadHoldingRegister(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // Exactly one key per point is required.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // This ends only this worker.
                                                                                 throw new Exception("Poll data is empty!");
                                                                             }
@@ -926,11 +923,11 @@ namespace ValmeTor.Internals
                                                                 // descriptions. Other types become DT_NONE.
                                                                 if (item.DataType == DataType.DT_多位)
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_多位, bitArray: item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
+                                                                    _rawData = RawPointData.From(DataType.DT_多位, null, null, item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
                                                                 }
                                                                 else
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                    _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 }
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
@@ -972,17 +969,16 @@ namespace ValmeTor.Internals
                                                                     while (!pollCts.IsCancellationRequested)
                                                                     {
                                                                         // 每隔一段时间尝试轮巡数据，直至收集到数据
-                                                                        var values = client.ReadInputRegisters(commId, _pm[0].Item1, (ushort)_pm.Sum(i => i.Item2.Count));
+                                                                        var values = PollHelper.ReadInputRegisters(commId, _pm, client, pollCts.Token).GetAwaiter().GetResult();
                                                                         //generalPoints中批量的读取了数据，这里使用StringBuffer批量的读数据
-                                                                        var sb = new SourceBuffer(values);
                                                                         // Exactly one key per point is required.
-                                                                        var tempPack = RawDataPack.From(sb, _pm.SelectMany(i => i.Item2.Select(pp => (pp, i.Item1))).ToList());
+                                                                        var tempPack = new RawDataPack(sid, values.ToDictionary(i => i.pointId, i => (object)i.data));
                                                                         if (tempPack == null || tempPack.Keys.Count != _pm.Sum(i => i.Item2.Count))
                                                                         {
-                                                                            if (cc > MAX_REOPEN_COUNT)
+                                                                            if (cc > ReadRetryTimes)
                                                                             {
                                                                                 //脚本工具使用
-                                                                                NotificationHelper.LogString($"{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.");
+                                                                                logger.LogWarning("{host} : Poll data is empty! has ticks {ticks},will wait to reopen poll.", host, ticks);
                                                                                 // This worker gives up, and the chunk waits on
                                                                                 // another client or the timeout.
                                                                                 throw new Exception("Poll data is empty!");
@@ -1029,11 +1025,11 @@ namespace ValmeTor.Internals
                                                                 // Other types become DT_NONE.
                                                                 if (item.DataType == DataType.DT_多位)
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_多位, bitArray: item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
+                                                                    _rawData = RawPointData.From(DataType.DT_多位, null, null, item.BitArray != null ? new BitArrayBox(item.BitArray, item.BitArrayDescription2).ToItem() : null);
                                                                 }
                                                                 else
                                                                 {
-                                                                    _rawData = RawPointData.From(DataType.DT_NONE);
+                                                                    _rawData = RawPointData.From(DataType.DT_NONE, null, null, null);
                                                                 }
                                                                 rawDataPack.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
                                                                 batchItems.AddOrUpdate(item.PointId, _rawData, (k, v) => _rawData);
@@ -1086,14 +1082,13 @@ namespace ValmeTor.Internals
                         }
                     }
 
-                    // onlineIds holds only the comm ids whose station had no equipmentStatus
-                    // point. Stations outside that set are the ones whose status registers were
-                    // read. Their monitors and realtime data are cleared here, after both passes
-                    // have finished.
-                    foreach (var item in onlines.ExceptBy(onlineIds.Distinct(), i => i.commId))
+                    // Stations outside onlineIds are the ones whose status read failed or came
+                    // back offline. Their monitors and realtime data are cleared here, after both
+                    // passes have finished.
+                    foreach (var item in onlines.ExceptBy(onlineIds.Distinct(), i => i.stationId))
                     {
-                        await realTimeDataCenter.DeleteMonitors(item.sid);
-                        await realTimeDataCenter.DeleteStationRtData(item.sid);
+                        await realTimeDataCenter.DeleteMonitors(item.id);
+                        await realTimeDataCenter.DeleteStationRtData(item.id);
                     }
                 }
                 finally

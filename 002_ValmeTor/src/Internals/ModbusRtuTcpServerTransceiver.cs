@@ -45,6 +45,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     private int pollState;
     private int pollPauseSubmitState;
     private int readWritePasueTimes = 300;
+    private int ticks;
 
     public ModbusRtuTcpServerTransceiver(
         Guid id,
