@@ -180,7 +180,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
     public override void ChangedParams(DTParamsChangedEventArgs dtParams)
     {
-        if (dtParams.Type == DTConfigType.LocalHost)
+        if (dtParams.Type == DTAccessorTypes.TcpServer)
         {
             host = dtParams.Host;
             // Closing the server is enough; the status check will bind to the new host on its next
@@ -248,7 +248,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     {
         if (server is null)
         {
-            throw new VerifyException(Resources.Err_Tcp_Server_Not_Started);
+            throw new VerifyException(Resources.Language.Resources.Err_Tcp_Server_Not_Started);
         }
 
         int times = 0;
