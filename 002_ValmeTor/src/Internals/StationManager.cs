@@ -12,7 +12,6 @@ using Expressive;
 using ValmeTor.Abstractions;
 using ValmeTor.DataStorage;
 using ValmeTor.Events;
-using ValmeTor.Extensions;
 using ValmeTor.Models;
 using LiteDB;
 using MessagePipe;
@@ -120,7 +119,7 @@ namespace ValmeTor.Internals
             return dTSettingManager.DeleteTcpServerSetting(id);
         }
 
-        public Task<(Guid id, int commId, bool isp)[]> GetStationByDT(Guid id)
+        public Task<(Guid id, int stationId, bool isOwner)[]> GetStationByDT(Guid id)
         {
             return dTSettingManager.GetStationByDT(id);
         }
@@ -690,7 +689,7 @@ namespace ValmeTor.Internals
                     {
                         // Polling is suspended while the running flag changes. A VerifyException
                         // from suspending is ignored, and the pool is always resumed in finally.
-                        await dt.SuspendPool(false);
+                        await dt.SuspendPool(false, CancellationToken.None);
                     }
                     catch (VerifyException)
                     {
@@ -1027,7 +1026,7 @@ namespace ValmeTor.Internals
         /// <param name="totalWaiter"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        public async Task<(List<Dictionary<int, object>> datas, Exception? error)> ReadDeviceHistoryRecord(Guid id,
+        public async Task<(List<Dictionary<int, object>> recodes, Exception? exception)> ReadDeviceHistoryRecord(Guid id,
             HistoryHeaderType historyHeaderType, IReadOnlyList<HistoryHeaderRecord> headers,
             TaskCompletionSource<int> totalWaiter, CancellationToken cancellationToken)
         {
@@ -1161,9 +1160,9 @@ namespace ValmeTor.Internals
                     foreach (var station in stations
                         .Where(i => i.CommConfig != null).Where(i => i.AllowComm).Where(i => i.IsRunning))
                     {
-                        // Stations whose device status is Closed are skipped, so no calculation or
+                        // Stations whose device status is Offline are skipped, so no calculation or
                         // link suspension happens for them.
-                        if (realTimeDataCenter.GetDeviceStatus(station.Id) != DeviceStatus.Closed)
+                        if (realTimeDataCenter.GetDeviceStatus(station.Id) != DeviceStatus.Offline)
                         {
                             if (pointManager.TryGetPoints2(station.Id,
                                 out var generals, out var playloads, out var actions, out var grids, out var batteries))
@@ -1180,7 +1179,7 @@ namespace ValmeTor.Internals
                                 //不允许通信时直接计算
                                 var onlyReal = allCalPoints.NullOrEmpty() || allCalPoints.Select(calculationPoint =>
                                                 calculationPoint.CalculationArgs!.All(i =>
-                                                    allPoints.Single(j => j.PointId == i).RWRole == RWRole.Read)).And();
+                                                    allPoints.Single(j => j.PointId == i).RWRole == RWRole.Read)).And(i => i);
                                 try
                                 {
                                     // Points that may need a live device read wait 10 s first,
