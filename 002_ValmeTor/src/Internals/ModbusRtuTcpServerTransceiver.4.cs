@@ -27,8 +27,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
     internal override async Task<Dictionary<string, RawPointData>> ReadSome(int commId, RegisterType registerType, ushort address, IEnumerable<CollectionPoint> points)
     {
-        // The logged address comes from the first point. An empty set throws there, on a failed
-        // read, after the clients were polled.
+        // Copied once; the logged address comes from the first point.
         var _points = points.ToArray();
         if (registerType is RegisterType.Coil or RegisterType.Input)
         {
