@@ -17,16 +17,16 @@ namespace FluentModbus;
 public enum ModbusEndianness { LittleEndian, BigEndian }
 
 /// <summary>
-/// Values of a transport's ModbusStatus gate. Normal (0) lets Modbus-client traffic through.
-/// The program's serial wrapper blocks it at 2 (Idle/OpeningPort, set by a pause with io false);
-/// CustomTcpClient blocks it at any value other than Normal.
+/// Values of a transport's ModbusStatus gate. Normal (0) lets Modbus-client traffic through; a
+/// pause with io true (ClosingPort, ReadOnly, Stopping = 2) holds it, as the program's serial
+/// wrapper does at 2; a pause with io false (OpeningPort, Idle, Stopped = 1) lets the program's
+/// own reads and writes through.
 /// </summary>
 public static class ModbusStatus
 {
     public const int Normal = 0;
-    public const int ReadOnly = 1, ClosingPort = ReadOnly;
-    public const int Idle = 2, OpeningPort = Idle;
-    public const int Stopping = 3, Stopped = 4;
+    public const int OpeningPort = 1, Idle = OpeningPort, Stopped = OpeningPort;
+    public const int ClosingPort = 2, ReadOnly = ClosingPort, Stopping = ClosingPort;
 }
 
 /// <summary>The device answered with an exception frame (function code | 0x80).</summary>
@@ -257,7 +257,7 @@ public class ModbusRtuOverTcpClient : ModbusClient
 /// <summary>
 /// TCP transport of the customised library. Traffic of a Modbus client (through the
 /// IModbusRtuSerialPort members) fails fast with InvalidOperationException while ModbusStatus is
-/// not Normal; the public ReadAsync/WriteAsync the program uses for its own frames always work.
+/// ClosingPort (2); the public ReadAsync/WriteAsync the program uses for its own frames always work.
 /// </summary>
 public class CustomTcpClient : TcpClient, IModbusRtuSerialPort
 {
@@ -291,8 +291,8 @@ public class CustomTcpClient : TcpClient, IModbusRtuSerialPort
 
     private void Gate()
     {
-        // 0 is ModbusStatus.Normal (the property hides the class name here).
-        if (ModbusStatus != 0) throw new InvalidOperationException($"Modbus traffic is held (status {ModbusStatus}).");
+        // 2 is ModbusStatus.ClosingPort (the property hides the class name here).
+        if (ModbusStatus == 2) throw new InvalidOperationException($"Modbus traffic is held (status {ModbusStatus}).");
     }
 
     string IModbusRtuSerialPort.PortName => Client?.RemoteEndPoint?.ToString() ?? string.Empty;

@@ -7,6 +7,9 @@ namespace ValmeTor.Models
     [CollectionDefinition("products")]
     internal class ProductDTO(string nameZHCN, string nameEN) : ILiteDbDto
     {
+        /// <summary>LiteDB rebuilds stored records through this constructor.</summary>
+        public ProductDTO() : this(string.Empty, string.Empty) { }
+
         [LiteDB.BsonId(true)]
         public Guid Id { get; set; }
         public string NameZHCH { get; set; } = nameZHCN;
