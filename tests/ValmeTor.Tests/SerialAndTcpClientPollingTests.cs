@@ -33,7 +33,14 @@ public class SerialAndTcpClientPollingTests(ContainerFixture fixture)
         var points = new[] { Point("equipmentStatus", RegisterType.HoldingRegister, 100, RWRole.Read, true), Point("volt", RegisterType.InputRegister, 10, RWRole.Read), Setting }
             .Select(p => db.Mapper.ToDocument(p));
         var product = await db.AddProducts(("p" + Guid.NewGuid().ToString("N"), "p"), "p.xlsx", points, [], [], [], [], new HistoryHeader());
-        await fixture.Resolve<PointManager>().UpdateProduct(product);
+        // InfoLiteDbStoreage.AddProducts does not await the write of the point tables, so the
+        // product is reloaded until its points are there.
+        var pointManager = fixture.Resolve<PointManager>();
+        for (var i = 0; i < 50 && !pointManager.CheckProductHasDeviceStatus(product); i++)
+        {
+            await Task.Delay(i == 0 ? 0 : 100);
+            await pointManager.UpdateProduct(product);
+        }
         return await fixture.Resolve<IStationManager>().AddStation(new Station(Guid.Empty, product)
         {
             Name = "s" + Guid.NewGuid().ToString("N"), CommId = commId, CommType = type, CommConfig = link, AllowComm = true, IsRunning = true,
