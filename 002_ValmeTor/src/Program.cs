@@ -4,7 +4,6 @@ using CoreLib.Wpf;
 using CoreLib.Wpf.Console;
 using CoreLib.Wpf.Utils;
 
-using ValmeTor.ConsoleApp;
 using ValmeTor.DependencyInjection;
 using ValmeTor.Resources.Language;
 using ValmeTor.ViewModels;
@@ -14,7 +13,6 @@ using System.IO;
 using System.Windows;
 
 using CoreLibConfigHelper = CoreLib.Configurations.ConfigHelper;
-using Windows.Win32.Storage.FileSystem;
 
 using ValmeTor.Configurations;
 using CoreLib.NativeClasses;

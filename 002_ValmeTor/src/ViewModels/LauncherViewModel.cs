@@ -5,7 +5,6 @@ using CoreLib.Configurations;
 using CoreLib.Events;
 using CoreLib.Exceptions;
 using CoreLib.Location;
-using CoreLib.Models;
 using CoreLib.Utils;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
@@ -17,9 +16,7 @@ using ValmeTor.Events;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;
 using ValmeTor.Models;
-using ValmeTor.PollClients;
 using ValmeTor.Resources.Language;
-using ValmeTor.Utils;
 using ValmeTor.Views;
 using MessagePipe;
 using Microsoft.Extensions.Logging;
@@ -449,7 +446,7 @@ namespace ValmeTor.ViewModels
                 {
                     await Application.Current.ShowProgressDialogTask(async (ph) =>
                     {
-                        await SwitchContent("d");
+                        await SwitchContent("d", station.Id);
                     }, ownerHost: owner.DialogHostId, exFormatter: ex =>
                           {
                               return ExceptionsHelper.GetFriendlyError(ex);
@@ -695,7 +692,7 @@ namespace ValmeTor.ViewModels
         /// </summary>
         /// <param name="obj"></param>
         /// <returns></returns>
-        public Task SwitchContent(string obj, Guid? stationId)
+        public Task SwitchContent(string obj, Guid? stationId = null)
         {
             return SwitchContentCore(obj, stationId);
         }
@@ -1109,7 +1106,7 @@ namespace ValmeTor.ViewModels
         /// 编辑串口服务器
         /// </summary>
         /// <param name="serial"></param>
-        internal async void EditSerial(StationSerialTreeNode serial)
+        internal async Task EditSerial(StationSerialTreeNode serial)
         {
             object? obj = serial.Tag;
             if (obj is null || obj is not SerialSetting)
@@ -1138,7 +1135,7 @@ namespace ValmeTor.ViewModels
         /// 编辑网口服务器
         /// </summary>
         /// <param name="tcp"></param>
-        internal async void EditTcp(StationTcpServerTreeNode tcp)
+        internal async Task EditTcp(StationTcpServerTreeNode tcp)
         {
             object? obj = tcp.Tag;
             if (obj is null || obj is not TcpSetting)
@@ -1244,7 +1241,7 @@ namespace ValmeTor.ViewModels
         /// 删除串口服务器
         /// </summary>
         /// <param name="serialSetting"></param>
-        internal async void DeleteSerial(StationSerialTreeNode serialSetting)
+        internal async Task DeleteSerial(StationSerialTreeNode serialSetting)
         {
             object? obj = serialSetting.Tag;
             if (obj is null || obj is not SerialSetting)
@@ -1296,7 +1293,7 @@ namespace ValmeTor.ViewModels
         /// 删除网口服务器
         /// </summary>
         /// <param name="tcpServerSetting"></param>
-        internal async void DeleteTcpServer(StationTcpServerTreeNode tcpServerSetting)
+        internal async Task DeleteTcpServer(StationTcpServerTreeNode tcpServerSetting)
         {
             object? obj = tcpServerSetting.Tag;
             if (obj is null || obj is not TcpSetting)

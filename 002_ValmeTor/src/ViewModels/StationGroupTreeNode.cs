@@ -1,6 +1,4 @@
 using CoreLib.Events;
-using CoreLib.LogRecords;
-using CoreLib.Models;
 using CoreLib.Utils;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Domain;
