@@ -526,7 +526,7 @@ public static class ThrowHelper
     /// <exception cref="VerifyException">驗證失敗拋出例外。</exception>
     public static int CheckInt32
     (
-        string value, string errorMessage,
+        this string value, string errorMessage,
         int min, int max,
         Intervals minIntervals = default, Intervals maxIntervals = default
     )

@@ -7,7 +7,7 @@ namespace CoreLib.Utils;
 
 public static class ProcessExtensions
 {
-    public static void Run(string path, string args, string? workingDirectory = null, string verb = "")
+    public static void Run(string path, string args = "", string? workingDirectory = null, string verb = "")
     {
         var workdir = workingDirectory;
         if (string.IsNullOrEmpty(workingDirectory))

@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Core;
 using CoreLib.Wpf;
+using System.Windows;
 
 using ValmeTor.ViewModels;
 using ValmeTor.Views.Controls;

@@ -10,8 +10,6 @@ using ValmeTor.Events;
 using ValmeTor.Exceptions;
 using ValmeTor.Models;
 using ValmeTor.Resources.Language;
-using ValmeTor.Utils;
-using ValmeTor.Utils.Extensions;
 using Microsoft.Extensions.Logging;
 using MessagePipe;
 using System;
@@ -261,7 +259,7 @@ namespace ValmeTor.ViewModels
                 };
 
                 await this.stationManager.AddStation(station);
-            }, this.owner, verifyFunc: async () =>
+            }, this.owner, verify: async () =>
             {
                 // Checks run in order and the first failure aborts the save with its localized
                 // message.
@@ -318,7 +316,7 @@ namespace ValmeTor.ViewModels
             }, null, ex => ex.GetFriendlyError(), exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
-            }, closeAction: () =>
+            }, success: () =>
             {
                 // Runs only after a successful save: shows the success message, then closes the
                 // dialog with true on the UI thread.

@@ -141,7 +141,7 @@ namespace ValmeTor.ViewModels
                                 CommType = station.CommType,
                                 CommConfig = station.CommConfig,
                                 IsRunning = station.IsRunning
-                            });
+                            }, false);
                         }
                     }
                     finally { stationManager.ResumePool(station.CommConfig!.Value); }
@@ -162,7 +162,7 @@ namespace ValmeTor.ViewModels
                         // Only stations on the same link (same CommConfig) are checked, and the
                         // station itself is excluded so re-entering its current id passes. A match
                         // on another station aborts before anything is written to the device.
-                        if ((await stationManager.GetStationByDT(station.CommConfig!.Value)).Where(i => i.StationId != station.Id).Count(i => i.CommId == _commid) > 0)
+                        if ((await stationManager.GetStationByDT(station.CommConfig!.Value)).Where(i => i.id != station.Id).Count(i => i.stationId == _commid) > 0)
                         {
                             throw new VerifyException(Resources.Language.Resources.Err_Serial_Already_Has_CommId);
                         }
@@ -170,7 +170,7 @@ namespace ValmeTor.ViewModels
                     if (station.CommType == StationCommType.Tcp)
                     {
                         await stationManager.GetTcpSettings();
-                        if ((await stationManager.GetStationByDT(station.CommConfig!.Value)).Where(i => i.StationId != station.Id).Count(i => i.CommId == _commid) > 0)
+                        if ((await stationManager.GetStationByDT(station.CommConfig!.Value)).Where(i => i.id != station.Id).Count(i => i.stationId == _commid) > 0)
                         {
                             throw new VerifyException(Resources.Language.Resources.Err_Tcps_Already_Has_CommId);
                         }

@@ -1,12 +1,9 @@
 using CoreLib;
-using CoreLib.Collections;
 using CoreLib.Configurations;
 using CoreLib.Wpf;
-using CoreLib.Wpf.Analysis;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm;
-using CoreLib.Wpf.Other;
 using ValmeTor.Resources.Language;
 using Microsoft.Extensions.Logging;
 using System.IO;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Ports;
 using System.Windows;
 using System.Windows.Input;

@@ -139,8 +139,8 @@ namespace ValmeTor.ViewModels
                     }
                     #endregion
                 }, owner,
-            exHandle: new Func<Exception, string>((ex) => ExceptionsHelper.GetFriendlyError(ex)),
-            exLog: new Action<Exception, string>((ex, err) => logger.LogError(ex, err)));
+            exFormatter: new Func<Exception, string>((ex) => ExceptionsHelper.GetFriendlyError(ex)),
+            exHandler: new Action<Exception, string>((ex, err) => logger.LogError(ex, err)));
         }
         private void Cancel(object obj)
         {
@@ -176,7 +176,7 @@ namespace ValmeTor.ViewModels
             await Application.Current.ShowNotMainProgressDialogTask(
                 async (ph) =>
                 {
-                    // Product is non-null here because exVerify rejects a null product before this
+                    // Product is non-null here because verify rejects a null product before this
                     // body runs; the flag tells EditStation whether the product changed.
                     bool isFireProductChangedEvent = this.station.Product != this.product!.Value;
                     await this.stationManager.EditStation(new Station(this.station.Id, this.product!.Value)
@@ -206,7 +206,7 @@ namespace ValmeTor.ViewModels
                         } : this.station.IsRunning
                     }, isFireProductChangedEvent);
                 }, owner,
-            exVerify: async () =>
+            verify: async () =>
             {
                 ThrowHelper.CheckNullOrEmpty(this.name, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"),
                     Application.Current.FindResourceSafe<string>("Text_Name")));
@@ -252,8 +252,8 @@ namespace ValmeTor.ViewModels
                 }
                 return true;
             },
-            exHandle: new Func<Exception, string>((ex) => ExceptionsHelper.GetFriendlyError(ex)),
-            exLog: (ex, err) => logger.LogError(ex, err), exAfters: () =>
+            exFormatter: new Func<Exception, string>((ex) => ExceptionsHelper.GetFriendlyError(ex)),
+            exHandler: (ex, err) => logger.LogError(ex, err), success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(this.owner, Resources.Language.Resources.Msg_Success);
                 // DialogResult and Close must run on the UI thread; DialogResult true tells the

@@ -250,12 +250,12 @@ namespace ValmeTor.ViewModels
                     }, DispatcherPriority.Normal);
 #pragma warning restore CA1416 // 验证平台兼容性
                 }
-            }, owner, exceptionFunc: ex =>
+            }, owner, exFormatter: ex =>
             {
                 // The dialog shows a friendly message while the full exception goes to the log
                 // below.
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exception: (ex, err) =>
+            }, exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             });

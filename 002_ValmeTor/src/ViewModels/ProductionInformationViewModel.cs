@@ -59,8 +59,8 @@ internal class ProductionInformationViewModel : BaseViewModel
                 await Update(null);
             },
             owner,
-            getFriendlyError: ex => ExceptionsHelper.GetFriendlyError(ex),
-            postError: (ex, err) => logger.LogError(ex, err));
+            exFormatter: ex => ExceptionsHelper.GetFriendlyError(ex),
+            exHandler: (ex, err) => logger.LogError(ex, err));
     }
 
     private async Task Update(object obj)

@@ -1,7 +1,4 @@
 using CoreLib;
-using CoreLib.ArgumentsPacker;
-using CoreLib.Extensions;
-using CoreLib.FIleSystems;
 using CoreLib.IO.Ports;
 using CoreLib.Utils;
 using CoreLib.Wpf;
@@ -12,6 +9,7 @@ using ValmeTor.Abstractions;
 using ValmeTor.Models;
 using Microsoft.Extensions.Logging;
 using System.Drawing;
+using System.IO;
 using System.IO.Ports;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -126,7 +124,7 @@ namespace ValmeTor.ViewModels
 			ex => ExceptionsHelper.GetFriendlyError(ex),
 			(ex, err) => logger.LogError(ex, err),
 			startAfterTaskCompleted: true,
-			startAfterWindowLoaded: true, showProcessPercent: true, progressUpdateInterval: 100, isDeterminate: false, progressText: null,
+			startAfterWindowLoaded: true, showProcessPercent: true, fixedHeight: 100, isDeterminate: false, progressText: null,
 			success: () => Application.Current.Invoke(() =>
 			{
 				// Runs on the UI thread because the success callback may arrive from a worker

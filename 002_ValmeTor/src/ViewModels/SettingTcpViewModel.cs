@@ -1,7 +1,5 @@
 using CoreLib;
-using CoreLib.Data.LiteDB;
 using CoreLib.Exceptions;
-using CoreLib.Extensions;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Domain;
@@ -85,7 +83,7 @@ namespace ValmeTor.ViewModels
 			ex => ExceptionsHelper.GetFriendlyError(ex),
 			(ex, err) => logger.LogError(ex, err),
 			startAfterTaskCompleted: true,
-			startAfterWindowLoaded: true, showProcessPercent: true, progressUpdateInterval: 100, isDeterminate: false, progressText: null,
+			startAfterWindowLoaded: true, showProcessPercent: true, fixedHeight: 100, isDeterminate: false, progressText: null,
 			success: () => Application.Current.Invoke(() =>
 			{
 				// Marshalled to the UI thread; the window reports success only after the save

@@ -1,7 +1,5 @@
 using CoreLib;
 using CoreLib.Abstractions;
-using CoreLib.Managements;
-using CoreLib.ViewModels;
 using CoreLib.Wpf.Controls;
 
 using ValmeTor.Resources.Language;
@@ -10,9 +8,6 @@ using CoreLibConfigHelper = CoreLib.Configurations.ConfigHelper;
 using ValmeTor.Configurations;
 using System.Text.Json;
 using ValmeTor.Models;
-using CoreLib.Wpf.Controls.Messager;
-using CoreLib.Converters;
-using ValmeTor.Entities;
 
 namespace ValmeTor.Views;
 
