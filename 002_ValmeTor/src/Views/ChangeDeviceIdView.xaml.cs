@@ -17,4 +17,6 @@ public partial class ChangeDeviceIdView
     {
         InitializeComponent();
     }
+
+    private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.ChangeDeviceIdViewModel)?.LoadedCommand.Execute(null);
 }

@@ -17,4 +17,6 @@ public partial class EditSerialView
     {
         InitializeComponent();
     }
+
+    private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.EditSerialViewModel)?.LoadedCommand.Execute(null);
 }
