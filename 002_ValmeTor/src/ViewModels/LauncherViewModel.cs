@@ -553,7 +553,7 @@ namespace ValmeTor.ViewModels
             }, ownerHost: owner.DialogHostId, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, fixedHeight: 100, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, fixedHeight: 100, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -743,7 +743,7 @@ namespace ValmeTor.ViewModels
                         }
 
                         var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<HomeContentView, HomeContentViewModel>(
-                            parameters: [
+                            options: [
                                 new NamedParameter("ownerWin", owner),
                                 new NamedParameter("station", _station)
                             ]));
@@ -766,7 +766,7 @@ namespace ValmeTor.ViewModels
                                     throw new VerifyException(Application.Current.FindResourceSafe<string>("Text_No_Station_Selected"));
                                 }
                                 var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<StationOverviewContentView, StationOverviewContentViewModel>(
-                                  parameters: [
+                                  options: [
                                       new NamedParameter("ownerWin", owner),
                                       new NamedParameter("station", station)
                                   ]));
@@ -789,7 +789,7 @@ namespace ValmeTor.ViewModels
                                     throw new VerifyException(Application.Current.FindResourceSafe<string>("Text_No_Station_Selected"));
                                 }
                                 var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<SettingContentOneView, SettingContentOneViewModel>(
-                                  parameters: [
+                                  options: [
                                       new NamedParameter("ownerWin", owner),
                                       new NamedParameter("station", station)
                                   ]));
@@ -820,7 +820,7 @@ namespace ValmeTor.ViewModels
                                     throw new VerifyException(Application.Current.FindResourceSafe<string>("Text_No_Station_Selected"));
                                 }
                                 var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<DeviceHistoryExportView, DeviceHistoryExportViewModel>(
-                                  parameters: [
+                                  options: [
                                       new NamedParameter("ownerWin", owner),
                                       new NamedParameter("station", station)
                                   ]));
@@ -845,7 +845,7 @@ namespace ValmeTor.ViewModels
                     this.logger.LogWarning("unknow contentType {contentType}", contentType);
                     {
                         var (c, vm) = Application.Current.Invoke(() => Application.Current.CreateControlAndVM<ErrorView, ErrorViewModel>(
-                                  parameters: [new NamedParameter("errorInfo", "没有实现")]));
+                                  options: [new NamedParameter("errorInfo", "没有实现")]));
                         _vm = vm;
                         Content = c;
                     }
@@ -899,7 +899,7 @@ namespace ValmeTor.ViewModels
             }, owner, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -931,7 +931,7 @@ namespace ValmeTor.ViewModels
             }, owner, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -1030,7 +1030,7 @@ namespace ValmeTor.ViewModels
             }, owner, exFormatter: ex =>
             {
                 return ExceptionsHelper.GetFriendlyError(ex);
-            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+            }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
             {
                 Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
             });
@@ -1233,7 +1233,7 @@ namespace ValmeTor.ViewModels
                 }, owner, exFormatter: ex =>
                 {
                     return ExceptionsHelper.GetFriendlyError(ex);
-                }, exHandler: (ex, err) => { logger.LogError(ex, err); }, showMsgTop: () =>
+                }, exHandler: (ex, err) => { logger.LogError(ex, err); }, success: () =>
                 {
                     Application.Current.ShowWindowsMessageBox(owner, Resources.Language.Resources.Msg_Success, icon: MessageBoxImage.None);
                 });
