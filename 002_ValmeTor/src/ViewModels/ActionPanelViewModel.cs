@@ -167,7 +167,7 @@ namespace ValmeTor.ViewModels
             {
                 var _action_points = points1.Where(i =>
                 {
-                    return i.Type is PointType.总遥控点 or PointType.MultiPointDelivery;
+                    return i.Type is PointType.Action or PointType.MultiPointDelivery;
                 }).Where(i =>
                 {
                     // GroupName is compared here, while sending filters by GroupZHCH.
@@ -221,7 +221,7 @@ namespace ValmeTor.ViewModels
             {
                 var _action_points = points1.Where(i =>
                 {
-                    return i.Type is PointType.总遥控点 or PointType.MultiPointDelivery;
+                    return i.Type is PointType.Action or PointType.MultiPointDelivery;
                 }).Where(i =>
                 {
                     return this.group == null || (this.group != null && i.GroupName.Equals(this.group));

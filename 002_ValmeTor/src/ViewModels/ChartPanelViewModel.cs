@@ -13,29 +13,16 @@ using System.Collections.ObjectModel;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using System.Windows.Media.Animation;
-using ValmeTor.ViewModels.ConfigEditor;
-using ValmeTor.Models.Protocols.Modbus;
-using static ValmeTor.ViewModels.ConfigEditor.DataConfigEditorViewModel;
-using CoreLib.Net;
 using IPAddress = System.Net.IPAddress;
-using static CoreLib.Net.NetworkStatistic;
 using PeanutButter.INI;
-using ValmeTor.Models.Scripting;
-using ValmeTor.Controls.Scripting;
 using System.Threading;
-using static ValmeTor.ViewModels.ConfigEditor.BackupViewModel;
-using CoreLib.BclExtensions;
-using ValmeTor.Models.Convert;
 using System.Net.Sockets;
 using OxyPlot;
 using ValmeTor.Models;
 using ValmeTor.Internals;
 using OxyPlot.Legends;
 using Autofac;
-using ModbusConnection = ValmeTor.Models.Protocols.Modbus.RTU.Connection;
-using ModbusConnectionConfig = ValmeTor.Models.Protocols.Modbus.RTU.ConnectionConfig;
 using FluentModbus;
-using QuartZ.Quartzs;
 using Quartz;
 using ValmeTor.DataStorage;
 using Microsoft.Extensions.Logging;
@@ -43,7 +30,6 @@ using MessagePipe;
 using AutoMapper;
 using Microsoft.Extensions.DependencyInjection;
 using Expressive;
-using Expressive.Functions;
 using System.Text.Json;
 using OxyPlot.Wpf;
 using static OxyPlot.Axes.LogarithmicAxis;
@@ -51,9 +37,6 @@ using System.Text.Json.Serialization;
 using ValmeTor.Views.Controls.OxyplotExtensions;
 using System.Net.WebSockets;
 using System.Dynamic;
-using static ValmeTor.ViewModels.StationDisplayViewModel;
-using OxyPlot.Filters;
-using ValmeTor.Models.DataServer;
 using System.Text.Json.Nodes;
 
 namespace ValmeTor.ViewModels
@@ -397,7 +380,7 @@ namespace ValmeTor.ViewModels
                                     var main_v = (__v as RawPointData).GetData(out var main_type);
                                     var dv = mainPoint.GetDisplayValue(main_v).Value;
                                     //主点位在线，计算主支关系
-                                    if (int.TryParse($"{(__v = dv.v)}", out int mainValue))
+                                    if (int.TryParse($"{(__v = dv.value)}", out int mainValue))
                                     {
                                         // The real-time snapshot is disposable. It is released
                                         // once the main value has been read.
@@ -548,7 +531,7 @@ namespace ValmeTor.ViewModels
                                     var main_v = (__v as RawPointData).GetData(out var main_type);
                                     var dv = mainPoint.GetDisplayValue(main_v).Value;
                                     //主点位在线，计算主支关系
-                                    if (int.TryParse($"{(__v = dv.v)}", out int mainValue))
+                                    if (int.TryParse($"{(__v = dv.value)}", out int mainValue))
                                     {
                                         data?.Dispose();
                                         var args = new SelectedArgsTabViewModel
@@ -658,7 +641,7 @@ namespace ValmeTor.ViewModels
         /// <summary>
         /// 更新实时曲线数据
         /// </summary>
-        public async void GetLiveChart(bool useDefault)
+        public async void GetLiveChart(bool useDefault = false)
         {
             //监控点位组分类
             if (GetStation != null && pointManager.TryGetPoints2(GetStation.Id,
@@ -827,7 +810,7 @@ namespace ValmeTor.ViewModels
                         if (cp.HasDescription() || cp.DataType == DataType.DT_位)
                         {
                             var val = rd.GetData(out var type);
-                            var sv = cp.GetDisplayValue(val).Value.v;
+                            var sv = cp.GetDisplayValue(val).Value.value;
                             var ts = DateTimeOffset.UtcNow.ToLocalTime().DateTime;
 
                             var statusPoint = statusChart.Value.axis;
@@ -1339,7 +1322,7 @@ namespace ValmeTor.ViewModels
                                             var v = _v.AsDouble;
                                             var ts = DateTimeOffset.FromUnixTimeMilliseconds(_ts.AsInt64).ToLocalTime().DateTime;
 
-                                            var sv = cp.GetDisplayValue(v).Value.v;
+                                            var sv = cp.GetDisplayValue(v).Value.value;
 
                                             if (v <= yAxis.Maximum && v >= yAxis.Minimum)
                                             {

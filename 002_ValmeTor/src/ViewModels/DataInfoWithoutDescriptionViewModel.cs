@@ -1,5 +1,4 @@
 using CoreLib.Wpf;
-using CoreLib.Wpf.Converter;
 using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Mvvm.Models;

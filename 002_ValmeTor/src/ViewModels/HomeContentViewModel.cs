@@ -1,8 +1,5 @@
 using AutoMapper;
 using CoreLib.Events;
-using CoreLib.Extensions;
-using CoreLib.Native.NVAPI;
-using CoreLib.Util;
 using CoreLib.Utils;
 using CoreLib.Wpf;
 using CoreLib.Wpf.ComponentModel;
@@ -12,9 +9,6 @@ using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Mvvm.Models;
 using DocumentFormat.OpenXml.Drawing.Charts;
 using ValmeTor.Abstractions;
-using ValmeTor.Behaviors;
-using ValmeTor.Commands;
-using ValmeTor.Converters;
 using ValmeTor.DataStorage;
 using ValmeTor.Events;
 using ValmeTor.Exceptions;
@@ -246,7 +240,7 @@ namespace ValmeTor.ViewModels
                 chartPanelViewModel.GenValueChart();
                 chartPanelViewModel.GenStatusChart();
                 return Task.CompletedTask;
-            }, ownerWin, errorHandle: ex => ex.GetFriendlyError(), logError: (ex, err) =>
+            }, ownerWin, exFormatter: ex => ex.GetFriendlyError(), exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             });
@@ -508,10 +502,10 @@ namespace ValmeTor.ViewModels
                     }
                 }
 
-            }, ownerWin, errorHandle: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed), logError: (ex, err) =>
+            }, ownerWin, exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed), exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
-            }, logExceptionWithAction: false, success: () =>
+            }, success: () =>
             {
                 // The success box is shown only when the whole delegate completed without
                 // throwing.

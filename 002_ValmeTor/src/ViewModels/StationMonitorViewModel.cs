@@ -1,10 +1,7 @@
 using CoreLib;
 using CoreLib.Events;
-using CoreLib.LogRecords;
-using CoreLib.Models;
 using CoreLib.Utils;
 using CoreLib.Wpf.Mvvm;
-using CoreLib.Wpf.ViewModels;
 using ValmeTor.Resources.Language;
 using System.ComponentModel;
 
@@ -40,10 +37,10 @@ namespace ValmeTor.ViewModels
 		{
 			get
 			{
-				// Null and any status other than Connected both show as disconnected.
+				// Null and any status other than Online both show as disconnected.
 				return
-				Status == null || Status == DeviceStatus.DisConnected ? Resources.Language.Resources.Text_Serial_DisConnected :
-				Status == DeviceStatus.Connected ? Resources.Language.Resources.Text_Serial_Connected :
+				Status == null || Status == DeviceStatus.Offline ? Resources.Language.Resources.Text_Serial_DisConnected :
+				Status == DeviceStatus.Online ? Resources.Language.Resources.Text_Serial_Connected :
 				Resources.Language.Resources.Text_Serial_DisConnected;
 			}
 		}

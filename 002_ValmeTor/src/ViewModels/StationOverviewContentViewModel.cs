@@ -275,7 +275,7 @@ namespace ValmeTor.ViewModels
 
 
             // The dialog receives the current station object by the parameter name "station".
-            Application.Current.OpenNewWindowDialog<ProductionInformationView, ProductionInformationViewModel>(out var _, owner: ownerWin, extraParameters: [new NamedParameter("station", (object)station)]);
+            Application.Current.OpenNewWindowDialog<ProductionInformationView, ProductionInformationViewModel>(out var _, owner: ownerWin, parameters: [new NamedParameter("station", (object)station)]);
         }
 
         internal override Task Loaded()
@@ -348,7 +348,7 @@ namespace ValmeTor.ViewModels
                         data.TryGetValue(mainPoint.PointId, out var dd) &&
                         (dd as RawPointData)!.GetData(out var dataType) is var dv_tmp &&
                         mainPoint.GetDisplayValue(dv_tmp) is var dv &&
-                        dv.Value.displayValueZhCh is var displayValueZhCh && dv.Value.displayValueEn is var displayValueEn &&
+                        dv.Value.ch is var displayValueZhCh && dv.Value.en is var displayValueEn &&
                         dv.Value.value is var value &&
                         value is not null)
                     {

@@ -1,4 +1,3 @@
-using ValmeTor.Device.Models;
 using System.Windows.Controls;
 using System.Windows.Markup;
 

@@ -13,7 +13,7 @@ public static class OxyplotHelper
     {
         // The palette repeats every 6 indices: 0 and 6 give Red, 7 gives Green. For negative i, C#
         // % returns a negative result, which matches no case and gives Red.
-        return i % 6 switch
+        return (i % 6) switch
         {
             1 => OxyColors.Green,
             2 => OxyColors.Blue,
