@@ -505,11 +505,11 @@ namespace ValmeTor.ViewModels
             }, ownerWin, exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed), exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
-            }, success: () =>
+            }, showProcessPercent: false, success: () =>
             {
                 // The success box is shown only when the whole delegate completed without
                 // throwing.
-                ApplicationExtensions.ShowWindowsMessageBox(Application.Current,
+                CoreLib.Wpf.ApplicationExtensions.ShowWindowsMessageBox(Application.Current,
                        ownerWin,
                        Resources.Language.Resources.Text_Send_Success,
                        string.Empty, MessageBoxButton.OK, MessageBoxImage.None);
