@@ -1,0 +1,102 @@
+using CoreLib.Events;
+
+using MessagePipe;
+
+using OxyPlot;
+
+using ValmeTor.Abstractions;
+using ValmeTor.Events;
+using ValmeTor.Internals;
+using ValmeTor.Jobs;
+using ValmeTor.Models;
+using ValmeTor.ViewModels;
+using ValmeTor.Views.Controls.OxyplotExtensions;
+
+namespace ValmeTor.Tests;
+
+[Collection(ContainerFixture.Name)]
+public class MonitorTests(ContainerFixture fixture)
+{
+    [Fact]
+    public async Task Real_time_values_reach_the_data_center_and_the_screens_subscription()
+    {
+        var manager = fixture.Resolve<IStationManager>();
+        var id = await manager.AddStation(new Station(Guid.Empty, Guid.NewGuid()) { Name = "mon-" + Guid.NewGuid().ToString("N")[..8], CommId = 1 });
+        var changed = new TaskCompletionSource<RawDataChangedEventArgs>();
+        using var sub = fixture.Resolve<IAsyncSubscriber<Guid, RawDataChangedEventArgs>>().Subscribe(id, (e, _) =>
+        {
+            if (!e.All) changed.TrySetResult(e);
+            return ValueTask.CompletedTask;
+        });
+        try
+        {
+            var pack = new RawDataPack(id);
+            pack.TryAdd("P1", RawPointData.From(DataType.DT_16位_无符号, null, (ushort)230, null)!);
+            await fixture.Resolve<IAsyncPublisher<Guid, RawDataPack>>().PublishAsync(RawDataEventIds.RT_ID, pack);
+
+            var e = await changed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Contains("P1", e.Keys);
+            Assert.True(fixture.Resolve<RealTimeDataCenter>().TryGetData(id, out var data));
+            using (data)
+                Assert.Equal(230, Convert.ToInt32(((RawPointData)data["P1"]).GetData(out _)));
+        }
+        finally
+        {
+            await manager.DeleteStation(id);
+        }
+    }
+
+    [Fact]
+    public async Task Chart_sampling_job_publishes_a_sample_tick()
+    {
+        var ticks = 0;
+        using var sub = fixture.Resolve<IAsyncSubscriber<ChartSamplingEventArgs>>().Subscribe((_, _) =>
+        {
+            Interlocked.Increment(ref ticks);
+            return ValueTask.CompletedTask;
+        });
+
+        await fixture.Resolve<ChartSamplingJob>().Execute(null!);
+        await fixture.Resolve<ChartSamplingJob>().Execute(null!);
+
+        Assert.Equal(2, ticks);
+    }
+
+    [Fact]
+    public void At_most_three_chart_arguments_are_checked()
+    {
+        var overflows = 0;
+        var tab = new SelectedArgsTabViewModel();
+        Dictionary<string, SelectedArgsTabViewModel> groups = new() { ["g"] = tab };
+        foreach (var key in new[] { "a", "b", "c", "d" })
+            tab.Items.Add(new SelectedArgsViewModel(key, () => groups, null, () => overflows++));
+
+        foreach (var item in tab.Items)
+            item.Checked = true;
+
+        Assert.Equal(new[] { "a", "b", "c" }, tab.Items.Where(i => i.Checked).Select(i => i.Key));
+        Assert.Equal(1, overflows);
+        tab.Items[0].Checked = false;
+        tab.Items[3].Checked = true;
+        Assert.True(tab.Items[3].Checked);
+    }
+
+    [Fact]
+    public void Station_status_text_follows_the_device_status()
+    {
+        var vm = new StationMonitorViewModel();
+        Assert.Equal(Resources.Language.Resources.Text_Serial_DisConnected, vm.StatusText);
+        vm.Status = DeviceStatus.Online;
+        Assert.Equal(Resources.Language.Resources.Text_Serial_Connected, vm.StatusText);
+        vm.Status = DeviceStatus.Offline;
+        Assert.Equal(Resources.Language.Resources.Text_Serial_DisConnected, vm.StatusText);
+    }
+
+    [Fact]
+    public void Chart_palette_repeats_every_six_series()
+    {
+        Assert.Equal(OxyColors.Red, OxyplotHelper.IntToOxyColor(0));
+        Assert.Equal(OxyColors.Green, OxyplotHelper.IntToOxyColor(7));
+        Assert.Equal(OxyColors.Orange, OxyplotHelper.IntToOxyColor(11));
+    }
+}
