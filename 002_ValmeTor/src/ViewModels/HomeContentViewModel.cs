@@ -1,8 +1,5 @@
 using AutoMapper;
 using CoreLib.Events;
-using CoreLib.Extensions;
-using CoreLib.Native.NVAPI;
-using CoreLib.Util;
 using CoreLib.Utils;
 using CoreLib.Wpf;
 using CoreLib.Wpf.ComponentModel;
@@ -12,9 +9,6 @@ using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Mvvm.Models;
 using DocumentFormat.OpenXml.Drawing.Charts;
 using ValmeTor.Abstractions;
-using ValmeTor.Behaviors;
-using ValmeTor.Commands;
-using ValmeTor.Converters;
 using ValmeTor.DataStorage;
 using ValmeTor.Events;
 using ValmeTor.Exceptions;
