@@ -1,5 +1,4 @@
 using CoreLib;
-using CoreLib.Collections;
 using CoreLib.Configurations;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
