@@ -1,8 +1,6 @@
 using AutoMapper.Internal;
 using Button = System.Windows.Controls.Button;
 using CoreLib;
-using CoreLib.ComponentModel;
-using CoreLib.Diagnostics;
 using CoreLib.Exceptions;
 using CoreLib.IO.Buffers;
 using CoreLib.Wpf;
@@ -13,7 +11,6 @@ using CoreLib.Utils;
 using ValmeTor.Abstractions;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;
-using ValmeTor.Internals.Reviser;
 using ValmeTor.Models;
 using ValmeTor.Resources.Language;
 using MessagePipe;
@@ -26,21 +23,14 @@ using Expression = System.Linq.Expressions.Expression;
 using System.Runtime.CompilerServices;
 using static ValmeTor.Internals.StationManagerExtensions;
 using static ValmeTor.Resources.Language.Resources;
-using CoreLib.Collections;
-using CoreLib.Wpf.Exceptions;
 using ValmeTor.ViewModels.Extension;
 using MethodExtensions = CoreLib.Utils.MethodExtensions;
 using Image = System.Windows.Controls.Image;
-using ValmeTor.Extensions;
 using System.Windows;
 using CoreLib.Wpf.Mvvm;
 using System.IO;
-using ValmeTor.Internals.InteractionRules;
 using AutoMapper;
 using Expressive;
-using ValmeTor.Views.GroupTableView;
-using enum_ConnectionProtocol = ValmeTor.Models.ConnectionProtocol;
-using ValmeTor.Resources.Converters;
 
 namespace ValmeTor.ViewModels;
 
@@ -562,10 +552,10 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
         return Loaded();
     }
 
-    public async Task<List<(string id, string name, string value, string? uom)>?> Export()
+    public async Task<List<(string title, string value, string description, string? defaultValue)>?> Export()
     {
         var key = station.Id;
-        var list = new List<(string id, string name, string value, string? uom)>();
+        var list = new List<(string title, string value, string description, string? defaultValue)>();
         if (pointManager.TryGetPoints(key, out var points, out var grids))
         {
             var pointList = points

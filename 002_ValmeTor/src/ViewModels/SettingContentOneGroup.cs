@@ -1,8 +1,6 @@
 using ValmeTor.Abstractions;
 using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Controls;
-using CoreLib.Wpf.Attribute;
-using ValmeTor.Abstractions.Setting;
 
 namespace ValmeTor.ViewModels
 {

@@ -17,7 +17,6 @@ using ValmeTor.Resources.Language;
 using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;
 using CoreLib.Wpf.ComponentModel;
-using CoreLib.Wpf.Events;
 using CoreLib.Events;
 
 namespace ValmeTor.ViewModels

@@ -6,8 +6,6 @@ using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Mvvm.Models;
 
 using ValmeTor.Abstractions;
-using ValmeTor.Dependence;
-using ValmeTor.Dependence.Update;
 using ValmeTor.Internals;
 using ValmeTor.Models;
 

@@ -5,7 +5,6 @@ using ValmeTor.Resources.Language;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Mvvm;
 using CoreLib.Wpf.Mvvm.Models;
-using CoreLib.Wpf.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,10 +22,10 @@ namespace ValmeTor.ViewModels
         /// writable point that has no play mode placed first and the other group cells after it.
         /// Returns an empty list when the station's points cannot be resolved.
         /// </summary>
-        public async Task<List<(string key, string name, string value, string unit)>> Export()
+        public async Task<List<(string title, string value, string description, string defaultValue)>> Export()
         {
             var id = station.Id;
-            var vals = new List<(string key, string name, string value, string unit)>();
+            var vals = new List<(string title, string value, string description, string defaultValue)>();
             if (pointManager.TryGetPoints2(id, out var gpoints, out var points, out var actions, out var grids, out var bptw))
             {
                 //首先先采集一遍数据以刷新功率限值

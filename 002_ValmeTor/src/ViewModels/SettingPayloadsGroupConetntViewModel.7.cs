@@ -4,25 +4,17 @@ using ValmeTor.Abstractions;
 using ValmeTor.Models;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using CoreLib.Pagination.Internals;
 using ValmeTor.Resources.Language;
 using AutoMapper;
-using ValmeTor.Services.Configurations;
-using ValmeTor.Business.Services;
-using ValmeTor.SDK;
 using ValmeTor.Exceptions;
 using CoreLib.Exceptions;
 using ValmeTor.ViewModels.Extension;
 using ValmeTor.Internals;
-using ValmeTor.Services.Backgrounds.Services;
-using CoreLib.Extensions;
 using CoreLib.IO.Buffers;
-using CoreLib.IO.Extensions;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using ValmeTor.Services;
 
 internal partial class SettingPayloadsGroupConetntViewModel : BaseContentViewModel, ISettingContentViewModel, IExportSettingContentViewModel, IImportSettingContentViewModel
 {

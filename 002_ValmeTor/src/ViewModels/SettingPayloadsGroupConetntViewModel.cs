@@ -4,7 +4,6 @@ using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Converters;
 using CoreLib.Wpf.Domain;
-using CoreLib.Wpf.Enums;
 using ValmeTor.Abstractions;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;

@@ -7,9 +7,9 @@ using System.Linq;
 
 namespace ValmeTor.ViewModels.Extension;
 
-class PointsViewModelExtensions
+internal static partial class PointsViewModelExtensions
 {
-    public static void CleanValues(Dictionary<string, PointCell> cellDict) {
+    public static void CleanValues(this Dictionary<string, PointCell> cellDict) {
         // Cell properties are updated on the UI thread because they feed bound views.
         App.Current.Invoke(()=> { 
         foreach(var v in cellDict) {
@@ -22,7 +22,7 @@ class PointsViewModelExtensions
         }
         });
     }
-    public static void CleanValue(PointCell cell) {
+    public static void CleanValue(this PointCell cell) {
         App.Current.Invoke(() => {
             cell.Value = null;
             cell.ValueText = null;
@@ -32,7 +32,7 @@ class PointsViewModelExtensions
     /// Fills a cell from a raw reading: bit types become "1"/"0", time and date types are stored as
     /// read, and other types use descriptions or a captioned display value.
     /// </summary>
-    public static void ReadCore2(RawPointData rdata, CollectionPoint2 point, PointCell cell, double? productValue) {
+    public static void ReadCore2(this RawPointData rdata, CollectionPoint2 point, PointCell cell, double? productValue) {
         // The raw data is read before the UI dispatch; only the cell updates run on the UI thread.
         object data = rdata.GetData(out var actualDataType);
         App.Current.Invoke( () => {
@@ -51,7 +51,7 @@ class PointsViewModelExtensions
                 }
             }
 
-            if (actualDataType == ValmeTor.Models.DataType.DT_1_BIT
+            if (actualDataType == ValmeTor.Models.DataType.DT_位
                 || actualDataType == DataType.DT_EXT_Byte_Bit_0
                 || actualDataType == DataType.DT_EXT_Byte_Bit_1
                 || actualDataType == DataType.DT_EXT_Byte_Bit_2
@@ -106,7 +106,7 @@ class PointsViewModelExtensions
     /// Does the same dispatch as ReadCore2 but returns the display text, with time and date values
     /// formatted by the language resources.
     /// </summary>
-    public static string ReadCore2ToString(RawPointData rdata, CollectionPoint2 point, PointCell cell, double? productValue) {
+    public static string ReadCore2ToString(this RawPointData rdata, CollectionPoint2 point, PointCell cell, double? productValue) {
 
         object data = rdata.GetData(out var actualDataType);
         // The lambda returns from every branch, so obj is whatever the chosen branch produced; a
@@ -122,7 +122,7 @@ class PointsViewModelExtensions
                 }
             }
 
-            if (actualDataType == ValmeTor.Models.DataType.DT_1_BIT
+            if (actualDataType == ValmeTor.Models.DataType.DT_位
                 || actualDataType == DataType.DT_EXT_Byte_Bit_0
                 || actualDataType == DataType.DT_EXT_Byte_Bit_1
                 || actualDataType == DataType.DT_EXT_Byte_Bit_2
@@ -200,7 +200,7 @@ class PointsViewModelExtensions
     /// Bool values come back as 0 or 1, so callers see numbers for switch points; a missing key
     /// throws KeyNotFoundException instead of returning null.
     /// </summary>
-    public static object? GetValueFromCellDict(Dictionary<string, PointCell> cellDict, string key) {
+    public static object? GetValueFromCellDict(this Dictionary<string, PointCell> cellDict, string key) {
         if (cellDict.TryGetValue(key, out var value)) {
             if (value.Value is bool) {
                 return (bool)value.Value == false ? 0 : 1;
@@ -215,7 +215,7 @@ class PointsViewModelExtensions
     /// <summary>
     /// Ids are matched exactly and case-sensitively; null returns false.
     /// </summary>
-    public static bool IsInNonLithiumBatteryPoints(string pointId) {
+    public static bool IsInNonLithiumBatteryPoints(this string pointId) {
         return "VLEVEL".Equals(pointId)
             || "VTYPE".Equals(pointId)
             || "OVD".Equals(pointId)
@@ -235,7 +235,7 @@ class PointsViewModelExtensions
     /// <summary>
     /// This matches the non-lithium list plus "tempcmpcoe" and "sysdeviceparareservel".
     /// </summary>
-    public static bool IsInLithiumBatteryPoints(string pointId) {
+    public static bool IsInLithiumBatteryPoints(this string pointId) {
         return "VLEVEL".Equals(pointId)
             || "VTYPE".Equals(pointId)
             || "OVD".Equals(pointId)
