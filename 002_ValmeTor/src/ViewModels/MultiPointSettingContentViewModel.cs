@@ -156,9 +156,9 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
                 throw new Exception("Communication is not allowed at the station.");
             return Task.FromResult(true);
         },
-        logError: (ex, err) => logger.LogError(ex, err),
-        handleError: ex => ex.GetFriendlyError(Text_Read_Failed),
-        complete: () =>
+        exHandler: (ex, err) => logger.LogError(ex, err),
+        exFormatter: ex => ex.GetFriendlyError(Text_Read_Failed),
+        success: () =>
         {
             if (!onLoaded)
                 System.Windows.Application.Current.ShowWindowsMessageBox(ownerWin, Text_Read_Success);
@@ -196,9 +196,9 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
                 throw new Exception("Communication is not allowed at the station.");
             return Task.FromResult(true);
         },
-        logError: (ex, err) => logger.LogError(ex, err),
-        handleError: ex => ex.GetFriendlyError(Text_Send_Failed),
-        complete: () =>
+        exHandler: (ex, err) => logger.LogError(ex, err),
+        exFormatter: ex => ex.GetFriendlyError(Text_Send_Failed),
+        success: () =>
         {
             System.Windows.Application.Current.ShowWindowsMessageBox(ownerWin, Text_Send_Success);
         });
@@ -364,7 +364,7 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
                                 }
                                 else
                                 {
-                                    rrd = RawPointData.From(point.DataType, point.ControlFormula, cell.Value);
+                                    rrd = RawPointData.From(point.DataType, point.ControlFormula, cell.Value, null);
                                 }
                                 if (rrd == null)
                                 {
@@ -505,7 +505,7 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
             // keys.
             cellDict.Add($"lb_{p.PointId}", new PointCell(p.PointId, p.Name)
             {
-                Type = (int)PointCell.EditType.None,
+                Type = -1,
                 Row = r,
                 Column = 0,
                 Value = p.Name,
@@ -531,7 +531,7 @@ internal class MultiPointSettingContentViewModel : BaseContentViewModel, ISettin
             });
             cellDict.Add($"info_{p.PointId}", new PointCell(p.PointId, p.Name)
             {
-                Type = (int)PointCell.EditType.Info,
+                Type = -6,
                 Row = r,
                 Column = 3,
                 Value = string.Empty,

@@ -161,7 +161,7 @@ internal class SettingActionGroupConetntViewModel : BaseContentViewModel, ISetti
             }
         }, () =>
         {
-            // Runs before the work; the exception is reported through onError and nothing is read.
+            // Runs before the work; the exception is reported through exFormatter and nothing is read.
             if (!station.AllowComm)
             {
                 throw new Exception("Communication is not allowed at the station.");
@@ -169,9 +169,9 @@ internal class SettingActionGroupConetntViewModel : BaseContentViewModel, ISetti
 
             return Task.FromResult(true);
         },
-        onError: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed),
-        onErrorX: (ex, err) => logger.LogError(ex, err)
-        , onSuccess: () =>
+        exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed),
+        exHandler: (ex, err) => logger.LogError(ex, err)
+        , success: () =>
         {
             if (!onLoaded)
             {
@@ -363,9 +363,9 @@ internal class SettingActionGroupConetntViewModel : BaseContentViewModel, ISetti
                     }
                 }
             }, ownerWin,
-            onError: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed),
-            onErrorX: (ex, err) => logger.LogError(ex, err)
-            , onSuccess: () => Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success));
+            exFormatter: ex => ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed),
+            exHandler: (ex, err) => logger.LogError(ex, err)
+            , success: () => Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success));
     }
     #endregion
 

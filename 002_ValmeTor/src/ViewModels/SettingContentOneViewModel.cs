@@ -246,16 +246,16 @@ namespace ValmeTor.ViewModels
                 }
             },
             () => Task.FromResult(true),
-            errorCallback: (ex) => ExceptionsHelper.GetFriendlyError(ex),
-            exceptionCallback: (ex, err) => this.logger.LogError(ex, err),
-            completedCallback: () =>
+            exFormatter: (ex) => ExceptionsHelper.GetFriendlyError(ex),
+            exHandler: (ex, err) => this.logger.LogError(ex, err),
+            success: () =>
             {
                 if (!canceled)
                 {
                     Application.Current.ShowWindowsMessageBox(this.ownerWin, Resources.Language.Resources.Msg_Success);
                 }
             },
-            cancel: false);
+            cancelable: false);
         }
 
         private async Task Import(object obj)
@@ -348,16 +348,16 @@ namespace ValmeTor.ViewModels
                 }
             },
             () => Task.FromResult(true),
-            errorCallback: (ex) => ExceptionsHelper.GetFriendlyError(ex),
-            exceptionCallback: (ex, err) => this.logger.LogError(ex, err),
-            completedCallback: () =>
+            exFormatter: (ex) => ExceptionsHelper.GetFriendlyError(ex),
+            exHandler: (ex, err) => this.logger.LogError(ex, err),
+            success: () =>
             {
                 if (!canceled)
                 {
                     Application.Current.ShowWindowsMessageBox(this.ownerWin, Resources.Language.Resources.Msg_Success);
                 }
             },
-            cancel: false);
+            cancelable: false);
         }
 
         internal override async Task Loaded()

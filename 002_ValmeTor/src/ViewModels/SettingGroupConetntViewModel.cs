@@ -134,7 +134,7 @@ namespace ValmeTor.ViewModels
                 return;
             }
             List<LogItem> logs = new List<LogItem>();
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await Application.Current.ShowProgressDialogTask(async (ph) =>
             {
                 try
                 {
@@ -163,11 +163,11 @@ namespace ValmeTor.ViewModels
                 { throw new Exception("Communication is not allowed at the station."); }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },
@@ -201,7 +201,7 @@ namespace ValmeTor.ViewModels
             }
 
             List<LogItem> logs = new List<LogItem>();
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await Application.Current.ShowProgressDialogTask(async (ph) =>
             {
                 try
                 {
@@ -227,11 +227,11 @@ namespace ValmeTor.ViewModels
                 { throw new Exception("Communication is not allowed at the station."); }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },
@@ -267,7 +267,7 @@ namespace ValmeTor.ViewModels
                 .Where(i => i.PointId == pointKey)
                 .FirstOrDefault();
 
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await Application.Current.ShowProgressDialogTask(async (ph) =>
             {
                 if (point is null)
                 {
@@ -280,8 +280,8 @@ namespace ValmeTor.ViewModels
 
                     // The product limit value is read before the point, so that the value
                     // descriptions can be refreshed with it.
-                    var productValue = await realTimeDataCenter
-                         .ReadOne(id, i => i.PointId == "ModelLimitations", pointManager, stationManager);
+                    var productValue = await id
+                         .ReadOne(i => i.PointId == "ModelLimitations", realTimeDataCenter, pointManager, stationManager);
 
                     // Both lookups use the same current_ key, so cell and c are the same cell.
                     if (groupTables.TryGetValue(point.GroupName, out var groupVm)
@@ -312,11 +312,11 @@ namespace ValmeTor.ViewModels
                 }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Read_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },
@@ -359,7 +359,7 @@ namespace ValmeTor.ViewModels
             groupVm?.CellDict.TryGetValue(cellKey, out cell);
             groupVm?.CellDict.TryGetValue(cellInfoKey, out cellInfo);
 
-            await ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
+            await Application.Current.ShowProgressDialogTask(async (ph) =>
             {
                 try
                 {
@@ -396,7 +396,7 @@ namespace ValmeTor.ViewModels
                         throw new VerifyException(Resources.Language.Resources.Error_Settings_Verify);
                     }
 
-                    var productValue = await realTimeDataCenter.ReadOne(id, i => i.PointId == "ModelLimitations", pointManager, stationManager);
+                    var productValue = await id.ReadOne(i => i.PointId == "ModelLimitations", realTimeDataCenter, pointManager, stationManager);
 
                     RawPointData rd = null;
                     // A multi-bit value is merged into the freshly read memory so that bits
@@ -464,11 +464,11 @@ namespace ValmeTor.ViewModels
                 }
                 return Task.FromResult(true);
             }
-            , failed: (ex) =>
+            , exFormatter: (ex) =>
             {
                 return ex.GetFriendlyError(Resources.Language.Resources.Text_Send_Failed);
             },
-            failedAction: (ex, err) =>
+            exHandler: (ex, err) =>
             {
                 logger.LogError(ex, err);
             },
@@ -486,7 +486,7 @@ namespace ValmeTor.ViewModels
                 out var points,
                 out var grids))
             {
-                var productValue = await realTimeDataCenter.ReadOne(id, i => i.PointId == "ModelLimitations", pointManager, stationManager);
+                var productValue = await id.ReadOne(i => i.PointId == "ModelLimitations", realTimeDataCenter, pointManager, stationManager);
                 var pointDict = points.Where(i => i.RWRole.HasFlag(RWRole.Write))
                     .Where(i => i.Type == Models.PointType.General)
                     .Where(i => group == null || (group != null && i.GroupName.Equals(group)))
@@ -613,7 +613,7 @@ namespace ValmeTor.ViewModels
                 bool productValueFailed = false;
                 try
                 {
-                    productValue = await realTimeDataCenter.ReadOne(id, i => i.PointId == "ModelLimitations", pointManager, stationManager);
+                    productValue = await id.ReadOne(i => i.PointId == "ModelLimitations", realTimeDataCenter, pointManager, stationManager);
                 }
                 catch (Exception ex)
                 {
@@ -838,7 +838,7 @@ namespace ValmeTor.ViewModels
                          RemarkEN=j.RemarkEN
                      }
                          )
-                   }).ToDictionary(j => j.Item1, j => j.Item2)));
+                   }).ToDictionary(j => j.Item1, j => j.Item2), true));
             }
             logger.LogWarning("Station<{station}> do not has points.", station.Name);
             return null;
@@ -863,7 +863,7 @@ namespace ValmeTor.ViewModels
                out var points,
                out var grids))
             {
-                var productValue = await realTimeDataCenter.ReadOne(id, i => i.PointId == "ModelLimitations", pointManager, stationManager);
+                var productValue = await id.ReadOne(i => i.PointId == "ModelLimitations", realTimeDataCenter, pointManager, stationManager);
                 var pointDict = points.Where(i => i.RWRole.HasFlag(RWRole.Write))
                     .Where(i => i.Type == Models.PointType.General)
                     .Where(i => group == null || (group != null && i.GroupName.Equals(group)))
@@ -905,7 +905,7 @@ namespace ValmeTor.ViewModels
             out var grids))
             {
                 Nullable<double> productValue = null;
-                productValue = await realTimeDataCenter.ReadOne(id, i => i.PointId == "ModelLimitations", pointManager, stationManager);
+                productValue = await id.ReadOne(i => i.PointId == "ModelLimitations", realTimeDataCenter, pointManager, stationManager);
 
                 var pointDict = points.Where(i => i.RWRole.HasFlag(RWRole.Write))
                     .Where(i => i.Type == Models.PointType.General)

@@ -1,6 +1,7 @@
 using AutoMapper;
 using CoreLib.Exceptions;
 using CoreLib.Utils;
+using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm;

@@ -159,7 +159,7 @@ namespace ValmeTor.ViewModels
 					stationManager.ResumePool(station.CommConfig.Value);
 				}
 			},
-			checkAllowed: () =>
+			verify: () =>
 			{
 				if (!station.AllowComm)
 				{
@@ -168,16 +168,16 @@ namespace ValmeTor.ViewModels
 
 				return Task.FromResult(true);
 			},
-			executeException: ex =>
+			exFormatter: ex =>
 			{
 				return ex.GetFriendlyError(Language.Resources.Text_Read_Failed);
 			},
-			errorLog: (ex, err) =>
+			exHandler: (ex, err) =>
 			{
 				logger.LogError(ex, err);
 			},
-			showSuccesMessage: true,
-			finishedAction: () =>
+			showProcessPercent: true,
+			success: () =>
 			{
 				// Failed items are shown even on the load-time read. The plain success message
 				// appears only for a manual read.
@@ -238,7 +238,7 @@ namespace ValmeTor.ViewModels
 					stationManager.ResumePool(station.CommConfig.Value);
 				}
 			},
-			checkAllowed: () =>
+			verify: () =>
 			{
 				if (!station.AllowComm)
 				{
@@ -247,16 +247,16 @@ namespace ValmeTor.ViewModels
 
 				return Task.FromResult(true);
 			},
-			executeException: ex =>
+			exFormatter: ex =>
 			{
 				return ex.GetFriendlyError(Language.Resources.Text_Send_Failed);
 			},
-			errorLog: (ex, err) =>
+			exHandler: (ex, err) =>
 			{
 				logger.LogError(ex, err);
 			},
-			showSuccesMessage: true,
-			finishedAction: () =>
+			showProcessPercent: true,
+			success: () =>
 			{
 				if (logs.Where(i => !i.Result).Any())
 				{
