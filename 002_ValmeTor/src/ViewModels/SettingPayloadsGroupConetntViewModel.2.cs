@@ -227,7 +227,7 @@ namespace ValmeTor.ViewModels
                     .Where(i => i.RWRole.HasFlag(RWRole.Write))
                     .Where(i => (group == null || (group != null && i.GroupName.Equals(group))))
                     .Where(i => i.PlayMode != null)
-                    .Where(i => cacheValues.ContainsKey(i.PointId) && !cacheValues[i.PointId].GetData<byte>().data
+                    .Where(i => cacheValues.ContainsKey(i.PointId) && !cacheValues[i.PointId].GetData(out _)
                         .Equals(modeCell.Value))
                     .ToDictionary(i => i.PointId, i => i);
                 if (pointDict.Any())
@@ -249,8 +249,8 @@ namespace ValmeTor.ViewModels
                                 var datas = m_grp.OrderBy(i => i.Address).GroupBy(point => point.Address).Select(n =>
                                 {
                                     var a = n.First();
-                                    var cell = cellDict[a.WriteKey];
-                                    var data = ValmeTor.Models.CollectionPointExtension.ConvertAsBinaryData(a, cell.Value);
+                                    var cell = cellDict["current_" + a.PointId];
+                                    var data = ConvertAsBinaryData(a, cell.Value);
                                     return (item: (point: (CollectionPoint)a, data), count: n.Count());
                                 });
                                 if (datas.Any())
@@ -317,13 +317,13 @@ namespace ValmeTor.ViewModels
                     {
                         // Only values for points in pointDict update a cell. Other keys returned
                         // by the read-back are ignored.
-                        if (pointDict.TryGetValue(data.key, out var payloadPoint))
+                        if (pointDict.TryGetValue(data.pointId, out var payloadPoint))
                         {
                             if (groupTables.TryGetValue(point.GroupName, out var table))
                             {
-                                if (table.CellDict.TryGetValue("current_" + data.key, out var cell))
+                                if (table.CellDict.TryGetValue("current_" + data.pointId, out var cell))
                                 {
-                                    ReadCore3(data.value, payloadPoint, cell);
+                                    ReadCore3(data.data, payloadPoint, cell);
                                 }
                             }
                         }

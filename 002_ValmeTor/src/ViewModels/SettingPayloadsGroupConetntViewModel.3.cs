@@ -290,7 +290,7 @@ namespace ValmeTor.ViewModels
                                             .ToDictionary(i => i.PointId, i => i);
 
                                         List<LogItem> logs = new List<LogItem>();
-                                        ReadModeFromCache(_points, logs);
+                                        ReadModeFromCache(_points, logs, null);
 
                                         // The log window opens whenever any entry exists, but it
                                         // lists only the failed ones.

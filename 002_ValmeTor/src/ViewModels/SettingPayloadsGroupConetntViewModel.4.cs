@@ -92,31 +92,8 @@ namespace ValmeTor.ViewModels
         }
         public async Task Import(string language, IDictionary<string, string> values)
         {
-            // The single reference value is used only when the language's last "_" segment parses
-            // as an EnergyStorageTypeKey that is also a point of the station. Otherwise the whole
-            // set is written through ReadPlayLoadSetPoint.
-            if (pointManager.TryGetPoints(station.Id, out var _, out var points, out var _, out var _, out var _) &&
-                System.Enum.TryParse<EnergyStorageTypeKey>(language.Split("_").Last(), out var lastKey) &&
-                points.FirstOrDefault(i=>i.PointId == lastKey.ToString()) != null)
-            {
-                // Only the first imported value is passed on, under the key "s".
-                await ImportReferenceCore(new Dictionary<string, string>()
-                {
-                    {"s", values.FirstOrDefault().Value}
-                }, language, "s");
-                await Task.Delay(200);
-                var button_write_btn_init_txt = $"{shell.MapToStationUIItemName(group)}/init_payload/write";
-                // The write button is looked up and invoked on the UI thread because it is a WPF
-                // control.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    var write_btn = shell.FindUIElementByName<CoreLib.Wpf.Controls.AnimationButton>(ownerWin, button_write_btn_init_txt);
-                    write_btn.Command?.Execute(write_btn.CommandParameter);
-                });
-            } else
-            {
-                await ReadPlayLoadSetPoint(station.Id, values);
-            }
+            // The whole set is checked, written and read back through RefreshValues.
+            await RefreshValues(values, language);
         }
     }
 }

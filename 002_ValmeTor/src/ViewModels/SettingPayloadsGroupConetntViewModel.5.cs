@@ -19,7 +19,7 @@ namespace ValmeTor.ViewModels
 {
     internal partial class SettingPayloadsGroupConetntViewModel : BaseContentViewModel, ISettingContentViewModel, IExportSettingContentViewModel, IImportSettingContentViewModel
     {
-        private async Task ReadGroupPointCore(Guid id, CollectionPoint2 point, string pointKey, IEnumerable<PlayloadCollectionPoint> points, List<string> logs)
+        private async Task ReadGroupPointCore(Guid id, PlayloadCollectionPoint point, string pointKey, IEnumerable<PlayloadCollectionPoint> points, List<LogItem> logs)
         {
             if (point == null)
                 throw new Exception("Not found point.");
@@ -144,7 +144,7 @@ namespace ValmeTor.ViewModels
                 // which loaded points are read.
                 var playMode = pointDict.First().Value.PlayMode;
                 var pointDictKeys = pointDict.Keys.ToHashSet();
-                var points = this.points.Where(i => i.PlayMode == playMode).Where(i => pointDictKeys.Contains(i.PointId)).ToList();
+                var points = pointDict.Values.Where(i => i.PlayMode == playMode).Where(i => pointDictKeys.Contains(i.PointId)).ToList();
                 await our_try(points, id, this.cacheValues);
                 // Reports full progress only after every selected point has been read into
                 // cacheValues.
@@ -159,6 +159,22 @@ namespace ValmeTor.ViewModels
                 this.logger.LogError(ex, err);
                 return;
             }, true, true, true, 100, false, null, () => Application.Current.ShowWindowsMessageBox(this.ownerWin, Text_Send_Success), false);
+        }
+
+        /// <summary>
+        /// Reads the points one after another into the cache, replacing (and disposing) older values.
+        /// </summary>
+        private async Task our_try(List<PlayloadCollectionPoint> points, Guid id, System.Collections.Concurrent.ConcurrentDictionary<string, RawPointData> cache)
+        {
+            foreach (var point in points)
+            {
+                var rdata = await this.stationManager.Read(id, point);
+                cache.AddOrUpdate(point.PointId, rdata, (k, v) =>
+                {
+                    v.Dispose();
+                    return rdata;
+                });
+            }
         }
     }
 }

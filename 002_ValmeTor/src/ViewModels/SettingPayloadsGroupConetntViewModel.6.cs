@@ -27,7 +27,7 @@ namespace ValmeTor.ViewModels
         /// <summary>
         /// 写入
         /// </summary>
-        private async Task WriteCore(Guid id, PointCell cell, PointCell? cellInfo, CollectionPoint2 point, CollectionPoint[] points, PlayloadCollectionPoint[] payloads, CollectionPoint[] actions, CollectionPoint[] grids, CollectionPoint[] batteries)
+        private async Task WriteCore(Guid id, PointCell cell, PointCell? cellInfo, CollectionPoint2 point, IReadOnlyList<GeneralCollectionPoint> points, IReadOnlyList<PlayloadCollectionPoint> payloads, IReadOnlyList<ActionCollectionPoint> actions, IReadOnlyList<GridCollectionPoint> grids, IReadOnlyList<BatteryCollectionPoint> batteries)
         {
             try
             {
@@ -121,7 +121,7 @@ namespace ValmeTor.ViewModels
         /// <summary>
         /// 校验
         /// </summary>
-        private async Task VerifyCore2(Guid id, Dictionary<string, PlayloadCollectionPoint> pointDict, CollectionPoint[] points, PlayloadCollectionPoint[] payloads, CollectionPoint[] actions, CollectionPoint[] grids, CollectionPoint[] batteries, Action<double> progress)
+        private async Task VerifyCore2(Guid id, Dictionary<string, PlayloadCollectionPoint> pointDict, IReadOnlyList<GeneralCollectionPoint> points, IReadOnlyList<PlayloadCollectionPoint> payloads, IReadOnlyList<ActionCollectionPoint> actions, IReadOnlyList<GridCollectionPoint> grids, IReadOnlyList<BatteryCollectionPoint> batteries, Action<double> progress)
         {
             try
             {
@@ -167,6 +167,56 @@ namespace ValmeTor.ViewModels
             {
                 stationManager.ResumePool(station.CommConfig!.Value);
             }
+        }
+
+        private async Task SetAndWritePoint(PlayloadCollectionPoint point, PointCell cell, PointCell? infocell)
+        {
+            if (pointManager.TryGetPoints2(station.Id, out var points, out var payloads, out var actions, out var grids, out var batteries))
+                await WriteCore(station.Id, cell, infocell, point, points, payloads, actions, grids, batteries);
+        }
+
+        private async Task SetAndWritePoints(Dictionary<string, PlayloadCollectionPoint> pointDict)
+        {
+            if (pointManager.TryGetPoints2(station.Id, out var points, out var payloads, out var actions, out var grids, out var batteries))
+                await VerifyCore2(station.Id, pointDict, points, payloads, actions, grids, batteries, _ => { });
+        }
+
+        /// <summary>
+        /// Writes one point from its cell; the result is logged and a written point is read back later.
+        /// </summary>
+        private async Task WriteCore2(CollectionPoint2 point, PointCell cell, List<LogItem> logs, List<CollectionPoint2> readBack)
+        {
+            try
+            {
+                if (await InternalWrite(station.Id, cell, null, point) != null)
+                    readBack.Add(point);
+                logs.Add(new LogItem(point.Name, true));
+            }
+            catch (Exception ex)
+            {
+                logger.LogWarning(ex, "Write value failed.");
+                logs.Add(new LogItem(point.Name, false));
+            }
+        }
+
+        /// <summary>
+        /// One write entry for the points sharing an address, made from the first one's cell.
+        /// </summary>
+        private static ((CollectionPoint point, RawPointData data) item, int count) CreateWriteData(IGrouping<ushort, PlayloadCollectionPoint> points, Dictionary<string, PointCell> cellDict)
+        {
+            var a = points.First();
+            return ((a, ConvertAsBinaryData(a, cellDict["current_" + a.PointId].Value)), points.Count());
+        }
+
+        private static RawPointData ConvertAsBinaryData(CollectionPoint2 point, object? value)
+        {
+            BitArrayItem? bda = null;
+            if (point.DataType == DataType.DT_多位)
+            {
+                bda = new BitArrayBox(point.BitArray, point.BitArrayDescription2).ToItem();
+                bda.SelectValue = int.Parse((string)value!);
+            }
+            return RawPointData.From(point.DataType, point.ControlFormula, value, bda);
         }
     }
 }
