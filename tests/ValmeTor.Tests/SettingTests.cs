@@ -1,0 +1,92 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+
+using CoreLib.Utils;
+
+using ModbusDevice;
+
+using ValmeTor.Abstractions;
+using ValmeTor.DataStorage;
+using CoreLib.Events;
+using CoreLib.Exceptions;
+using ValmeTor.Internals;
+using ValmeTor.Models;
+
+namespace ValmeTor.Tests;
+
+/// <summary>
+/// The rules the setting pages rest on: a value goes to the device and is read back, an imported
+/// value is checked against the point's limits, and the settings file is AES-encrypted.
+/// </summary>
+[Collection(ContainerFixture.Name)]
+public class SettingTests(ContainerFixture fixture)
+{
+    private static GeneralCollectionPoint Point(string id, ushort address, RWRole role, bool status = false) => new()
+    {
+        PointId = id, NameZHCH = id, NameEN = id, Address = address, RWRole = role, StatusPoint = status,
+        RegisterType = RegisterType.HoldingRegister, DataType = DataType.DT_16位_无符号,
+    };
+
+    [Fact]
+    public async Task A_setting_written_to_the_device_is_read_back()
+    {
+        var db = fixture.Resolve<InfoLiteDbStoreage>();
+        var manager = fixture.Resolve<IStationManager>();
+        var name = "setting" + Guid.NewGuid().ToString("N")[..8];
+        var setpoint = Point("setpoint", 20, RWRole.Read | RWRole.Write);
+        var points = new[] { Point(SpecialIds.equipmentStatus, 0, RWRole.Read, true), setpoint };
+        var productId = await db.AddProducts((name, name), name + ".xlsx", points.Select(p => db.Mapper.ToDocument(p)), [], [], [], [], new HistoryHeader());
+        await fixture.Resolve<PointManager>().UpdateProduct(productId);
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var linkId = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://127.0.0.1:{port}"), TcpType.Server, true));
+        var stationId = await manager.AddStation(new Station(Guid.Empty, productId)
+        {
+            Name = name, CommId = 5, CommType = StationCommType.Tcp, CommConfig = linkId, AllowComm = true, IsRunning = true
+        });
+        using var cts = new CancellationTokenSource();
+        var device = new RtuDevice(5);
+        device.HoldingRegisters[0] = 1;
+        _ = device.DialTcpAsync("127.0.0.1", port, cts.Token);
+        var rt = fixture.Resolve<RealTimeDataCenter>();
+        for (var i = 0; i < 150 && rt.GetDeviceStatus(stationId) != DeviceStatus.Online; i++) await Task.Delay(200);
+
+        // As the pages write a cell: the text becomes raw data, sent with polling paused, then read back.
+        await manager.SuspendPool(linkId);
+        try
+        {
+            var raw = RawPointData.From(setpoint.DataType, setpoint.ControlFormula, "300", null)!;
+            await manager.Write(stationId, setpoint, raw.Raw.ToArray());
+            Assert.Equal(300, device.HoldingRegisters[20]);
+            Assert.Equal(300, Convert.ToInt32((await manager.Read(stationId, setpoint)).GetData(out _)));
+        }
+        finally { manager.ResumePool(linkId); cts.Cancel(); }
+    }
+
+    [Fact]
+    public async Task An_imported_value_out_of_the_points_range_is_refused()
+    {
+        var point = Point("limited", 30, RWRole.Read | RWRole.Write);
+        point.LowerLimit = new ValueThreshold(0, 10);
+        point.UpperLimit = new ValueThreshold(0, 100);
+        var (rt, pm, sm) = (fixture.Resolve<RealTimeDataCenter>(), fixture.Resolve<PointManager>(), fixture.Resolve<IStationManager>());
+
+        await VerifyHelper.VerifyUpLo3("50", Guid.NewGuid(), rt, pm, sm, point);
+        await Assert.ThrowsAsync<VerifyException>(() => VerifyHelper.VerifyUpLo3("500", Guid.NewGuid(), rt, pm, sm, point));
+    }
+
+    [Fact]
+    public void The_settings_file_is_encrypted_with_the_program_key_and_read_back()
+    {
+        var settings = new SettingObject { SerialSettings = [new SerialSettingSettingDTO { Id = Guid.NewGuid(), Port = "COM7", BaudRate = 9600 }] };
+        var file = JsonSerializer.SerializeToUtf8Bytes(settings).AESEncrypt(_GlobalHelper.SETTING_SECURITY_KEY);
+
+        Assert.DoesNotContain("COM7", Encoding.UTF8.GetString(file));
+        var back = JsonSerializer.Deserialize<SettingObject>(Encoding.UTF8.GetString(SecurityExtension.AESDecrypt(file, _GlobalHelper.SETTING_SECURITY_KEY)))!;
+        Assert.Equal(("COM7", 9600), (back.SerialSettings[0].Port, back.SerialSettings[0].BaudRate));
+    }
+}
