@@ -45,6 +45,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     private int pollState;
     private int pollPauseSubmitState;
     private int readWritePasueTimes = 300;
+    private int ticks;
 
     public ModbusRtuTcpServerTransceiver(
         Guid id,
@@ -179,7 +180,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
     public override void ChangedParams(DTParamsChangedEventArgs dtParams)
     {
-        if (dtParams.Type == DTConfigType.LocalHost)
+        if (dtParams.Type == DTAccessorTypes.TcpServer)
         {
             host = dtParams.Host;
             // Closing the server is enough; the status check will bind to the new host on its next
@@ -247,7 +248,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     {
         if (server is null)
         {
-            throw new VerifyException(Resources.Err_Tcp_Server_Not_Started);
+            throw new VerifyException(Resources.Language.Resources.Err_Tcp_Server_Not_Started);
         }
 
         int times = 0;
@@ -290,7 +291,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         server?.Resume();
     }
 
-    internal override async Task<(int rid, int count, int pageSize)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
+    internal override async Task<(int rid, int size, int readstatus)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
     {
         var _server = server;
         {
@@ -308,7 +309,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             // a stalled client cannot hold the call forever.
             using var pollTimeoutCts = new CancellationTokenSource(35000);
             using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(pollTimeoutCts.Token, Token, cancellationToken);
-            var pollTCS = new TaskCompletionSource<(int rid, int count, int pageSize)>();
+            var pollTCS = new TaskCompletionSource<(int rid, int size, int readstatus)>();
             using var r = pollCts.Token.Register(() => pollTCS.TrySetCanceled());
             // Every connected client is read in parallel; the first one that sends a valid reply
             // completes the result, and the rest are cancelled.
@@ -351,7 +352,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 if (!tasks.Any(i => i.IsCompletedSuccessfully))
                 {
-                    pollTCS.TrySetException(new("Poll all clients failed!"));
+                    pollTCS.TrySetException(new Exception("Poll all clients failed!"));
                 }
             });
 
@@ -426,7 +427,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 if (!tasks.Any(i => i.IsCompletedSuccessfully))
                 {
-                    pollTCS.TrySetException(new("Poll all clients failed!"));
+                    pollTCS.TrySetException(new Exception("Poll all clients failed!"));
                 }
             });
 

@@ -134,7 +134,7 @@ namespace ValmeTor.ViewModels
                 return;
             }
             List<LogItem> logs = new List<LogItem>();
-            await Application.Current.ShowProgressDialogTask(async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 try
                 {
@@ -201,7 +201,7 @@ namespace ValmeTor.ViewModels
             }
 
             List<LogItem> logs = new List<LogItem>();
-            await Application.Current.ShowProgressDialogTask(async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 try
                 {
@@ -267,7 +267,7 @@ namespace ValmeTor.ViewModels
                 .Where(i => i.PointId == pointKey)
                 .FirstOrDefault();
 
-            await Application.Current.ShowProgressDialogTask(async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 if (point is null)
                 {
@@ -359,7 +359,7 @@ namespace ValmeTor.ViewModels
             groupVm?.CellDict.TryGetValue(cellKey, out cell);
             groupVm?.CellDict.TryGetValue(cellInfoKey, out cellInfo);
 
-            await Application.Current.ShowProgressDialogTask(async (ph) =>
+            await CoreLib.Wpf.ApplicationExtensions.ShowProgressDialogTask(Application.Current, async (ph) =>
             {
                 try
                 {
