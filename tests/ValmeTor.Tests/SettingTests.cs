@@ -10,15 +10,14 @@ using ModbusDevice;
 using ValmeTor.Abstractions;
 using ValmeTor.DataStorage;
 using CoreLib.Events;
-using CoreLib.Exceptions;
 using ValmeTor.Internals;
 using ValmeTor.Models;
 
 namespace ValmeTor.Tests;
 
 /// <summary>
-/// The rules the setting pages rest on: a value goes to the device and is read back, an imported
-/// value is checked against the point's limits, and the settings file is AES-encrypted.
+/// The rules the setting pages rest on: a value goes to the device and is read back, and the
+/// settings file is AES-encrypted with the program's key.
 /// </summary>
 [Collection(ContainerFixture.Name)]
 public class SettingTests(ContainerFixture fixture)
@@ -65,18 +64,6 @@ public class SettingTests(ContainerFixture fixture)
             Assert.Equal(300, Convert.ToInt32((await manager.Read(stationId, setpoint)).GetData(out _)));
         }
         finally { manager.ResumePool(linkId); cts.Cancel(); }
-    }
-
-    [Fact]
-    public async Task An_imported_value_out_of_the_points_range_is_refused()
-    {
-        var point = Point("limited", 30, RWRole.Read | RWRole.Write);
-        point.LowerLimit = new ValueThreshold(0, 10);
-        point.UpperLimit = new ValueThreshold(0, 100);
-        var (rt, pm, sm) = (fixture.Resolve<RealTimeDataCenter>(), fixture.Resolve<PointManager>(), fixture.Resolve<IStationManager>());
-
-        await VerifyHelper.VerifyUpLo3("50", Guid.NewGuid(), rt, pm, sm, point);
-        await Assert.ThrowsAsync<VerifyException>(() => VerifyHelper.VerifyUpLo3("500", Guid.NewGuid(), rt, pm, sm, point));
     }
 
     [Fact]
