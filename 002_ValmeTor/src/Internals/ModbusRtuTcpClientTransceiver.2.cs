@@ -8,8 +8,6 @@ namespace ValmeTor.Internals;
 
 using System.Runtime.CompilerServices;
 using CoreLib;
-using CoreLib.CSharp;
-using CoreLib.IO.Transceivers;
 using CoreLib.Utils;
 using FluentModbus;
 
@@ -34,7 +32,7 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
 
                 switch (registerType)
                 {
-                    case RegisterType.Coils:
+                    case RegisterType.Coil:
                         await MethodExtensions.DoTimes(async () =>
                             {
                                 // Each attempt has its own 1 s budget, linked to the transceiver
@@ -83,7 +81,7 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
             throw new InvalidOperationException("Data acquisition cannot pause.");
     }
 
-    internal override async Task<(int rid, int error, int count)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
+    internal override async Task<(int rid, int size, int readstatus)> ReadRecordInfo(int commId, HistoryHeaderType historyHeaderType, CancellationToken cancellationToken)
     {
         CustomTcpClient _mbPort = this.mbTcpClient!;
 

@@ -10,8 +10,6 @@ using ValmeTor.Events;
 using ValmeTor.Exceptions;
 using ValmeTor.Models;
 using ValmeTor.Resources.Language;
-using ValmeTor.Utils;
-using ValmeTor.Utils.Extensions;
 using Microsoft.Extensions.Logging;
 using MessagePipe;
 using System;

@@ -1,7 +1,5 @@
 using CoreLib;
-using CoreLib.Data.LiteDB;
 using CoreLib.Exceptions;
-using CoreLib.Extensions;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
 using CoreLib.Wpf.Domain;

@@ -1,7 +1,5 @@
 using CoreLib;
 using CoreLib.Abstractions;
-using CoreLib.Managements;
-using CoreLib.ViewModels;
 using CoreLib.Wpf.Controls;
 
 using ValmeTor.Resources.Language;
@@ -10,8 +8,6 @@ using CoreLibConfigHelper = CoreLib.Configurations.ConfigHelper;
 using ValmeTor.Configurations;
 using System.Text.Json;
 using ValmeTor.Models;
-using CoreLib.Converters;
-using ValmeTor.Entities;
 
 namespace ValmeTor.Views;
 
@@ -24,4 +20,6 @@ public partial class AddStationView
     {
         InitializeComponent();
     }
+
+    private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.AddStationViewModel)?.LoadedCommand.Execute(null);
 }
