@@ -834,7 +834,7 @@ internal class BatterySettingContent1ViewModel : BaseContentViewModel, ISettingC
 
     Task ISettingContentViewModel.Loaded() => Loaded();
 
-    public async Task<List<(string pointId, string name, string value, string unit)>> Export()
+    public async Task<List<(string title, string value, string description, string defaultValue)>> Export()
     {
         try
         {

@@ -1632,7 +1632,7 @@ namespace ValmeTor.ViewModels
         /// 复制远方的值到批量界面
         /// </summary>
         /// <returns></returns>
-        public async Task<List<(string pointId, string pointName, string value, string unit)>> Export()
+        public async Task<List<(string title, string value, string description, string defaultValue)>> Export()
         {
             List<(string pointId, string pointName, string value, string unit)> points = [];
             try

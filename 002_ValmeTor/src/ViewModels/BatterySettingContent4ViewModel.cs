@@ -775,7 +775,7 @@ namespace ValmeTor.ViewModels
         /// ReadCore. It also updates actual_voltageLevel and the custom-type row visibility as a
         /// side effect.
         /// </summary>
-        public async Task<List<(string Address, string Name, string Value, string Unit)>> Export()
+        public async Task<List<(string title, string value, string description, string defaultValue)>> Export()
         {
             Guid id = station.Id;
             var pointList = pointDict.Values;

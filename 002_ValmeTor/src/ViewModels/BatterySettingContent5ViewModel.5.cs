@@ -15,75 +15,24 @@ using System;
 using System.Threading.Tasks;
 using CoreLib.Exceptions;
 using System.Windows.Threading;
-using CoreLib.Reflection;
 
 namespace ValmeTor.ViewModels
 {
     /// <summary>
     /// 电池参数设置
     /// </summary>
-    internal class BatterySettingContent5ViewModel
+    internal partial class BatterySettingContent5ViewModel
         : BaseContentViewModel,
           ISettingContentViewModel,
           IExportSettingContentViewModel,
           IImportSettingContentViewModel
     {
-        #region 属性
-
-        private readonly Station station;
-        private readonly RealTimeDataCenter realTimeDataCenter;
-        private readonly PointManager pointManager;
-        private readonly IStationManager stationManager;
-
-        /// <summary>
-        /// 点组
-        /// </summary>
-        private readonly string group;
-
-        #endregion
-
-
-        #region 成员变量
-        //实测电压
-        private double? actual_voltageLevel;
-        //电压等级过滤
-        private double? vlevel_filter;
-        //电压使能
-        private bool voltageLevelEnable;
-
-        //将所有cell按照其Id映射成词典方便使用
-        private Dictionary<string, PointCell> cellDict;
-
-        private Dictionary<string, CollectionPoint2> pointDict;
-
-        /// <summary>
-        /// 电压等级
-        /// </summary>
-        private bool voltageLevelTextCanUpdate;
-
-        /// <summary>
-        /// 电池类型
-        /// </summary>
-        private bool batteryTypeTextCanUpdate;
-
-        /// <summary>
-        /// 电压等级(实测)
-        /// </summary>
-        private bool voltageLevelTextCanUpdate2;
-
-        /// <summary>
-        /// 电池类型(实测)
-        /// </summary>
-        private bool batteryTypeTextCanUpdate2;
-
-        #endregion
-
 
         /// <summary>
         /// 导出功能
         /// </summary>
         /// <returns></returns>
-        public async Task<List<(string pointId, string captionZHCN, string readbackvalue, string unit)>> Export()
+        public async Task<List<(string title, string value, string description, string defaultValue)>> Export()
         {
             try
             {

@@ -20,7 +20,7 @@ internal partial class BatterySettingContent5ViewModel : BaseContentViewModel, I
     /// come from the table for that type. A failed conversion only logs a warning and skips that
     /// value. A missing cell or an unparsable number throws and stops the rest of the sequence.
     /// </summary>
-    public async Task ApplyChangeAsync(bool isDefault)
+    public async Task WriteCore(bool isDefault = false)
     {
         #region 直接修改
 

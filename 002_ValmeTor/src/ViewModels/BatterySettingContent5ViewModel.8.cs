@@ -1,5 +1,4 @@
 using ValmeTor.Abstractions;
-using ValmeTor.Protocols.HyAioEnergyProtocol;
 
 namespace ValmeTor.ViewModels
 {

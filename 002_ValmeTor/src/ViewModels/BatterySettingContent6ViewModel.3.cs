@@ -10,7 +10,6 @@ using ValmeTor.Abstractions;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;
 using ValmeTor.Models;
-using ValmeTor.Models.Character;
 using ValmeTor.Resources.Language;
 using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;

@@ -1,13 +1,10 @@
 using AutoMapper;
 using CoreLib.Exceptions;
-using CoreLib.Extensions.Interface;
 using CoreLib.Wpf;
 using ValmeTor.Abstractions;
 using ValmeTor.Internals;
 using ValmeTor.Models;
-using ValmeTor.Models.View;
 using ValmeTor.Resources.Language;
-using ValmeTor.Services;
 using ValmeTor.ViewModels.Extension;
 using MessagePipe;
 using Microsoft.Extensions.Logging;
@@ -30,7 +27,7 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
     /// verifies, writes to the device and re-reads. Missing keys in the map throw, and the device
     /// is left unchanged if verification fails.
     /// </summary>
-    public async Task RefreshAsync(IDictionary<string, string> values, string language)
+    public async Task Import(string language, IDictionary<string, string> values)
     {
         var id = station.Id;
 

@@ -1,21 +1,14 @@
 using Autofac;
 using ValmeTor;
 using ValmeTor.Abstractions;
-using ValmeTor.Data;
-using ValmeTor.Enums;
 using ValmeTor.Internals;
 using ValmeTor.Models;
-using ValmeTor.Models.Caches;
-using ValmeTor.Services;
-using ValmeTor.ViewModels.Contents;
 using ValmeTor.ViewModels.Extension;
-using ValmeTor.ViewModels.PointRules;
 using ValmeTor.Views;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using OxyPlot;
 using OxyPlot.Series;
-using OxyPlot.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -31,7 +24,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using Parameter = ValmeTor.Abstractions.Parameter;
 using Path = System.IO.Path;
 using Task = System.Threading.Tasks.Task;
 
@@ -45,7 +37,7 @@ namespace ValmeTor.ViewModels
         /// the temperature compensation value and sysdeviceparareservel come from the battery
         /// type's defaults rather than the grid. VLEVEL and VTYPE always come from the grid.
         /// </summary>
-        public async Task WriteValues(bool isDefault = false)
+        public async Task WriteCore(bool isDefault = false)
         {
             var stationId = station.Id;
             var batteryValues = new List<(CollectionPoint collectionPoint, RawPointData value)>();

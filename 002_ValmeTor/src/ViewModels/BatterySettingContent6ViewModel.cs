@@ -4,8 +4,6 @@ using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm.Models;
 using ValmeTor.Abstractions;
 using Microsoft.Extensions.Logging;
-using Microsoft.Xaml.Behaviors;
-using Microsoft.Xaml.Behaviors.Core;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

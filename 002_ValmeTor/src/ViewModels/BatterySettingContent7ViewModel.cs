@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using CoreLib;
-using CoreLib.Dialog.Dialog2;
 using CoreLib.Exceptions;
 using CoreLib.Wpf;
 using CoreLib.Wpf.Controls;
@@ -13,8 +12,6 @@ using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm.Models;
 using CoreLib.Wpf.Mvvm.ViewModels;
 using ValmeTor.Abstractions;
-using ValmeTor.Abstractions.Internal;
-using ValmeTor.Entities;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;
 using ValmeTor.Models;
@@ -1271,7 +1268,7 @@ namespace ValmeTor.ViewModels
         /// Export reads every value from the device, not from the cells, so unsaved edits on screen
         /// are not exported. The battery type is always the first entry.
         /// </summary>
-        public async Task<List<(string PointId, string Name, string Value, string Unit)>> Export()
+        public async Task<List<(string title, string value, string description, string defaultValue)>> Export()
         {
             try
             {

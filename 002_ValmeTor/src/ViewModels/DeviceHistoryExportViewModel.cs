@@ -22,7 +22,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using System.Data;
 using MessagePipe;
-using CoreLib.Extensions;
 using ValmeTor.Events;
 using System.Collections.Concurrent;
 

@@ -1,4 +1,3 @@
-using Microsoft.VisualBasic.ApplicationServices;
 
 using System.Windows;
 using System.Windows.Controls;
