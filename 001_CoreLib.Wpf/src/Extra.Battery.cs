@@ -29,3 +29,14 @@ namespace CoreLib.Wpf.Controls
         public static void SetLoaded(DependencyObject d, ICommand value) => d.SetValue(LoadedProperty, value);
     }
 }
+
+namespace CoreLib.Wpf
+{
+    public static class FormatExtensions
+    {
+        /// <summary>
+        /// string.Format with this text as the format.
+        /// </summary>
+        public static string FormatTo(this string format, params object?[] args) => string.Format(format, args);
+    }
+}

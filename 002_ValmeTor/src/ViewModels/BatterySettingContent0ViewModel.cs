@@ -15,6 +15,7 @@ using ValmeTor.Abstractions;
 using ValmeTor.Exceptions;
 using ValmeTor.Internals;
 using ValmeTor.Models;
+using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;
 
 namespace ValmeTor.ViewModels;
@@ -316,28 +317,28 @@ internal class BatterySettingContent0ViewModel(
       throw new VerifyException(Resources.Language.Resources.Err_Read_First);
 
     var cpLevel = pointDict["VLEVEL"];
-    var ovd = GetValueFromCellDict(cellDict, "current_OVD")?.ToString();
-    var clv = GetValueFromCellDict(cellDict, "current_CLV")?.ToString();
-    var ovr = GetValueFromCellDict(cellDict, "current_OVR")?.ToString();
-    var ecv = GetValueFromCellDict(cellDict, "current_ECV")?.ToString();
-    var bcv = GetValueFromCellDict(cellDict, "current_BCV")?.ToString();
-    var fcv = GetValueFromCellDict(cellDict, "current_FCV")?.ToString();
-    var bvr = GetValueFromCellDict(cellDict, "current_BVR")?.ToString();
-    var lvr = GetValueFromCellDict(cellDict, "current_LVR")?.ToString();
-    var uvr = GetValueFromCellDict(cellDict, "current_UVR")?.ToString();
-    var uvw = GetValueFromCellDict(cellDict, "current_UVW")?.ToString();
-    var lvd = GetValueFromCellDict(cellDict, "current_LVD")?.ToString();
-    var dlv = GetValueFromCellDict(cellDict, "current_DLV")?.ToString();
+    var ovd = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_OVD")?.ToString();
+    var clv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_CLV")?.ToString();
+    var ovr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_OVR")?.ToString();
+    var ecv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_ECV")?.ToString();
+    var bcv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_BCV")?.ToString();
+    var fcv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_FCV")?.ToString();
+    var bvr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_BVR")?.ToString();
+    var lvr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_LVR")?.ToString();
+    var uvr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_UVR")?.ToString();
+    var uvw = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_UVW")?.ToString();
+    var lvd = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_LVD")?.ToString();
+    var dlv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_DLV")?.ToString();
 
     // The level and type are parsed only so that non-numeric text throws FormatException. The
     // parsed result is discarded, and an empty value is allowed.
-    var level = GetValueFromCellDict(cellDict, "current_VLEVEL")?.ToString();
+    var level = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_VLEVEL")?.ToString();
     if (!string.IsNullOrEmpty(level))
     {
       _ = double.Parse(level);
     }
 
-    var type = GetValueFromCellDict(cellDict, "current_VTYPE")?.ToString();
+    var type = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_VTYPE")?.ToString();
     if (!string.IsNullOrEmpty(type))
     {
       _ = double.Parse(type);
@@ -484,12 +485,12 @@ internal class BatterySettingContent0ViewModel(
     var cpLevel = this.pointDict["VLEVEL"];
     var dataLevel = await stationManager.Read(id, cpLevel);
     var cellLevel = cellDict["current_VLEVEL"];
-    ReadCore2(dataLevel, cpLevel, cellLevel, productValue);
+    PointsViewModelExtensions.ReadCore2(dataLevel, cpLevel, cellLevel, productValue);
 
     var cpType = this.pointDict["VTYPE"];
     var dataType = await stationManager.Read(id, cpType);
     var cellType = cellDict["current_VTYPE"];
-    ReadCore2(dataType, cpType, cellType, productValue);
+    PointsViewModelExtensions.ReadCore2(dataType, cpType, cellType, productValue);
 
     foreach (var point in pointList)
     {
@@ -504,7 +505,7 @@ internal class BatterySettingContent0ViewModel(
         continue;
 
       var data = await stationManager.Read(id, point);
-      ReadCore2(data, point, cell, productValue);
+      PointsViewModelExtensions.ReadCore2(data, point, cell, productValue);
     }
   }
 
@@ -519,7 +520,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["OVD"];
-      var value = GetValueFromCellDict(cellDict, "current_OVD")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_OVD")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -535,7 +536,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["CLV"];
-      var value = GetValueFromCellDict(cellDict, "current_CLV")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_CLV")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -551,7 +552,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["OVR"];
-      var value = GetValueFromCellDict(cellDict, "current_OVR")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_OVR")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -567,7 +568,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["ECV"];
-      var value = GetValueFromCellDict(cellDict, "current_ECV")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_ECV")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -582,7 +583,7 @@ internal class BatterySettingContent0ViewModel(
     }
     {
       var cp = this.pointDict["BCV"];
-      var value = GetValueFromCellDict(cellDict, "current_BCV")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_BCV")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -597,7 +598,7 @@ internal class BatterySettingContent0ViewModel(
     }
     {
       var cp = this.pointDict["FCV"];
-      var value = GetValueFromCellDict(cellDict, "current_FCV")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_FCV")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -613,7 +614,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["BVR"];
-      var value = GetValueFromCellDict(cellDict, "current_BVR")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_BVR")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -628,7 +629,7 @@ internal class BatterySettingContent0ViewModel(
     }
     {
       var cp = this.pointDict["LVR"];
-      var value = GetValueFromCellDict(cellDict, "current_LVR")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_LVR")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -644,7 +645,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["UVR"];
-      var value = GetValueFromCellDict(cellDict, "current_UVR")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_UVR")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -660,7 +661,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["UVW"];
-      var value = GetValueFromCellDict(cellDict, "current_UVW")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_UVW")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -676,7 +677,7 @@ internal class BatterySettingContent0ViewModel(
 
     {
       var cp = this.pointDict["LVD"];
-      var value = GetValueFromCellDict(cellDict, "current_LVD")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_LVD")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -691,7 +692,7 @@ internal class BatterySettingContent0ViewModel(
     }
     {
       var cp = this.pointDict["DLV"];
-      var value = GetValueFromCellDict(cellDict, "current_DLV")?.ToString();
+      var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_DLV")?.ToString();
       var data = RawPointData.From(cp.DataType, cp.ControlFormula, double.Parse(value!),
         cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem());
 
@@ -741,13 +742,13 @@ internal class BatterySettingContent0ViewModel(
     var dataLevel = await stationManager.Read(id, cpLevel);
     var cellLevel = cellDict["current_VLEVEL"];
     l.Add((cpLevel.PointId, cpLevel.Name,
-      ReadCore2ToString(dataLevel, cpLevel, cellLevel, productValue), cpLevel.Unit));
+      PointsViewModelExtensions.ReadCore2ToString(dataLevel, cpLevel, cellLevel, productValue), cpLevel.Unit));
 
     var cpType = this.pointDict["VTYPE"];
     var dataType = await stationManager.Read(id, cpType);
     var cellType = cellDict["current_VTYPE"];
     l.Add((cpType.PointId, cpType.Name,
-      ReadCore2ToString(dataType, cpType, cellType, productValue), cpType.Unit));
+      PointsViewModelExtensions.ReadCore2ToString(dataType, cpType, cellType, productValue), cpType.Unit));
 
     foreach (var point in pointList)
     {
@@ -762,7 +763,7 @@ internal class BatterySettingContent0ViewModel(
 
       var data = await stationManager.Read(id, point);
       l.Add((point.PointId, point.Name,
-        ReadCore2ToString(data, point, cell, productValue), point.Unit));
+        PointsViewModelExtensions.ReadCore2ToString(data, point, cell, productValue), point.Unit));
     }
 
     return l;
@@ -800,7 +801,7 @@ internal class BatterySettingContent0ViewModel(
       await VerifyHelper.VerifyUpLo3(value, station.Id, realTimeDataCenter, pointManager, stationManager, cp);
       var data = RawPointData.FromString(cp.DataType, value, cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem(), cp.ControlFormula, cp.PollFormula);
       var cell = cellDict["current_VLEVEL"];
-      ReadCore2(data, cp, cell, productValue);
+      PointsViewModelExtensions.ReadCore2(data, cp, cell, productValue);
     }
 
     {
@@ -812,7 +813,7 @@ internal class BatterySettingContent0ViewModel(
       await VerifyHelper.VerifyUpLo3(value, station.Id, realTimeDataCenter, pointManager, stationManager, cp);
       var data = RawPointData.FromString(cp.DataType, value, cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem(), cp.ControlFormula, cp.PollFormula);
       var cell = cellDict["current_VTYPE"];
-      ReadCore2(data, cp, cell, productValue);
+      PointsViewModelExtensions.ReadCore2(data, cp, cell, productValue);
     }
 
     foreach (var cp in this.pointDict.Values)
@@ -832,7 +833,7 @@ internal class BatterySettingContent0ViewModel(
       value = CollectionPointExtension.GetValueByDescription(cp, value, language);
       await VerifyHelper.VerifyUpLo3(value, station.Id, realTimeDataCenter, pointManager, stationManager, cp);
       var data = RawPointData.FromString(cp.DataType, value, cp.BitArray is null ? null : new BitArrayBox(cp.BitArray, cp.BitArrayDescription2).ToItem(), cp.ControlFormula, cp.PollFormula);
-      ReadCore2(data, cp, cell, productValue);
+      PointsViewModelExtensions.ReadCore2(data, cp, cell, productValue);
     }
 
     // The cross-point ordering is checked only after all cells hold imported values, because those

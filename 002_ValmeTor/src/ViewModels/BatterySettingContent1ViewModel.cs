@@ -11,6 +11,7 @@ using ValmeTor.Models;
 using Language = ValmeTor.Resources.Language;
 using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;
+using System.Windows;
 using System.Windows.Input;
 
 using static CoreLib.Wpf.ApplicationExtensions;

@@ -24,7 +24,7 @@ namespace ValmeTor.ViewModels
         {
             // battery type
             string displayLevel = cellDict["default_VLEVEL"].Value?.ToString();
-            CollectionPoint2 cpType = pointDict[PointIds.VTYPE];
+            CollectionPoint2 cpType = pointDict[SpecialIds.VTYPE];
             // double.Parse throws when the current battery type cell is empty or not numeric, so
             // verification needs the type cell filled first.
             double currentCpTypeValue = double.Parse(cellDict.GetValueFromCellDict("current_VTYPE")?.ToString());
@@ -61,132 +61,132 @@ namespace ValmeTor.ViewModels
             // tempcmpcoe comes last. Each call is awaited before the next one starts.
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.OVD]}",
+                $"{values[SpecialIds.OVD]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.OVD,
+                SpecialIds.OVD,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.CLV]}",
+                $"{values[SpecialIds.CLV]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.CLV,
+                SpecialIds.CLV,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.OVR]}",
+                $"{values[SpecialIds.OVR]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.OVR,
+                SpecialIds.OVR,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.ECV]}",
+                $"{values[SpecialIds.ECV]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.ECV,
+                SpecialIds.ECV,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.BCV]}",
+                $"{values[SpecialIds.BCV]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.BCV,
+                SpecialIds.BCV,
                 pointDict);
 
             await
            VerifyHelper.VerifyUpLo2(
-               $"{values[PointIds.FCV]}",
+               $"{values[SpecialIds.FCV]}",
                station.Id,
                realTimeDataCenter,
                pointManager,
                stationManager,
-               PointIds.FCV,
+               SpecialIds.FCV,
                pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.BVR]}",
+                $"{values[SpecialIds.BVR]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.BVR,
+                SpecialIds.BVR,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.LVR]}",
+                $"{values[SpecialIds.LVR]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.LVR,
+                SpecialIds.LVR,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.UVR]}",
+                $"{values[SpecialIds.UVR]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.UVR,
+                SpecialIds.UVR,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.UVW]}",
+                $"{values[SpecialIds.UVW]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.UVW,
+                SpecialIds.UVW,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.LVD]}",
+                $"{values[SpecialIds.LVD]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.LVD,
+                SpecialIds.LVD,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.DLV]}",
+                $"{values[SpecialIds.DLV]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.DLV,
+                SpecialIds.DLV,
                 pointDict);
 
             await
             VerifyHelper.VerifyUpLo2(
-                $"{values[PointIds.tempcmpcoe]}",
+                $"{values[SpecialIds.tempcmpcoe]}",
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.tempcmpcoe,
+                SpecialIds.tempcmpcoe,
                 pointDict);
 
             // Reaching here means every awaited check above returned without throwing.
@@ -196,7 +196,7 @@ namespace ValmeTor.ViewModels
         private async Task<bool> VerifyCore4()
         {
             // Only the temperature compensation value is checked and written in this step.
-            var point = pointDict[PointIds.tempcmpcoe];
+            var point = pointDict[SpecialIds.tempcmpcoe];
 
             var currentValue = cellDict.GetValueFromCellDict("current_tempcmpcoe")?.ToString();
             // The value is checked for null before it is checked as a number, so an empty cell
@@ -207,18 +207,17 @@ namespace ValmeTor.ViewModels
             bool valueChanged = false;
 
             // 温补系数
-            valueChanged |= await VerifyCore_WriteDataCore(
+            valueChanged |= await CheckGreatThanZero(
                 currentValue,
                 station.Id,
                 realTimeDataCenter,
                 pointManager,
                 stationManager,
-                PointIds.tempcmpcoe,
+                SpecialIds.tempcmpcoe,
                 pointDict,
                 cellDict);
 
-            // Returns true only when nothing was written, and false as soon as the device value
-            // changed.
+            // Returns true only when the limit check found no error.
             return !valueChanged;
         }
 
@@ -228,7 +227,7 @@ namespace ValmeTor.ViewModels
             // ModelLimitations is read once and passed to every ReadCore2 call below, so all cells
             // are shaped by the same product limits.
             var productValue = await stationId.ReadOne(
-                   (i) => i.PointId == PointIds.ModelLimitations,
+                   (i) => i.PointId == SpecialIds.MODEL_LIMITATIONS,
                    realTimeDataCenter,
                    pointManager,
                    stationManager);
@@ -239,9 +238,9 @@ namespace ValmeTor.ViewModels
                 string voltageLevelDisplay;
 
                 // 电池类型
-                var cpType = pointDict[PointIds.VTYPE];
+                var cpType = pointDict[SpecialIds.VTYPE];
                 var cpTypeRdata = await stationManager.Read(stationId, cpType);
-                var cpTypeCell = cellDict[CellPrefix.Current + PointIds.VTYPE];
+                var cpTypeCell = cellDict[CellPrefix.Current + SpecialIds.VTYPE];
                 cpTypeRdata.ReadCore2(cpType, cpTypeCell, productValue);
                 // The raw value is turned into a double so that it can go to the PointMapper
                 // checks. The data type output is ignored.
@@ -251,24 +250,24 @@ namespace ValmeTor.ViewModels
                 var displayBatteryType = PointMapper.BatteryTypeToDisplayOrDefault(batteryType, cpType, CoreLib.Wpf.ApplicationExtensions.GetCurrentLang(Application.Current));
                 // The default type column shows the display name in the current UI language,
                 // unlike the "zh-Hans" name used for the defaults lookup.
-                cellDict["default_" + PointIds.VTYPE].Value = displayBatteryType;
+                cellDict["default_" + SpecialIds.VTYPE].Value = displayBatteryType;
 
 
                 // 电池电压等级
-                var cpLevel = pointDict[PointIds.VLEVEL];
+                var cpLevel = pointDict[SpecialIds.VLEVEL];
                 RawPointData cpLevelRdata = await stationManager.Read(stationId, cpLevel);
-                var cpLevelCell = cellDict[CellPrefix.Current + PointIds.VLEVEL];
+                var cpLevelCell = cellDict[CellPrefix.Current + SpecialIds.VLEVEL];
                 voltageLevel = (double)Convert.ChangeType(cpLevelRdata.GetData(out DataType _), typeof(double))!;
 
                 // 自动等级的实际电压
-                var cpAuto = pointDict[PointIds.crtrattedbatvolt];
+                var cpAuto = pointDict[SpecialIds.crtrattedbatvolt];
                 RawPointData cpAutoRdata = await stationManager.Read(stationId, cpAuto);
                 // actual_voltageLevel must be read before either LevelToDisplay call, because both
                 // calls take it as input.
                 actual_voltageLevel = (double)Convert.ChangeType(cpAutoRdata.GetData(out DataType _), typeof(double))!;
 
                 // 电池电压等级 转 浮点放电电压值
-                var cpLevelFilter = pointDict[PointIds.VLEVELFilter];
+                var cpLevelFilter = pointDict[SpecialIds.VLEVELFilter];
                 RawPointData cpLevelFilterRdata = await stationManager.Read(stationId, cpLevelFilter);
                 vlevel_filter = (double)Convert.ChangeType(cpLevelFilterRdata.GetData(out DataType _), typeof(double))!;
 
@@ -277,22 +276,22 @@ namespace ValmeTor.ViewModels
                 {
                     // The dropdown choices are limited to the family of the current type. Lithium
                     // and any unmatched type get the full BatteryTypes list.
-                    Application.Current.Invoke(() => cellDict["current_" + PointIds.VTYPE].ValueDescriptions = PointMapper.NormalBatteryTypes.ToCacheable(), DispatcherPriority.Normal);
+                    Application.Current.Invoke(() => cellDict["current_" + SpecialIds.VTYPE].ValueDescriptions = PointMapper.NormalBatteryTypes(cpType).ToCacheable(), DispatcherPriority.Normal);
                 }
                 else if (PointMapper.CheckIsCustomBatteryType(batteryType, cpType))
                 {
-                    Application.Current.Invoke(() => cellDict["current_" + PointIds.VTYPE].ValueDescriptions = PointMapper.CustomBatteryTypes.ToCacheable(), DispatcherPriority.Normal);
+                    Application.Current.Invoke(() => cellDict["current_" + SpecialIds.VTYPE].ValueDescriptions = PointMapper.CustomBatteryTypes(cpType).ToCacheable(), DispatcherPriority.Normal);
                 }
                 else
                 {
-                    Application.Current.Invoke(() => cellDict["current_" + PointIds.VTYPE].ValueDescriptions = PointMapper.BatteryTypes.ToCacheable(), DispatcherPriority.Normal);
+                    Application.Current.Invoke(() => cellDict["current_" + SpecialIds.VTYPE].ValueDescriptions = PointMapper.BatteryTypes(cpType).ToCacheable(), DispatcherPriority.Normal);
                 }
 
                 // The voltage level cell is filled only after the type options are set, and the
                 // default level text is built from the raw level read earlier.
                 cpLevelRdata.ReadCore2(cpLevel, cpLevelCell, productValue);
                 voltageLevelDisplay = PointMapper.LevelToDisplay(voltageLevel, actual_voltageLevel, cpLevel, CoreLib.Wpf.ApplicationExtensions.GetCurrentLang(Application.Current), false);
-                var cpLevelDefaultCell = cellDict["default_" + PointIds.VLEVEL];
+                var cpLevelDefaultCell = cellDict["default_" + SpecialIds.VLEVEL];
                 Application.Current.Invoke(() => cpLevelDefaultCell.Value = voltageLevelDisplay, DispatcherPriority.Normal);
 
                 // The cell gets its own value again after its ValueDescriptions list was replaced
@@ -308,15 +307,15 @@ namespace ValmeTor.ViewModels
                 // value is the same in both branches and only the unit differs.
                 if (PointMapper.CheckIsAutoLevel(voltageLevel, cpLevel))
                 {
-                    Application.Current.Invoke(() => cellDict[$"unit_{PointIds.VLEVEL}"].DisplayUnit = Resources.Language.Resources.Num_Percent_100_Abb, DispatcherPriority.Normal);
-                    Application.Current.Invoke(() => cellDict[$"default_{PointIds.VLEVEL}"].Value = voltageLevelFilter, DispatcherPriority.Normal);
+                    Application.Current.Invoke(() => cellDict[$"unit_{SpecialIds.VLEVEL}"].Value = Resources.Language.Resources.Num_Percent_100_Abb, DispatcherPriority.Normal);
+                    Application.Current.Invoke(() => cellDict[$"default_{SpecialIds.VLEVEL}"].Value = voltageLevelFilter, DispatcherPriority.Normal);
                 }
                 else
                 {
-                    Application.Current.Invoke(() => cellDict[$"unit_{PointIds.VLEVEL}"].DisplayUnit = "V", DispatcherPriority.Normal);
-                    Application.Current.Invoke(() => cellDict[$"default_{PointIds.VLEVEL}"].Value = voltageLevelFilter, DispatcherPriority.Normal);
+                    Application.Current.Invoke(() => cellDict[$"unit_{SpecialIds.VLEVEL}"].Value = "V", DispatcherPriority.Normal);
+                    Application.Current.Invoke(() => cellDict[$"default_{SpecialIds.VLEVEL}"].Value = voltageLevelFilter, DispatcherPriority.Normal);
                 }
-                Application.Current.Invoke(() => cellDict[$"unit_{PointIds.VLEVEL}"].Visibility = true, DispatcherPriority.Normal);
+                Application.Current.Invoke(() => cellDict[$"unit_{SpecialIds.VLEVEL}"].Visibility = true, DispatcherPriority.Normal);
 
                 // 当前计算完的电池类型绑定默认电池类型
                 if (PointMapper.CheckIsLithium(batteryType, cpType)) // 锂电池
@@ -359,7 +358,7 @@ namespace ValmeTor.ViewModels
                 {
                     // Type and level were already handled above. Reading them again here would
                     // overwrite the cells set up for them.
-                    if (point.PointId == PointIds.VLEVEL || point.PointId == PointIds.VTYPE)
+                    if (point.PointId == SpecialIds.VLEVEL || point.PointId == SpecialIds.VTYPE)
                         continue;
 
                     // Only points in the lithium point set get a default. A null default leaves
@@ -373,14 +372,14 @@ namespace ValmeTor.ViewModels
                     {
                         // For lithium, the current compensation value is forced to 0 and no device
                         // read is made for it.
-                        if (point.PointId == PointIds.tempcmpcoe && PointMapper.CheckIsLithium(batteryType, cpType))
+                        if (point.PointId == SpecialIds.tempcmpcoe && PointMapper.CheckIsLithium(batteryType, cpType))
                         {
-                            cellDict[CellPrefix.Current + PointIds.tempcmpcoe].Value = 0.0.ToString(point.Decimals.DecimalsToFormatString());
+                            cellDict[CellPrefix.Current + SpecialIds.tempcmpcoe].Value = 0.0.ToString(point.Decimals.DecimalsToFormatString());
                             continue;
                         }
 
                         // 显示设备参数保留的特殊处理
-                        if (point.PointId == PointIds.sysdeviceparareservel)
+                        if (point.PointId == SpecialIds.sysdeviceparareservel)
                         {
                             // 默认值列
                             SetSysDeviceParaReservelDefaultValue(defaultValues);
@@ -421,8 +420,8 @@ namespace ValmeTor.ViewModels
         /// </summary>
         private void SetVoltageLevelFromBattery()
         {
-            var cpLevel = pointDict[PointIds.VLEVEL];
-            var cpType = pointDict[PointIds.VTYPE];
+            var cpLevel = pointDict[SpecialIds.VLEVEL];
+            var cpType = pointDict[SpecialIds.VTYPE];
             // This parses the type cell, so it must run after ReadCore2 has filled that cell.
             double batteryType = double.Parse(cellDict.GetValueFromCellDict("current_VTYPE")?.ToString());
             var levelCell = cellDict["current_VLEVEL"];
@@ -479,7 +478,7 @@ namespace ValmeTor.ViewModels
         /// </summary>
         private static bool IsBitDataType(DataType dataType)
         {
-            return dataType == DataType.DT_BOOL
+            return dataType == DataType.DT_位
                 || dataType == DataType.DT_EXT_Byte_Bit_0
                 || dataType == DataType.DT_EXT_Byte_Bit_1
                 || dataType == DataType.DT_EXT_Byte_Bit_2
@@ -492,7 +491,7 @@ namespace ValmeTor.ViewModels
 
         private void SetSysDeviceParaReservelValueEnable()
         {
-            var point = pointDict[PointIds.sysdeviceparareservel];
+            var point = pointDict[SpecialIds.sysdeviceparareservel];
             if (point.HasDescription())
             {
                 // The option is matched by its Chinese caption, not its Id. If no caption matches,
@@ -518,7 +517,7 @@ namespace ValmeTor.ViewModels
 
         private void SetSysDeviceParaReservelValueDisable()
         {
-            var point = pointDict[PointIds.sysdeviceparareservel];
+            var point = pointDict[SpecialIds.sysdeviceparareservel];
             if (point.HasDescription())
             {
                 // If no "不使能" caption matches, the current value is left unchanged.
@@ -541,7 +540,7 @@ namespace ValmeTor.ViewModels
 
         private string GetSysDeviceParaReservelValueEnable()
         {
-            if (pointDict[PointIds.sysdeviceparareservel].HasDescription())
+            if (pointDict[SpecialIds.sysdeviceparareservel].HasDescription())
             {
                 var item = cellDict["current_sysdeviceparareservel"].ValueDescriptions?.FirstOrDefault(i => i.CaptionZHCN.Equals("使能"));
                 // Unlike the setter, a missing "使能" option throws here instead of being skipped.
@@ -554,7 +553,7 @@ namespace ValmeTor.ViewModels
 
         private string GetSysDeviceParaReservelValueDisable()
         {
-            if (pointDict[PointIds.sysdeviceparareservel].HasDescription())
+            if (pointDict[SpecialIds.sysdeviceparareservel].HasDescription())
             {
                 var item = cellDict["current_sysdeviceparareservel"].ValueDescriptions?.FirstOrDefault(i => i.CaptionZHCN.Equals("不使能"));
                 // A missing "不使能" option throws here.
@@ -568,7 +567,7 @@ namespace ValmeTor.ViewModels
             var cell = cellDict["default_sysdeviceparareservel"];
             // Only a default of 1 shows the enabled text. A default of 0, null or any other value
             // shows the disabled text.
-            cell.Value = defaultValues[PointIds.sysdeviceparareservel] switch
+            cell.Value = defaultValues[SpecialIds.sysdeviceparareservel] switch
             {
                 0 => Application.Current.FindResourceStringSafe("Text_BatteryContent_Lithium_Battery_Enable_Disable"),
                 1 => Application.Current.FindResourceStringSafe("Text_BatteryContent_Lithium_Battery_Enable_Enable"),

@@ -441,7 +441,7 @@ namespace ValmeTor.ViewModels
         /// <summary>
         /// 检查 蓄电池组总电压 比对是否范围错误
         /// </summary>
-        internal static async Task<bool> VerifyUpLo3(string value, Guid id, RealTimeDataCenter realTimeDataCenter, PointManager pointManager, IStationManager stationManager, string pointId, Dictionary<string, CollectionPoint2> pointDict, Dictionary<string, PointCell> cellDict)
+        internal static async Task<bool> CheckGreatThanZero(string value, Guid id, RealTimeDataCenter realTimeDataCenter, PointManager pointManager, IStationManager stationManager, string pointId, Dictionary<string, CollectionPoint2> pointDict, Dictionary<string, PointCell> cellDict)
         {
             bool hasError = false;
             try
@@ -733,6 +733,10 @@ namespace ValmeTor.ViewModels
                     return false;
                 return VoltageLevelFilter(level, filter);
             }
+            // The type point's choices of one family: normal (SLA/GEL/FLD), custom (User) or all.
+            public static ComboxItemViewModel<string>[] BatteryTypes(CollectionPoint2 cpType) => cpType.GetDisplayValueViewModel() ?? [];
+            public static ComboxItemViewModel<string>[] NormalBatteryTypes(CollectionPoint2 cpType) => BatteryTypes(cpType).Where(i => i.CaptionZHCN is "SLA" or "GEL" or "FLD").ToArray();
+            public static ComboxItemViewModel<string>[] CustomBatteryTypes(CollectionPoint2 cpType) => BatteryTypes(cpType).Where(i => i.CaptionZHCN == "User").ToArray();
             public static bool BatteryTypeFilter(string type, string level, bool allowUser)
             {
                 // "User" is governed only by allowUser, whatever the level.

@@ -64,6 +64,8 @@ namespace ValmeTor.ViewModels
         private bool batteryTypeTextCanUpdate = true;
         private bool voltageLevelTextCanUpdate2 = true;
         private bool batteryTypeTextCanUpdate2 = true;
+        private Visibility voltageLevelComboBoxVisibility, voltageLevelKeyBoardVisibility, voltageLevelFilterKeyBoardVisibility, voltageLevelTextBlockVisibility, voltageLevelFilterTextBlockVisibility;
+        private string voltageLevelFilterDefault, voltageLevelFilterDisplay;
 
         public BatterySettingContent5ViewModel(
             SimpleWindow ownerWin,

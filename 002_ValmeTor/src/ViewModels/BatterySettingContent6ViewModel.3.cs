@@ -13,6 +13,7 @@ using ValmeTor.Models;
 using ValmeTor.Resources.Language;
 using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;
+using Language = ValmeTor.Resources.Language;
 using System.Windows;
 using static ValmeTor.ViewModels.Extension.PointsViewModelExtensions;
 
@@ -154,28 +155,28 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
             throw new VerifyException(Language.Resources.Err_Read_First);
         #region 值获取
         var pc_vlevel = pointDict["VLEVEL"];
-        var cvlevel = GetValueFromCellDict(cellDict, "current_VLEVEL")?.ToString();
+        var cvlevel = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_VLEVEL")?.ToString();
         if (!string.IsNullOrEmpty(cvlevel))
             double.Parse(cvlevel);
 
-        var cvtype = GetValueFromCellDict(cellDict, "current_VTYPE")?.ToString();
+        var cvtype = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_VTYPE")?.ToString();
         if (!string.IsNullOrEmpty(cvtype))
             double.Parse(cvtype);
 
         // All twelve thresholds are required. A blank one fails with its point's own name before
         // any number is compared.
-        var ovd = GetValueFromCellDict(cellDict, "current_" + "OVD")?.ToString();
-        var clv = GetValueFromCellDict(cellDict, "current_" + "CLV")?.ToString();
-        var ovr = GetValueFromCellDict(cellDict, "current_" + "OVR")?.ToString();
-        var ecv = GetValueFromCellDict(cellDict, "current_" + "ECV")?.ToString();
-        var bcv = GetValueFromCellDict(cellDict, "current_" + "BCV")?.ToString();
-        var fcv = GetValueFromCellDict(cellDict, "current_" + "FCV")?.ToString();
-        var bvr = GetValueFromCellDict(cellDict, "current_" + "BVR")?.ToString();
-        var lvr = GetValueFromCellDict(cellDict, "current_" + "LVR")?.ToString();
-        var uvr = GetValueFromCellDict(cellDict, "current_" + "UVR")?.ToString();
-        var uvw = GetValueFromCellDict(cellDict, "current_" + "UVW")?.ToString();
-        var lvd = GetValueFromCellDict(cellDict, "current_" + "LVD")?.ToString();
-        var dlv = GetValueFromCellDict(cellDict, "current_" + "DLV")?.ToString();
+        var ovd = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "OVD")?.ToString();
+        var clv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "CLV")?.ToString();
+        var ovr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "OVR")?.ToString();
+        var ecv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "ECV")?.ToString();
+        var bcv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "BCV")?.ToString();
+        var fcv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "FCV")?.ToString();
+        var bvr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "BVR")?.ToString();
+        var lvr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "LVR")?.ToString();
+        var uvr = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "UVR")?.ToString();
+        var uvw = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "UVW")?.ToString();
+        var lvd = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "LVD")?.ToString();
+        var dlv = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_" + "DLV")?.ToString();
 
         ThrowHelper.CheckNullOrEmpty(ovd, string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), pointDict["OVD"].Name));
         ThrowHelper.CheckNullOrEmpty(clv, string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), pointDict["CLV"].Name));
@@ -243,19 +244,19 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
         // Every limit check is awaited in turn without short-circuiting, so each threshold is
         // checked even after one has failed. Any true result makes the method return false.
         var flag = false;
-        flag |= await CheckVoltageIsInLimit(ovd, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "OVD", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(ovd, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "OVD", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(clv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "CLV", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(ovr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "OVR", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(ecv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "ECV", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(bcv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "BCV", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(fcv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "FCV", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(bvr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "BVR", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(lvr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "LVR", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(uvr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "UVR", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(uvw, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "UVW", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(lvd, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "LVD", this.pointDict, this.cellDict);
-        flag |= await CheckVoltageIsInLimit(dlv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "DLV", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(ovd, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "OVD", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(ovd, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "OVD", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(clv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "CLV", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(ovr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "OVR", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(ecv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "ECV", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(bcv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "BCV", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(fcv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "FCV", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(bvr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "BVR", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(lvr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "LVR", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(uvr, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "UVR", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(uvw, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "UVW", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(lvd, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "LVD", this.pointDict, this.cellDict);
+        flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(dlv, station.Id, this.realTimeDataCenter, this.pointManager, this.stationManager, "DLV", this.pointDict, this.cellDict);
         return !flag;
     }
 
@@ -263,13 +264,13 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
     {
         #region 值获取
         var pc_vlevel = pointDict["VLEVEL"];
-        var cvlevel = GetValueFromCellDict(cellDict, "current_VLEVEL")?.ToString();
+        var cvlevel = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_VLEVEL")?.ToString();
         // An empty level becomes null so CheckNull below reports it by name. Non-numeric text
         // throws from double.Parse instead.
         double? vLevel = !string.IsNullOrEmpty(cvlevel) ? double.Parse(cvlevel) : null;
 
         var pc_vtype = pointDict["VTYPE"];
-        var cvtype = GetValueFromCellDict(cellDict, "current_VTYPE")?.ToString();
+        var cvtype = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_VTYPE")?.ToString();
         double? vType = !string.IsNullOrEmpty(cvtype) ? double.Parse(cvtype) : null;
 
         ThrowHelper.CheckNull(vLevel, string.Format(App.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), pc_vlevel.Name));

@@ -23,6 +23,7 @@ using System.Threading.Tasks;
 using CoreLib.Wpf.Mvvm.Models;
 using System.Windows;
 using System.Windows.Controls;
+using ValmeTor.Views.Controls;
 using System.Windows.Data;
 
 namespace ValmeTor.ViewModels
@@ -93,16 +94,16 @@ namespace ValmeTor.ViewModels
         private async Task<bool> VerifyCore4()
         {
             // Only the temperature compensation factor is written here. It must be non-empty and
-            // numeric before WriteCore runs, and either failed check throws before the device is
+            // numeric before the limit check runs, and either failed check throws before the device is
             // touched.
             var cpTemperatureCompensationCoefficient = pointDict["tempcmpcoe"];
             var value = PointsViewModelExtensions.GetValueFromCellDict(cellDict, "current_tempcmpcoe")?.ToString();
             ThrowHelper.CheckNull(value, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), cpTemperatureCompensationCoefficient.Name));
             ThrowHelper.CheckNumber(value, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Must_Be_Number"), Application.Current.FindResourceSafe<string>("Text_BatteryContent_Temperature_Compensation_Factor")));
-            // WriteCore's result is OR-ed into the flag and then negated. The method returns true
-            // only when WriteCore reported false.
+            // The limit check's result is OR-ed into the flag and then negated. The method returns true
+            // only when the check reported no error.
             bool flag = false;
-            flag |= await WriteCore(value, station.Id, realTimeDataCenter, pointManager, stationManager, "tempcmpcoe", pointDict, cellDict);
+            flag |= await BatterySettingContent5ViewModel.CheckGreatThanZero(value, station.Id, realTimeDataCenter, pointManager, stationManager, "tempcmpcoe", pointDict, cellDict);
             return !flag;
         }
         private async Task ReadCore()
@@ -474,7 +475,7 @@ namespace ValmeTor.ViewModels
                     cellDict["current_sysdeviceparareservel"].Value = item.Id;
                 }
             }
-            else if (cpSysDeviceParaReservel.DataType == DataType.DT_Bool
+            else if (cpSysDeviceParaReservel.DataType == DataType.DT_位
                 || cpSysDeviceParaReservel.DataType == DataType.DT_EXT_Byte_Bit_0
                 || cpSysDeviceParaReservel.DataType == DataType.DT_EXT_Byte_Bit_1
                 || cpSysDeviceParaReservel.DataType == DataType.DT_EXT_Byte_Bit_2
@@ -503,7 +504,7 @@ namespace ValmeTor.ViewModels
                     cellDict["current_sysdeviceparareservel"].Value = item.Id;
                 }
             }
-            else if (cpSysDeviceParaReservel.DataType == DataType.DT_Bool
+            else if (cpSysDeviceParaReservel.DataType == DataType.DT_位
                 || cpSysDeviceParaReservel.DataType == DataType.DT_EXT_Byte_Bit_0
                 || cpSysDeviceParaReservel.DataType == DataType.DT_EXT_Byte_Bit_1
                 || cpSysDeviceParaReservel.DataType == DataType.DT_EXT_Byte_Bit_2

@@ -230,6 +230,9 @@ internal partial class BatterySettingContent6ViewModel
     // 传统蓄电池类型 和 额定电池电压等级是级联关系，其余点是数值测量点
     internal static class PointMapper
     {
+        internal const string Default = CellPrefix.Default;
+        internal const string VLEVEL = SpecialIds.VLEVEL, OVD = SpecialIds.OVD, CLV = SpecialIds.CLV, OVR = SpecialIds.OVR, ECV = SpecialIds.ECV, BCV = SpecialIds.BCV,
+            FCV = SpecialIds.FCV, BVR = SpecialIds.BVR, LVR = SpecialIds.LVR, UVR = SpecialIds.UVR, UVW = SpecialIds.UVW, LVD = SpecialIds.LVD, DLV = SpecialIds.DLV;
         // 获取特定额定电池电压等级下，支持的传统蓄电池类型
         static string[] GetBatteryTypes(string level)
         {
@@ -444,7 +447,7 @@ internal partial class BatterySettingContent6ViewModel
             {
                 throw new VerifyException(Resources.Language.Resources.Err_Battery_Type_Not_Matched);
             }
-            return s.Value.chinese == "Auto";
+            return s.Value.ch == "Auto";
         }
 
         public static bool CheckIsCustomBatteryType(double? batteryType, CollectionPoint2? cpType)
@@ -455,7 +458,7 @@ internal partial class BatterySettingContent6ViewModel
                 throw new VerifyException(Resources.Language.Resources.Err_Battery_Type_Not_Matched);
 
             }
-            return s.Value.chinese == "User";
+            return s.Value.ch == "User";
         }
 
         /// <summary>
@@ -473,7 +476,7 @@ internal partial class BatterySettingContent6ViewModel
             {
                 throw new VerifyException(Resources.Language.Resources.Err_Battery_Type_Not_Matched);
             }
-            var ch = s.Value.chinese;
+            var ch = s.Value.ch;
             if (ch.Equals("SLA") || ch.Equals("GEL") || ch.Equals("FLD"))
             {
                 return true;
@@ -492,7 +495,7 @@ internal partial class BatterySettingContent6ViewModel
             {
                 throw new VerifyException(Resources.Language.Resources.Err_Battery_Type_Not_Matched);
             }
-            var ch = s.Value.chinese;
+            var ch = s.Value.ch;
             if (ch.StartsWith("LFP") || ch.StartsWith("LNCM"))
             {
                 return true;

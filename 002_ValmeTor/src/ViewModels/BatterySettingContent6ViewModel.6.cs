@@ -147,7 +147,7 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
             }
 
             vlevelraw.ReadCore2(currentVLEVEL, current_VLEVEL, modelLimitationValue);
-            var voltageLevelDisplay = PointMapper.LevelToDisplay(voltageLevel, this.actual_voltageLevel, currentVLEVEL, System.Windows.Application.Current.GetCurrentLang());
+            var voltageLevelDisplay = PointMapper.LevelToDisplay(voltageLevel, this.actual_voltageLevel, currentVLEVEL, System.Windows.Application.Current.GetCurrentLang(), false);
 
             var vlevel_default = this.cellDict["default_VLEVEL"];
             // Clear the default voltage level so that no stale default remains from a previous

@@ -65,6 +65,8 @@ partial class BatterySettingContent6ViewModel : BaseContentViewModel, ISettingCo
     private double? vlevel_filter;
     private bool voltageLevelEnable;
     private bool sysdeviceparareservel_visability;
+    private string voltageLevelText;
+    private bool filterLevelEnable, vlevel12visabilityenable;
     public List<PointCell> PointCells
     {
         get => pointCells;

@@ -1007,7 +1007,7 @@ namespace ValmeTor.ViewModels
             }
             else
             {
-                if (point.DataType == DataType.DT_1800_1899_Bit ||
+                if (point.DataType == DataType.DT_位 ||
                     point.DataType == DataType.DT_EXT_Byte_Bit_0 ||
                     point.DataType == DataType.DT_EXT_Byte_Bit_1 ||
                     point.DataType == DataType.DT_EXT_Byte_Bit_2 ||
@@ -1043,7 +1043,7 @@ namespace ValmeTor.ViewModels
             }
             else
             {
-                if (point.DataType == DataType.DT_1800_1899_Bit ||
+                if (point.DataType == DataType.DT_位 ||
                     point.DataType == DataType.DT_EXT_Byte_Bit_0 ||
                     point.DataType == DataType.DT_EXT_Byte_Bit_1 ||
                     point.DataType == DataType.DT_EXT_Byte_Bit_2 ||
