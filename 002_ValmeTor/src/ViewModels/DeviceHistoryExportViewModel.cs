@@ -69,6 +69,7 @@ namespace ValmeTor.ViewModels
             onStationProductChanged = stationChangedSubscriber.Subscribe(OnStationProductChanged);
             this.stationInfoChangedSubscriber = stationInfoChangedSubscriber.Subscribe(OnStationInfoChangedSubscriber);
             onStationDelete = stationDeleteSubscriber.Subscribe(OnStationDelete);
+            Pager.LoadPageCommand = LoadPageCommand;
         }
 
         public int? SelectedHistoryHeaderTypeIndex
