@@ -1,0 +1,69 @@
+using System.Net;
+using System.Net.Sockets;
+
+using CoreLib.Events;
+
+using ModbusDevice;
+
+using ValmeTor.Abstractions;
+using ValmeTor.DataStorage;
+using ValmeTor.Internals;
+using ValmeTor.Models;
+
+namespace ValmeTor.Tests;
+
+/// <summary>
+/// The device history page's rule: the records the device keeps are read page by page (0xE3 then
+/// 0xF3) and each is cut into the header's columns.
+/// </summary>
+[Collection(ContainerFixture.Name)]
+public class BatteryAndHistoryTests(ContainerFixture fixture)
+{
+    [Fact]
+    public async Task Device_history_records_are_read_and_split_into_columns()
+    {
+        var db = fixture.Resolve<InfoLiteDbStoreage>();
+        var manager = fixture.Resolve<IStationManager>();
+        var name = "history" + Guid.NewGuid().ToString("N")[..8];
+        var status = new GeneralCollectionPoint
+        {
+            PointId = SpecialIds.equipmentStatus, NameZHCH = "s", NameEN = "s", RWRole = RWRole.Read, StatusPoint = true,
+            RegisterType = RegisterType.HoldingRegister, DataType = DataType.DT_16位_无符号,
+        };
+        var productId = await db.AddProducts((name, name), name + ".xlsx", [db.Mapper.ToDocument(status)], [], [], [], [], new HistoryHeader());
+        await fixture.Resolve<PointManager>().UpdateProduct(productId);
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var linkId = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://127.0.0.1:{port}"), TcpType.Server, true));
+        var stationId = await manager.AddStation(new Station(Guid.Empty, productId)
+        {
+            Name = name, CommId = 3, CommType = StationCommType.Tcp, CommConfig = linkId, AllowComm = true, IsRunning = true
+        });
+
+        using var cts = new CancellationTokenSource();
+        var device = new RtuDevice(3) { RecordPageSize = 2 };
+        device.HoldingRegisters[0] = 1;
+        device.Records[0] = [.. new ushort[] { 10, 20, 30 }.Select(v => { var r = new byte[device.RecordSize]; (r[2], r[3]) = ((byte)(v >> 8), (byte)v); return r; })];
+        _ = device.DialTcpAsync("127.0.0.1", port, cts.Token);
+        var rt = fixture.Resolve<RealTimeDataCenter>();
+        for (var i = 0; i < 150 && rt.GetDeviceStatus(stationId) != DeviceStatus.Online; i++) await Task.Delay(200);
+
+        var headers = new[] { new HistoryHeaderRecord { TableNameZ = "v", TableNameE = "v", ByteIndex = 2, ByteLength = 2, DataFormat = "16位 无符号" } };
+        await manager.SuspendPool(linkId);
+        try
+        {
+            var total = new TaskCompletionSource<int>();
+            var (records, error) = await manager.ReadDeviceHistoryRecord(stationId, HistoryHeaderType.HIS, headers, total, cts.Token);
+            Assert.Null(error);
+            Assert.Equal(3, await total.Task);
+            Assert.Equal(new[] { 10d, 20d, 30d }, records.Select(r => Convert.ToDouble(r[0])));
+        }
+        finally
+        {
+            manager.ResumePool(linkId);
+            cts.Cancel();
+        }
+    }
+}
