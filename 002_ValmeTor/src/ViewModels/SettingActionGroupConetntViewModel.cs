@@ -161,7 +161,7 @@ internal class SettingActionGroupConetntViewModel : BaseContentViewModel, ISetti
             }
         }, () =>
         {
-            // Runs before the work; the exception is reported through onError and nothing is read.
+            // Runs before the work; the exception is reported through exFormatter and nothing is read.
             if (!station.AllowComm)
             {
                 throw new Exception("Communication is not allowed at the station.");

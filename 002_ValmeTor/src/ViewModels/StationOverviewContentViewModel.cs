@@ -348,7 +348,7 @@ namespace ValmeTor.ViewModels
                         data.TryGetValue(mainPoint.PointId, out var dd) &&
                         (dd as RawPointData)!.GetData(out var dataType) is var dv_tmp &&
                         mainPoint.GetDisplayValue(dv_tmp) is var dv &&
-                        dv.Value.displayValueZhCh is var displayValueZhCh && dv.Value.displayValueEn is var displayValueEn &&
+                        dv.Value.ch is var displayValueZhCh && dv.Value.en is var displayValueEn &&
                         dv.Value.value is var value &&
                         value is not null)
                     {
