@@ -22,7 +22,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using System.Data;
 using MessagePipe;
-using CoreLib.Extensions;
 using ValmeTor.Events;
 using System.Collections.Concurrent;
 
@@ -70,6 +69,7 @@ namespace ValmeTor.ViewModels
             onStationProductChanged = stationChangedSubscriber.Subscribe(OnStationProductChanged);
             this.stationInfoChangedSubscriber = stationInfoChangedSubscriber.Subscribe(OnStationInfoChangedSubscriber);
             onStationDelete = stationDeleteSubscriber.Subscribe(OnStationDelete);
+            Pager.LoadPageCommand = LoadPageCommand;
         }
 
         public int? SelectedHistoryHeaderTypeIndex
