@@ -11,6 +11,7 @@ using ValmeTor.Models;
 using Language = ValmeTor.Resources.Language;
 using ValmeTor.ViewModels.Extension;
 using Microsoft.Extensions.Logging;
+using System.Windows;
 using System.Windows.Input;
 
 using static CoreLib.Wpf.ApplicationExtensions;
@@ -834,7 +835,7 @@ internal class BatterySettingContent1ViewModel : BaseContentViewModel, ISettingC
 
     Task ISettingContentViewModel.Loaded() => Loaded();
 
-    public async Task<List<(string pointId, string name, string value, string unit)>> Export()
+    public async Task<List<(string title, string value, string description, string defaultValue)>> Export()
     {
         try
         {

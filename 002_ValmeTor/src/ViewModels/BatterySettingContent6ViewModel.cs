@@ -4,8 +4,6 @@ using CoreLib.Wpf.Domain;
 using CoreLib.Wpf.Mvvm.Models;
 using ValmeTor.Abstractions;
 using Microsoft.Extensions.Logging;
-using Microsoft.Xaml.Behaviors;
-using Microsoft.Xaml.Behaviors.Core;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -67,6 +65,8 @@ partial class BatterySettingContent6ViewModel : BaseContentViewModel, ISettingCo
     private double? vlevel_filter;
     private bool voltageLevelEnable;
     private bool sysdeviceparareservel_visability;
+    private string voltageLevelText;
+    private bool filterLevelEnable, vlevel12visabilityenable;
     public List<PointCell> PointCells
     {
         get => pointCells;

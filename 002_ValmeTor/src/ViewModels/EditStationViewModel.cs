@@ -176,7 +176,7 @@ namespace ValmeTor.ViewModels
             await Application.Current.ShowNotMainProgressDialogTask(
                 async (ph) =>
                 {
-                    // Product is non-null here because exVerify rejects a null product before this
+                    // Product is non-null here because verify rejects a null product before this
                     // body runs; the flag tells EditStation whether the product changed.
                     bool isFireProductChangedEvent = this.station.Product != this.product!.Value;
                     await this.stationManager.EditStation(new Station(this.station.Id, this.product!.Value)

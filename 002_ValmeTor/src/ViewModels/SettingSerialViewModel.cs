@@ -1,7 +1,4 @@
 using CoreLib;
-using CoreLib.ArgumentsPacker;
-using CoreLib.Extensions;
-using CoreLib.FIleSystems;
 using CoreLib.IO.Ports;
 using CoreLib.Utils;
 using CoreLib.Wpf;
@@ -12,6 +9,7 @@ using ValmeTor.Abstractions;
 using ValmeTor.Models;
 using Microsoft.Extensions.Logging;
 using System.Drawing;
+using System.IO;
 using System.IO.Ports;
 using System.Windows.Input;
 using System.Windows.Media;
