@@ -121,7 +121,7 @@ namespace ValmeTor.DataStorage
 
                 var pdb = GetOrAddRtDb(result.ReferenceId);
 
-                pdb.AddProducts(name.Name, filePath, general, playload, action, grid, battery, historyHeader);
+                pdb.AddProducts(name.Name, filePath, general, playload, action, grid, battery, historyHeader).GetAwaiter().GetResult();
 
                 // Returns the LiteDB Id, not the ReferenceId that GetPointsByProducts expects.
                 return result.Id;
