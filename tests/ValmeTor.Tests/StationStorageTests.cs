@@ -45,8 +45,8 @@ public class StationStorageTests(ContainerFixture fixture)
     }
 
     /// <summary>
-    /// The store keeps one station per name: a second add under that name is not stored as a new
-    /// record, it updates the first (the error message for it is AddStationViewModel's, in WPF).
+    /// The store keeps one station per name: a second add under that name updates the first, and
+    /// renaming another station to that name is refused.
     /// </summary>
     [Fact]
     public async Task A_station_with_an_existing_name_is_not_stored_twice()
@@ -60,6 +60,13 @@ public class StationStorageTests(ContainerFixture fixture)
         Assert.Equal(id, id2);
         Assert.Equal(2, Assert.Single(await fixture.Resolve<InfoLiteDbStoreage>().GetStations(), i => i.Name == name).CommId);
         Assert.Single(await manager.GetStations(), i => i.Name == name);
+
+        var otherId = await manager.AddStation(new Station(Guid.Empty, Guid.NewGuid()) { Name = Unique("other"), CommId = 5 });
+        var renamed = (await manager.GetStation(otherId))! with { };
+        renamed.Name = name;
+        await Assert.ThrowsAsync<CoreLib.Exceptions.RecordAlreadyExistException>(() => manager.EditStation(renamed, false));
+        Assert.NotEqual(name, (await fixture.Resolve<InfoLiteDbStoreage>().GetStation(otherId))!.Name);
+        await manager.DeleteStation(otherId);
         await manager.DeleteStation(id);
     }
 
