@@ -1,14 +1,12 @@
-using System.Net;
-using System.Net.Sockets;
-
 using CoreLib.Events;
 
 using ModbusDevice;
 
 using ValmeTor.Abstractions;
-using ValmeTor.DataStorage;
 using ValmeTor.Internals;
 using ValmeTor.Models;
+
+using static ValmeTor.Tests.DeviceStations;
 
 namespace ValmeTor.Tests;
 
@@ -22,25 +20,11 @@ public class BatteryAndHistoryTests(ContainerFixture fixture)
     [Fact]
     public async Task Device_history_records_are_read_and_split_into_columns()
     {
-        var db = fixture.Resolve<InfoLiteDbStoreage>();
         var manager = fixture.Resolve<IStationManager>();
-        var name = "history" + Guid.NewGuid().ToString("N")[..8];
-        var status = new GeneralCollectionPoint
-        {
-            PointId = SpecialIds.equipmentStatus, NameZHCH = "s", NameEN = "s", RWRole = RWRole.Read, StatusPoint = true,
-            RegisterType = RegisterType.HoldingRegister, DataType = DataType.DT_16位_无符号,
-        };
-        var productId = await db.AddProducts((name, name), name + ".xlsx", [db.Mapper.ToDocument(status)], [], [], [], [], new HistoryHeader());
-        await fixture.Resolve<PointManager>().UpdateProduct(productId);
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        var linkId = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://127.0.0.1:{port}"), TcpType.Server, true));
-        var stationId = await manager.AddStation(new Station(Guid.Empty, productId)
-        {
-            Name = name, CommId = 3, CommType = StationCommType.Tcp, CommConfig = linkId, AllowComm = true, IsRunning = true
-        });
+        var name = UniqueName("history");
+        var productId = await fixture.AddProduct(name, Point(SpecialIds.equipmentStatus, 0, status: true));
+        var port = FreePort();
+        var (stationId, linkId) = await fixture.AddStationOnTcpServer(name, productId, port, 3);
 
         using var cts = new CancellationTokenSource();
         var device = new RtuDevice(3) { RecordPageSize = 2 };

@@ -1,15 +1,14 @@
 using System.IO.Ports;
-using System.Net;
-using System.Net.Sockets;
 
 using CoreLib.Exceptions;
 
 using ModbusDevice;
 
 using ValmeTor.Abstractions;
-using ValmeTor.DataStorage;
 using ValmeTor.Internals;
 using ValmeTor.Models;
+
+using static ValmeTor.Tests.DeviceStations;
 
 namespace ValmeTor.Tests;
 
@@ -20,43 +19,13 @@ namespace ValmeTor.Tests;
 [Collection(ContainerFixture.Name)]
 public class DialogTests(ContainerFixture fixture)
 {
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        for (var i = 0; i < 150 && !condition(); i++) await Task.Delay(200);
-        Assert.True(condition(), what);
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>A product with one status point and one read point at register 10, and a station on a new TCP-server link.</summary>
     private async Task<(Guid station, Guid link, Func<double?> voltage, string name)> StationOnTcpServer(int port, int commId)
     {
-        var db = fixture.Resolve<InfoLiteDbStoreage>();
-        var manager = fixture.Resolve<IStationManager>();
-        var rt = fixture.Resolve<RealTimeDataCenter>();
-        var name = "dlg" + Guid.NewGuid().ToString("N")[..8];
-        GeneralCollectionPoint Point(string id, ushort address, bool status) => new()
-        {
-            PointId = id, NameZHCH = id, NameEN = id, Address = address, RWRole = RWRole.Read, StatusPoint = status,
-            RegisterType = RegisterType.HoldingRegister, DataType = DataType.DT_16位_无符号,
-        };
-        var points = new[] { Point(SpecialIds.equipmentStatus, 0, true), Point("voltage", 10, false) };
-        var productId = await db.AddProducts((name, name), name + ".xlsx", points.Select(p => db.Mapper.ToDocument(p)), [], [], [], [], new HistoryHeader());
-        await fixture.Resolve<PointManager>().UpdateProduct(productId);
-        var link = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://127.0.0.1:{port}"), TcpType.Server, true));
-        var station = await manager.AddStation(new Station(Guid.Empty, productId)
-        {
-            Name = name, CommId = commId, CommType = StationCommType.Tcp, CommConfig = link, AllowComm = true, IsRunning = true
-        });
-        return (station, link, () => rt.TryGetData(station, out var pack) && pack.TryGetValue("voltage", out var v) && v is RawPointData d && d.GetData(out _) is { } value
-            ? Convert.ToDouble(value) : null, name);
+        var name = UniqueName("dlg");
+        var productId = await fixture.AddProduct(name, Point(SpecialIds.equipmentStatus, 0, status: true), Point("voltage", 10));
+        var (station, link) = await fixture.AddStationOnTcpServer(name, productId, port, commId);
+        return (station, link, () => fixture.Value(station, "voltage"), name);
     }
 
     [Fact]

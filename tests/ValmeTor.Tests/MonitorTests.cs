@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-
 using CoreLib.Events;
 
 using MessagePipe;
@@ -10,13 +7,14 @@ using ModbusDevice;
 using OxyPlot;
 
 using ValmeTor.Abstractions;
-using ValmeTor.DataStorage;
 using ValmeTor.Events;
 using ValmeTor.Internals;
 using ValmeTor.Jobs;
 using ValmeTor.Models;
 using ValmeTor.ViewModels;
 using ValmeTor.Views.Controls.OxyplotExtensions;
+
+using static ValmeTor.Tests.DeviceStations;
 
 namespace ValmeTor.Tests;
 
@@ -55,26 +53,10 @@ public class MonitorTests(ContainerFixture fixture)
     [Fact]
     public async Task A_polled_device_value_reaches_the_screens_subscription()
     {
-        var db = fixture.Resolve<InfoLiteDbStoreage>();
-        var manager = fixture.Resolve<IStationManager>();
-        var name = "monpoll" + Guid.NewGuid().ToString("N")[..8];
-        GeneralCollectionPoint Point(string id, ushort address, bool status = false) => new()
-        {
-            PointId = id, NameZHCH = id, NameEN = id, Address = address, RWRole = RWRole.Read, StatusPoint = status,
-            RegisterType = RegisterType.HoldingRegister, DataType = DataType.DT_16位_无符号,
-        };
-        var points = new[] { Point(SpecialIds.equipmentStatus, 0, true), Point("power", 30) };
-        var productId = await db.AddProducts((name, name), name + ".xlsx", points.Select(p => db.Mapper.ToDocument(p)), [], [], [], [], new HistoryHeader());
-        await fixture.Resolve<PointManager>().UpdateProduct(productId);
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        var linkId = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://127.0.0.1:{port}"), TcpType.Server, true));
-        var stationId = await manager.AddStation(new Station(Guid.Empty, productId)
-        {
-            Name = name, CommId = 3, CommType = StationCommType.Tcp, CommConfig = linkId, AllowComm = true, IsRunning = true
-        });
+        var name = UniqueName("monpoll");
+        var productId = await fixture.AddProduct(name, Point(SpecialIds.equipmentStatus, 0, status: true), Point("power", 30));
+        var port = FreePort();
+        var (stationId, _) = await fixture.AddStationOnTcpServer(name, productId, port, 3);
         var changed = new TaskCompletionSource();
         using var sub = fixture.Resolve<IAsyncSubscriber<Guid, RawDataChangedEventArgs>>().Subscribe(stationId, (e, _) =>
         {

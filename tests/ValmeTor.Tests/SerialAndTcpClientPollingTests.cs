@@ -6,9 +6,10 @@ using CoreLib.Events;
 using ModbusDevice;
 
 using ValmeTor.Abstractions;
-using ValmeTor.DataStorage;
 using ValmeTor.Internals;
 using ValmeTor.Models;
+
+using static ValmeTor.Tests.DeviceStations;
 
 namespace ValmeTor.Tests;
 
@@ -19,32 +20,13 @@ namespace ValmeTor.Tests;
 [Collection(ContainerFixture.Name)]
 public class SerialAndTcpClientPollingTests(ContainerFixture fixture)
 {
-    private static GeneralCollectionPoint Point(string id, RegisterType reg, ushort addr, RWRole role, bool status = false) => new()
-    {
-        PointId = id, RegisterType = reg, Address = addr, RWRole = role, StatusPoint = status,
-        DataType = DataType.DT_16位_无符号, ArgsType = ArgsType.Normal, Type = PointType.General, NameZHCH = id, NameEN = id,
-    };
-
-    private static readonly GeneralCollectionPoint Setting = Point("setp", RegisterType.HoldingRegister, 20, RWRole.Read | RWRole.Write);
+    private static readonly GeneralCollectionPoint Setting = Point("setp", 20, RWRole.Read | RWRole.Write);
 
     private async Task<Guid> AddStation(StationCommType type, Guid link, int commId)
     {
-        var db = fixture.Resolve<InfoLiteDbStoreage>();
-        var points = new[] { Point("equipmentStatus", RegisterType.HoldingRegister, 100, RWRole.Read, true), Point("volt", RegisterType.InputRegister, 10, RWRole.Read), Setting }
-            .Select(p => db.Mapper.ToDocument(p));
-        var product = await db.AddProducts(("p" + Guid.NewGuid().ToString("N"), "p"), "p.xlsx", points, [], [], [], [], new HistoryHeader());
-        // InfoLiteDbStoreage.AddProducts does not await the write of the point tables, so the
-        // product is reloaded until its points are there.
-        var pointManager = fixture.Resolve<PointManager>();
-        for (var i = 0; i < 50 && !pointManager.CheckProductHasDeviceStatus(product); i++)
-        {
-            await Task.Delay(i == 0 ? 0 : 100);
-            await pointManager.UpdateProduct(product);
-        }
-        return await fixture.Resolve<IStationManager>().AddStation(new Station(Guid.Empty, product)
-        {
-            Name = "s" + Guid.NewGuid().ToString("N"), CommId = commId, CommType = type, CommConfig = link, AllowComm = true, IsRunning = true,
-        });
+        var product = await fixture.AddProduct(UniqueName("p"),
+            Point("equipmentStatus", 100, status: true), Point("volt", 10, register: RegisterType.InputRegister), Setting);
+        return await fixture.AddStation(UniqueName("s"), product, type, link, commId);
     }
 
     private static RtuDevice Device(byte unit)
@@ -54,21 +36,11 @@ public class SerialAndTcpClientPollingTests(ContainerFixture fixture)
         return device;
     }
 
-    private async Task<bool> WaitFor(Func<bool> condition, int seconds = 20)
-    {
-        for (var i = 0; i < seconds * 10 && !condition(); i++) await Task.Delay(100);
-        return condition();
-    }
-
-    private double? Value(Guid station, string pointId) =>
-        fixture.Resolve<RealTimeDataCenter>().TryGetData(station, out var pack) && pack.TryGetValue(pointId, out var v)
-            ? (double?)((RawPointData)v).GetData(out _) : null;
-
     private async Task PollsWritesAndGoesOffline(RtuDevice device, Guid station, Guid link)
     {
         var rt = fixture.Resolve<RealTimeDataCenter>();
         var manager = fixture.Resolve<IStationManager>();
-        Assert.True(await WaitFor(() => Value(station, "volt") == 1234), "volt polled");
+        await Until(() => fixture.Value(station, "volt") == 1234, "volt polled", 20);
         Assert.Equal(DeviceStatus.Online, rt.GetDeviceStatus(station));
 
         // A setting written and read back as the setting views do it: pause, write, read, resume.
@@ -85,10 +57,10 @@ public class SerialAndTcpClientPollingTests(ContainerFixture fixture)
         }
 
         device.InputRegisters[10] = 1500;
-        Assert.True(await WaitFor(() => Value(station, "volt") == 1500), "polling resumed");
+        await Until(() => fixture.Value(station, "volt") == 1500, "polling resumed", 20);
 
         device.UnitId = 99; // the device keeps silent for the station's unit id
-        Assert.True(await WaitFor(() => rt.GetDeviceStatus(station) == DeviceStatus.Offline), "offline when silent");
+        await Until(() => rt.GetDeviceStatus(station) == DeviceStatus.Offline, "offline when silent", 20);
     }
 
     [Fact]

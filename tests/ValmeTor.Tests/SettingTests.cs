@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
@@ -8,10 +6,11 @@ using CoreLib.Utils;
 using ModbusDevice;
 
 using ValmeTor.Abstractions;
-using ValmeTor.DataStorage;
 using CoreLib.Events;
 using ValmeTor.Internals;
 using ValmeTor.Models;
+
+using static ValmeTor.Tests.DeviceStations;
 
 namespace ValmeTor.Tests;
 
@@ -22,31 +21,15 @@ namespace ValmeTor.Tests;
 [Collection(ContainerFixture.Name)]
 public class SettingTests(ContainerFixture fixture)
 {
-    private static GeneralCollectionPoint Point(string id, ushort address, RWRole role, bool status = false) => new()
-    {
-        PointId = id, NameZHCH = id, NameEN = id, Address = address, RWRole = role, StatusPoint = status,
-        RegisterType = RegisterType.HoldingRegister, DataType = DataType.DT_16位_无符号,
-    };
-
     [Fact]
     public async Task A_setting_written_to_the_device_is_read_back()
     {
-        var db = fixture.Resolve<InfoLiteDbStoreage>();
         var manager = fixture.Resolve<IStationManager>();
-        var name = "setting" + Guid.NewGuid().ToString("N")[..8];
+        var name = UniqueName("setting");
         var setpoint = Point("setpoint", 20, RWRole.Read | RWRole.Write);
-        var points = new[] { Point(SpecialIds.equipmentStatus, 0, RWRole.Read, true), setpoint };
-        var productId = await db.AddProducts((name, name), name + ".xlsx", points.Select(p => db.Mapper.ToDocument(p)), [], [], [], [], new HistoryHeader());
-        await fixture.Resolve<PointManager>().UpdateProduct(productId);
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        var linkId = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://127.0.0.1:{port}"), TcpType.Server, true));
-        var stationId = await manager.AddStation(new Station(Guid.Empty, productId)
-        {
-            Name = name, CommId = 5, CommType = StationCommType.Tcp, CommConfig = linkId, AllowComm = true, IsRunning = true
-        });
+        var productId = await fixture.AddProduct(name, Point(SpecialIds.equipmentStatus, 0, status: true), setpoint);
+        var port = FreePort();
+        var (stationId, linkId) = await fixture.AddStationOnTcpServer(name, productId, port, 5);
         using var cts = new CancellationTokenSource();
         var device = new RtuDevice(5);
         device.HoldingRegisters[0] = 1;

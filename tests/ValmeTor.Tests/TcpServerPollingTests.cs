@@ -1,14 +1,12 @@
-using System.Net;
-using System.Net.Sockets;
-
 using CoreLib.Events;
 
 using ModbusDevice;
 
 using ValmeTor.Abstractions;
-using ValmeTor.DataStorage;
 using ValmeTor.Internals;
 using ValmeTor.Models;
+
+using static ValmeTor.Tests.DeviceStations;
 
 namespace ValmeTor.Tests;
 
@@ -19,46 +17,24 @@ namespace ValmeTor.Tests;
 [Collection(ContainerFixture.Name)]
 public class TcpServerPollingTests(ContainerFixture fixture)
 {
-    private static GeneralCollectionPoint Point(string id, ushort address, RWRole role, bool status = false) => new()
-    {
-        PointId = id, NameZHCH = id, NameEN = id, Address = address, RWRole = role, StatusPoint = status,
-        RegisterType = RegisterType.HoldingRegister, DataType = DataType.DT_16位_无符号,
-    };
-
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        for (var i = 0; i < 150 && !condition(); i++) await Task.Delay(200);
-        Assert.True(condition(), what);
-    }
-
     [Fact]
     public async Task A_device_dialling_in_is_polled_written_and_marked_offline_when_silent()
     {
-        var db = fixture.Resolve<InfoLiteDbStoreage>();
         var manager = fixture.Resolve<IStationManager>();
         var rt = fixture.Resolve<RealTimeDataCenter>();
-        var name = "tcpserver" + Guid.NewGuid().ToString("N")[..8];
-        var points = new[] { Point(SpecialIds.equipmentStatus, 0, RWRole.Read, true), Point("voltage", 10, RWRole.Read), Point("setpoint", 20, RWRole.Write) };
-        var productId = await db.AddProducts((name, name), name + ".xlsx", points.Select(p => db.Mapper.ToDocument(p)), [], [], [], [], new HistoryHeader());
-        await fixture.Resolve<PointManager>().UpdateProduct(productId);
+        var name = UniqueName("tcpserver");
+        var points = new[] { Point(SpecialIds.equipmentStatus, 0, RWRole.Read, true), Point("voltage", 10), Point("setpoint", 20, RWRole.Write) };
+        var productId = await fixture.AddProduct(name, points);
 
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        var linkId = await manager.AddTcpServerSetting(new TcpSetting(Guid.Empty, name, new Uri($"tcp://127.0.0.1:{port}"), TcpType.Server, true));
-        var stationId = await manager.AddStation(new Station(Guid.Empty, productId)
-        {
-            Name = name, CommId = 7, CommType = StationCommType.Tcp, CommConfig = linkId, AllowComm = true, IsRunning = true
-        });
+        var port = FreePort();
+        var (stationId, linkId) = await fixture.AddStationOnTcpServer(name, productId, port, 7);
 
         using var cts = new CancellationTokenSource();
         var device = new RtuDevice(7);
         (device.HoldingRegisters[0], device.HoldingRegisters[10]) = (1, 2305);
         _ = device.DialTcpAsync("127.0.0.1", port, cts.Token);
 
-        double? Voltage() => rt.TryGetData(stationId, out var pack) && pack.TryGetValue("voltage", out var v) && v is RawPointData d && d.GetData(out _) is { } value
-            ? Convert.ToDouble(value) : null;
+        double? Voltage() => fixture.Value(stationId, "voltage");
         await Until(() => Voltage() == 2305, "voltage polled");
         Assert.Equal(DeviceStatus.Online, rt.GetDeviceStatus(stationId));
 
