@@ -29,4 +29,13 @@ static class KeysHelper
     static Lazy<TriggerKey> chart_sampling_trigger_lazy = new Lazy<TriggerKey>(() => new TriggerKey("chart-sampling-trigger", "chart-group"));
     public static TriggerKey CHART_SAMPLING_TRIGGER => chart_sampling_trigger_lazy.Value;
 
+    /// <summary>
+    /// The real-time save schedule for a stored poll interval: null gives a 1-minute step, values
+    /// below 1 become 1, and 60 or more becomes 0.
+    /// </summary>
+    public static string RtDataSaveCron(int? pollInterval) => $"0-0 0/{((pollInterval ?? 1) switch { < 1 => 1, >= 60 => 0, var v => v })} * * * ?";
+
+    /// <summary>The archive schedule: every day at the stored hour, 12 when none is stored.</summary>
+    public static string ArchiveDataCron(int? hour) => string.Format("0 0 {0} * * ? *", hour ?? 12);
+
 }

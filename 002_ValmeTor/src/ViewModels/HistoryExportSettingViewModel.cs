@@ -160,7 +160,7 @@ namespace ValmeTor.ViewModels
                     // existing schedule instead of adding a second one.
                     ITrigger trigger = TriggerBuilder.Create()
                         .WithIdentity(KeysHelper.ARCHIVE_DATA_SAVE_TRIGGER)
-                        .WithCronSchedule(string.Format("0 0 {0} * * ? *", _savingTime ?? 12))
+                        .WithCronSchedule(KeysHelper.ArchiveDataCron(_savingTime))
                         .Build();
                     await scheduler.RescheduleJob(KeysHelper.ARCHIVE_DATA_SAVE_TRIGGER, trigger);
                     #endregion

@@ -81,7 +81,7 @@ internal class PollSettingViewModel : BaseViewModel
             // minute.
             var trigger = TriggerBuilder.Create()
                         .WithIdentity(KeysHelper.RT_DATA_SAVE_TRIGGER)
-                        .WithCronSchedule($"0-0 0/{((svInterval ?? 1) switch { < 1 => 1, >= 60 => 0, var v => v })} * * * ?")
+                        .WithCronSchedule(KeysHelper.RtDataSaveCron(svInterval))
                         .Build();
 
             await scheduler.RescheduleJob(KeysHelper.RT_DATA_SAVE_TRIGGER, trigger);
