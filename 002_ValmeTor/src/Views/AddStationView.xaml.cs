@@ -20,6 +20,4 @@ public partial class AddStationView
     {
         InitializeComponent();
     }
-
-    private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.AddStationViewModel)?.LoadedCommand.Execute(null);
 }

@@ -17,6 +17,4 @@ public partial class ChangeDeviceIdView
     {
         InitializeComponent();
     }
-
-    private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.ChangeDeviceIdViewModel)?.LoadedCommand.Execute(null);
 }

@@ -14,8 +14,6 @@ public partial class DataSettingView
         InitializeComponent();
     }
 
-    private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.DataSettingViewModel)?.LoadedCommand.Execute(null);
-
     private void btnUploadFile_Click(object sender, RoutedEventArgs e)
     {
         // The dialog opens at the current path, or at the program folder when the box is empty.

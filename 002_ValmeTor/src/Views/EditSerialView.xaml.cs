@@ -17,6 +17,4 @@ public partial class EditSerialView
     {
         InitializeComponent();
     }
-
-    private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.EditSerialViewModel)?.LoadedCommand.Execute(null);
 }

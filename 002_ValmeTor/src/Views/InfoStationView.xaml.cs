@@ -11,7 +11,5 @@ namespace ValmeTor.Views
         {
             InitializeComponent();
         }
-
-        private void winMain_Loaded(object sender, System.Windows.RoutedEventArgs e) => (DataContext as ViewModels.InfoStationViewModel)?.LoadedCommand.Execute(null);
     }
 }

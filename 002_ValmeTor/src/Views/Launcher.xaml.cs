@@ -14,9 +14,7 @@ namespace ValmeTor.Views
             InitializeComponent();
         }
 
-        // The view model's commands for the window and tree events.
-        private void winMain_Loaded(object sender, RoutedEventArgs e) => (DataContext as LauncherViewModel)?.LoadedCommand.Execute(null);
-
+        // The view model's commands for the tree events.
         private void tvStations_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e) => (DataContext as LauncherViewModel)?.SelectedItemChangedCommand.Execute(e);
 
         private void tvStations_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => (DataContext as LauncherViewModel)?.DeviceMouseDoubleCommand.Execute(e);
