@@ -4,7 +4,7 @@ namespace CoreLib.Wpf.Console
 {
     /// <summary>
     /// Starts a desktop app: one instance per GUID (a named mutex), initApp, the container built
-    /// by buildContainer, then runApp on an STA thread. Failures map to the exit codes of
+    /// by buildContainer, then runApp (on the caller's STA thread). Failures map to the exit codes of
     /// GlobalConstantCore.
     /// </summary>
     public class ProgramCore
@@ -51,7 +51,7 @@ namespace CoreLib.Wpf.Console
                 }
                 try
                 {
-                    return RunOnSta(runApp);
+                    return runApp();
                 }
                 catch (Exception ex)
                 {
@@ -67,29 +67,6 @@ namespace CoreLib.Wpf.Console
                 }
                 GlobalHelper.Default.ExtraObject.ContainerHost.Stop();
             }
-        }
-
-        private static int RunOnSta(Func<int> runApp)
-        {
-            if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
-            {
-                return runApp();
-            }
-            var code = 0;
-            Exception? error = null;
-            var thread = new Thread(() =>
-            {
-                try { code = runApp(); }
-                catch (Exception ex) { error = ex; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (error is not null)
-            {
-                throw new InvalidOperationException(error.Message, error);
-            }
-            return code;
         }
 
         private void Report(Exception ex, string stage)
