@@ -15,8 +15,9 @@ namespace CoreLib.Wpf.Controls
     }
 
     /// <summary>
-    /// A text box for a date/time in StringFormat with a "now" button. SelectedValue is a DateTime
-    /// or a string; an edited value is written back in the same kind (a string in StringFormat).
+    /// A text box for a date/time in StringFormat with a "now" button. SelectedValue is a DateTime,
+    /// a TimeOnly or a string; an edited value is written back in the same kind (a string in
+    /// StringFormat).
     /// </summary>
     public class DateTimePickerTextBox : UserControl
     {
@@ -86,6 +87,7 @@ namespace CoreLib.Wpf.Controls
         private DateTime? Parse(object? value) => value switch
         {
             DateTime dt => dt,
+            TimeOnly t => DateTime.MinValue + t.ToTimeSpan(),
             string s when DateTime.TryParseExact(s, StringFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) => dt,
             string s when DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out var dt) => dt,
             _ => null,
@@ -119,9 +121,12 @@ namespace CoreLib.Wpf.Controls
             {
                 value = value.AddSeconds(-value.Second).AddMilliseconds(-value.Millisecond);
             }
-            SetCurrentValue(SelectedValueProperty, SelectedValue is DateTime
-                ? value
-                : value.ToString(StringFormat, CultureInfo.InvariantCulture));
+            SetCurrentValue(SelectedValueProperty, SelectedValue switch
+            {
+                DateTime => value,
+                TimeOnly => TimeOnly.FromDateTime(value),
+                _ => value.ToString(StringFormat, CultureInfo.InvariantCulture),
+            });
             ShowValue();
         }
     }
