@@ -96,12 +96,12 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
             .Concat(generalPoints.Where(i => i.PointId == "crtrattedbatvolt" || i.PointId == "VLEVELFilter").Cast<CollectionPoint2>()).ToDictionary(i => i.PointId, i => i);
 
         #region 设置界面数据绑定
-        // Lithium-battery points get no row, and r advances only for rows that are added.
+        // Only lithium-battery points get a row, and r advances only for rows that are added.
         // Displayed row numbers therefore stay contiguous.
         var r = 0;
         foreach (var item in pointDict.Values)
         {
-            if (!item.PointId.IsInLithiumBatteryPoints())
+            if (item.PointId.IsInLithiumBatteryPoints())
             {
                 // Each point yields five cells (label, default, current, unit, info) in columns
                 // 0–4. Their keys are the prefix plus PointId, which is how the verify code finds

@@ -130,15 +130,13 @@ namespace ValmeTor.ViewModels
             // level converters read them after this method returns.
             actual_voltageLevel = (double)Convert.ChangeType((await stationManager.Read(station.Id, pointDict["crtrattedbatvolt"])).GetData(out _), typeof(double));
             vlevel_filter = (double)Convert.ChangeType((await stationManager.Read(station.Id, pointDict["VLEVELFilter"])).GetData(out _), typeof(double));
-            // Normal and custom batteries show the twelve voltage rows plus row 11 in both the
-            // default and current columns. Every other type, lithium included, hides all of them.
+            // Normal and custom batteries show the twelve voltage rows in both the default and
+            // current columns. Every other type, lithium included, hides all of them.
             // The three branches must stay in step, or rows leak between types.
             if (PointMapper.CheckIsNomalBattery(batteryType, cpType))
             {
                 Application.Current.Invoke(() =>
                 {
-                    cellDict["default11"].Visibility = true;
-                    cellDict["lb_11"].Visibility = true;//nominal 12 battery index
                     cellDict[PointMapper.Default + PointMapper.OVD].Visibility = true;
                     cellDict[PointMapper.Default + PointMapper.CLV].Visibility = true;
                     cellDict[PointMapper.Default + PointMapper.OVR].Visibility = true;
@@ -152,8 +150,6 @@ namespace ValmeTor.ViewModels
                     cellDict[PointMapper.Default + PointMapper.LVD].Visibility = true;
                     cellDict[PointMapper.Default + PointMapper.DLV].Visibility = true;
 
-                    cellDict["current11"].Visibility = true;
-                    cellDict["wz_11"].Visibility = true;
                     cellDict["current_" + PointMapper.OVD].Visibility = true;
                     cellDict["current_" + PointMapper.CLV].Visibility = true;
                     cellDict["current_" + PointMapper.OVR].Visibility = true;
@@ -172,8 +168,6 @@ namespace ValmeTor.ViewModels
             {
                 Application.Current.Invoke(() =>
                 {
-                    cellDict["default11"].Visibility = true;
-                    cellDict["lb_11"].Visibility = true;
                     cellDict[PointMapper.Default + PointMapper.OVD].Visibility = true;
                     cellDict[PointMapper.Default + PointMapper.CLV].Visibility = true;
                     cellDict[PointMapper.Default + PointMapper.OVR].Visibility = true;
@@ -187,8 +181,6 @@ namespace ValmeTor.ViewModels
                     cellDict[PointMapper.Default + PointMapper.LVD].Visibility = true;
                     cellDict[PointMapper.Default + PointMapper.DLV].Visibility = true;
 
-                    cellDict["current11"].Visibility = true;
-                    cellDict["wz_11"].Visibility = true;
                     cellDict["current_" + PointMapper.OVD].Visibility = true;
                     cellDict["current_" + PointMapper.CLV].Visibility = true;
                     cellDict["current_" + PointMapper.OVR].Visibility = true;
@@ -207,8 +199,6 @@ namespace ValmeTor.ViewModels
             {
                 Application.Current.Invoke(() =>
                 {
-                    cellDict["default11"].Visibility = false;
-                    cellDict["lb_11"].Visibility = false;
                     cellDict[PointMapper.Default + PointMapper.OVD].Visibility = false;
                     cellDict[PointMapper.Default + PointMapper.CLV].Visibility = false;
                     cellDict[PointMapper.Default + PointMapper.OVR].Visibility = false;
@@ -222,8 +212,6 @@ namespace ValmeTor.ViewModels
                     cellDict[PointMapper.Default + PointMapper.LVD].Visibility = false;
                     cellDict[PointMapper.Default + PointMapper.DLV].Visibility = false;
 
-                    cellDict["current11"].Visibility = false;
-                    cellDict["wz_11"].Visibility = false;
                     cellDict["current_" + PointMapper.OVD].Visibility = false;
                     cellDict["current_" + PointMapper.CLV].Visibility = false;
                     cellDict["current_" + PointMapper.OVR].Visibility = false;
@@ -249,73 +237,25 @@ namespace ValmeTor.ViewModels
             Application.Current.Invoke(() =>
             {
                 cpLevelDefaultCell.Value = voltageLevelDisplay;
-                cellDict["voltage_range"].Visibility = true;
             });
             // This snapshot of the type cell is taken but not read later in the method.
             object _value = cellDict_bind1.Value;
-            Application.Current.Invoke(() =>
-            {
-                // The min and max boxes each combine the current level value with this view
-                // model's voltageLevel. The two converters differ only in Symbol.LessThan versus
-                // Symbol.GreaterThan, which picks the lower or upper bound. The bindings are
-                // rebuilt on every read and replace any earlier ones.
-                Binding b1 = new Binding();
-                b1.Source = cellDict_bind2;
-                b1.Path = new PropertyPath("Value");
-                b1.Converter = new Battery6VlevelDefaultValueConverter();
-                IMultiValueConverter myMultiConverter = new Battery6VlevelMultiValueConverter(Symbol.LessThan);
-                MultiBinding mb1 = new MultiBinding();
-                mb1.Converter = myMultiConverter;
-                mb1.Bindings.Add(b1);
-                mb1.Bindings.Add(new Binding("voltageLevel") { Source = this });
-                Application.Current.Invoke(() =>
-                {
-                    cellDict["mintb_VLEVEL"].SetBinding(TextBox.TextProperty, mb1);
-                });
-                Binding b2 = new Binding();
-                b2.Source = cellDict_bind2;
-                b2.Path = new PropertyPath("Value");
-                b2.Converter = new Battery6VlevelDefaultValueConverter();
-                IMultiValueConverter myMultiConverter2 = new Battery6VlevelMultiValueConverter(Symbol.GreaterThan);
-                MultiBinding mb2 = new MultiBinding();
-                mb2.Converter = myMultiConverter2;
-                mb2.Bindings.Add(b2);
-                mb2.Bindings.Add(new Binding("voltageLevel") { Source = this });
-                Application.Current.Invoke(() =>
-                {
-                    cellDict["maxtb_VLEVEL"].SetBinding(TextBox.TextProperty, mb2);
-                });
-            });
             var voltage_display_filter = PointMapper.LevelToDisplay(voltageLevel, actual_voltageLevel, cpLevel, Application.Current.GetCurrentLang(), true);
-            // In auto level the default level and the "auto" label are shown and the min/max boxes
-            // hidden. For a fixed level it is the reverse. Every one of the five cells is set in
-            // both branches, so switching modes leaves no stale visibility.
+            // In auto level the default level is shown; for a fixed level it is hidden.
             if (PointMapper.CheckIsAutoLevel(voltageLevel, cpLevel))
             {
                 Application.Current.Invoke(() =>
                 {
                     cellDict[PointMapper.Default + PointMapper.VLEVEL].Visibility = true;
-                    cellDict["lb_auto"].Visibility = true;
-                    cellDict["mintb_VLEVEL"].Visibility = false;
-                    cellDict["maxtb_VLEVEL"].Visibility = false;
-                    cellDict["wz_maxtb_VLEVEL"].Visibility = false;
                 });
             }
             else
             {
                 Application.Current.Invoke(() =>
                 {
-                    cellDict["mintb_VLEVEL"].Visibility = true;
-                    cellDict["maxtb_VLEVEL"].Visibility = true;
-                    cellDict["wz_maxtb_VLEVEL"].Visibility = true;
-                    cellDict["lb_auto"].Visibility = false;
                     cellDict[PointMapper.Default + PointMapper.VLEVEL].Visibility = false;
                 });
             }
-            Application.Current.Invoke(() =>
-            {
-                cellDict["tb_VLEVEL"].SetValueBinding(TextBox.TextProperty, nameof(voltageLevel));
-            });
             // Lithium locks level, voltages, compensation and the reserve flag, and hides the
             // reserve row. Custom unlocks all of them. Normal unlocks level and compensation only.
             // A type matching none of the three leaves enabled states as they were.

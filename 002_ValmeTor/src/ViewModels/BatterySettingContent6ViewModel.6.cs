@@ -154,12 +154,6 @@ internal partial class BatterySettingContent6ViewModel : BaseContentViewModel, I
             // read.
             Application.Current.Invoke(() => vlevel_default.Value = null, DispatcherPriority.Normal);
 
-            Application.Current.Invoke<object>(() => this.cellDict[nameof(Resources.Language.Resources.SettingsViewModel_WorkingMode_Parameter_VoltageLevel)].Value = voltageLevelDisplay);
-
-            var filterlevel_current = cellDict["current_VLEVELFilter"];
-
-            Application.Current.Invoke(() => filterlevel_current.Value = PointMapper.LevelToDisplay(voltageLevel, this.actual_voltageLevel, currentVLEVEL, System.Windows.Application.Current.GetCurrentLang(), true), DispatcherPriority.Normal);
-
             // Only an automatic voltage level lets the user pick a filter level.
             if (PointMapper.CheckIsAutoLevel(voltageLevel, currentVLEVEL))
             {
