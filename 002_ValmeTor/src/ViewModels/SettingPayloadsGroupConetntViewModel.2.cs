@@ -221,12 +221,13 @@ namespace ValmeTor.ViewModels
                 {
                     return logs;
                 }
-                // Only points with a PlayMode whose cached value differs from the entered mode
-                // cell value are written. A point with no cached value is never written here.
+                // Only points of the shown mode (as GetDataGroup2 picks them) whose cached value
+                // differs from the entered mode cell value are written. A point with no cached
+                // value is never written here.
                 var pointDict = payloads
                     .Where(i => i.RWRole.HasFlag(RWRole.Write))
                     .Where(i => (group == null || (group != null && i.GroupName.Equals(group))))
-                    .Where(i => i.PlayMode != null)
+                    .Where(i => i.PlayMode != null && i.PlayMode.Value == double.Parse(modeCell.Value as string))
                     .Where(i => cacheValues.ContainsKey(i.PointId) && !cacheValues[i.PointId].GetData(out _)
                         .Equals(modeCell.Value))
                     .ToDictionary(i => i.PointId, i => i);
