@@ -172,13 +172,26 @@ namespace ValmeTor.ViewModels
         private async Task SetAndWritePoint(PlayloadCollectionPoint point, PointCell cell, PointCell? infocell)
         {
             if (pointManager.TryGetPoints2(station.Id, out var points, out var payloads, out var actions, out var grids, out var batteries))
-                await WriteCore(station.Id, cell, infocell, point, points, payloads, actions, grids, batteries);
+                await ShowWriteProgress(ph => WriteCore(station.Id, cell, infocell, point, points, payloads, actions, grids, batteries));
         }
 
         private async Task SetAndWritePoints(Dictionary<string, PlayloadCollectionPoint> pointDict)
         {
             if (pointManager.TryGetPoints2(station.Id, out var points, out var payloads, out var actions, out var grids, out var batteries))
-                await VerifyCore2(station.Id, pointDict, points, payloads, actions, grids, batteries, _ => { });
+                await ShowWriteProgress(ph => VerifyCore2(station.Id, pointDict, points, payloads, actions, grids, batteries, ph));
+        }
+
+        /// <summary>
+        /// Runs a single-point or one-block write as Write runs: under the progress dialog, refused
+        /// when the station may not communicate, a failure shown and logged, success shown.
+        /// </summary>
+        private Task ShowWriteProgress(Func<Action<double>, Task> work)
+        {
+            return Application.Current.ShowProgressDialogTask(work,
+                verify: () => station.AllowComm ? Task.FromResult(true) : throw new Exception("Communication is not allowed at the station."),
+                exFormatter: ex => ValmeTor.Exceptions.ExceptionsHelper.GetFriendlyError(ex, Resources.Language.Resources.Text_Send_Failed),
+                exHandler: (ex, err) => logger.LogError(ex, err),
+                success: () => Application.Current.ShowWindowsMessageBox(ownerWin, Resources.Language.Resources.Text_Send_Success));
         }
 
         /// <summary>
