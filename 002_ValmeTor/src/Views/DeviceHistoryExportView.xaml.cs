@@ -15,4 +15,16 @@ public partial class DeviceHistoryExportView
     {
         InitializeComponent();
     }
+
+    /// <summary>
+    /// Binds each generated column by indexer, escaping what would end it, so a header with '.',
+    /// '/', '[' or ']' (the number column "No.", units in brackets) still shows its values.
+    /// </summary>
+    private void DataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+    {
+        if (e.Column is DataGridBoundColumn column)
+        {
+            column.Binding = new System.Windows.Data.Binding($"[{System.Text.RegularExpressions.Regex.Replace(e.PropertyName, @"[\^\[\],]", "^$0")}]");
+        }
+    }
 }
