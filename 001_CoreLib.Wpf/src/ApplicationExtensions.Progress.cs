@@ -39,17 +39,18 @@ namespace CoreLib.Wpf
         /// <summary>
         /// The same as ShowProgressDialogTask, shown in the dialog host of the given window.
         /// </summary>
+        /// <param name="showFailMessage">False when exHandler shows the failure itself.</param>
         public static Task ShowNotMainProgressDialogTask(this Application app, Func<Action<double>, Task> work,
             SimpleWindow owner, Func<Task<bool>>? verify = null, object? header = null,
             Func<Exception, string>? exFormatter = null, Action<Exception, string>? exHandler = null,
             bool startAfterTaskCompleted = true, bool startAfterWindowLoaded = true, bool showProcessPercent = true,
             double fixedHeight = 100, bool isDeterminate = false, string? progressText = null,
-            Action? success = null)
+            Action? success = null, bool showFailMessage = true)
         {
             return app.RunProgress(() => owner,
                 () => new ProgressOverlay(header, progressText, isDeterminate, showProcessPercent, fixedHeight, false),
                 (overlay, report) => work(report), verify, Formatter(exFormatter), exHandler,
-                startAfterTaskCompleted, startAfterWindowLoaded, success);
+                startAfterTaskCompleted, startAfterWindowLoaded, success, showFailMessage);
         }
 
         /// <summary>
@@ -88,7 +89,8 @@ namespace CoreLib.Wpf
         private static async Task RunProgress(this Application app, Func<SimpleWindow?> findWindow,
             Func<ProgressOverlay> createOverlay, Func<ProgressOverlay, Action<double>, Task> work,
             Func<Task<bool>>? verify, Func<Exception, (string message, bool log)> formatter,
-            Action<Exception, string>? exHandler, bool startAfterTaskCompleted, bool startAfterWindowLoaded, Action? success)
+            Action<Exception, string>? exHandler, bool startAfterTaskCompleted, bool startAfterWindowLoaded, Action? success,
+            bool showFailMessage = true)
         {
             var window = app.Invoke(findWindow);
             if (startAfterWindowLoaded && window is not null && !app.Invoke(() => window.IsLoaded))
@@ -151,8 +153,11 @@ namespace CoreLib.Wpf
                 {
                     exHandler?.Invoke(error, message);
                 }
-                app.ShowWindowsMessageBox(window!, message, Resources.Language.Resources.MessageBox_Caption_Error,
-                    MessageBoxButton.OK, MessageBoxImage.Error);
+                if (showFailMessage)
+                {
+                    app.ShowWindowsMessageBox(window!, message, Resources.Language.Resources.MessageBox_Caption_Error,
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             else if (completed && success is not null)
             {

@@ -313,7 +313,9 @@ namespace ValmeTor.ViewModels
                                 owner.DialogResult = true;
                                 owner.Close();
                             }, System.Windows.Threading.DispatcherPriority.Normal);
-                        });
+                        },
+                        // The error handler above shows the failure; the runner shows none.
+                        showFailMessage: false);
                 }
             );
     }
