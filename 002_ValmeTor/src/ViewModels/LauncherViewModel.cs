@@ -248,9 +248,7 @@ namespace ValmeTor.ViewModels
         private async void AddStation(object obj)
         {
             _ = Application.Current.OpenNewWindowDialog<AddStationView, AddStationViewModel>(out var ret, owner: owner);
-            // The tree is reloaded whenever the dialog result is not true, which includes a closed
-            // or cancelled dialog.
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
@@ -280,7 +278,7 @@ namespace ValmeTor.ViewModels
         private async void SettingSerial(object obj)
         {
             _ = Application.Current.OpenNewWindowDialog<SettingSerialView, SettingSerialViewModel>(out var ret, owner: owner);
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
@@ -299,7 +297,7 @@ namespace ValmeTor.ViewModels
         private async void SettingTcp(object obj)
         {
             _ = Application.Current.OpenNewWindowDialog<SettingTcpView, SettingTcpViewModel>(out var ret, owner: owner);
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
@@ -559,7 +557,7 @@ namespace ValmeTor.ViewModels
         private async void SettingImport(object obj)
         {
             _ = Application.Current.OpenNewWindowDialog<SettingImportView, SettingImportViewModel>(out var ret, owner: owner);
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
@@ -1119,7 +1117,7 @@ namespace ValmeTor.ViewModels
             _ = Application.Current.OpenNewWindowDialog<EditSerialView, EditSerialViewModel>(out var ret, owner: owner, parameters: [
                 new NamedParameter("serial",_serialSetting)
             ]);
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
@@ -1148,7 +1146,7 @@ namespace ValmeTor.ViewModels
             _ = Application.Current.OpenNewWindowDialog<EditTcpView, EditTcpViewModel>(out var ret, owner: owner, parameters: [
                 new NamedParameter("tcp",_tcpSetting)
             ]);
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
@@ -1177,7 +1175,7 @@ namespace ValmeTor.ViewModels
             _ = Application.Current.OpenNewWindowDialog<EditStationView, EditStationViewModel>(out var ret, owner: owner, parameters: [
                 new NamedParameter("station",_station)
             ]);
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
@@ -1405,8 +1403,7 @@ namespace ValmeTor.ViewModels
             _ = Application.Current.OpenNewWindowDialog<ChangeDeviceIdView, ChangeDeviceIdViewModel>(out var ret, owner: owner, parameters: [
                  new NamedParameter("station",_station)
             ]);
-            // The tree is reloaded whenever the dialog result is not true.
-            if (ret != true)
+            if (ret == true)
             {
                 await Application.Current.ShowProgressDialogTask(async (ph) =>
                 {
