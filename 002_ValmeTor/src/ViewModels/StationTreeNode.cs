@@ -60,11 +60,12 @@ namespace ValmeTor.ViewModels
             IconVisibility = System.Windows.Visibility.Collapsed;// 图标先隐藏
             runMenu = MenuItemBuilder.Build("Text_Run", new AsyncAnotherCommandImplementation(Run), new PathIcon { Path = Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_Play") });
             stopMenu = MenuItemBuilder.Build("Text_Stop", new AsyncAnotherCommandImplementation(Stop), new PathIcon { Path = Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_Stop") });
-            // Run or Stop is appended after these four fixed entries only once IsRunning is
+            // Run or Stop is appended after these five fixed entries only once IsRunning is
             // assigned.
             menus = new List<MenuItem>
             {
                 MenuItemBuilder.Build("Dict_Edit", new AnotherCommandImplementation(Edit), new PathIcon { Path = Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_ApplicationEditOutline") }),
+                MenuItemBuilder.Build("Text_Station_Info", new AnotherCommandImplementation(Info), new PathIcon { Path = Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_InformationVariant") }),
                 MenuItemBuilder.Build("Dict_Delete",new AnotherCommandImplementation(Delete), new PathIcon { Path = Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_DeleteOutline") }),
                 MenuItemBuilder.Build("Text_Change_Comm_Id", new AsyncAnotherCommandImplementation(ChangeCommId), new PathIcon { Path = Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_CircleEditOutline") }),
                 MenuItemBuilder.Build("Text_Device_Info", new AnotherCommandImplementation(ViewProductionInformation), new PathIcon { Path = Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_InformationVariant") }),
@@ -123,7 +124,7 @@ namespace ValmeTor.ViewModels
                 SetProperty(ref isRunning, value);
                 IconColor = value ? System.Windows.Media.Colors.Green : System.Windows.Media.Colors.Red;
                 IconData = value ? Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_PlayCircleOutline") : Application.Current.FindResourceSafe<System.Windows.Media.Geometry>("GEO_StopCircleOutline");
-                // Both are removed first so exactly one of Run or Stop remains after the four
+                // Both are removed first so exactly one of Run or Stop remains after the five
                 // fixed entries.
                 menus.Remove(runMenu);
                 menus.Remove(stopMenu);
