@@ -84,5 +84,7 @@ public partial class App : Application
     private void OnStartupCore(StartupEventArgs e)
     {
         this.OpenNewMainWindow<Launcher, LauncherViewModel>(null);
+        // The window's DataContext is the launcher's view model, which keeps the title.
+        MainWindow.SetBinding(Window.TitleProperty, nameof(LauncherViewModel.Title));
     }
 }
