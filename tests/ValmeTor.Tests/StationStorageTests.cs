@@ -1,8 +1,15 @@
 using System.IO.Ports;
 
+using CoreLib.Exceptions;
+
+using ModbusDevice;
+
 using ValmeTor.Abstractions;
 using ValmeTor.DataStorage;
+using ValmeTor.Internals;
 using ValmeTor.Models;
+
+using static ValmeTor.Tests.DeviceStations;
 
 namespace ValmeTor.Tests;
 
@@ -68,6 +75,32 @@ public class StationStorageTests(ContainerFixture fixture)
         Assert.NotEqual(name, (await fixture.Resolve<InfoLiteDbStoreage>().GetStation(otherId))!.Name);
         await manager.DeleteStation(otherId);
         await manager.DeleteStation(id);
+    }
+
+    /// <summary>
+    /// The product-delete dialog's path: a product that a station still uses is refused, and the
+    /// station keeps its points and goes on being polled.
+    /// </summary>
+    [Fact]
+    public async Task A_refused_product_delete_leaves_the_stations_points_and_polling()
+    {
+        var name = Unique("inuse");
+        var productId = await fixture.AddProduct(name, Point("voltage", 10));
+        var port = FreePort();
+        var (stationId, _) = await fixture.AddStationOnTcpServer(name, productId, port, 4);
+        using var cts = new CancellationTokenSource();
+        var device = new RtuDevice(4);
+        device.HoldingRegisters[10] = 2305;
+        _ = device.DialTcpAsync("127.0.0.1", port, cts.Token);
+        await Until(() => fixture.Value(stationId, "voltage") == 2305, "voltage polled");
+
+        await Assert.ThrowsAsync<VerifyException>(() => fixture.Resolve<IStationManager>().DeleteProduct(productId));
+
+        Assert.True(fixture.Resolve<PointManager>().TryGetPoints(stationId, out var generals, out _));
+        Assert.Equal("voltage", Assert.Single(generals).PointId);
+        device.HoldingRegisters[10] = 2310;
+        await Until(() => fixture.Value(stationId, "voltage") == 2310, "still polled");
+        cts.Cancel();
     }
 
     [Fact]

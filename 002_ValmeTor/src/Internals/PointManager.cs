@@ -257,11 +257,10 @@ namespace ValmeTor.Internals
         /// <returns></returns>
         public async Task DeleteProduct(Guid productId)
         {
-            // Stations that point at this product keep their mapping and their cached status flag.
-            // After this, TryGetPoints returns false for them.
+            // Storage refuses a product that stations still use; only then are its points dropped.
+            await infoDBStorage.DeleteProduct(productId);
             productHasDeviceStatusPoint.TryRemove(productId, out var _);
             productWithPoints.TryRemove(productId, out var _);
-            await infoDBStorage.DeleteProduct(productId);
         }
 
         public bool CheckProductHasDeviceStatus(Guid id)
