@@ -38,6 +38,12 @@ internal class PollSettingViewModel : BaseViewModel
         set { SetProperty(ref savingInterval, value); }
     }
 
+    /// <summary>
+    /// The minute entries the view offers, 1 to 59, the steps KeysHelper.RtDataSaveCron accepts;
+    /// SavingInterval is the index of the chosen one.
+    /// </summary>
+    public int[] SavingIntervals { get; } = Enumerable.Range(1, 59).ToArray();
+
     public ICommand LoadedCommand => new AsyncAnotherCommandImplementation(Loaded);
 
     public ICommand CancelCommand => new AnotherCommandImplementation(Cancel);
@@ -48,8 +54,8 @@ internal class PollSettingViewModel : BaseViewModel
     {
         var config = await configHelper.GetJsonFileConfigAsync<PollDataConfig>("poll");
 
-        // The stored interval is one more than the shown value, so a stored 5 shows as 4. No
-        // config or no PollInterval shows as 0.
+        // The stored interval is one more than the index, so a stored 5 selects index 4, the
+        // 5-minute entry. No config or no PollInterval selects index 0, 1 minute.
         SavingInterval = config?.PollInterval - 1 ?? 0;
     }
 
@@ -68,8 +74,8 @@ internal class PollSettingViewModel : BaseViewModel
     {
         await Application.Current.ShowNotMainProgressDialogTask(async ph =>
         {
-            // 0 is stored as null; any other value n is stored as n + 1, so a shown 4 is saved as
-            // 5.
+            // Index 0 is stored as null; any other index n is stored as n + 1, so index 4 (the
+            // 5-minute entry) is saved as 5.
             var svInterval = savingInterval == 0 ? default(int?) : savingInterval + 1;
 
             await configHelper.SaveJsonFileConfigAsync<PollDataConfig>("poll",
