@@ -147,5 +147,8 @@ public class UtilsTests
         Assert.Equal("db", File.ReadAllText(Path.Combine(root, "new", "data", "info.db")));
         Assert.Empty(Directory.EnumerateFileSystemEntries(from));
         Assert.False(Shell32Helper.MoveDirectoryContent(Path.Combine(root, "missing"), Path.Combine(root, "new")));
+        // A new folder inside the old one is refused and the data stays where it was.
+        Assert.False(Shell32Helper.MoveDirectoryContent(Path.Combine(root, "new"), Path.Combine(root, "new", "inner")));
+        Assert.Equal("a", File.ReadAllText(Path.Combine(root, "new", "a.txt")));
     }
 }
