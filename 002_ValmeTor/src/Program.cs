@@ -140,6 +140,7 @@ internal static class Program
             }
 
             var storageConfigInfo = new DataStorageConfig() { Path= newStoragePath };
+            Directory.CreateDirectory("config");
             File.WriteAllText(Path.Combine("config", "storage.json"), JsonSerializer.Serialize(storageConfigInfo, CoreLibConfigHelper.JsonOptions));
             Process.Start(Path.Combine(AppContext.BaseDirectory, "SolarGuardian.exe"));
         }
