@@ -78,6 +78,9 @@ public partial class App : Application
         // resolved.
         this.InitLanguageMap("zh-Hans", "Resources/Language/zh-Hans.xaml");
         this.InitLanguageMap("en", "Resources/Language/en.xaml");
+        // _GlobalObject, once created, keeps the program's resx culture on each language change;
+        // it is created here so the saved language reaches the strings used in code too.
+        _ = _GlobalHelper.Default;
         this.SetLanguage(lang);
     }
 
