@@ -78,11 +78,16 @@ public partial class App : Application
         // resolved.
         this.InitLanguageMap("zh-Hans", "Resources/Language/zh-Hans.xaml");
         this.InitLanguageMap("en", "Resources/Language/en.xaml");
+        // _GlobalObject, once created, keeps the program's resx culture on each language change;
+        // it is created here so the saved language reaches the strings used in code too.
+        _ = _GlobalHelper.Default;
         this.SetLanguage(lang);
     }
 
     private void OnStartupCore(StartupEventArgs e)
     {
         this.OpenNewMainWindow<Launcher, LauncherViewModel>(null);
+        // The window's DataContext is the launcher's view model, which keeps the title.
+        MainWindow.SetBinding(Window.TitleProperty, nameof(LauncherViewModel.Title));
     }
 }
