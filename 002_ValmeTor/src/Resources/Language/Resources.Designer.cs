@@ -670,6 +670,12 @@ namespace ValmeTor.Resources.Language {
             }
         }
         
+        internal static string Text_Station_Info {
+            get {
+                return ResourceManager.GetString("Text_Station_Info", resourceCulture);
+            }
+        }
+        
         internal static string Text_Start_Time {
             get {
                 return ResourceManager.GetString("Text_Start_Time", resourceCulture);
