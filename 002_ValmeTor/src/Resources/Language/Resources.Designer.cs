@@ -694,7 +694,7 @@ namespace ValmeTor.Resources.Language {
             }
         }
         
-        internal static string Title_Argument_Select2 {
+        public static string Title_Argument_Select2 {
             get {
                 return ResourceManager.GetString("Title_Argument_Select2", resourceCulture);
             }
@@ -724,19 +724,19 @@ namespace ValmeTor.Resources.Language {
             }
         }
         
-        internal static string Title_Status_Chart {
+        public static string Title_Status_Chart {
             get {
                 return ResourceManager.GetString("Title_Status_Chart", resourceCulture);
             }
         }
         
-        internal static string Title_Value_Argument_Select {
+        public static string Title_Value_Argument_Select {
             get {
                 return ResourceManager.GetString("Title_Value_Argument_Select", resourceCulture);
             }
         }
         
-        internal static string Title_Value_Chart {
+        public static string Title_Value_Chart {
             get {
                 return ResourceManager.GetString("Title_Value_Chart", resourceCulture);
             }
