@@ -1,12 +1,18 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
 using CoreLib.Events;
 
 using MessagePipe;
+
+using Microsoft.Extensions.Logging;
 
 using ModbusDevice;
 
 using OxyPlot;
 
 using ValmeTor.Abstractions;
+using ValmeTor.DataStorage;
 using ValmeTor.Events;
 using ValmeTor.Internals;
 using ValmeTor.Jobs;
@@ -90,6 +96,51 @@ public class MonitorTests(ContainerFixture fixture)
         await fixture.Resolve<ChartSamplingJob>().Execute(null!);
 
         Assert.Equal(2, ticks);
+    }
+
+    [Fact]
+    public async Task A_value_points_chart_series_gains_the_live_sample_on_a_chart_tick()
+    {
+        var name = UniqueName("chart");
+        var product = await fixture.AddProduct(name, Point("volt", 10));
+        var manager = fixture.Resolve<IStationManager>();
+        var id = await manager.AddStation(new Station(Guid.Empty, product) { Name = name, CommId = 1 });
+        var station = new Station(id, product);
+        try
+        {
+            // The panel's owner is a WPF element, which the tests cannot load: the view model is
+            // built without its constructor, from the dependencies the constructor keeps.
+            var chart = (ChartPanelViewModel)RuntimeHelpers.GetUninitializedObject(typeof(ChartPanelViewModel));
+            void Set(string field, object value) => typeof(ChartPanelViewModel).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(chart, value);
+            Set("pointManager", fixture.Resolve<PointManager>());
+            Set("getStationFunc", (Func<Station>)(() => station));
+            Set("realTimeDataCenter", fixture.Resolve<RealTimeDataCenter>());
+            Set("archiveDataLiteDbStoreage", fixture.Resolve<ArchiveDataLiteDbStoreage>());
+            Set("logger", fixture.Resolve<ILogger<ChartPanelViewModel>>());
+
+            // "volt" checked in the parameter popup, then both charts built, as the OK does.
+            var tab = new SelectedArgsTabViewModel();
+            chart.ValueGroups = new() { ["g"] = tab };
+            tab.Items.Add(new SelectedArgsViewModel("volt", () => chart.ValueGroups) { Checked = true });
+            chart.StatusGroups = new();
+            chart.GenValueChart();
+            chart.GenStatusChart();
+            await Until(() => chart.ValueChartModel != null && chart.StatusChartModel != null, "charts built", 5);
+            var series = Assert.IsType<XBasedLineSeries>(Assert.Single(chart.ValueChartModel.Series));
+            Assert.Empty(series.Points);
+
+            var pack = new RawDataPack(id);
+            pack.TryAdd("volt", RawPointData.From(DataType.DT_16位_无符号, null, (ushort)230, null)!);
+            await fixture.Resolve<IAsyncPublisher<Guid, RawDataPack>>().PublishAsync(RawDataEventIds.RT_ID, pack);
+            await Until(() => fixture.Value(id, "volt") == 230, "live value", 5);
+
+            chart.UpdateChart(); // what the pages run on each chart tick
+            Assert.Equal(230, Assert.Single(series.Points).Y);
+        }
+        finally
+        {
+            await manager.DeleteStation(id);
+        }
     }
 
     [Fact]

@@ -748,7 +748,7 @@ namespace ValmeTor.ViewModels
                     var p = generals.Cast<CollectionPoint>().Concat(grids).FirstOrDefault(i => i.PointId == valueChart.Key);
 
                     if (data.TryGetValue(valueChart.Key, out var v) && v is RawPointData rd
-                        && p is CollectionPoint cp && cp.DataType >= DataType.DT_8位_无符号 && cp.DataType <= DataType.DT_64位_浮点数)
+                        && p is CollectionPoint cp && cp.DataType is >= DataType.DT_16位_无符号 and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
                     {
                         //参数
                         var (yAxis, line) = valueChart.Value;
