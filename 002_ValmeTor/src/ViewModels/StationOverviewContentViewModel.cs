@@ -161,6 +161,7 @@ namespace ValmeTor.ViewModels
                             {
                                 if (origin_cell.Value!=new_cell.Value.Value)
                                 {
+                                    origin_cell.ValueRaw = new_cell.Value.ValueRaw;
                                     origin_cell.Value = new_cell.Value.Value;
                                 }
                             }
