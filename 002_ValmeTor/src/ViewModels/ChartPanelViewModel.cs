@@ -112,10 +112,13 @@ namespace ValmeTor.ViewModels
         /// appends live readings through this map.
         /// </summary>
         private Dictionary<string, (LinearAxis axis, XBasedLineSeries line)> valueGroupsCharts = new();
+        /// <summary>
+        /// Bound two-way to the popup's IsOpen: a close, by OK or by a click away, rebuilds the chart.
+        /// </summary>
         public bool SelectValueArgsOpened
         {
             get => selectValueArgsOpened;
-            set => SetProperty(ref selectValueArgsOpened, value);
+            set { if (SetProperty(ref selectValueArgsOpened, value) && !value) GenValueChart(); }
         }
         public ObservableCollection<SelectedArgsViewModel> SelectedValueViewModels
         {
@@ -163,7 +166,7 @@ namespace ValmeTor.ViewModels
         public bool SelectStatusArgsOpened
         {
             get => selectStatusArgsOpened;
-            set => SetProperty(ref selectStatusArgsOpened, value);
+            set { if (SetProperty(ref selectStatusArgsOpened, value) && !value) GenStatusChart(); }
         }
         public ObservableCollection<SelectedArgsViewModel> SelectedStatusViewModels
         {
@@ -227,7 +230,7 @@ namespace ValmeTor.ViewModels
         {
             // The chart is rebuilt only when the selection dialog closes, not on each checkbox
             // change.
-            GenValueChart();
+            SelectValueArgsOpened = false;
 
             return Task.CompletedTask;
         }
@@ -251,7 +254,7 @@ namespace ValmeTor.ViewModels
         /// </summary>
         private Task SelectStatusArgsClosed(object obj)
         {
-            GenStatusChart();
+            SelectStatusArgsOpened = false;
 
             return Task.CompletedTask;
         }
