@@ -40,9 +40,15 @@ namespace CoreLib.Wpf.Mvvm
             PropertyChanged?.Invoke(this, e);
         }
 
+        /// <summary>
+        /// A disposed view model stays registered until it is collected; it is not revived.
+        /// </summary>
         void IChangeLang.ChangeLang(SettingChangedEventArgs e)
         {
-            OnChangeLang(e);
+            if (!disposed)
+            {
+                OnChangeLang(e);
+            }
         }
 
         /// <summary>
