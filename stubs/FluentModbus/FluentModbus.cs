@@ -1,8 +1,9 @@
 // Stand-in for the customised FluentModbus library the program was built against (not served here).
 // Only the members the program calls: Modbus RTU masters (function codes 01-06, 0x0F, 0x10) over a
 // pluggable serial transport (IModbusRtuSerialPort) and over a TCP stream (RTU frames, no MBAP
-// header, through CustomTcpClient), the ModbusStatus gate on the transports, the CRC helper, and
-// the small in-memory ModbusServer that PollHelper's cache helpers touch. Written from the callers.
+// header, through CustomTcpClient), stale input dropped before each request, the ModbusStatus gate
+// on the transports, the CRC helper, and the small in-memory ModbusServer that PollHelper's cache
+// helpers touch. Written from the callers.
 using System.Buffers.Binary;
 using System.IO.Ports;
 using System.Net.Sockets;
@@ -171,6 +172,7 @@ public abstract class ModbusClient : IDisposable
         pdu.CopyTo(request, 1);
         BinaryPrimitives.WriteUInt16LittleEndian(request.AsSpan(^2), CRC.Calculate16Modbus(request.AsSpan(..^2)));
 
+        await DiscardStaleInputAsync(port);
         await WithTimeout(async t => { await port.WriteAsync(request, 0, request.Length, t); return 0; }, WriteTimeout, token);
         var response = await WithTimeout(async t =>
         {
@@ -194,6 +196,23 @@ public abstract class ModbusClient : IDisposable
             throw new ModbusException(response[2], $"The device answered function 0x{functionCode:X2} with exception code 0x{response[2]:X2}.");
         if (response[1] != functionCode) throw new IOException($"The reply has function code 0x{response[1]:X2} instead of 0x{functionCode:X2}.");
         return response;
+    }
+
+    /// <summary>
+    /// Drops input already waiting, as an RTU master does before each request: a reply that came
+    /// after its request timed out would otherwise be taken for the reply to this one. A TCP stream
+    /// is read empty; a serial port gets a read under a cancelled token, on which it discards its
+    /// input buffer (as the program's serial port does).
+    /// </summary>
+    private static async Task DiscardStaleInputAsync(IModbusRtuSerialPort port)
+    {
+        if (port is CustomTcpClient tcp)
+        {
+            tcp.DiscardInBuffer();
+            return;
+        }
+        try { await port.ReadAsync(new byte[1], 0, 1, new CancellationToken(true)); }
+        catch (OperationCanceledException) { }
     }
 
     /// <summary>Runs op under a token that also fires after timeout ms; that firing surfaces as TimeoutException.</summary>
@@ -288,6 +307,14 @@ public class CustomTcpClient : TcpClient, IModbusRtuSerialPort
 
     public Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken token)
         => GetStream().WriteAsync(buffer.AsMemory(offset, count), token).AsTask();
+
+    /// <summary>Reads away the bytes already received (Modbus-client traffic, so gated like it).</summary>
+    internal void DiscardInBuffer()
+    {
+        Gate();
+        var buffer = new byte[256];
+        while (Available > 0) GetStream().ReadExactly(buffer, 0, Math.Min(buffer.Length, Available));
+    }
 
     private void Gate()
     {

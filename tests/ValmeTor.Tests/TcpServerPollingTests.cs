@@ -51,4 +51,35 @@ public class TcpServerPollingTests(ContainerFixture fixture)
         await Until(() => rt.GetDeviceStatus(stationId) == DeviceStatus.Offline, "marked offline");
         cts.Cancel();
     }
+
+    [Fact]
+    public async Task A_late_reply_does_not_shift_the_answers_that_follow()
+    {
+        var manager = fixture.Resolve<IStationManager>();
+        var name = UniqueName("late");
+        var productId = await fixture.AddProduct(name, Point(SpecialIds.equipmentStatus, 0, RWRole.Read, true), Point("voltage", 10), Point("current", 30));
+        var port = FreePort();
+        var (stationId, _) = await fixture.AddStationOnTcpServer(name, productId, port, 8);
+        using var cts = new CancellationTokenSource();
+        var device = new RtuDevice(8);
+        (device.HoldingRegisters[0], device.HoldingRegisters[10], device.HoldingRegisters[30]) = (1, 2305, 40);
+        _ = device.DialTcpAsync("127.0.0.1", port, cts.Token);
+        try
+        {
+            await Until(() => fixture.Value(stationId, "voltage") == 2305, "voltage polled");
+
+            // The device stalls past the read timeout, then answers the requests that timed out.
+            lock (device.Sync)
+            {
+                Thread.Sleep(2500);
+                device.HoldingRegisters[10] = 2310;
+            }
+            await Until(() => fixture.Value(stationId, "voltage") == 2310, "voltage read from its own reply", 10);
+        }
+        finally
+        {
+            cts.Cancel();
+            await manager.DeleteStation(stationId);
+        }
+    }
 }
