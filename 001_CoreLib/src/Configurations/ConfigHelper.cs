@@ -201,7 +201,7 @@ namespace CoreLib.Configurations
                     throw new ArgumentException("message", nameof(filePath));
                 }
 
-                this.encoding = encoding ?? Encoding.UTF8;
+                this.encoding = encoding ?? new UTF8Encoding(false);
 
                 this.filePath = filePath;
                 this.optional = optional;
@@ -240,7 +240,7 @@ namespace CoreLib.Configurations
                             Directory.CreateDirectory(fileDir);
                         }
                         var str = JsonSerializer.Serialize(option, jsonOptions);
-                        File.WriteAllText(this.filePath, str);
+                        File.WriteAllText(this.filePath, str, this.encoding);
                     });
                     // The new load starts only after the write finished, so it reads the written
                     // text.
@@ -267,7 +267,7 @@ namespace CoreLib.Configurations
                       }
                       // Written with jsonOptions, so null properties are left out of the file.
                       var str = JsonSerializer.Serialize(option, jsonOptions);
-                      File.WriteAllText(this.filePath, str);
+                      File.WriteAllText(this.filePath, str, this.encoding);
                   });
                 this.loadTask = Task.Run(LoadConfigAsync);
             }
@@ -290,7 +290,7 @@ namespace CoreLib.Configurations
                         if (!optional) throw new FileNotFoundException(this.filePath);
                         else return default;
                     }
-                    var data = File.ReadAllText(this.filePath);
+                    var data = File.ReadAllText(this.filePath, this.encoding);
                     // Read with default options, not jsonOptions; written names and casing match
                     // because neither changes naming.
                     return JsonSerializer.Deserialize<T>(data);
