@@ -80,6 +80,7 @@ public class ContainerAndStorageTests
         public Task<AddResult> AddUnique(Item item) => Add(item, i => i.Name == item.Name, autoDelete: false);
         public Task<AddResult> AddOrReplace(Item item) => Add(item, i => i.Name == item.Name);
         public Task<string[]> Names() => QueryCore<Item, string[]>(c => c.FindAll().Select(i => i.Name).ToArray());
+        public Task<T> Query<T>(Func<ILiteCollection<Item>, T> query) => QueryCore(query);
     }
 
     [Fact]
@@ -94,6 +95,16 @@ public class ContainerAndStorageTests
             Assert.False(replaced.IsNew);
             Assert.Equal(1, replaced.Id.AsInt32);
             await storage.AddUnique(new Item { Id = 4, Name = "b" });
+
+            // A caller that gives up waiting for the gate must not open it for a third one while
+            // the first still holds it.
+            var running = 0;
+            using var holding = new ManualResetEventSlim();
+            var first = storage.Query(c => { Interlocked.Increment(ref running); holding.Set(); Thread.Sleep(3000); return Interlocked.Decrement(ref running); });
+            holding.Wait();
+            await Assert.ThrowsAsync<DBOperationsTimeoutException>(() => storage.Query(c => 0));
+            Assert.Equal(0, await storage.Query(c => running));
+            await first;
         }
         using var reopened = new ItemStorage(file);
         Assert.Equal(new[] { "a", "b" }, (await reopened.Names()).OrderBy(n => n));

@@ -145,17 +145,17 @@ public abstract class BaseLiteDbStorage : IDisposable
         return Task.Run(() =>
         {
             logger.LogDebug(caller + " transaction beginning");
+            // CheckUpdate waits on the gate and then sets it itself, so the gate is free again
+            // for the wait below.
+            CheckUpdate();
+
+            // Waits at most 2000 ms for exclusive access; a timeout throws before anything is
+            // changed.
+            if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
+                throw new DBOperationsTimeoutException(caller);
+
             try
             {
-                // CheckUpdate waits on the gate and then sets it itself, so the gate is free again
-                // for the wait below.
-                CheckUpdate();
-
-                // Waits at most 2000 ms for exclusive access; a timeout throws before anything is
-                // changed.
-                if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
-                    throw new DBOperationsTimeoutException(caller);
-
                 var db = CheckDatabase();
 
                 // The timeout is set again on every call because CheckUpdate may have swapped in a
@@ -200,8 +200,7 @@ public abstract class BaseLiteDbStorage : IDisposable
             }
             finally
             {
-                // Also runs after a gate timeout, which then opens the gate without this call
-                // having held it.
+                // Runs only after this call has acquired the gate.
                 dbSwitchResetEvent.Set();
             }
         });
@@ -216,11 +215,11 @@ public abstract class BaseLiteDbStorage : IDisposable
     {
         return Task.Run(() =>
         {
+            if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
+                throw new DBOperationsTimeoutException(caller);
+
             try
             {
-                if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
-                    throw new DBOperationsTimeoutException(caller);
-
                 var collection = GetCollection<TDTO>();
 
                 var dto = collection.FindById(id);
@@ -250,11 +249,11 @@ public abstract class BaseLiteDbStorage : IDisposable
     {
         return Task.Run(() =>
         {
+            if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
+                throw new DBOperationsTimeoutException(caller);
+
             try
             {
-                if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
-                    throw new DBOperationsTimeoutException(caller);
-
                 var collection = GetCollection<TDTO>();
 
                 return query(collection);
@@ -280,11 +279,11 @@ public abstract class BaseLiteDbStorage : IDisposable
     {
         return Task.Run(() =>
         {
+            if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
+                throw new DBOperationsTimeoutException(caller);
+
             try
             {
-                if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
-                    throw new DBOperationsTimeoutException(caller);
-
                 var collection = GetCollection(name);
 
                 return query(collection);
@@ -531,11 +530,12 @@ public abstract class BaseLiteDbStorage : IDisposable
         // Swaps the database when the option reports changed info. Without the gate the swap could
         // dispose a database that another operation is still using.
         if (dbConfig.Get().UpdateDatabaseInfo())
+        {
+            if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
+                throw new DBOperationsTimeoutException(nameof(CheckUpdate));
+
             try
             {
-                if (!dbSwitchResetEvent.WaitOne(WAIT_TIMEOUT))
-                    throw new DBOperationsTimeoutException(nameof(CheckUpdate));
-
                 database.Checkpoint();
                 database.Dispose();
 
@@ -558,6 +558,7 @@ public abstract class BaseLiteDbStorage : IDisposable
             {
                 dbSwitchResetEvent.Set();
             }
+        }
     }
 
     #region IDisposable
