@@ -64,9 +64,9 @@ namespace CoreLib.Utils
         /// <returns>转换结果</returns>
         public static long ArbitrarySystemToDecimal(this string value, int radix, string digits = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ")
         {
-            // The accepted characters are always 0-9 and A-Z whatever digits holds, so lowercase
-            // input throws FormatException.
-            Regex regex = new Regex("^[0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ]+$");
+            // The accepted characters are the first radix characters of digits; any other
+            // character throws FormatException.
+            Regex regex = new Regex("^(?:" + string.Join("|", digits.Take(radix).Select(c => Regex.Escape(c.ToString()))) + ")+$");
 
             if (!regex.IsMatch(value))
                 throw new FormatException();
