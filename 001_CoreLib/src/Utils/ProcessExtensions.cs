@@ -86,8 +86,9 @@ public static class ProcessExtensions
 
         var output = process.StandardOutput;
         var errorr = process.StandardError;
+        var errorTask = errorr.ReadToEndAsync();
         var result = output.ReadToEnd();
-        error = errorr.ReadToEnd();
+        error = errorTask.GetAwaiter().GetResult();
         process.WaitForExit();
         exitCode = process.ExitCode;
         return result;
@@ -117,8 +118,9 @@ public static class ProcessExtensions
 
             var output = process.StandardOutput;
             var errorr = process.StandardError;
+            var errorTask = errorr.ReadToEndAsync();
             var result = output.ReadToEnd();
-            error = errorr.ReadToEnd();
+            error = errorTask.GetAwaiter().GetResult();
             process.WaitForExit();
             exitCode = process.ExitCode;
             return result;
