@@ -33,7 +33,7 @@ public static class SecurityExtension
             throw new ArgumentNullException(nameof(key));
 
         using var aesObj = Aes.Create();
-        aesObj.Key = key.Slice(0, 16).ToArray();
+        aesObj.Key = key.ToArray();
         aesObj.IV = Keys;
         var decryptor = aesObj.CreateDecryptor(aesObj.Key, aesObj.IV);
         using var memoryStream = new MemoryStream(cipherText);
