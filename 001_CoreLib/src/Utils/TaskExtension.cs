@@ -73,7 +73,7 @@ public static class TaskExtension
                     await f.Invoke();
                 }
             }
-        });
+        }).Unwrap();
     }
 
     public static Task Coverup(this Task task, Func<Exception?, Task>? f)
@@ -99,12 +99,12 @@ public static class TaskExtension
                     await f.Invoke(t.Exception);
                 }
             }
-        });
+        }).Unwrap();
     }
 
     public static Task Error(this Task task, Action<Exception?> f)
     {
-        return task.ContinueWith(t => f?.Invoke(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+        return task.ContinueWith(t => { if (t.IsFaulted) f?.Invoke(t.Exception); });
     }
 
     public static Task OkError(this Task task, Action s, Action<Exception?> f)
