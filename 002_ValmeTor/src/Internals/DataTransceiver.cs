@@ -46,8 +46,8 @@ namespace ValmeTor.Internals
 
         protected DataTransceiver(IAsyncPublisher<DTStatusChangedEventArgs> dtStatusPublisher)
         {
-            // One token source for the whole life of the instance: once Stop cancels it, Token
-            // stays cancelled, even after a later Start.
+            // The token source is created here: once Stop cancels it, Token stays cancelled until
+            // a later Start renews it.
             this.cts = new CancellationTokenSource();
             this.dtStatusPublisher = dtStatusPublisher;
         }
@@ -69,6 +69,11 @@ namespace ValmeTor.Internals
         {
             // Start does no state check of its own; anything guarding against a repeat start is up
             // to OnStart.
+            if (this.cts.IsCancellationRequested)
+            {
+                this.cts = new CancellationTokenSource();
+            }
+
             OnStart();
         }
 
