@@ -327,8 +327,8 @@ namespace ValmeTor.Internals
         }
 
         /// <summary>
-        /// The switch expression has no default arm, so a coil or discrete-input group in _points
-        /// throws SwitchExpressionException. The outer catch then abandons the whole poll.
+        /// Only holding and input registers are read. Coil and discrete-input groups in _points
+        /// fall to the default arm of the switch expression and are skipped.
         /// </summary>
         public async Task ModbusRtu_V575_Resilient(CancellationToken token)
         {
@@ -366,6 +366,7 @@ namespace ValmeTor.Internals
                                 logger.LogWarning(ex, "{port}: ModbusRtuSerialClientTransceiver polling status Id:{commId} {reg}:{addr} failed by times {times}! {detials}"
                                     , port, commId, pm.Key, _pm.First().Item1, times, ex.Message);
                             }),
+                            _ => Array.Empty<(string key, RawPointData rawData)>(),
                         };
 
                         foreach (var (k, v) in results)
@@ -402,13 +403,12 @@ namespace ValmeTor.Internals
             {
                 try
                 {
-                    // Every entry becomes its own request for one register at unit 1, whatever
-                    // commId is. commId is used only in the log here.
-                    var requests = pm.Select(x => ((byte)1, x.Item1, 1)).ToArray();
+                    // Every entry becomes its own request for one register at unit commId.
+                    var requests = pm.Select(x => ((byte)commId, x.Item1, 1)).ToArray();
                     // A 5 s timeout for the whole batch, linked with _com.Token so that shutdown
                     // also ends the request.
-                    var s = new CancellationTokenSource(5000);
-                    var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
+                    using var s = new CancellationTokenSource(5000);
+                    using var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
                     var jp = await _client.ReadInputRegistersAsync(requests, cs.Token);
                     // The responses are flattened in request order. Index i below maps back to
                     // pm[i], which assumes each request returns exactly one value.
@@ -450,11 +450,11 @@ namespace ValmeTor.Internals
             List<KeyValuePair<string, RawPointData>> kvs = new();
             foreach (var pm in _pm)
             {
-                // One single-register request per entry at unit 1, as in ReadInputRegisters.
-                var requests = pm.Select(x => ((byte)1, x.Item1, 1)).ToArray();
+                // One single-register request per entry at unit commId, as in ReadInputRegisters.
+                var requests = pm.Select(x => ((byte)commId, x.Item1, 1)).ToArray();
 
-                var s = new CancellationTokenSource(5000);
-                var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
+                using var s = new CancellationTokenSource(5000);
+                using var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
                 var jp = await _client.ReadHoldingRegistersAsync(requests, cs.Token);
                 var data = jp.Response.SelectMany(x => x.Data).ToArray();
                 kvs.AddRange(data.Select((v, i) =>
@@ -478,12 +478,12 @@ namespace ValmeTor.Internals
             List<KeyValuePair<string, RawPointData>> kvs = new();
             foreach (var pm in _pm)
             {
-                var s = new CancellationTokenSource(5000);
-                var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
-                var requests = pm.Select(x => ((byte)1, x.Item1, 1)).ToArray();
+                using var s = new CancellationTokenSource(5000);
+                using var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
+                var requests = pm.Select(x => ((byte)commId, x.Item1, 1)).ToArray();
                 // The reply order must match pm, because index i below selects the address and
                 // points for each value.
-                var jp = await _client.ReadDiscreteInputsAsync(requests, cs.Token);
+                var jp = await _client.ReadCoilsAsync(requests, cs.Token);
                 var data = jp.Response.SelectMany(x => x.Data).ToArray();
                 kvs.AddRange(data.Select((v, i) =>
                 {
@@ -506,9 +506,9 @@ namespace ValmeTor.Internals
             List<KeyValuePair<string, RawPointData>> kvs = new();
             foreach (var pm in _pm)
             {
-                var requests = pm.Select(x => ((byte)1, x.Item1, 1)).ToArray();
-                var s = new CancellationTokenSource(5000);
-                var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
+                var requests = pm.Select(x => ((byte)commId, x.Item1, 1)).ToArray();
+                using var s = new CancellationTokenSource(5000);
+                using var cs = CancellationTokenSource.CreateLinkedTokenSource(s.Token, _com.Token);
                 var jp = await _client.ReadDiscreteInputsAsync(requests, cs.Token);
                 // One value is expected per request, in request order, so that pm[i] lines up with
                 // data[i].
