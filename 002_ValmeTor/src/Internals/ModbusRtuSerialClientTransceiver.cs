@@ -459,28 +459,36 @@ namespace ValmeTor.Internals
                 // 请求暂停
                 if (Interlocked.Exchange(ref pollPauseSubmitState, 1) == 0 /* 能够读取资源 */)
                 {
-                    // 等待轮询任务释放资源
-                    while (Interlocked.Exchange(ref pollState, 1) == 1)
+                    try
                     {
-                        // pollState is set to 1 whenever a read or write holds the client. The
-                        // loop waits until one Exchange finds it at 0, which means this caller now
-                        // holds it. The caller then resets it to 0 on the next step, so later
-                        // Read/Write calls are not blocked by the pause itself.
-                        await Task.Delay(10, cancellationToken);
+                        // 等待轮询任务释放资源
+                        while (Interlocked.Exchange(ref pollState, 1) == 1)
+                        {
+                            // pollState is set to 1 whenever a read or write holds the client. The
+                            // loop waits until one Exchange finds it at 0, which means this caller now
+                            // holds it. The caller then resets it to 0 on the next step, so later
+                            // Read/Write calls are not blocked by the pause itself.
+                            await Task.Delay(10, cancellationToken);
+                        }
+                        // 重置轮询状态
+                        pollState = 0;
+
+                        // 修改客户端状态
+                        mbPort.ModbusStatus = io ? ModbusStatus.ClosingPort : ModbusStatus.OpeningPort;
+
+                        // 等待客户端连接
+                        while (!(client?.IsConnected ?? false))
+                        {
+                            // The wait has no limit of its own and relies on cancellationToken. If the
+                            // port never reconnects while in the ClosingPort/OpeningPort state, only
+                            // cancellation ends this wait.
+                            await Task.Delay(SUSPENDPOOL_CHECK_INTERVAL, cancellationToken);
+                        }
                     }
-                    // 重置轮询状态
-                    pollState = 0;
-
-                    // 修改客户端状态
-                    mbPort.ModbusStatus = io ? ModbusStatus.ClosingPort : ModbusStatus.OpeningPort;
-
-                    // 等待客户端连接
-                    while (!(client?.IsConnected ?? false))
+                    catch
                     {
-                        // The wait has no limit of its own and relies on cancellationToken. If the
-                        // port never reconnects while in the ClosingPort/OpeningPort state, only
-                        // cancellation ends this wait.
-                        await Task.Delay(SUSPENDPOOL_CHECK_INTERVAL, cancellationToken);
+                        ResumePool();
+                        throw;
                     }
 
                     // pollPauseSubmitState stays at 1 on return. Only ResumePool clears it, so
