@@ -105,6 +105,8 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
             using var _writeTimeoutCts =
                 CancellationTokenSource.CreateLinkedTokenSource(_writeCts.Token, this.Token, cancellationToken);
             var d = await _mbPort.ReadAsync(recv, length, recv.Length - length, _writeTimeoutCts.Token);
+            if (d == 0)
+                throw new System.IO.EndOfStreamException();
             length += d;
 
             // The record-info reply has a fixed size, so a CRC match alone is not enough; exactly
@@ -150,6 +152,8 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
                 using var _writeTimeoutCts =
                     CancellationTokenSource.CreateLinkedTokenSource(_writeCts.Token, this.Token, cancellationToken);
                 var d = await _mbPort.ReadAsync(recv, length, recv.Length - length, _writeTimeoutCts.Token);
+                if (d == 0)
+                    throw new System.IO.EndOfStreamException();
                 length += d;
 
                 this.logger.LogTrace("{host}: ReadRecordPage read {l} {length}", this.host, d, length);
@@ -201,6 +205,8 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
             using var _writeTimeoutCts =
                 CancellationTokenSource.CreateLinkedTokenSource(_writeCts.Token, this.Token);
             var d = await _mbPort.ReadAsync(recv, length, recv.Length - length, _writeTimeoutCts.Token);
+            if (d == 0)
+                throw new System.IO.EndOfStreamException();
             length += d;
 
             // Any received prefix whose CRC checks out ends the wait; no length is compared here.
@@ -237,6 +243,8 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
             using var _writeTimeoutCts =
                 CancellationTokenSource.CreateLinkedTokenSource(_writeCts.Token, this.Token);
             var c = await _mbPort.ReadAsync(recv, length, recv.Length - length, _writeTimeoutCts.Token);
+            if (c == 0)
+                throw new System.IO.EndOfStreamException();
             length += c;
 
             if (PollHelper.CheckCRC(recv.AsMemory()[..length]))
