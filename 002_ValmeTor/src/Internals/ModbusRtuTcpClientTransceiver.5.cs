@@ -32,6 +32,7 @@ namespace ValmeTor.Internals
                     // each of the four loops below re-runs the Where over the same list.
                     var commMonitors = res.Where(i => i.Item3);
                     var commNormal = new List<int>();
+                    var statusPaused = false;
 
                     #region poll input points
 
@@ -82,7 +83,10 @@ namespace ValmeTor.Internals
                         // read; a break at any level only ends that level's loop, so the outer
                         // loops check again.
                         if (await WaitPollPauseSubmitState())
+                        {
+                            statusPaused = true;
                             break;
+                        }
 
                         if (pointManager.TryGetPoints2(id, out var generals, out _, out _, out var grids, out _))
                         {
@@ -753,12 +757,11 @@ namespace ValmeTor.Internals
 
                     //!!!!! 临时解决方案 !!!!!!
                     //将洗掉的点位进行隔离
-                    var unConfigCommunicationIds = commMonitors.ExceptBy(commNormal.Distinct(), i => i.Item2);
+                    var unConfigCommunicationIds = commMonitors.Where(_ => !statusPaused).ExceptBy(commNormal.Distinct(), i => i.Item2);
                     // Any device whose communication id never reached commNormal in this pass has
                     // its monitors and real-time data removed. That covers devices whose status
-                    // reads failed, devices whose status never reported online, and devices
-                    // skipped after a pause break, so a pause during the status phase also drops
-                    // every device not yet reached.
+                    // reads failed and devices whose status never reported online; when the status
+                    // phase ended on a pause break, nothing is removed in this pass.
                     foreach (var monitor in unConfigCommunicationIds)
                     {
                         var comId = monitor.Item1;
