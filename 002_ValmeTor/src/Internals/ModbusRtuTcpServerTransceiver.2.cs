@@ -87,11 +87,19 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                         });
                     }
                 }
+                catch (OperationCanceledException)
+                {
+                    // Cancellation or a closed listening socket ends the accept loop for good.
+                    break;
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Cancellation or a closed listening socket ends the accept loop for good.
+                    break;
+                }
                 catch
                 {
-                    // Any failure, including cancellation or a closed listening socket, ends the
-                    // accept loop for good.
-                    break;
+                    // Other failures affect only a single accept; keep listening.
                 }
         }
         private async Task CheckLoop()
