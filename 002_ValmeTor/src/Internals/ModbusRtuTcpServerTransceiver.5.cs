@@ -196,18 +196,24 @@ namespace ValmeTor.Internals
                                                             // This await throws if the timeout or cancellation
                                                             // fires before any client succeeds, and control then
                                                             // goes to the catch.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // All workers must finish before the chunk moves on,
+                                                                // so no worker is still using a client during the
+                                                                // next chunk. The continuation hides their faults.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                // The tasks are disposed only after the await above,
+                                                                // when every one of them has completed.
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // All workers must finish before the chunk moves on,
-                                                            // so no worker is still using a client during the
-                                                            // next chunk. The continuation hides their faults.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            // The tasks are disposed only after the await above,
-                                                            // when every one of them has completed.
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             // The winning pack is merged into the station pack.
                                                             // For a duplicate key, the newest value wins.
