@@ -98,14 +98,21 @@ namespace ValmeTor.Internals
                         var tmergedTask = Task.WhenAll(tasks).ContinueWith(t => { if (!pollTCS.Task.IsCompleted) pollTCS.TrySetCanceled(); });
                         // Throws TaskCanceledException or the first recorded exception if the poll
                         // did not get a value.
-                        var result = await pollTCS.Task;
-                        // Stops the remaining client loops once a result is in hand. This must
-                        // happen before the wait below, or that wait would last until the timeout.
-                        pollCts.Cancel();
-                        // The empty continuation swallows faults from the client tasks, so the
-                        // await only waits for them to drain before the token sources are
-                        // disposed.
-                        await Task.WhenAll(tasks.Concat(new[] { tmergedTask })).ContinueWith(t => { });
+                        RawPointData result;
+                        try
+                        {
+                            result = await pollTCS.Task;
+                        }
+                        finally
+                        {
+                            // Stops the remaining client loops once the poll has an outcome. This must
+                            // happen before the wait below, or that wait would last until the timeout.
+                            pollCts.Cancel();
+                            // The empty continuation swallows faults from the client tasks, so the
+                            // await only waits for them to drain before the token sources are
+                            // disposed.
+                            await Task.WhenAll(tasks.Concat(new[] { tmergedTask })).ContinueWith(t => { });
+                        }
                         // Disposing is valid here only because the wait above guarantees that
                         // every task has reached a final state.
                         foreach (var task in tasks) task.Dispose();
