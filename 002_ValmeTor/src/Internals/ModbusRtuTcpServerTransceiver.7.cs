@@ -61,7 +61,7 @@ namespace ValmeTor.Internals
                             if (batchDelsy > 0) { await Task.Delay(batchDelsy); }
                             var rspFrame = await SendReceiveAsync(client, client => this.RtuOverTcpHander.ReadCoils(client, 1, 0, 1, pollCts.Token));
                             // A null frame skips the parse. In a do-while loop, continue jumps to
-                            // the loop condition, so polling stops only through cancellation.
+                            // the loop condition, so a null frame is retried until cancellation.
                             if (rspFrame is null)
                             {
                                 continue;
@@ -75,6 +75,7 @@ namespace ValmeTor.Internals
                                 // no matching point are dropped.
                                 if (cloneDatas.TryGetValue((walker.PduAddress - 1 + j).ToString(), out var data)) { data.BooleanValue = walker.ReadBoolean(j); }
                             }
+                            break;
                         }
                         while (!pollCts.IsCancellationRequested);
 
@@ -121,6 +122,7 @@ namespace ValmeTor.Internals
                             {
                                 if (cloneDatas.TryGetValue((walker.PduAddress - 1 + j).ToString(), out var data)) { data.BooleanValue = walker.ReadBoolean(j); }
                             }
+                            break;
                         }
                         while (!pollCts.IsCancellationRequested);
 
@@ -162,6 +164,7 @@ namespace ValmeTor.Internals
                             {
                                 if (cloneDatas.TryGetValue((walker.PduAddress - 1 + j).ToString(), out var data)) { data.WordValue = walker.ReadUInt16(j); }
                             }
+                            break;
                         }
                         while (!pollCts.IsCancellationRequested);
 
@@ -202,6 +205,7 @@ namespace ValmeTor.Internals
                             {
                                 if (cloneDatas.TryGetValue((walker.PduAddress - 1 + j).ToString(), out var data)) { data.WordValue = walker.ReadUInt16(j); }
                             }
+                            break;
                         }
                         while (!pollCts.IsCancellationRequested);
 
@@ -251,8 +255,9 @@ namespace ValmeTor.Internals
                 // The short delay gives released waiters time to resume before runTask completes.
                 await Task.Delay(50);
             });
-            var result = await waiter.Task;
             await runTask;
+            waiter.TrySetResult(true);
+            var result = await waiter.Task;
             return result;
         }
     }
