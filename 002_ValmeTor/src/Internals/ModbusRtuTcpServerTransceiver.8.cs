@@ -71,7 +71,8 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                                 if (!pollCts.IsCancellationRequested && result != null
                                     && (long)result.Span.Length * 2 <= bytes.Length)
                                 {
-                                    var rawPointData = new RawPointData(commId, bytes)
+                                    var buffer = (byte[])bytes.Clone();
+                                    var rawPointData = new RawPointData(commId, buffer)
                                     {
                                         PollingDT = DateTime.Now.ToString(PUBLIC_DT_FORMAT),
                                         PollingType = "TCP",
@@ -83,7 +84,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
                                     unsafe
                                     {
-                                        fixed (byte* ptr = bytes)
+                                        fixed (byte* ptr = buffer)
                                         {
                                             var p = ptr;
 
@@ -102,10 +103,10 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                                     // This gives a lowercase two-digit hex for each byte. For
                                     // example, {0x12, 0x0A} becomes "120a".
                                     rawPointData.HexString = string.Concat(
-                                        bytes.Select(b => $"{b:x2}")
+                                        buffer.Select(b => $"{b:x2}")
                                     );
 
-                                    rawPointData.LastBytes = bytes;
+                                    rawPointData.LastBytes = buffer;
 
                                     // Each successful device adds its own entry, tagged with its
                                     // peer endpoint, under the same commId.
@@ -169,7 +170,8 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                                 if (!pollCts.IsCancellationRequested && result != null
                                     && (long)result.Span.Length * 2 <= bytes.Length)
                                 {
-                                    var rawPointData = new RawPointData(commId, bytes)
+                                    var buffer = (byte[])bytes.Clone();
+                                    var rawPointData = new RawPointData(commId, buffer)
                                     {
                                         PollingDT = DateTime.Now.ToString(PUBLIC_DT_FORMAT),
                                         PollingType = "TCP",
@@ -181,7 +183,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
                                     unsafe
                                     {
-                                        fixed (byte* ptr = bytes)
+                                        fixed (byte* ptr = buffer)
                                         {
                                             var p = ptr;
 
@@ -198,10 +200,10 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                                     }
 
                                     rawPointData.HexString = string.Concat(
-                                        bytes.Select(b => $"{b:x2}")
+                                        buffer.Select(b => $"{b:x2}")
                                     );
 
-                                    rawPointData.LastBytes = bytes;
+                                    rawPointData.LastBytes = buffer;
 
                                     rawCaching[commId].Enqueue(rawPointData);
                                 }
