@@ -226,20 +226,20 @@ namespace ValmeTor.Internals
                 NameEN = prod.NameEN,
                 ReferenceId = prod.ReferenceId
             };
-            // Unlike the startup load, points here are not filtered by RWRole.Read, so a refreshed
-            // product can expose write-only points that the startup load would have dropped.
+            // As in the startup load, points here are filtered by RWRole.Read, so a refreshed
+            // product exposes the same readable points that the startup load keeps.
             var (generals, payloads, actions, grids, batteries, historyHeader) = await infoDBStorage.GetPointsByProducts(product.ReferenceId);
             var pp = new ProductWithPoints(product,
                 generals.Select(p => _mapper.ToObject<GeneralCollectionPoint>(p))
-                        .OrderBy(p => p.RowOrder),
+                        .OrderBy(p => p.RowOrder).Where(p => p.RWRole.HasFlag(RWRole.Read)),
                 payloads.Select(p => _mapper.ToObject<PlayloadCollectionPoint>(p))
-                        .OrderBy(p => p.RowOrder),
+                        .OrderBy(p => p.RowOrder).Where(p => p.RWRole.HasFlag(RWRole.Read)),
                 actions.Select(p => _mapper.ToObject<ActionCollectionPoint>(p))
-                        .OrderBy(p => p.RowOrder),
+                        .OrderBy(p => p.RowOrder).Where(p => p.RWRole.HasFlag(RWRole.Read)),
                 grids.Select(p => _mapper.ToObject<GridCollectionPoint>(p))
-                        .OrderBy(p => p.RowOrder),
+                        .OrderBy(p => p.RowOrder).Where(p => p.RWRole.HasFlag(RWRole.Read)),
                 batteries.Select(p => _mapper.ToObject<BatteryCollectionPoint>(p))
-                        .OrderBy(p => p.RowOrder),
+                        .OrderBy(p => p.RowOrder).Where(p => p.RWRole.HasFlag(RWRole.Read)),
                 historyHeader
                 );
 
@@ -295,6 +295,10 @@ namespace ValmeTor.Internals
                     // Points are keyed by the product's ReferenceId, not its Id, so products that
                     // share a ReferenceId load the same point definitions.
                     var (generals, payloads, actions, grids, batteries, historyHeader) = await infoDBStorage.GetPointsByProducts(product.ReferenceId);
+                    // The header is checked before the product is added to the list, so a failure
+                    // here logs a warning and leaves the product out of the cache.
+                    historyHeader.Check();
+                    historyHeader.GetList(HistoryHeaderType.HIS);
                     pps.Add(new ProductWithPoints(product,
                         generals.Select(p => _mapper.ToObject<GeneralCollectionPoint>(p))
                         .OrderBy(p => p.RowOrder).Where(p => p.RWRole.HasFlag(RWRole.Read)),
@@ -307,10 +311,6 @@ namespace ValmeTor.Internals
                         batteries.Select(p => _mapper.ToObject<BatteryCollectionPoint>(p))
                         .OrderBy(p => p.RowOrder).Where(p => p.RWRole.HasFlag(RWRole.Read)),
                         historyHeader));
-                    // The header is checked only after the product has been added to the list, so
-                    // a failure here logs a warning yet still leaves the product in the cache.
-                    historyHeader.Check();
-                    historyHeader.GetList(HistoryHeaderType.HIS);
                 }
                 catch (Exception ex)
                 {
