@@ -45,6 +45,12 @@ public class SettingTests(ContainerFixture fixture)
             await manager.Write(stationId, setpoint, raw.Raw.ToArray());
             Assert.Equal(300, device.HoldingRegisters[20]);
             Assert.Equal(300, Convert.ToInt32((await manager.Read(stationId, setpoint)).GetData(out _)));
+
+            // Inputs far apart are read in one request, as the multi-point pages read them.
+            device.DiscreteInputs[30] = true;
+            CollectionPoint[] inputs = [Point("in3", 3, register: RegisterType.Input), Point("in30", 30, register: RegisterType.Input)];
+            var read = await manager.ReadSome(stationId, RegisterType.Input, 3, inputs);
+            Assert.Equal([false, true], inputs.Select(i => (bool)read[i.PointId].GetData(out _)!));
         }
         finally { manager.ResumePool(linkId); cts.Cancel(); }
     }

@@ -624,12 +624,12 @@ namespace ValmeTor.Internals
                     var readLength = endPoint.point.Address + GetAddressLength(endPoint.point) - 1 - _startAddress + 1;
 
 
-                    // The offset map is built from all of _rv, relative to this pack's first
-                    // address. Entries outside the pack fall outside the 0..readLength range below
-                    // and are not used. Two entries at the same address make ToDictionary throw.
-                    Dictionary<int, bool> _datas = _rv.Select(d => (d.point.Address - beginPoint.point.Address, d.data.GetData(out _)))
+                    // The offset map is built from this pack's entries, relative to its first
+                    // address. When several entries share an address, the later one wins.
+                    Dictionary<int, bool> _datas = pack.SelectMany(p => p.Points).Select(d => (d.point.Address - beginPoint.point.Address, d.data.GetData(out _)))
                         .Where(d => d.Item2 is bool)
-                        .ToDictionary(s => s.Item1, t => (bool)t.Item2!);
+                        .GroupBy(d => d.Item1)
+                        .ToDictionary(s => s.Key, t => (bool)t.Last().Item2!);
 
                     // Every coil in the span is written. Coils with no bool value are written as
                     // false.
@@ -802,12 +802,13 @@ namespace ValmeTor.Internals
             try
             {
                 if (!points.Any()) return Array.Empty<(string pointId, RawPointData data)>();
-                // Reads points.Length inputs from the first address. Each point's bit is located
-                // by its distance from that address.
-                var readLength = points.Length;
-                var inputs = await _client.ReadDiscreteInputsAsync(commId, points[0].Address, readLength, token);
+                // Reads from the lowest to the highest address. Each point's bit is located
+                // by its distance from the lowest address.
+                var startAddress = points.Min(p => (int)p.Address);
+                var readLength = points.Max(p => (int)p.Address) - startAddress + 1;
+                var inputs = await _client.ReadDiscreteInputsAsync(commId, startAddress, readLength, token);
                 var result = Enumerable.Range(0, points.Length)
-                    .Select(i => (points[i].PointId, new RawPointData(new[] { inputs.Span[(points[i].Address - points[0].Address) / 8] }, (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + ((points[i].Address - points[0].Address) % 8)))))
+                    .Select(i => (points[i].PointId, new RawPointData(new[] { inputs.Span[(points[i].Address - startAddress) / 8] }, (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + ((points[i].Address - startAddress) % 8)))))
                     .ToArray();
 
                 return result;
