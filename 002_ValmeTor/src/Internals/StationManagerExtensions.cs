@@ -151,7 +151,10 @@ internal static class StationManagerExtensions
             {
                 if (!realTimeDataCenter.TryGetData(stationId, out var data) ||
                     !data.TryGetValue(contPoint.PointId, out var readbackPoint)) 
+                {
+                    data?.Dispose();
                     return null;
+                }
                 try
                 {
                     var val = (readbackPoint as RawPointData)!.GetData(out var dataType);
