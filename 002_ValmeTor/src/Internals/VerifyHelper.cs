@@ -29,6 +29,12 @@ namespace ValmeTor.Internals
         public static async Task VerifyVariableUpLo2(double value, Guid stationId, RealTimeDataCenter realTimeDataCenter,
             PointManager pointManager, IStationManager stationManager, CollectionPoint2 point)
         {
+            await VerifyVariableUpLo2(value, stationId, realTimeDataCenter, pointManager, stationManager, point, true, true);
+        }
+
+        private static async Task VerifyVariableUpLo2(double value, Guid stationId, RealTimeDataCenter realTimeDataCenter,
+            PointManager pointManager, IStationManager stationManager, CollectionPoint2 point, bool checkLower, bool checkUpper)
+        {
             #region Verify Hierachical levels up down
 
             // A point with a description is treated as enumerated, so no numeric range applies to
@@ -36,7 +42,7 @@ namespace ValmeTor.Internals
             if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
                                                          and <= DataType.DT_64位_浮点数 or DataType.DT_8位_无符号)
             {
-                if (point.LowerLimit is not null)
+                if (checkLower && point.LowerLimit is not null)
                 {
                     #region LowerLimit
 
@@ -83,7 +89,7 @@ namespace ValmeTor.Internals
 
                 // The upper bound is evaluated independently of the lower one. When the lower
                 // check throws, this part is never reached.
-                if (point.UpperLimit is not null)
+                if (checkUpper && point.UpperLimit is not null)
                 {
                     #region UpperLimit
 
@@ -244,7 +250,7 @@ namespace ValmeTor.Internals
                 {
                     if (point.UpperLimit is not null)
                     {
-                        await VerifyVariableUpLo2(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point);
+                        await VerifyVariableUpLo2(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point, false, true);
                     }
                 }
             }
@@ -259,6 +265,12 @@ namespace ValmeTor.Internals
         public static async Task VerifyVariableUpLo3(double value, Guid stationId, RealTimeDataCenter realTimeDataCenter,
             PointManager pointManager, IStationManager stationManager, CollectionPoint2 point)
         {
+            await VerifyVariableUpLo3(value, stationId, realTimeDataCenter, pointManager, stationManager, point, true, true);
+        }
+
+        private static async Task VerifyVariableUpLo3(double value, Guid stationId, RealTimeDataCenter realTimeDataCenter,
+            PointManager pointManager, IStationManager stationManager, CollectionPoint2 point, bool checkLower, bool checkUpper)
+        {
             #region Verify Hierachical levels up down
 
             if (!point.HasDescription() && point.DataType is >= DataType.DT_16位_无符号
@@ -268,7 +280,7 @@ namespace ValmeTor.Internals
                 string loErr = null;
                 string upErr = null;
 
-                if (point.LowerLimit is not null)
+                if (checkLower && point.LowerLimit is not null)
                 {
                     #region LowerLimit
 
@@ -319,7 +331,7 @@ namespace ValmeTor.Internals
                     #endregion
                 }
 
-                if (point.UpperLimit is not null)
+                if (checkUpper && point.UpperLimit is not null)
                 {
                     #region UpperLimit
 
@@ -452,8 +464,10 @@ namespace ValmeTor.Internals
                         if (point.LowerLimit is not null)
                         {
                             // When this fallback throws, the per-model upper check below never
-                            // runs, so mixed cases report only the fallback range.
-                            await VerifyVariableUpLo3(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point);
+                            // runs; a per-model upper limit, when present, is left to that check.
+                            await VerifyVariableUpLo3(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point, true,
+                                !(modelLimitationsPointValue.HasValue && point.UpperLimitProduction is not null &&
+                                  point.UpperLimitProduction.TryGetValue(modelLimitationsPointValue.Value, out _)));
                         }
                     }
 
