@@ -149,7 +149,7 @@ namespace ValmeTor.Models
                 //10000至19999离散输入状态
                 //30001至39999输入寄存器（3X 参考寄存器）
                 //40001至49999输出寄存器（4X 参考寄存器）
-                string p = $"{Value}";//字符串比较分类
+                string p = $"{Value:00000}";//字符串比较分类
                 // The register area is picked from the first digit of the value's decimal text,
                 // and the rest of the digits give the address. For example, 40001 becomes "40001":
                 // '4' selects HoldingRegister and "0001" becomes address 1 - 1 = 0. 30010 gives
