@@ -762,19 +762,19 @@ internal static class CollectionPointExtension {
         actualDataType = point.DataType;
       }
 
-      if (point.DataType == DataType.DT_16位时分) {
+      if (actualDataType == DataType.DT_16位时分) {
         // These casts assume the reader produced TimeOnly or DateTime for these data types;
         // another type throws here.
         var v = (TimeOnly)dataI;
         dataI = v.ToString(Resources.Language.Resources.Format_TimeOnly_HS);
       }
 
-      if (point.DataType == DataType.DT_48位时分秒) {
+      if (actualDataType == DataType.DT_48位时分秒) {
         var v = (TimeOnly)dataI;
         dataI = v.ToString(Resources.Language.Resources.Format_TimeOnly);
       }
 
-      if (point.DataType == DataType.DT_48位年月日时分秒) {
+      if (actualDataType == DataType.DT_48位年月日时分秒) {
         var v = (DateTime)dataI;
         dataI = v.ToString(Resources.Language.Resources.Format_DateTime);
       }
