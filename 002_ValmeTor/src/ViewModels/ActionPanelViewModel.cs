@@ -86,7 +86,7 @@ namespace ValmeTor.ViewModels
 
                         // Deferred query, enumerated again by the readback loop below, so both
                         // loops see the same filtered points only while points1 is unchanged.
-                        var task2 = points1.Where(i => i.GroupZHCH == group && i.ActionNameZHCH?.Contains(actionInfo.Item3) == true);
+                        var task2 = points1.Where(i => (group == null || i.GroupName.Equals(group)) && i.ActionNameZHCH?.Contains(actionInfo.Item3) == true);
 
                         foreach (var ctrl3 in task2)
                         {
@@ -170,7 +170,7 @@ namespace ValmeTor.ViewModels
                     return i.Type is PointType.Action or PointType.MultiPointDelivery;
                 }).Where(i =>
                 {
-                    // GroupName is compared here, while sending filters by GroupZHCH.
+                    // GroupName is compared here, as it is when sending.
                     return this.group == null || (this.group != null && i.GroupName.Equals(this.group));
                 }).Where(i =>
                 {
@@ -296,7 +296,7 @@ namespace ValmeTor.ViewModels
             {
                 var query = points1.Where(i =>
                 {
-                    return i.GroupZHCH == this.group && i.ActionNameZHCH?.Contains(actionInfo.Item3) == true;
+                    return (this.group == null || i.GroupName.Equals(this.group)) && i.ActionNameZHCH?.Contains(actionInfo.Item3) == true;
                 });
                 foreach (var item in query)
                 {
