@@ -368,7 +368,7 @@ namespace ValmeTor.ViewModels
                         }
 
                         //读取用户类中的值
-                        if (point.PointId == "sysdeviceparareservel" && (value == "1 " || value == "0"))
+                        if (point.PointId == "sysdeviceparareservel" && (value.Trim() == "1" || value == "0"))
                         {
                             var customValue = value switch
                             {
@@ -415,12 +415,12 @@ namespace ValmeTor.ViewModels
                         }
                         #endregion
 
-                        //过滤不是整数的值
-                        if (value.All(t => char.IsDigit(t)))
+                        //过滤不是数字的值
+                        if (double.TryParse(value, out var number))
                         {
                             await Application.Current.Invoke(async () =>
                             {
-                                cell.Value = double.Parse(value);
+                                cell.Value = number;
                             }, DispatcherPriority.Loaded);
 
                         }
