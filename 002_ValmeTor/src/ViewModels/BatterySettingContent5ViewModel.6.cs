@@ -254,18 +254,19 @@ namespace ValmeTor.ViewModels
 
             try
             {
-                // The return value is not checked here, so a missing key passes null into
-                // ObjectToDouble.
-                values.TryGetValue("tsystemcfg_高侧电池_聚光镜面清洁周期", out var value4);
-                var tsystemcfg_高侧电池_聚光镜面清洁周期 = PointMapper.ObjectToDouble(value4);
-                var hv = PointMapper.GetValue((tsystemcfg_高侧电池_聚光镜面清洁周期, cpTypeCell!.Value)!);
-                // The cleaning cycle is written to the device here, after its cell was already
-                // updated above.
-                if (app_settings != null
-                    && AddressGroup.FirstOrDefault(i => i.Field == 82152) is PointCell pointCell00
-                    && await pointCell00.Point!.WriteAsync(hv.PackValue, app_settings!, (tsystemcfg_高侧电池_聚光镜面清洁周期, cpTypeCell!.Value)!, cancellationToken))
+                // A missing or empty key leaves the cleaning cycle on the device as it is.
+                if (values.TryGetValue("tsystemcfg_高侧电池_聚光镜面清洁周期", out var value4) && !string.IsNullOrEmpty($"{value4}"))
                 {
-                    app_settings?.SaveConfig((tsystemcfg_高侧电池_聚光镜面清洁周期, cpTypeCell!.Value)!, PointMapper.operators_path_xun);
+                    var tsystemcfg_高侧电池_聚光镜面清洁周期 = PointMapper.ObjectToDouble(value4);
+                    var hv = PointMapper.GetValue((tsystemcfg_高侧电池_聚光镜面清洁周期, cpTypeCell!.Value)!);
+                    // The cleaning cycle is written to the device here, after its cell was already
+                    // updated above.
+                    if (app_settings != null
+                        && AddressGroup.FirstOrDefault(i => i.Field == 82152) is PointCell pointCell00
+                        && await pointCell00.Point!.WriteAsync(hv.PackValue, app_settings!, (tsystemcfg_高侧电池_聚光镜面清洁周期, cpTypeCell!.Value)!, cancellationToken))
+                    {
+                        app_settings?.SaveConfig((tsystemcfg_高侧电池_聚光镜面清洁周期, cpTypeCell!.Value)!, PointMapper.operators_path_xun);
+                    }
                 }
             }
             catch (Exception ex)
