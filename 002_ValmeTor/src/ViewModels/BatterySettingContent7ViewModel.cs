@@ -1463,9 +1463,16 @@ namespace ValmeTor.ViewModels
             await WriteCore();
             // The post-write refresh clears the cells and reads everything back from the device,
             // as the Write command does.
-            this.batteryTypeTextCanUpdate = false;
-            this.cellDict.CleanValues();
-            await ReadCore();
+            try
+            {
+                this.batteryTypeTextCanUpdate = false;
+                this.cellDict.CleanValues();
+                await ReadCore();
+            }
+            finally
+            {
+                this.batteryTypeTextCanUpdate = true;
+            }
         }
 
 
