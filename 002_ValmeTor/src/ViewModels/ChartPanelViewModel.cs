@@ -773,9 +773,9 @@ namespace ValmeTor.ViewModels
                             }
                             if (dv < yAxis.Minimum)
                             {
-                                // Example: a reading of -4 gives -5.2, and its ceiling, -5,
+                                // Example: a reading of -4 gives -5.2, and its floor, -6,
                                 // becomes the minimum.
-                                yAxis.Minimum = Math.Ceiling(dv * 1.3);
+                                yAxis.Minimum = Math.Floor(dv * 1.3);
                                 yAxis.MajorStep = (double)Math.Round((decimal)(yAxis.Maximum - yAxis.Minimum) / 5);//微调
                             }
 
