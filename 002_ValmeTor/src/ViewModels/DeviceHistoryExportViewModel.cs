@@ -131,14 +131,14 @@ namespace ValmeTor.ViewModels
 
         private ValueTask OnStationProductChanged(StationProductChangedEventArgs message, CancellationToken token)
         {
-            // Events for other stations are ignored. The work is moved off the publisher's thread
-            // with Task.Run.
+            // Events for other stations are ignored. The work is queued to the UI thread through
+            // the dispatcher.
             if (message.StationId == station.Id)
-                return new ValueTask(Task.Run(() =>
+                return new ValueTask(Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     Update(null);
                     Pager.Reset();
-                }));
+                }).Task);
 
             return ValueTask.CompletedTask;
         }
