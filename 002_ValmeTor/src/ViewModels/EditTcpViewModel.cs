@@ -102,9 +102,9 @@ namespace ValmeTor.ViewModels
                     }
                 }
 
-                // A new name finds no match, so isrunning is null and the saved setting defaults
-                // to running; the same Id is kept so the stored entry is replaced.
-                bool? isrunning = tcps?.FirstOrDefault(i => i.Name.Equals(name))?.IsRunning;
+                // The running state is taken from the stored entry under its current name; if none
+                // is found the saved setting defaults to running. The same Id is kept so the stored entry is replaced.
+                bool? isrunning = tcps?.FirstOrDefault(i => i.Name.Equals(tcp.Name))?.IsRunning;
                 await stationManager.AddTcpServerSetting(new TcpSetting(tcp.Id, name, url, !isClient ? 1 : 0, isrunning ?? true));
             }, owner, () =>
             {
