@@ -834,7 +834,7 @@ namespace ValmeTor.ViewModels
                 var mainPoints = gridCollectionPoints.Where(i => i.IsMain).GroupBy(i => i.GroupName).ToDictionary(i => i.Key, i => i.First());
                 Dictionary<string, HomeGroupTableViewModel> gTimes = gridCollectionPoints.Cast<CollectionPoint2>().Where(i => i.PlatformDisplayConfig).Where(i => i.HomeDisplay)
                               .GroupBy(i => i.GroupName)
-                              .Where(i => i.First().Type != PointType.Grid || mainPoints.ContainsKey(i.First().GroupName))
+                              .Where(i => mainPoints.ContainsKey(i.Key))
                               .ToDictionary(i => i.Key,
                               i =>
                               {
