@@ -536,7 +536,7 @@ namespace ValmeTor.ViewModels
                     SerialSettings = ss?.Select(i => mapper.Map<SerialSettingSettingDTO>(i)).ToList(),
                     TcpSettings = ts?.Select(i => mapper.Map<TcpSettingSettingDTO>(i)).ToList(),
                     Stations = stations?.Select(i => mapper.Map<StationSettingDTO>(i)).ToList(),
-                    Products = products.Join(stations!, p => p.Id, s => s.Product, (p, s) => p)
+                    Products = products.Join(stations!, p => p.Id, s => s.Product, (p, s) => p).Distinct()
                             .Select(i => mapper.Map<ProductSettingDTO>(i)).ToList(),
                 };
                 var json = JsonSerializer.SerializeToUtf8Bytes(settings, new JsonSerializerOptions() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, WriteIndented = false });
