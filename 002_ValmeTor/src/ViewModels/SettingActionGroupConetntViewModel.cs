@@ -228,7 +228,7 @@ internal class SettingActionGroupConetntViewModel : BaseContentViewModel, ISetti
 
                 // First() throws if the title or action name is not in ActionLists, so the lists
                 // must be built before this runs.
-                ActionLists.First(i => i.Title_ZH.Equals(actionGroup.Key)).ActionKeyMappers.First(i => i.ActionName.Equals(action.Key)).IsPressed = result;
+                ActionLists.First(i => (i.Title_ZH ?? string.Empty).Equals(actionGroup.Key)).ActionKeyMappers.First(i => i.ActionName.Equals(action.Key)).IsPressed = result;
             }
         }
     }
