@@ -414,27 +414,27 @@ namespace ValmeTor.ViewModels
                         rd = RawPointData.From(point.DataType, point.ControlFormula, cell.Value, null);
                     }
 
-                    // A null conversion ends the write silently, with only a warning logged, and
-                    // the success message box is still shown.
+                    // A null conversion logs a warning and fails the write, so no success message
+                    // box is shown.
                     if (rd is null)
                     {
                         logger.LogWarning("can not get value to bytes");
-                        return;
+                        throw new Exception("can not get value to bytes");
                     }
                     await stationManager.Write(id, point, rd.Raw.ToArray());
 
                     var rdata = await stationManager.Read(id, point);
                     ReadCore2(rdata, point, cell, productValue);
 
-                    // This dictionary holds the action points, the opposite of the ActionName
-                    // filter used elsewhere, so only their read-back cells are refreshed.
+                    // This dictionary uses the same ActionName filter as elsewhere, so the
+                    // read-back cells of table points are refreshed.
                     var pointDict = points.Where(i => i.RWRole.HasFlag(RWRole.Write))
                         .Where(i => i.Type == Models.PointType.General)
                         .Where(i => group == null || (group != null && i.GroupName.Equals(group)))
-                        .Where(i => i.ActionName is not null && i.ActionName.Any())
+                        .Where(i => i.ActionName is null || i.ActionName.Any() == false)
                         .ToDictionary(i => i.PointId, i => i);
 
-                    // Read-back results update only cells for points that carry an action name,
+                    // Read-back results update only cells for points without an action name,
                     // and only in the written point's own group table.
                     var pointResults = await stationManager.ReadbackPoint(id, point, points, payloads, actions, grids, batteries);
                     foreach (var pointResult in pointResults)
@@ -953,15 +953,19 @@ namespace ValmeTor.ViewModels
                 }
 
                 // Import verifies and writes in place, without suspending the pool or showing a
-                // progress dialog. Per-point write failures are dropped, because the returned logs
-                // are ignored.
+                // progress dialog. Any per-point write failure in the returned logs fails the
+                // import.
                 var verify = await VerifyCore();
                 if (!verify)
                 {
                     throw new VerifyException(Resources.Language.Resources.Error_Settings_Verify);
                 }
 
-                await WriteCore();
+                var writeLogs = await WriteCore();
+                if (writeLogs.Any(i => !i.Result))
+                {
+                    throw new Exception(Resources.Language.Resources.Text_Send_Failed);
+                }
             }
             else
             {
