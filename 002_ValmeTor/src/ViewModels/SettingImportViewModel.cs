@@ -206,7 +206,8 @@ namespace ValmeTor.ViewModels
                                             // Any change to either name comparison has to stay in
                                             // step with that check, or First throws partway
                                             // through the import.
-                                            var product = existsP.First(i => i.NameZHCH == p.NameZHCH || i.NameZHCH == p.Name || i.NameEN == p.Name);
+                                            var productName = p.NameZHCH ?? p.Name;
+                                            var product = existsP.First(i => i.NameZHCH == productName || i.NameEN == productName);
 
                                             await stationManager.AddStation(new Models.Station(Guid.Empty, product.Id)
                                             {
@@ -246,7 +247,8 @@ namespace ValmeTor.ViewModels
                                         // equals this TCP setting's file Id.
                                         foreach ((var s1, var p) in setting.Stations.Where(i => i.CommConfig == s.Id).Join(setting.Products, s => s.Product, p => p.Id, (s, p) => (s, p)))
                                         {
-                                            var product = existsP.First(i => i.NameZHCH == p.NameZHCH || i.NameZHCH == p.Name || i.NameEN == p.Name);
+                                            var productName = p.NameZHCH ?? p.Name;
+                                            var product = existsP.First(i => i.NameZHCH == productName || i.NameEN == productName);
 
                                             await stationManager.AddStation(new Models.Station(Guid.Empty, product.Id)
                                             {
