@@ -347,8 +347,9 @@ namespace ValmeTor.ViewModels
                     // back to "--" when the main point has no data or yields no value.
                     if (hasData &&
                         data.TryGetValue(mainPoint.PointId, out var dd) &&
-                        (dd as RawPointData)!.GetData(out var dataType) is var dv_tmp &&
-                        mainPoint.GetDisplayValue(dv_tmp) is var dv &&
+                        dd is RawPointData mainRawPointData &&
+                        mainRawPointData.GetData(out var dataType) is var dv_tmp &&
+                        mainPoint.GetDisplayValue(dv_tmp) is var dv && dv != null &&
                         dv.Value.ch is var displayValueZhCh && dv.Value.en is var displayValueEn &&
                         dv.Value.value is var value &&
                         value is not null)
