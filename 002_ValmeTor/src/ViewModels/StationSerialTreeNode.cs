@@ -83,7 +83,7 @@ namespace ValmeTor.ViewModels
         public DTStatus? DTStatus
         {
             get => dtStatus;
-            set => SetProperty(ref dtStatus, value.GetValueOrDefault());
+            set => SetProperty(ref dtStatus, value);
         }
 
         /// <summary>
