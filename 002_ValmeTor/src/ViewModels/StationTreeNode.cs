@@ -270,7 +270,6 @@ namespace ValmeTor.ViewModels
         private void OnCommIsRunningChanged(object? o, bool commIsRunning)
         {
             this.commIsRunning = commIsRunning;
-            this.commIsRunning = true;//测试正常运行时机器单独设置为true
             // The combined state is recomputed on every channel notification, so the icon and menu
             // follow both flags together.
             IsRunning = this.commIsRunning && originalIsRunning;
