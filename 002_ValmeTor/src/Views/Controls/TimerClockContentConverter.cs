@@ -23,13 +23,13 @@ internal class TimerClockContentConverter : IMultiValueConverter
     /// </summary>
     public object? Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
-        // Returns null rather than throwing when the bindings have not supplied both values.
-        if (values.Length != 2)
+        // Returns null rather than throwing when the bindings have not supplied both values or the
+        // type code is not an int yet.
+        if (values.Length != 2 || values[0] is not int)
         {
             return null;
         }
 
-        // The unboxing cast throws if values[0] is not a boxed int.
         var type = (int)values[0];
         if (type >= 0 && type < 100)
         {
