@@ -61,6 +61,7 @@ namespace ValmeTor.Internals
                  * 处理不读状态
                  */
                 var statusStations = new List<int>();
+                var statusPaused = false;
 
                 #region 录入信息
                 // Manual input values are posted for every general station before any serial
@@ -111,10 +112,13 @@ namespace ValmeTor.Internals
                     var stId = station.id;
 
                     // If WaitPollPauseSubmitState returns true, the whole status phase stops.
-                    // Stations not yet visited add nothing to statusStations, so they count as
-                    // offline in the cleanup phase.
+                    // Stations not yet visited add nothing to statusStations, so the cleanup
+                    // phase is skipped for this pass.
                     if (await WaitPollPauseSubmitState())
+                    {
+                        statusPaused = true;
                         break;
+                    }
 
                     if (pointManager.TryGetPoints2(stId, out var pts, out _, out _, out var his, out _))
                     {
@@ -763,8 +767,8 @@ namespace ValmeTor.Internals
                 #region 处理状态
                 // Cleanup phase: every general station whose commId never reached statusStations
                 // has its monitors and real-time data removed, so the live view shows no stale
-                // values for devices that are offline or were skipped by a pause.
-                var stationsNotOnline = stationsGeneral.ExceptBy(statusStations.Distinct(), i => i.stationId);
+                // values for devices that are offline; nothing is removed after a pause.
+                var stationsNotOnline = stationsGeneral.Where(_ => !statusPaused).ExceptBy(statusStations.Distinct(), i => i.stationId);
                 foreach (var stationNotOnline in stationsNotOnline)
                 {
                     var stationId = stationNotOnline.id;

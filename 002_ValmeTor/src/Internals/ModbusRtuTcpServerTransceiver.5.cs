@@ -34,6 +34,7 @@ namespace ValmeTor.Internals
                     // all three passes and by the final cleanup.
                     var onlines = (await dTSettingManager.GetStationByDT(id)).Where(i => i.isOwner);
                     var onlineIds = new ConcurrentBag<int>();
+                    var statusPaused = false;
 
                     // The first pass sends manually entered values for every online station before
                     // any device is read. Only the realtime pipeline receives them, never the
@@ -67,7 +68,7 @@ namespace ValmeTor.Internals
                     {
                         // When the pause or submit wait returns true, the station loop stops.
                         // Stations not yet reached are skipped for this cycle.
-                        if (await WaitPollPauseSubmitState()) break;
+                        if (await WaitPollPauseSubmitState()) { statusPaused = true; break; }
 
                         if (pointManager.TryGetPoints2(sid, out var generalPoints, out var _, out var _, out var statusPoints, out var _))
                         {
@@ -1090,8 +1091,8 @@ namespace ValmeTor.Internals
 
                     // Stations outside onlineIds are the ones whose status read failed or came
                     // back offline. Their monitors and realtime data are cleared here, after both
-                    // passes have finished.
-                    foreach (var item in onlines.ExceptBy(onlineIds.Distinct(), i => i.stationId))
+                    // passes have finished, unless a pause stopped the status pass.
+                    foreach (var item in onlines.Where(_ => !statusPaused).ExceptBy(onlineIds.Distinct(), i => i.stationId))
                     {
                         await realTimeDataCenter.DeleteMonitors(item.id);
                         await realTimeDataCenter.DeleteStationRtData(item.id);
