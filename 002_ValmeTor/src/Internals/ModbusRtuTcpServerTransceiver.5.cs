@@ -313,16 +313,22 @@ namespace ValmeTor.Internals
 
                                                             // This throws on timeout or cancellation, and the
                                                             // catch then marks the chunk's points as DT_NONE.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // Remaining workers are awaited after cancellation
+                                                                // so that none of them outlives the chunk. Their
+                                                                // faults are swallowed.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // Remaining workers are awaited after cancellation
-                                                            // so that none of them outlives the chunk. Their
-                                                            // faults are swallowed.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             foreach (var data in batchItems)
                                                             {
@@ -412,15 +418,21 @@ namespace ValmeTor.Internals
                                                             // This throws when no client succeeds within
                                                             // SUSPENDPOOL_CHECK_INTERVAL or when the token is
                                                             // cancelled.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // This waits for every worker to stop before the
+                                                                // next chunk, swallowing their faults.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // This waits for every worker to stop before the
-                                                            // next chunk, swallowing their faults.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             foreach (var data in batchItems)
                                                             {
@@ -522,15 +534,21 @@ namespace ValmeTor.Internals
                                                             var allTasks = Task.WhenAll(tasks).ContinueWith(t => { return; });
 
                                                             // A timeout or cancellation throws here.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // All workers are awaited after cancel, with faults
+                                                                // swallowed.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // All workers are awaited after cancel, with faults
-                                                            // swallowed.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             foreach (var data in batchItems)
                                                             {
@@ -722,15 +740,21 @@ namespace ValmeTor.Internals
 
                                                             // This throws on timeout or cancellation, and the
                                                             // catch marks the chunk's points as DT_NONE.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // Every worker must stop before the next chunk.
+                                                                // Their faults are swallowed.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // Every worker must stop before the next chunk.
-                                                            // Their faults are swallowed.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             foreach (var data in batchItems)
                                                             {
@@ -817,15 +841,21 @@ namespace ValmeTor.Internals
                                                             var allTasks = Task.WhenAll(tasks).ContinueWith(t => { return; });
 
                                                             // This throws when no client succeeds in time.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // Workers are awaited after cancellation, with
+                                                                // faults swallowed.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // Workers are awaited after cancellation, with
-                                                            // faults swallowed.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             foreach (var data in batchItems)
                                                             {
@@ -906,14 +936,20 @@ namespace ValmeTor.Internals
                                                             var allTasks = Task.WhenAll(tasks).ContinueWith(t => { return; });
 
                                                             // A timeout or cancellation throws here.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // This waits for all workers, with faults swallowed.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // This waits for all workers, with faults swallowed.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             foreach (var data in batchItems)
                                                             {
@@ -1006,14 +1042,20 @@ namespace ValmeTor.Internals
                                                             var allTasks = Task.WhenAll(tasks).ContinueWith(t => { return; });
 
                                                             // This throws when no client succeeds in time.
-                                                            var batchResult = await pollTCS.Task;
+                                                            RawDataPack batchResult;
+                                                            try
+                                                            {
+                                                                batchResult = await pollTCS.Task;
+                                                            }
+                                                            finally
+                                                            {
+                                                                // 超时取消通知
+                                                                pollCts.Cancel();
+                                                                // All workers are awaited, with faults swallowed.
+                                                                await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
+                                                                tasks.ForEach(t => t.Dispose());
+                                                            }
                                                             batchItems = batchResult;
-
-                                                            // 超时取消通知
-                                                            pollCts.Cancel();
-                                                            // All workers are awaited, with faults swallowed.
-                                                            await Task.WhenAll(tasks.Concat(new[] { allTasks })).ContinueWith(t => { return; });
-                                                            tasks.ForEach(t => t.Dispose());
 
                                                             foreach (var data in batchItems)
                                                             {
