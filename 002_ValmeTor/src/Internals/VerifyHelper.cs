@@ -226,8 +226,11 @@ namespace ValmeTor.Internals
                     if (point.LowerLimit is not null)
                     {
                         // This call checks both bounds of the point, so VerifyVariableUpLo2 can
-                        // run twice when neither per-model limit applies.
-                        await VerifyVariableUpLo2(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point);
+                        // run twice when neither per-model limit applies; a per-model upper limit,
+                        // when present, is left to the check below.
+                        await VerifyVariableUpLo2(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point, true,
+                            !(modelLimitationsPointValue.HasValue && point.UpperLimitProduction is not null &&
+                              point.UpperLimitProduction.TryGetValue(modelLimitationsPointValue.Value, out _)));
                     }
                 }
 
@@ -493,7 +496,7 @@ namespace ValmeTor.Internals
                     {
                         if (point.UpperLimit is not null)
                         {
-                            await VerifyVariableUpLo3(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point);
+                            await VerifyVariableUpLo3(calValue, stationId, realTimeDataCenter, pointManager, stationManager, point, false, true);
                         }
                     }
 
