@@ -126,7 +126,11 @@ internal partial class SettingPayloadsGroupConetntViewModel : BaseContentViewMod
             throw new VerifyException(Resources.Error_Settings_Verify);
         }
 
-        await this.WriteCore();
+        // Any per-point write failure in the returned logs fails the import.
+        if ((await this.WriteCore()).Any(i => !i.Result))
+        {
+            throw new Exception(Resources.Text_Send_Failed);
+        }
         // Cleared after writing so ReadCore shows the values read back from the device.
         this.cacheValues.Clear();
 
