@@ -323,6 +323,8 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                     using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, pollCts.Token, cancellationToken);
 
                     var read = await _client.TcpClient.ReadAsync(recv, length, recv.Length - length, _readCts.Token);
+                    if (read == 0)
+                        throw new System.IO.EndOfStreamException();
                     length += read;
 
                     if (PollHelper.CheckCRC(recv.AsMemory()[..length]))
@@ -398,6 +400,8 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                     using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, pollCts.Token, cancellationToken);
 
                     var read = await _client.TcpClient.ReadAsync(recv, length, recv.Length - length, _readCts.Token);
+                    if (read == 0)
+                        throw new System.IO.EndOfStreamException();
                     length += read;
                     logger.LogTrace("{host}: ReadRecordPage read {l} {length}", host, read, length);
                     var pack = recv.AsMemory()[..length];
@@ -465,6 +469,8 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                 using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
 
                 var read = await _client.TcpClient.ReadAsync(recv, length, recv.Length - length, _readCts.Token);
+                if (read == 0)
+                    throw new System.IO.EndOfStreamException();
                 length += read;
 
                 // Any CRC-valid prefix ends the read, so a frame whose partial bytes happen to
@@ -507,6 +513,8 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                 using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, Token);
 
                 var read = await _client.TcpClient.ReadAsync(recv, length, recv.Length - length, _readCts.Token);
+                if (read == 0)
+                    throw new System.IO.EndOfStreamException();
                 length += read;
 
                 if (PollHelper.CheckCRC(recv.AsMemory()[..length]))
