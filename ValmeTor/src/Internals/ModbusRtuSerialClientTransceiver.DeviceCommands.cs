@@ -121,7 +121,7 @@ internal partial class ModbusRtuSerialClientTransceiver : DataTransceiver
         }
         finally
         {
-            this.mbPort?.SetReadTimeout(1000);
+            this.mbPort?.SetReadTimeout(READ_TIMEOUT);
         }
     }
     internal override async Task<byte[]> ReadRecordPage(int commId, HistoryHeaderType historyHeaderType, int rid, int pageSize, CancellationToken cancellationToken)
@@ -176,7 +176,7 @@ internal partial class ModbusRtuSerialClientTransceiver : DataTransceiver
         }
         finally
         {
-            this.mbPort?.SetReadTimeout(1000);
+            this.mbPort?.SetReadTimeout(READ_TIMEOUT);
         }
     }
     internal override async Task<int> GetCommIdCommand()

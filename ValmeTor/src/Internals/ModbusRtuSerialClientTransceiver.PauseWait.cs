@@ -18,7 +18,7 @@ internal partial class ModbusRtuSerialClientTransceiver : DataTransceiver
         var waiter = new TaskCompletionSource<bool>();
         using var register = cts.Token.Register(() => waiter.TrySetResult(false));
 
-        if (this.pollPauseSubmitState != 0) // submit
+        if (this.pollPauseSubmitState != PollPauseSubmitState.None) // submit
         {
             // The poll pass gives up the link while a pause is submitted, so SuspendPool and the
             // control reads and writes after it can claim pollState.

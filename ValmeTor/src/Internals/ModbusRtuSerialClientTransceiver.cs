@@ -404,7 +404,7 @@ namespace ValmeTor.Internals
                     logger.LogInformation("{port}: PollCore take time {sp}", port, sp.Elapsed);
                     // This delay honors Token, so when the token is cancelled it throws out of
                     // finally and ends the loop.
-                    await Task.Delay(1000, Token);
+                    await Task.Delay(CHECK_INTERVAL, Token);
                 }
             }
         }
@@ -457,7 +457,7 @@ namespace ValmeTor.Internals
                 }
 
                 // 请求暂停
-                if (Interlocked.Exchange(ref pollPauseSubmitState, 1) == 0 /* 能够读取资源 */)
+                if (Interlocked.Exchange(ref pollPauseSubmitState, PollPauseSubmitState.Request) == PollPauseSubmitState.None /* 能够读取资源 */)
                 {
                     try
                     {
@@ -509,7 +509,7 @@ namespace ValmeTor.Internals
         {
             // This clears the pause flag before restoring the port status. mbPort is read without
             // the client lock and may already be a newer port after a reconnect.
-            pollPauseSubmitState = 0;
+            pollPauseSubmitState = PollPauseSubmitState.None;
             if (mbPort != null)
             {
                 // 恢复客户端通信状态

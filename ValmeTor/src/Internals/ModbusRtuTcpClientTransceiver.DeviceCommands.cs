@@ -178,7 +178,7 @@ partial class ModbusRtuTcpClientTransceiver : DataTransceiver
         {
             // Restored even if the read throws or is cancelled, so later short requests keep their
             // 1 s timeout.
-            this.mbTcpClient?.SetReadTimeout(1000);
+            this.mbTcpClient?.SetReadTimeout(READ_TIMEOUT);
         }
     }
 

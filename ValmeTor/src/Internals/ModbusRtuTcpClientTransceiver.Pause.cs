@@ -32,7 +32,7 @@ namespace ValmeTor.Internals
             {
                 // Whoever swaps the flag from 0 to 1 owns the pause; others retry every 10 ms,
                 // readWritePasueTimes + 1 attempts in all.
-                if (Interlocked.Exchange(ref pollPauseSubmitState, 1) != 0)
+                if (Interlocked.Exchange(ref pollPauseSubmitState, PollPauseSubmitState.Request) != PollPauseSubmitState.None)
                 {
                     await Task.Delay(10, cancellationToken);
                     continue;
@@ -65,7 +65,7 @@ namespace ValmeTor.Internals
             // Cancels the waiter after 5000 ms, so awaiting it then throws rather than hanging.
             using var registration = cts.Token.Register(() => waiter.TrySetCanceled());
 
-            if (pollPauseSubmitState != 0)
+            if (pollPauseSubmitState != PollPauseSubmitState.None)
             {
                 var waitTask = Task.Run(() => WaitForPollPausedAsync(waiter, cts));
                 var result = await waiter.Task;

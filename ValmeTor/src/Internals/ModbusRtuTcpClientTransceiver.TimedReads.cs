@@ -59,7 +59,7 @@ namespace ValmeTor.Internals
         {
             // Polls the pause flag every 100 ms; pollState is 0 while paused and becomes 1 once
             // polling resumes.
-            while (pollPauseSubmitState != 0)
+            while (pollPauseSubmitState != PollPauseSubmitState.None)
             {
                 if (cts.Token.IsCancellationRequested)
                 {

@@ -288,7 +288,7 @@ namespace ValmeTor.Internals
         {
             // Clearing both pause markers lets regular polling resume. The socket wrapper's
             // ModbusStatus is cleared as well, and only when a connection object exists.
-            this.pollPauseSubmitState = 0;
+            this.pollPauseSubmitState = PollPauseSubmitState.None;
 
             if (this.mbTcpClient != null)
             {

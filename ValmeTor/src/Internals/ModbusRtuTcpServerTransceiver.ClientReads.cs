@@ -56,7 +56,7 @@ partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             ReadRetryTimes,
             (ex, times) => logger.LogWarning(ex, "{host}: ModbusRtuTcpServerTransceiver polling status Id:{commId} {reg}:{addr} failed by times {times}! {detials}",
                 host, commId, reg, pm.First().Item1, times, ex.Message),
-            () => pollPauseSubmitState != 0);
+            () => pollPauseSubmitState != PollPauseSubmitState.None);
         foreach (var value in data)
         {
             // A device counts as online as soon as any one of its status points passes the check;
@@ -77,7 +77,7 @@ partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     {
         // The loop polls every 100 ms instead of waiting on a signal, so a resume can take up to
         // 100 ms to be seen.
-        while (pollPauseSubmitState != 0)
+        while (pollPauseSubmitState != PollPauseSubmitState.None)
         {
             // Cancellation is only checked while paused; true tells the waiter the poll was
             // cancelled, false that it resumed normally.
@@ -100,7 +100,7 @@ partial class ModbusRtuTcpServerTransceiver : DataTransceiver
         // WaitPollResumeAsync until ResumePool, and true means the transceiver stopped meanwhile.
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(Token);
         var waiter = new TaskCompletionSource<bool>();
-        if (this.pollPauseSubmitState != 0)
+        if (this.pollPauseSubmitState != PollPauseSubmitState.None)
         {
             var pauseTask = Task.Run(() => WaitPollResumeAsync(waiter, cts));
             var stopped = await waiter.Task;

@@ -237,7 +237,7 @@ namespace ValmeTor.Internals
             using var cts = new CancellationTokenSource(5000);
             var waiter = new TaskCompletionSource<bool>();
             using var registry = cts.Token.Register(() => { waiter.TrySetCanceled(); });
-            if (this.pollPauseSubmitState == 0)
+            if (this.pollPauseSubmitState == PollPauseSubmitState.None)
             {
                 waiter.TrySetResult(false);
                 return await waiter.Task;

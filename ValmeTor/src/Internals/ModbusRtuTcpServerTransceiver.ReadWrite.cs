@@ -56,14 +56,14 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                 {
                     // Each attempt gets its own 1000 ms timeout, so three attempts can take up to
                     // about three seconds per client.
-                    using var _readTimeoutCts = new CancellationTokenSource(1000);
+                    using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                     // The linked token ends the attempt on either the per-attempt timeout or the
                     // cancellation of the whole poll.
                     using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, pollCts.Token);
                     // The read runs with this client's task, so a slow or dead client only delays
                     // its own task and not the poll result.
                     return await PollHelper.ReadInputRegisters(commId, _points, _client, _readCts.Token);
-                }, 3, (ex, times) => logger.LogWarning(ex, "{host}: ModbusRtuTcpServerTransceiver ReadSome Id:{commId} {reg}:{addr}:{count} failed by times {times}! {detials}", host, commId, registerType, _points.First().Address, _points.Length, times, ex.Message), null);
+                }, ReadRetryTimes, (ex, times) => logger.LogWarning(ex, "{host}: ModbusRtuTcpServerTransceiver ReadSome Id:{commId} {reg}:{addr}:{count} failed by times {times}! {detials}", host, commId, registerType, _points.First().Address, _points.Length, times, ex.Message), null);
                 // If two entries share a key, ToDictionary throws inside this client's task, and
                 // that client counts as failed.
                 pollTCS.TrySetResult(raws.ToDictionary(i => i.Item1, i => i.Item2));
@@ -95,10 +95,10 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 var raws = await MethodExtensions.DoTimes(async () =>
                 {
-                    using var _readTimeoutCts = new CancellationTokenSource(1000);
+                    using var _readTimeoutCts = new CancellationTokenSource(READ_TIMEOUT);
                     using var _readCts = CancellationTokenSource.CreateLinkedTokenSource(_readTimeoutCts.Token, pollCts.Token);
                     return await PollHelper.ReadHoldingRegister(commId, _points, _client, _readCts.Token);
-                }, 3, (ex, times) => logger.LogWarning(ex, "{host}: ModbusRtuTcpServerTransceiver ReadSome Id:{commId} {reg}:{addr}:{count} failed by times {times}! {detials}", host, commId, registerType, _points.First().Address, _points.Length, times, ex.Message), null);
+                }, ReadRetryTimes, (ex, times) => logger.LogWarning(ex, "{host}: ModbusRtuTcpServerTransceiver ReadSome Id:{commId} {reg}:{addr}:{count} failed by times {times}! {detials}", host, commId, registerType, _points.First().Address, _points.Length, times, ex.Message), null);
                 pollTCS.TrySetResult(raws.ToDictionary(i => i.Item1, i => i.Item2));
             }, pollCts.Token)).ToList();
 
@@ -129,7 +129,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
-                    using var _writeTimeoutCts = new CancellationTokenSource(1000);
+                    using var _writeTimeoutCts = new CancellationTokenSource(WRITE_TIMEOUT);
                     using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, pollCts.Token);
                     // The single value is wrapped in a one-element batch that starts at the
                     // point's own address.
@@ -158,7 +158,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
-                    using var _writeTimeoutCts = new CancellationTokenSource(1000);
+                    using var _writeTimeoutCts = new CancellationTokenSource(WRITE_TIMEOUT);
                     using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, pollCts.Token);
                     // Unlike the holding path, the point itself is passed, and the coil is
                     // addressed by it.
@@ -195,7 +195,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
-                    using var _writeTimeoutCts = new CancellationTokenSource(1000);
+                    using var _writeTimeoutCts = new CancellationTokenSource(WRITE_TIMEOUT);
                     using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, pollCts.Token);
                     // The count logged on failure is the number of entries, not the number of
                     // registers.
@@ -224,7 +224,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
             {
                 await MethodExtensions.DoTimes(async () =>
                 {
-                    using var _writeTimeoutCts = new CancellationTokenSource(1000);
+                    using var _writeTimeoutCts = new CancellationTokenSource(WRITE_TIMEOUT);
                     using var _writeCts = CancellationTokenSource.CreateLinkedTokenSource(_writeTimeoutCts.Token, pollCts.Token);
                     await PollHelper.WriteCoils(commId, address, _datas, _client, _writeCts.Token);
                 }, 3, (ex, times) => logger.LogWarning(ex, "{host}: ModbusRtuTcpServerTransceiver write Id:{commId} {reg}:{addr}:{count} failed by times {times}! {detials}", host, commId, registerType, address, _datas.Length, times, ex.Message), null);

@@ -263,7 +263,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
 
             // Only one pause may be held at a time; later callers retry every 10 ms until
             // ResumePool clears the flag.
-            if (Interlocked.Exchange(ref pollPauseSubmitState, 1) == 0)
+            if (Interlocked.Exchange(ref pollPauseSubmitState, PollPauseSubmitState.Request) == PollPauseSubmitState.None)
             {
                 // Only the caller that wins the submit flag gets here; it spins until the poll
                 // loop is not inside a cycle (pollState 0), briefly taking the flag itself.
@@ -287,7 +287,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
     {
         // Clears the submit flag so the next SuspendPool caller can take it; this runs whether or
         // not the server still exists.
-        pollPauseSubmitState = 0;
+        pollPauseSubmitState = PollPauseSubmitState.None;
         server?.Resume();
     }
 

@@ -758,11 +758,11 @@ namespace ValmeTor.Internals
                 switch (dt)
                 {
                     case ModbusRtuSerialClientTransceiver _:
-                        return 0;
+                        return DTAccessorTypes.SerialServer;
                     case ModbusRtuTcpClientTransceiver _:
-                        return 1;
+                        return DTAccessorTypes.TcpClient;
                     case ModbusRtuTcpServerTransceiver _:
-                        return 2;
+                        return DTAccessorTypes.TcpServer;
                     case ChangeableDataTransceiver changeableDataTransceiver:
                         return changeableDataTransceiver.CurrentType();
                     default:

@@ -95,9 +95,9 @@ namespace ValmeTor.ViewModels
                 {
                     // The lookup is skipped when neither the endpoint nor the type changed, so the
                     // entry does not collide with its own stored address.
-                    if (tcp.IPEndPoint != url || tcp.Type != (!isClient ? 1 : 0))
+                    if (tcp.IPEndPoint != url || tcp.Type != (!isClient ? TcpType.Server : TcpType.Client))
                     {
-                        if (tcps.Count(i => i.Type == 1 && i.IPEndPoint == url) > 0)
+                        if (tcps.Count(i => i.Type == TcpType.Server && i.IPEndPoint == url) > 0)
                             throw new VerifyException(Resources.Language.Resources.Err_Edit_Tcp_Url_Exist);
                     }
                 }
@@ -105,7 +105,7 @@ namespace ValmeTor.ViewModels
                 // The running state is taken from the stored entry under its current name; if none
                 // is found the saved setting defaults to running. The same Id is kept so the stored entry is replaced.
                 bool? isrunning = tcps?.FirstOrDefault(i => i.Name.Equals(tcp.Name))?.IsRunning;
-                await stationManager.AddTcpServerSetting(new TcpSetting(tcp.Id, name, url, !isClient ? 1 : 0, isrunning ?? true));
+                await stationManager.AddTcpServerSetting(new TcpSetting(tcp.Id, name, url, !isClient ? TcpType.Server : TcpType.Client, isrunning ?? true));
             }, owner, () =>
             {
                 // This delegate checks the inputs before the save delegate above runs; each

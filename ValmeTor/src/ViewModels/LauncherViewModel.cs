@@ -642,7 +642,7 @@ namespace ValmeTor.ViewModels
                     StationTcpServerTreeNode tcpNode = new(id.ToString(), tcp.IsRunning, this)
                     {
                         Caption = tcp.Name,
-                        ToolTip = $"{tcp.Name}[{(tcp.Type == 0 ? "CLIENT" : (tcp.Type == 1 ? "SERVER" : ""))}:{tcp.IPEndPoint.Host}:{tcp.IPEndPoint.Port}]",
+                        ToolTip = $"{tcp.Name}[{(tcp.Type == TcpType.Client ? "CLIENT" : (tcp.Type == TcpType.Server ? "SERVER" : ""))}:{tcp.IPEndPoint.Host}:{tcp.IPEndPoint.Port}]",
                         Tag = tcp,
                         DTStatus = stationManager.GetDTStatus(tcp.Id)
                     };
