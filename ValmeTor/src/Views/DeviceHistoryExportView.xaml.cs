@@ -2,7 +2,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using WpfUtilsForMNnNN = CoreLib.Wpf.Utils.MessageBoxManager;
 
 namespace ValmeTor.Views;
 
