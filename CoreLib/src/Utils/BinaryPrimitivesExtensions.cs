@@ -232,7 +232,7 @@ namespace CoreLib.Utils
                 // and even steps the high nibble, moving toward byte 0. For example, 1234 gives
                 // 0x12 0x34.
                 tmp = (ushort)(num / (ushort)Math.Pow(10, i++));
-                var single = (int)(tmp % 10);
+                var single = tmp % 10;
                 slice[(1 - ((i - 1) / 2))] |= (byte)((i % 2 == 0) ? single << 4 : single);
             }
             while (tmp >= 10);

@@ -36,7 +36,6 @@ internal partial class ModbusRtuSerialClientTransceiver : DataTransceiver
 
         // With no submission pending, this returns false at once without waiting.
         waiter.TrySetResult(false);
-        var isSuccess = await waiter.Task;
-        return isSuccess;
+        return await waiter.Task;
     }
 }

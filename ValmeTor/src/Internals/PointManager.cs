@@ -74,8 +74,7 @@ namespace ValmeTor.Internals
                 ReferenceId = i.ReferenceId
             });
             // Products are sorted by their Chinese name.
-            var products = productsQ.OrderBy(i => i.NameZHCH).ToArray();
-            return products;
+            return productsQ.OrderBy(i => i.NameZHCH).ToArray();
         }
 
         /// <summary>

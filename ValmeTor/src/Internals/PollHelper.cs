@@ -377,11 +377,9 @@ namespace ValmeTor.Internals
 
                 // Unlike the array overload, every point at an address gets an entry. All points
                 // at that address share the same bytes, sliced by the span of the first point.
-                var result = Enumerable.Range(0, points.Count)
+                return Enumerable.Range(0, points.Count)
                     .SelectMany(i => points[i].Points.Select(j => (j.PointId, new RawPointData(res.Slice((points[i].Address - points[0].Address) * 2, GetAddressLength(points[i].Points.First()) * 2).ToArray(), j.DataType, j.BitArray, j.PollFormula))))
                     .ToArray();
-
-                return result;
 
 
             }
@@ -470,8 +468,7 @@ namespace ValmeTor.Internals
             // Coils are packed eight to a byte. The returned data type picks the bit, so address
             // 13 gives byte 1 with DT_EXT_Byte_Bit_0 + 5.
             var coils = _server.GetCoilBuffer(0);
-            var bytes = coils.Slice(point.Address / 8, 1);
-            return new RawPointData(bytes.ToArray(), (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + (point.Address % 8)));
+            return new RawPointData(coils.Slice(point.Address / 8, 1).ToArray(), (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + (point.Address % 8)));
         }
 
         /// <summary>
@@ -493,8 +490,7 @@ namespace ValmeTor.Internals
             // Reads a single coil. The returned byte carries it in bit 0, which is why the type is
             // fixed to Bit_0.
             var coils = await _client.ReadCoilsAsync(commId, point.Address, 1, token);
-            var bytes = coils;
-            return new RawPointData(bytes.ToArray(), Models.DataType.DT_EXT_Byte_Bit_0);
+            return new RawPointData(coils.ToArray(), Models.DataType.DT_EXT_Byte_Bit_0);
         }
 
         public static async Task<(string pointId, RawPointData data)[]> ReadCoils(int commId, Models.CollectionPoint[] points, ModbusClient _client, CancellationToken token)
@@ -581,12 +577,10 @@ namespace ValmeTor.Internals
 
                 var coils = await _client.ReadCoilsAsync(commId, points[0].Address, readLength, token);
 
-                var result = Enumerable.Range(0, points.Count)
+                return Enumerable.Range(0, points.Count)
                     .SelectMany(i => points[i].Points
                     .Select(j => (j.PointId, new RawPointData(new[] { coils.Span[(points[i].Address - points[0].Address) / 8] }, (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + ((points[i].Address - points[0].Address) % 8))))))
                     .ToArray();
-
-                return result;
             }
             catch (ObjectDisposedException ex)
             {
@@ -720,11 +714,9 @@ namespace ValmeTor.Internals
 
 
                 // Every point is sliced by its own offset and span.
-                var result = Enumerable.Range(0, points.Length)
+                return Enumerable.Range(0, points.Length)
                     .Select(i => (points[i].PointId, new RawPointData(res.Slice((points[i].Address - points[0].Address) * 2, GetAddressLength(points[i]) * 2).ToArray(), points[i].DataType, points[i].BitArray, points[i].PollFormula)))
                     .ToArray();
-
-                return result;
             }
             catch (ObjectDisposedException ex)
             {
@@ -749,11 +741,9 @@ namespace ValmeTor.Internals
 
 
                 // All points at an address share its bytes.
-                var result = Enumerable.Range(0, points.Count)
+                return Enumerable.Range(0, points.Count)
                     .SelectMany(i => points[i].Points.Select(j => (j.PointId, new RawPointData(res.Slice((points[i].Address - points[0].Address) * 2, GetAddressLength(points[i].Points.First()) * 2).ToArray(), j.DataType, j.BitArray, j.PollFormula))))
                     .ToArray();
-
-                return result;
             }
             catch (ObjectDisposedException ex)
             {
@@ -768,8 +758,7 @@ namespace ValmeTor.Internals
         {
             // Same bit packing as the coil cache: byte Address/8, bit Address%8.
             var inputs = _server.GetDiscreteInputBuffer(0);
-            var bytes = inputs.Slice(point.Address / 8, 1);
-            return new RawPointData(bytes.ToArray(), (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + (point.Address % 8)));
+            return new RawPointData(inputs.Slice(point.Address / 8, 1).ToArray(), (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + (point.Address % 8)));
         }
 
         /// <summary>
@@ -790,8 +779,7 @@ namespace ValmeTor.Internals
         {
             // A single input comes back in bit 0 of the first byte.
             var inputs = await _client.ReadDiscreteInputsAsync(commId, point.Address, 1, token);
-            var bytes = inputs;
-            return new RawPointData(bytes.ToArray(), Models.DataType.DT_EXT_Byte_Bit_0);
+            return new RawPointData(inputs.ToArray(), Models.DataType.DT_EXT_Byte_Bit_0);
         }
 
         /// <summary>
@@ -807,11 +795,9 @@ namespace ValmeTor.Internals
                 var startAddress = points.Min(p => (int)p.Address);
                 var readLength = points.Max(p => (int)p.Address) - startAddress + 1;
                 var inputs = await _client.ReadDiscreteInputsAsync(commId, startAddress, readLength, token);
-                var result = Enumerable.Range(0, points.Length)
+                return Enumerable.Range(0, points.Length)
                     .Select(i => (points[i].PointId, new RawPointData(new[] { inputs.Span[(points[i].Address - startAddress) / 8] }, (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + ((points[i].Address - startAddress) % 8)))))
                     .ToArray();
-
-                return result;
 
             }
             catch (ObjectDisposedException ex)
@@ -831,12 +817,10 @@ namespace ValmeTor.Internals
                 // Count of address entries is used as the number of inputs to read.
                 var readLength = points.Count;
                 var inputs = await _client.ReadDiscreteInputsAsync(commId, points[0].Address, readLength, token);
-                var result = Enumerable.Range(0, points.Count)
+                return Enumerable.Range(0, points.Count)
                     .SelectMany(i => points[i].Points
                     .Select(j => (j.PointId, new RawPointData(new[] { inputs.Span[(points[i].Address - points[0].Address) / 8] }, (Models.DataType)((ushort)Models.DataType.DT_EXT_Byte_Bit_0 + ((points[i].Address - points[0].Address) % 8))))))
                     .ToArray();
-
-                return result;
 
             }
             catch (ObjectDisposedException ex)

@@ -54,8 +54,7 @@ namespace ValmeTor.Internals
                 }
                 return i.Value;
             });
-            var re = new RawDataPack(this.Id, items);
-            return re;
+            return new RawDataPack(this.Id, items);
         }
 
         protected virtual void Dispose(bool disposing)

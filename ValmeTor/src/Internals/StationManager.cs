@@ -422,8 +422,7 @@ namespace ValmeTor.Internals
 
                 }
 
-                var bsons = records.Select(i => infoDBStorage.Mapper.ToDocument(i));
-                return bsons.ToList();
+                return records.Select(i => infoDBStorage.Mapper.ToDocument(i)).ToList();
             }
 
 
@@ -832,8 +831,7 @@ namespace ValmeTor.Internals
                             new NamedParameter("parity", serialSetting.Parity),
                             new NamedParameter("stopBits", serialSetting.StopBits),
                             new NamedParameter("isRunning", serialSetting.IsRunning));
-                        var dt2 = CoreLib.GlobalHelperCore<BaseGlobalHelperExtraObject>.Default.ExtraObject.ContainerHost.Resolve<ChangeableDataTransceiver>(new NamedParameter("id", dtId), new NamedParameter("initInnerDt", dt));
-                        return dt2;
+                        return CoreLib.GlobalHelperCore<BaseGlobalHelperExtraObject>.Default.ExtraObject.ContainerHost.Resolve<ChangeableDataTransceiver>(new NamedParameter("id", dtId), new NamedParameter("initInnerDt", dt));
                     }
                     break;
                 case StationCommType.Tcp:
@@ -848,9 +846,8 @@ namespace ValmeTor.Internals
                                         new NamedParameter("id", dtId),
                                         new NamedParameter("host", tcpServerSetting.IPEndPoint),
                                         new NamedParameter("isRunning", tcpServerSetting.IsRunning));
-                                    var dt2 = CoreLib.GlobalHelperCore<BaseGlobalHelperExtraObject>.Default.ExtraObject.ContainerHost
+                                    return CoreLib.GlobalHelperCore<BaseGlobalHelperExtraObject>.Default.ExtraObject.ContainerHost
                                         .Resolve<ChangeableDataTransceiver>(new NamedParameter("id", dtId), new NamedParameter("initInnerDt", dt));
-                                    return dt2;
                                 }
                             case TcpType.Server:
                                 {
@@ -859,9 +856,8 @@ namespace ValmeTor.Internals
                                         new NamedParameter("id", dtId),
                                         new NamedParameter("host", tcpServerSetting.IPEndPoint),
                                         new NamedParameter("isRunning", tcpServerSetting.IsRunning));
-                                    var dt2 = CoreLib.GlobalHelperCore<BaseGlobalHelperExtraObject>.Default.ExtraObject.ContainerHost
+                                    return CoreLib.GlobalHelperCore<BaseGlobalHelperExtraObject>.Default.ExtraObject.ContainerHost
                                         .Resolve<ChangeableDataTransceiver>(new NamedParameter("id", dtId), new NamedParameter("initInnerDt", dt));
-                                    return dt2;
                                 }
                             default:
                                 throw new NotSupportedException();

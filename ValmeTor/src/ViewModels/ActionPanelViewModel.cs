@@ -103,7 +103,7 @@ namespace ValmeTor.ViewModels
                             // value alone.
                             if (ctrl3.DataType == DataType.DT_多位)
                             {
-                                var r = await this.stationManager.Read(station.Id, (ctrl3 as CollectionPoint));
+                                var r = await this.stationManager.Read(station.Id, ctrl3);
 
                                 var box = new BitArrayBox(ctrl3.BitArray, ctrl3.BitArrayDescription2).ToItem();
                                 box.SelectValue = value;
@@ -118,7 +118,7 @@ namespace ValmeTor.ViewModels
                                     continue;
                                 }
 
-                                await this.stationManager.Write(station.Id, (ctrl3 as CollectionPoint), rawPointData.Raw.ToArray());
+                                await this.stationManager.Write(station.Id, ctrl3, rawPointData.Raw.ToArray());
                             }
                             else
                             {
@@ -130,7 +130,7 @@ namespace ValmeTor.ViewModels
                                     continue;
                                 }
 
-                                await this.stationManager.Write(station.Id, (ctrl3 as CollectionPoint), rawPointData.Raw.ToArray());
+                                await this.stationManager.Write(station.Id, ctrl3, rawPointData.Raw.ToArray());
                             }
                         }
 

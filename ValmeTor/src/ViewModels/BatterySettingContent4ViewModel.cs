@@ -931,8 +931,7 @@ namespace ValmeTor.ViewModels
                     point.BitArray != null ? new BitArrayBox(point.BitArray, point.BitArrayDescription2).ToItem() : null, 
                     point.ControlFormula,
                     point.PollFormula);
-                var data = raw;
-                PointsViewModelExtensions.ReadCore2(data, point, cell, productValue);
+                PointsViewModelExtensions.ReadCore2(raw, point, cell, productValue);
             }
 
             if (!await VerifyCore())

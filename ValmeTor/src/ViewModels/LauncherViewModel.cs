@@ -964,9 +964,9 @@ namespace ValmeTor.ViewModels
                                 // below.
                                 var error = stationManager.GetDTType(_station.CommConfig.Value) switch
                                 {
-                                    (int)DTAccessorTypes.SerialServer => Resources.Language.Resources.Error_Serial_Port_Not_Enable,
-                                    (int)DTAccessorTypes.TcpClient => Resources.Language.Resources.Error_Tcpc_Not_Enable,
-                                    (int)DTAccessorTypes.TcpServer => Resources.Language.Resources.Error_Tcps_Not_Enable,
+                                    DTAccessorTypes.SerialServer => Resources.Language.Resources.Error_Serial_Port_Not_Enable,
+                                    DTAccessorTypes.TcpClient => Resources.Language.Resources.Error_Tcpc_Not_Enable,
+                                    DTAccessorTypes.TcpServer => Resources.Language.Resources.Error_Tcps_Not_Enable,
                                     _ => throw new NotSupportedException()
                                 };
                                 throw new VerifyException(error);
@@ -1425,7 +1425,7 @@ namespace ValmeTor.ViewModels
 
             var _station = (Station)obj!;
 
-            var stationId = (_station as Station)?.Id;
+            var stationId = _station?.Id;
             // station is a non-null parameter here, so this condition rests only on stationId.
             if (station is not null && stationId is Guid)
             {

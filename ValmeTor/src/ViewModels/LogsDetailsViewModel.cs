@@ -33,7 +33,7 @@ namespace ValmeTor.ViewModels
             this.logs = new ObservableCollection<string>(logs);
             // The title is set through the application dispatcher because the owner is a window
             // and may be touched only on its UI thread.
-            Application.Current.Invoke(() => ((Window)owner).Title = caption);
+            Application.Current.Invoke(() => owner.Title = caption);
         }
 
         public string Content { get; set; }

@@ -300,7 +300,7 @@ namespace ValmeTor.ViewModels
                                 }),
                                 OnRead = ReadOne,
                                 OnWrite = WriteOne,
-                                ValueDescription = ((CollectionPoint)i).GetDisplayValueViewModel(),
+                                ValueDescription = i.GetDisplayValueViewModel(),
                                 RemarkZHCN = i.RemarkZHCN,
                                 RemarkEN = i.RemarkEN,
                             }
@@ -332,7 +332,7 @@ namespace ValmeTor.ViewModels
                                 WriteButtonType = 200,
                                 OnRead = ReadOne,
                                 OnWrite = WriteOne,
-                                ValueDescription = ((CollectionPoint)j).GetDisplayValueViewModel(),
+                                ValueDescription = j.GetDisplayValueViewModel(),
                                 RemarkZHCN = j.RemarkZHCN,
                                 RemarkEN = j.RemarkEN,
                                 })}).ToDictionary(j=>j.key,j=>j.value),

@@ -40,7 +40,7 @@ public partial class HomeGridContentGroupView : UserControl
             {
                 // A new event carries the same device, timestamp and Delta, with this inner viewer
                 // as Source.
-                var args = new MouseWheelEventArgs(((MouseEventArgs)e).MouseDevice, ((InputEventArgs)e).Timestamp,
+                var args = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp,
                     e.Delta)
                 {
                     RoutedEvent = MouseWheelEvent,
