@@ -588,7 +588,7 @@ namespace ValmeTor.Internals
             var ret = await archiveDataLiteDbStoreage.GetData(id, 0, long.MaxValue);
 
             var points = generals.Cast<CollectionPoint2>().Concat(grids);
-            ExcellHelper.GenHistoryExcell(filePath, points, ret, station!.Name);
+            ExcelHelper.GenHistoryExcel(filePath, points, ret, station!.Name);
         }
 
         public void ExportArchiveData3(string filePath, List<Dictionary<int, object>> datas,

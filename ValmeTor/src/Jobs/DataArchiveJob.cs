@@ -86,7 +86,7 @@ class DataArchiveJob(ILogger<DataArchiveJob> logger, IStationManager stationMana
                             logger.LogWarning($"Station {{n}} No data to export to excell. Query params startDatetime:{{start}} endDatetime{{end}}", station.Name, startDatetime, endDatetime);
                         }
                         var points = generals.Cast<CollectionPoint2>().Concat(grids);
-                        ExcellHelper.GenHistoryExcell(filePath,points, data, station.Name);
+                        ExcelHelper.GenHistoryExcel(filePath,points, data, station.Name);
                         // Deletes everything up to the end of the window, but only after the
                         // spreadsheet was written. If the export throws, no data is purged.
                         await archiveDataLiteDbStoreage.Delete(station.Id, endDatetime.ToUnixTimeMilliseconds());

@@ -16,9 +16,9 @@ using Setter = System.Windows.Setter;
 
 namespace ValmeTor.Internals
 {
-    static class ExcellHelper
+    static class ExcelHelper
     {
-        public static void GenHistoryExcell(string filePath, IEnumerable<CollectionPoint2> _points, List<ArchiveDataPack> datas, string deviceName)
+        public static void GenHistoryExcel(string filePath, IEnumerable<CollectionPoint2> _points, List<ArchiveDataPack> datas, string deviceName)
         {
             // Only readable, non-Info points shown in both the group and the platform are
             // exported, and the same list sets the header and data column order.
@@ -162,7 +162,7 @@ namespace ValmeTor.Internals
                         }
                         catch (Exception ex)
                         {
-                            CoreLib.GlobalHelper.Default.ExtraObject.Logger.LogWarning(ex, "{caller} has some getdata format errors.", nameof(GenHistoryExcell));
+                            CoreLib.GlobalHelper.Default.ExtraObject.Logger.LogWarning(ex, "{caller} has some getdata format errors.", nameof(GenHistoryExcel));
                         }
                         finally
                         {
