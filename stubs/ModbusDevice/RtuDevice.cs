@@ -33,6 +33,8 @@ public class RtuDevice
     public int RecordSize { get; set; } = 16;
     /// <summary>Most records the device offers per page (reported by 0xE3).</summary>
     public int RecordPageSize { get; set; } = 10;
+    /// <summary>Record count 0xE3 reports in place of the number held, as a device whose count runs ahead of its log.</summary>
+    public int? ReportedRecordCount { get; set; }
 
     /// <summary>Held while a request is served; lock it to change the memory consistently from a test.</summary>
     public object Sync { get; } = new();
@@ -120,7 +122,7 @@ public class RtuDevice
             case 0xE3:
                 {
                     // Record info: count, record size and page size, big-endian at 3, 5 and 7.
-                    var count = Records.TryGetValue(f[3], out var list) ? list.Count : 0;
+                    var count = ReportedRecordCount ?? (Records.TryGetValue(f[3], out var list) ? list.Count : 0);
                     var r = new byte[9];
                     (r[0], r[1], r[2]) = (UnitId, fc, 6);
                     BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(3), (ushort)count);

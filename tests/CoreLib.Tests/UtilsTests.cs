@@ -84,6 +84,10 @@ public class UtilsTests
         var widths = worksheet.GetFirstChild<Columns>()!.Elements<Column>().Select(c => c.Width!.Value).ToArray();
         Assert.Equal(2, widths.Length);
         Assert.True(widths[1] > widths[0]);
+
+        // Adding the columns keeps the rows, and adding rows keeps the columns, columns first.
+        Assert.Equal(new[] { "Columns", "SheetData" }, new Worksheet(new SheetData(new Row())).AddColumns(new Columns()).ChildElements.Select(e => e.GetType().Name));
+        Assert.Equal(new[] { "Columns", "SheetData" }, new Worksheet(new Columns()).AddSheetData(new SheetData()).ChildElements.Select(e => e.GetType().Name));
     }
 
     [Fact]

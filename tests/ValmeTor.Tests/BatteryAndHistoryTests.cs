@@ -43,6 +43,18 @@ public class BatteryAndHistoryTests(ContainerFixture fixture)
             Assert.Null(error);
             Assert.Equal(3, await total.Task);
             Assert.Equal(new[] { 10d, 20d, 30d }, records.Select(r => Convert.ToDouble(r[0])));
+
+            // A device that counts more records than it returns: the read ends once every record was asked for.
+            device.ReportedRecordCount = 5;
+            var (cut, cutError) = await manager.ReadDeviceHistoryRecord(stationId, HistoryHeaderType.HIS, headers, new(), cts.Token).WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Null(cutError);
+            Assert.Equal(new[] { 10d, 20d, 30d }, cut.Select(r => Convert.ToDouble(r[0])));
+
+            // A station whose link has no transceiver reads nothing, and a caller waiting for the total is not left hanging.
+            var orphan = await fixture.AddStation(UniqueName("history"), productId, StationCommType.Tcp, Guid.NewGuid(), 4);
+            var orphanTotal = new TaskCompletionSource<int>();
+            Assert.Empty((await manager.ReadDeviceHistoryRecord(orphan, HistoryHeaderType.HIS, headers, orphanTotal, cts.Token)).recodes);
+            Assert.Equal(0, await orphanTotal.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally
         {

@@ -46,6 +46,18 @@ public class SettingTests(ContainerFixture fixture)
             Assert.Equal(300, device.HoldingRegisters[20]);
             Assert.Equal(300, Convert.ToInt32((await manager.Read(stationId, setpoint)).GetData(out _)));
 
+            // A 32-bit CD_AB value and a two-byte text go out in the order they are read back in.
+            var wide = Point("wide", 40, RWRole.Read | RWRole.Write);
+            wide.DataType = DataType.DT_32位_无符号_CD_AB;
+            await manager.Write(stationId, wide, RawPointData.From(wide.DataType, null, "70000", null)!.Raw.ToArray());
+            Assert.Equal(new ushort[] { 0x1170, 0x0001 }, device.HoldingRegisters[40..42]);
+            Assert.Equal(70000d, Convert.ToDouble((await manager.Read(stationId, wide)).GetData(out _)));
+            Assert.Equal(RawPointData.From(wide.DataType, null, "70000", null)!.Raw.ToArray(), RawPointData.FromString(wide.DataType, "70000", null, null, null)!.Raw.ToArray());
+            var text = Point("text", 50, RWRole.Read | RWRole.Write);
+            text.DataType = DataType.DT_字符串;
+            await manager.Write(stationId, text, RawPointData.From(text.DataType, null, "OK", null)!.Raw.ToArray());
+            Assert.Equal("OK", (await manager.Read(stationId, text)).GetData(out _));
+
             // Inputs far apart are read in one request, as the multi-point pages read them.
             device.DiscreteInputs[30] = true;
             CollectionPoint[] inputs = [Point("in3", 3, register: RegisterType.Input), Point("in30", 30, register: RegisterType.Input)];

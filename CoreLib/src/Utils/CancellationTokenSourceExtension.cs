@@ -33,7 +33,14 @@ namespace CoreLib.Utils
         /// <param name="token">取消令牌</param>
         /// <param name="delay"></param>
         /// <returns></returns>
-        public static CancellationToken CreateDelayToken(CancellationToken token, TimeSpan? delay = null) => CreateDelay(token, delay).Token;
+        public static CancellationToken CreateDelayToken(CancellationToken token, TimeSpan? delay = null)
+        {
+            // Only the token leaves here, so the source releases itself once it has cancelled,
+            // at the latest when the delay runs out; that also drops its hold on token.
+            var source = CreateDelay(token, delay);
+            source.Token.Register(source.Dispose);
+            return source.Token;
+        }
 
         /// <summary>
         /// 创建无限期取消令牌

@@ -25,8 +25,10 @@ public static partial class OpenXmlSpreadsheetExtensions
 
     public static OpenXmlElement AddSheetData(this OpenXmlElement element, SheetData data)
     {
+        var cols = element.GetFirstChild<Columns>();
         var e = element.ChildElements.Where(i => i is not Columns and not SheetData).ToList();
         element.RemoveAllChildren();
+        if (cols != null) element.AppendChild(cols);
         element.AppendChild(data);
         element.Append(e);
         return element;
@@ -34,7 +36,7 @@ public static partial class OpenXmlSpreadsheetExtensions
 
     public static OpenXmlElement AddColumns(this OpenXmlElement element, Columns cols)
     {
-        var e = element.ChildElements.Where(i => i is not Columns and not SheetData).ToList();
+        var e = element.ChildElements.Where(i => i is not Columns).ToList();
         element.RemoveAllChildren();
         element.AppendChild(cols);
         element.Append(e);

@@ -163,6 +163,8 @@ namespace ValmeTor.Internals
                         catch (Exception ex)
                         {
                             CoreLib.GlobalHelper.Default.ExtraObject.Logger.LogWarning(ex, "{caller} has some getdata format errors.", nameof(GenHistoryExcel));
+                            // The point keeps its column with a "--" cell, so the row is dropped below.
+                            row2.Append(new Cell() { DataType = CellValues.String, CellValue = new CellValue("--") });
                         }
                         finally
                         {

@@ -55,9 +55,8 @@ namespace ValmeTor.Internals
 
                             foreach (var (k, v) in coils)
                             {
-                                // Keys contain only the address, so entries of different register
-                                // types at the same address overwrite one another. The type that
-                                // comes later in _points wins.
+                                // Keys carry the register type's prefix, so entries of different
+                                // register types at the same address are kept apart.
                                 localData[k] = v;
                             }
 
@@ -419,8 +418,8 @@ namespace ValmeTor.Internals
                         // BitConverter uses host byte order, so the bytes handed to ParsePointData
                         // are little-endian on x86 and x64.
                         var _rawData = RegisterType.InputRegister.ParsePointData(BitConverter.GetBytes(v), (addr, pts));
-                        // All register types use the "AI@" prefix, so the key depends only on the
-                        // address.
+                        // Input registers use the "AI@" prefix; the other register types have
+                        // their own.
                         return KeyValuePair.Create($"AI@{addr}", _rawData);
                     }));
                 }
@@ -461,7 +460,7 @@ namespace ValmeTor.Internals
                 {
                     var (addr, pts) = pm[i];
                     var _rawData = RegisterType.HoldingRegister.ParsePointData(BitConverter.GetBytes(v), (addr, pts));
-                    return KeyValuePair.Create($"AI@{addr}", _rawData);
+                    return KeyValuePair.Create($"AO@{addr}", _rawData);
                 }));
             }
 
@@ -489,7 +488,7 @@ namespace ValmeTor.Internals
                 {
                     var (addr, pts) = pm[i];
                     var _rawData = RegisterType.Coil.ParsePointData(BitConverter.GetBytes(v), (addr, pts));
-                    return KeyValuePair.Create($"AI@{addr}", _rawData);
+                    return KeyValuePair.Create($"DO@{addr}", _rawData);
                 }));
             }
 
@@ -518,7 +517,7 @@ namespace ValmeTor.Internals
                     var (addr, pts) = pm[i];
                     var _rawData =
                         RegisterType.DiscreteInput.ParsePointData(BitConverter.GetBytes(v), (addr, pts));
-                    return KeyValuePair.Create($"AI@{addr}", _rawData);
+                    return KeyValuePair.Create($"DI@{addr}", _rawData);
                 }));
             }
 

@@ -58,7 +58,7 @@ internal partial class ModbusRtuTcpServerTransceiver : DataTransceiver
                             // and nothing is cached.
                             var tasks = _server.Clients.Values.Select(async client =>
                             {
-                                var result = await client.ReadHoldingRegistersAsync(
+                                var result = await client.ReadInputRegistersAsync(
                                 point.SlaveID,
                                 point.Address,
                                 point.WordCount,

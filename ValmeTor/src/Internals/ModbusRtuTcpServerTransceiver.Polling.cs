@@ -611,9 +611,8 @@ namespace ValmeTor.Internals
                                 exceptions.Add(ex);
                             }
                             watch.Stop();
-                            // A station pack is sent to history only if it holds more than one
-                            // point. A station where only a single point was read is therefore not
-                            // stored in history in this pass.
+                            // A station pack is sent to history only if it holds a point besides
+                            // its MT_Timestamp key.
                             if (rawDataPack.Keys.Count > 1)
                             {
                                 logger.LogInformation("{local}: Poll status {unitid} take time {sp}", host, commId, watch.Elapsed);

@@ -96,8 +96,8 @@ namespace ValmeTor.Internals
         }
 
         /// <summary>
-        /// Bytes to take for one point, two per register. DT_字符串 and unknown types give 0 here but
-        /// take 1 register in GetAddressLength, so callers using this length copy nothing for them.
+        /// Bytes to take for one point, two per register. Unknown types give 0 here but take 1
+        /// register in GetAddressLength, so callers using this length copy nothing for them.
         /// </summary>
         private static int GetHoldingRegisterReadLength(Models.CollectionPoint point)
         {
@@ -121,7 +121,7 @@ namespace ValmeTor.Internals
                 Models.DataType.DT_64位_浮点数 => 8,
                 Models.DataType.DT_32位_时间戳 => 4,
                 Models.DataType.DT_30字节_定位型 => 30,
-                Models.DataType.DT_字符串 => 0,
+                Models.DataType.DT_字符串 => 2,
                 Models.DataType.DT_16位时分 => 2,
                 Models.DataType.DT_48位时分秒 => 6,
                 Models.DataType.DT_48位年月日时分秒 => 6,
@@ -435,8 +435,8 @@ namespace ValmeTor.Internals
                     {
                         var addr = (d.point.Address - _startAddress) * 2;
                         var length = GetHoldingRegisterReadLength(d.point);
-                        // Raw must have at least length bytes. A length of 0, for DT_字符串, copies
-                        // nothing and leaves zeros in the buffer.
+                        // Raw must have at least length bytes. A length of 0, for an unknown type,
+                        // copies nothing and leaves zeros in the buffer.
                         d.data.Raw[..length].CopyTo(mem.Span.Slice(addr, length));
                     }
 

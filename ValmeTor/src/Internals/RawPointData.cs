@@ -233,7 +233,7 @@ namespace ValmeTor.Internals
                     BinaryPrimitives.WriteUInt32BigEndian(buffer.Memory.Span, (uint)raw);
                     break;
                 case DataType.DT_32位_无符号_CD_AB:
-                    BinaryPrimitivesExtensions.WriteUInt32BigEndianSwap(buffer.Memory.Span, (uint)raw);
+                    BinaryPrimitivesExtensions.WriteUInt32LittleEndianSwap(buffer.Memory.Span, (uint)raw);
                     break;
                 case DataType.DT_32位_无符号_DC_BA:
                     BinaryPrimitives.WriteUInt32LittleEndian(buffer.Memory.Span, (uint)raw);
@@ -327,6 +327,7 @@ namespace ValmeTor.Internals
                     byte[] rbytes = Encoding.UTF8.GetBytes((string)raw);
                     // At most the first 2 UTF-8 bytes of the text are written.
                     var selectBytes = rbytes.AsSpan(0, Math.Min(rbytes.Length, 2)); //PLC限制,最多只能传2字节
+                    buffer.Memory.Span.Fill(0);
                     selectBytes.CopyTo(buffer.Memory.Span);
                     break;
                 case DataType.DT_16位_BCD:
@@ -415,7 +416,7 @@ namespace ValmeTor.Internals
                     BinaryPrimitives.WriteUInt32BigEndian(buffer.Memory.Span, (uint)raw);
                     break;
                 case DataType.DT_32位_无符号_CD_AB:
-                    BinaryPrimitivesExtensions.WriteUInt32BigEndianSwap(buffer.Memory.Span, (uint)raw);
+                    BinaryPrimitivesExtensions.WriteUInt32LittleEndianSwap(buffer.Memory.Span, (uint)raw);
                     break;
                 case DataType.DT_32位_无符号_DC_BA:
                     BinaryPrimitives.WriteUInt32LittleEndian(buffer.Memory.Span, (uint)raw);
@@ -499,6 +500,7 @@ namespace ValmeTor.Internals
                 case DataType.DT_字符串:
                     byte[] rbytes = Encoding.UTF8.GetBytes((string)raw);
                     var selectBytes = rbytes.AsSpan(0, Math.Min(rbytes.Length, 2)); //PLC限制,最多只能传2字节
+                    buffer.Memory.Span.Fill(0);
                     selectBytes.CopyTo(buffer.Memory.Span);
                     break;
                 case DataType.DT_16位_BCD:
@@ -552,7 +554,7 @@ namespace ValmeTor.Internals
                 DataType.DT_32位_BCD => 4,
                 DataType.DT_32位_时间戳 => 4,
                 DataType.DT_30字节_定位型 => throw new NotImplementedException(),
-                DataType.DT_字符串 => 0,
+                DataType.DT_字符串 => 2,
                 DataType.DT_16位时分 => 2,
                 DataType.DT_48位时分秒 => 6,
                 DataType.DT_48位年月日时分秒 => 6,

@@ -27,6 +27,7 @@ using System.Net;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CollectionPoint = ValmeTor.Models.CollectionPoint;
@@ -1081,7 +1082,8 @@ namespace ValmeTor.Internals
                         rid += pageSize;
                         // The record count comes from the bytes actually returned divided by the
                         // record size s, not from pageSize. A short reply therefore keeps the loop
-                        // going until recvCount reaches total or cancellation is requested.
+                        // going until recvCount reaches total, every record up to total has been
+                        // asked for, or cancellation is requested.
                         var _recvCount = bytes.Length / s;
                         recvCount += _recvCount;
                         logger.LogDebug("End ReadRecordPage offset:{rid} recvdCount:{_recvCount}", rid, _recvCount);
@@ -1120,7 +1122,13 @@ namespace ValmeTor.Internals
                                 rawDatas.Add(data);
                             }
                         }
-                    } while (!cancellationToken.IsCancellationRequested && recvCount < total);
+                    } while (!cancellationToken.IsCancellationRequested && recvCount < total && rid < total);
+                }
+                else
+                {
+                    // No transceiver serves the link: nothing is read, and a caller waiting on the
+                    // total is told 0.
+                    totalWaiter.TrySetResult(0);
                 }
             }
             catch (Exception ex)
@@ -1214,12 +1222,11 @@ namespace ValmeTor.Internals
                                             var p = ExpressiveOptions.IgnoreCase;
                                             // Wraps every variable letter in brackets so
                                             // Expressive treats it as a parameter. Keys are "A",
-                                            // "B", "C"... from ToVariableName, and the replace is
-                                            // plain text, so any letter that also appears in the
-                                            // formula text (for example inside a function name)
-                                            // gets bracketed too. With keys A and B, "A*2+B"
-                                            // becomes "[A]*2+[B]".
-                                            string expressStr = new[] { calculationPoint.CalculationFormula! }.Concat(items.Keys).Aggregate((s, a) => s.Replace(a, "[" + a + "]"));
+                                            // "B", "C"... from ToVariableName, and only a letter
+                                            // standing alone as a word is wrapped, so a function
+                                            // name such as Abs is left as it is. With keys A and
+                                            // B, "A*2+B" becomes "[A]*2+[B]".
+                                            string expressStr = new[] { calculationPoint.CalculationFormula! }.Concat(items.Keys).Aggregate((s, a) => Regex.Replace(s, $@"\b{a}\b", "[" + a + "]"));
                                             var e = new Expression(expressStr, p);
                                             var value = e.Evaluate(items.ToDictionary(i => i.Key, i => (object)i.Value!.Value));
 
