@@ -300,11 +300,9 @@ namespace ValmeTor.ViewModels
                     () => cpTypeCell.Value = cpTypeCell.Value,
                     DispatcherPriority.Normal);
 
-                // Passing true asks for the filter form of the level text. The default level
-                // cell keeps the display form set just above, as the defaults are looked up by it.
-                var voltageLevelFilter = PointMapper.LevelToDisplay(voltageLevel, actual_voltageLevel, cpLevel, CoreLib.Wpf.ApplicationExtensions.GetCurrentLang(Application.Current), true);
                 // Auto level is shown with a percent unit and a fixed level in volts. The default
-                // value is the same in both branches and only the unit differs.
+                // value is the same in both branches and only the unit differs: it stays the
+                // display form, as the defaults are looked up by it.
                 if (PointMapper.CheckIsAutoLevel(voltageLevel, cpLevel))
                 {
                     Application.Current.Invoke(() => cellDict[$"unit_{SpecialIds.VLEVEL}"].Value = Resources.Language.Resources.Num_Percent_100_Abb, DispatcherPriority.Normal);
